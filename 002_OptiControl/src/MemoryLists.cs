@@ -1,0 +1,4 @@
+namespace OptiControl;
+
+// Podział fizycznej pamięci według statusu stron.
+public sealed record MemoryLists(long FreeMb, long StandbyMb, long ModifiedMb);

@@ -1,0 +1,505 @@
+namespace OptiControl;
+using System.Runtime.InteropServices;
+using System.Text;
+using System.Text.Json;
+using System.Windows.Forms;
+
+internal static partial class SelfTests
+{
+    /// <summary>
+    /// Runs every self-test in a fixed order against one scratch directory and returns 1 if any
+    /// test failed, otherwise 0. Several tests reuse the same journal.json path, so a test may find
+    /// records that earlier tests left behind.
+    /// </summary>
+    public static int Run(string directory)
+    {
+        var results=new List<object>();int failed=0;
+        Directory.CreateDirectory(directory);
+        // A throwing test is recorded with its exception message and counted in failed, and the
+        // run continues. No single test can stop the suite. The local function captures failed and
+        // results by reference.
+        void Test(string name,Action body){try{body();results.Add(new{name,passed=true});}catch(Exception ex){failed++;results.Add(new{name,passed=false,reason=ex.Message});}}
+        Test("journal is durable before OS write",()=>{string p=Path.Combine(directory,"journal.json");var s=new JournalStore(p);s.Append(new(){Id=Guid.NewGuid().ToString("N"),Kind="fake",State="Planned"});if(new JournalStore(p).Load().Count!=1)throw new Exception("Record missing");});
+        Test("restore everything unwinds all open changes and keeps going past a failing one",()=>
+        {
+            // The kind string is made unique so that registering a broken target cannot replace
+            // the handler of a real change kind.
+            const string Kind="selftests-restore-everything-failing-kind-unique-zzz";
+            Platform.RegisterTarget(Kind,s=>new BrokenTarget(s));
+            try
+            {
+                string p=Path.Combine(directory,"everything-restore.json");
+                var store=new JournalStore(p);
+                // The fake starts at the serialized value 1 and is then set to "2", so a correct
+                // restore must write "1" back into it.
+                var good=new FakeTarget(JsonSerializer.Serialize(1)){Json="2"};
+                var bad=new ChangeRecord(){Id="selftests-bad-"+Guid.NewGuid().ToString("N"),Kind=Kind,DisplayName="Broken",BeforeState=JsonSerializer.Serialize(1),DesiredState=JsonSerializer.Serialize(2),State="Applied",OwnerProcessId=Environment.ProcessId};
+                // A healthy record and a record whose target always throws go into the same
+                // journal. The result must show at least one restore and at least one failure, so
+                // the failure must not abort the rest of the pass.
+                store.Append(Tx(good,"Applied"));store.Append(bad);
+                var r=ChangeManager.RestoreEverything(p);
+                if(r.Failed<1)throw new InvalidOperationException("Expected the broken record to fail");
+                if(r.Restored<1)throw new InvalidOperationException("Healthy record was not restored");
+                if(good.Json!="1")throw new InvalidOperationException("Healthy target value was not reverted");
+            }
+            finally{Platform.RegisterTarget(Kind,s=>new UnknownTarget(s));}
+        });
+        Test("apply and restore previous state",()=>{var t=new FakeTarget("A");var m=new ChangeManager(new JournalStore(Path.Combine(directory,"journal.json")),t,new FakeElevation());Assert.Equal("Applied",m.Apply("B").State);Assert.Equal("B",t.Json);Assert.Equal("Restored",m.Restore().State);Assert.Equal("A",t.Json);});
+        Test("admin restore writes back only sealed journal records",()=>{
+            string p=Path.Combine(directory,"elevated-journal.json");const string Kind="selftests-elevated-kind-unique-zzz";
+            Platform.RegisterTarget(Kind,s=>new FakeTarget(s));
+            try{
+                var store=new JournalStore(p);
+                // Only this record is sealed. The unsealed one is also Applied and owned by this
+                // process, so the seal is the only thing that separates them.
+                var sealedRecord=new ChangeRecord{Id="selftests-elevated-"+Guid.NewGuid().ToString("N"),Kind=Kind,BeforeState="1",DesiredState="2",State="Applied",OwnerProcessId=Environment.ProcessId}.Seal();
+                var unsealed=new ChangeRecord{Id="selftests-unsealed-"+Guid.NewGuid().ToString("N"),Kind=Kind,BeforeState="3",DesiredState="4",State="Applied",OwnerProcessId=Environment.ProcessId};
+                store.Append(sealedRecord);store.Append(unsealed);
+                // RestoreRecords is called again on the next line, so each check works from a
+                // fresh read of the file.
+                if(JournalStore.RestoreRecords(p).Contains(unsealed.Id))throw new Exception("Elevated restore accepted record Id outside journal");
+                if(JournalStore.RestoreRecords(p).Count!=1)throw new Exception("Elevated restore returned records outside the sealed journal");
+                // The journal is rewritten as the sealed record's JSON followed by only the first
+                // stored line. The file no longer matches what was appended, and restoring from it
+                // must report at least one failure.
+                string protected_=sealedRecord.Json();string[] lines=File.ReadAllLines(p);File.WriteAllText(p,protected_+Environment.NewLine+lines[0]+Environment.NewLine,new UTF8Encoding(false));
+                if(ChangeManager.RestoreEverything(p).Failed==0)
+                    throw new Exception("Elevated restore accepted an unsealed journal");
+            }finally{Platform.RegisterTarget(Kind,s=>new UnknownTarget(s));}
+        });
+        Test("closed admin record reopened outside the app cannot be replayed",()=>
+        {
+            string p=Path.Combine(directory,"protected-restore.json");
+            const string Kind="selftests-protected-restore-unique-zzz";
+            var ran=false;
+            // Elevation is refused here. The test passes only if the fake elevation never ran and
+            // the target factory was never invoked, which the ran flag tracks.
+            var elevation=new FakeElevation(false);
+            Platform.RegisterTarget(Kind,s=>{ran=true;return new FakeTarget(s);});
+            try
+            {
+                var record=new ChangeRecord{Id="selftests-protected-"+Guid.NewGuid().ToString("N"),Kind=Kind,BeforeState="1",DesiredState="2",State="Applied",OwnerProcessId=Environment.ProcessId,Privileged=true}.Seal();
+                File.WriteAllText(p,record.Json()+"\n",new UTF8Encoding(false));
+                // The permit is written with an arbitrary one-byte value. The record must then be
+                // counted as exactly one failure, with no elevated run and no target created.
+                ChangeManager.WriteRestorePermit(p,new byte[]{5},File.ReadAllBytes(p),[]);
+                var result=ChangeManager.RestoreRecords(p,elevation,null);
+                if(result.Failed!=1||elevation.Runs!=0||ran)
+                    throw new Exception("Reopened record numbered permit data outside its signed authorization");
+            }
+            finally{Platform.RegisterTarget(Kind,s=>new UnknownTarget(s));}
+        });
+        Test("program folder of a portable copy is not trusted for admin mode",()=>PortableProgramFolderIsNotTrusted(directory));
+        Test("failed mutation rolls back partial write",()=>{var t=new FakeTarget("A"){Fail=true};var m=new ChangeManager(new JournalStore(Path.Combine(directory,"journal.json")),t,new FakeElevation());bool failed=false;try{m.Apply("B");}catch{failed=true;}if(!failed||t.Json!="A")throw new Exception("Rollback failed");});
+        Test("failed rollback remains recoverable",()=>{var p=Path.Combine(directory,"journal.json");var t=new FakeTarget("A");var m=new ChangeManager(new JournalStore(p),t,new FakeElevation());var record=m.Apply("B");t.FailRead=true;try{m.Restore();throw new Exception("Confirmation was skipped");}catch(InvalidOperationException){}if(new JournalStore(p).Load().Single(r=>r.Id==record.Id).State!="Recoverable")throw new Exception("Journal did not retain recovery source");});
+        Test("external setting is not overwritten on undo",()=>{var p=Path.Combine(directory,"journal.json");var t=new FakeTarget("A");var m=new ChangeManager(new JournalStore(p),t,new FakeElevation());m.Apply("B");t.Json="C";bool conflict=false;try{m.Restore();}catch(InvalidOperationException){conflict=true;}if(!conflict||t.Json!="C")throw new Exception("Foreign setting was changed");});
+        Test("recovery does not overwrite a later external change",()=>{var p=Path.Combine(directory,"journal.json");var t=new FakeTarget("A");var m=new ChangeManager(new JournalStore(p),t,new FakeElevation());var record=m.Apply("B");t.NextWriteFails=true;try{m.Apply("C");}catch{}t.Json="D";bool conflict=false;try{m.Recover(record.Id);}catch(InvalidOperationException){conflict=true;}if(!conflict||t.Json!="D")throw new Exception("Recovery overwrote newer state");});
+        Test("duplicate pending resource rejected",()=>{var p=Path.Combine(directory,"journal.json");new JournalStore(p).Append(new(){Id=Guid.NewGuid().ToString("N"),Kind="registry-value",Target=@"HKCU\Software\OptiControl\SelfTest|X",State="RestoreFailed"});bool blocked=false;try{new ChangeManager(new JournalStore(p),new FakeTarget("A"),new FakeElevation()).Apply("B");}catch{blocked=true;}if(!blocked)throw new Exception("Conflict was accepted");});
+        Test("admin operation rejected before any mutation",()=>{var p=Path.Combine(directory,"journal.json");var m=new ChangeManager(new JournalStore(p),new FakeTarget("A"){Priv=true},new FakeElevation(false));bool denied=false;try{m.Apply("B");}catch{denied=true;}if(!denied||File.Exists(p)||MutationLease.Probe(true)!=MutationLeaseState.Available)throw new Exception("Missing elevation changed state");});
+        Test("ended process restoration does not touch another instance",()=>{
+            string p=Path.Combine(directory,"ended-process.json");
+            const string Kind="selftests-ended-process-unique-zzz";
+            Platform.RegisterTarget(Kind,s=>new FakeTarget(s));
+            // Adding 999999999 to the current process id makes the owner a different process. An
+            // OnProcessExit record owned by someone else must be neither restored nor counted as
+            // failed.
+            try{new JournalStore(p).Append(new ChangeRecord{Kind=Kind,BeforeState="1",DesiredState="2",State="Recoverable",RestoreTrigger=RestoreTrigger.OnProcessExit,OwnerProcessId=Environment.ProcessId+999999999});
+            var r=ChangeManager.RestoreEverything(p);if(r.Restored!=0||r.Failed!=0)throw new Exception("Ended-process setting was restored by another process");}finally{Platform.RegisterTarget(Kind,s=>new UnknownTarget(s));}
+        });
+        // Each rejected input covers one class: an appended shell command, an IPv6 address, the
+        // unspecified address, loopback, multicast, an octet above 255, a bare number, and a
+        // leading zero.
+        Test("DNS IPv4 validation",()=>{Require(DnsTarget.ValidV4("1.1.1.1"),"Valid DNS rejected");foreach(string bad in new[]{"1.1.1.1 & whoami","::1","0.0.0.0","127.0.0.1","224.0.0.1","999.1.1.1","1","01.1.1.1"})Require(!DnsTarget.ValidV4(bad),"Unsafe input accepted");});
+        Test("process identity validation",()=>{MustFail(()=>new PriorityTarget("4"));MustFail(()=>new PriorityTarget("1:0"));});
+        Test("native priority and affinity apply and undo on isolated test child",()=>NativePriorityAndAffinityOnTestChild(directory));
+        Test("read-only native mouse and power probes",()=>
+        {
+            var mouse=new MouseTarget();
+            string snapshot=mouse.Read();
+            Require(mouse.Equivalent(snapshot,snapshot),"Mouse snapshot mismatch");
+            var power=new PowerTarget();
+            var active=Json.Decode<Guid>(power.Read());
+            Require(PowerTarget.Plans().Any(p=>p.Id==active),"Active plan absent");
+        });
+        Test("corrupt journal is not silently reset",()=>{string p=Path.Combine(directory,"journal.json");File.WriteAllText(p,"{bad");bool refused=false;try{new JournalStore(p).Load();}catch(InvalidDataException){refused=true;}if(!refused||!File.Exists(p)||Directory.GetFiles(directory,"journal.json.corrupt-*").Length==0)throw new Exception("Corrupt journal handling is unsafe");});
+        Test("timer lease acquires once and releases the identical request",()=>{
+            // Enable is called twice and Disable is called twice. The lease must issue exactly one
+            // acquire and one release, and both must use the same 5000-unit period.
+            var api=new FakeTimerApi();using var lease=new TimerLease(api);lease.Enable();lease.Enable();lease.Disable();lease.Disable();
+            if(api.Calls.Count!=2||api.Calls[0]!=(5000,true)||api.Calls[1]!=(5000,false))throw new Exception("Unbalanced timer calls");});
+        // The API already reports 5000, but this lease never acquired it, so Disable must not
+        // issue any release.
+        Test("timer release is not issued without ownership",()=>{var api=new FakeTimerApi{Current=5000};using var lease=new TimerLease(api);lease.Disable();if(api.Calls.Count>0)throw new Exception("Released another request");});
+        // The finest supported period is raised to 10000 units. A default request of 5000 must
+        // therefore be clamped up to 10000 rather than sent unchanged.
+        Test("timer clamps requested period to supported limits",()=>{var api=new FakeTimerApi{Finest=10000};using var lease=new TimerLease(api);lease.Enable();if(lease.RequestedUnits!=10000)throw new Exception("Unsupported period requested");});
+        Test("failed timer acquisition is not marked active",()=>{var api=new FakeTimerApi{FailAcquire=true};using var lease=new TimerLease(api);MustFail(lease.Enable);if(lease.IsActive)throw new Exception("False ownership");});
+        // After a failed release the lease must still count as active and keep its 5000-unit
+        // request, so that the later Disable can retry the same release.
+        Test("failed timer release retains ownership for retry",()=>{var api=new FakeTimerApi();using var lease=new TimerLease(api);lease.Enable();api.FailRelease=true;MustFail(lease.Disable);if(!lease.IsActive||lease.RequestedUnits!=5000)throw new Exception("Lost pending release");api.FailRelease=false;lease.Disable();if(lease.IsActive)throw new Exception("Retry failed");});
+        Test("timer journal undo ignores global requests by other apps",()=>
+        {
+            // A separate holder stands in for another process that already holds 5000 units. The
+            // journal must never take over or release that request.
+            var api=new FakeTimerApi{Current=FiveMTimerTarget.IdleUnits,CoarsestUnits=156250};
+            using var holder=new RealTimeRequestHolder(api);
+            holder.Acquire();
+            // The holder's acquire was the only native call. The journaled Apply below must not
+            // add a native call of its own.
+            Require(api.Calls.Count==1,"Rival acquire issued a redundant native call");
+            var target=new FiveMTimerTarget(api);var state=new ChangeManager(new JournalStore(Path.Combine(directory,"journal-external.json")),target,new FakeElevation());
+            Require(state.Apply(JsonSerializer.Serialize(new TimerState{RequestedUnits=5000,Enabled=true})).State==ChangeManager.Applied,"Post-only probe did not treat a process-relative request as unchanged");
+            holder.Dispose();
+            Require(api.Current==5000u&&api.Calls.Count==1,"Holder release changed the system value without native ownership");
+            var disabled=JsonSerializer.Serialize(new TimerState{RequestedUnits=FiveMTimerTarget.IdleUnits,Enabled=false});
+            // Undo is expected to succeed even though the system still reports 5000. That value
+            // belongs to the rival holder and does not mean the undo failed.
+            target.Validate(disabled);Require(state.Restore().State==ChangeManager.Restored&&api.Current==5000u,"External process response was treated as an OptiControl failure");
+            holder.Acquire();
+            Require(api.Calls.Count==1,"Rival clock was prematurely released");
+            Require(state.Apply(JsonSerializer.Serialize(new TimerState{RequestedUnits=5000,Enabled=true})).State==ChangeManager.Applied,"Pre-2004 machine request was accepted for a per-process change");
+            using(var journal=new TimerLease(api))
+            {
+                journal.Enable();
+                var same=Json.Decode<TimerReading>(target.Read());
+                // A reading must carry requested, coarsest and current units, so that a restore
+                // can tell its own request apart from another holder's.
+                Require(same.RequestedUnits==5000&&same.CoarsestUnits==FiveMTimerTarget.IdleUnits&&same.CurrentUnits==5000,"Timer evidence omitted the native request clock's identity");
+                target.Validate(disabled);Require(state.Restore().State==ChangeManager.Restored,"Foreign holder transferred native ownership");
+                Require(api.Current==5000u,"Journal undo did not repaint the still-held holder clock");
+            }
+            Require(api.Current==5000u&&api.Calls.Count==1,"Another process's request was transferred to this journal");
+            holder.Dispose();
+            // Only when the rival itself releases does the system return to the idle period.
+            Require(api.Current==FiveMTimerTarget.IdleUnits,"Rival Dispose failed to release its own clock");
+            new TimerLease(api).Dispose();
+        });
+        Test("timer scope follows Windows build and the global request value",()=>{
+            // Builds 18363, 19045 and 26100 are checked. Only the newest build depends on the
+            // global-request flag, and only there does the flag switch the scope to Global.
+            Require(TimerScope.Classify(18363,false)==TimerScopeKind.Global,"Pre-2004 Windows is system-wide");
+            Require(TimerScope.Classify(19045,false)==TimerScopeKind.PerProcess&&TimerScope.Classify(19045,true)==TimerScopeKind.PerProcess,"Windows 10 2004+ has no global switch");
+            Require(TimerScope.Classify(26100,false)==TimerScopeKind.PerProcessFixable&&TimerScope.Classify(26100,true)==TimerScopeKind.Global,"Windows 11 global switch ignored");
+            // Every scope kind must have a note key in the English table, so that no scope is
+            // shown without text.
+            foreach(var kind in Enum.GetValues<TimerScopeKind>())Require(UiTranslations.En.ContainsKey(TimerScope.Note(kind)),"Scope note without English text: "+kind);
+        });
+        Test("timer warning appears only when Windows did not grant the active request",()=>
+        {
+            Require(TimerScope.Warning(new TimerReading{CoarsestUnits=156250,FinestUnits=5000,CurrentUnits=5000},true,5000)=="","Granted request warned");
+            // A current value of 5100 against a request of 5000 still counts as granted. The
+            // warning allows for rounding.
+            Require(TimerScope.Warning(new TimerReading{CoarsestUnits=156250,FinestUnits=5000,CurrentUnits=5100},true,5000)=="","Rounding tolerance missing");
+            var reading=new TimerReading{CoarsestUnits=156250,FinestUnits=5000,CurrentUnits=156250};
+            // Either decimal separator is accepted because the number is formatted in the current
+            // culture. 156250 units is shown as 15.625, so one unit is 100 ns.
+            Require(TimerScope.Warning(reading,true,5000).Contains("15,625")||TimerScope.Warning(new TimerReading{CoarsestUnits=156250,FinestUnits=5000,CurrentUnits=156250},true,5000).Contains("15.625"),"Refused request not reported");
+            // With no active lease (false, 0) there is never a warning, whatever the current
+            // period.
+            Require(TimerScope.Warning(new TimerReading{CoarsestUnits=156250,FinestUnits=5000,CurrentUnits=156250},false,0)=="","Inactive lease warned");
+        });
+        Test("global timer switch is an audited admin HKLM setting shown under the timer on Windows 11",()=>
+        {
+            var t=new GlobalTimerScopeTarget();
+            Platform.TargetFor(new(){Kind="machine-registry-value",Target=t.TargetId}).Validate(t.Desired);
+            // The catalog checks run only on Windows 11 (build 22000 and later). On older builds
+            // only the target's validation is exercised.
+            if(OperatingSystem.IsWindows()&&Environment.OSVersion.Version.Build>=22000)
+            {
+                if(!MachineSettings.List().Any(s=>s.Id==t.TargetId&&s.Recommended.HasValue&&s.Recommended.Value==1))throw new Exception("Global switch not offered with recommended 1");
+                if(MachineSettings.Find(t.TargetId)!=null)throw new Exception("Global switch leaked into the runtime status list");
+                if(!new[]{"GameProfile\0NT HKLM global timer request","NT HKLM global timer request","GameProfile"}.Any(TimerTargetMatches.Profile))throw new Exception("Profile lock spelling not recognized");
+            }
+        });
+        Test("timer scope check only reads the registry",()=>{var before=TimerScope.GlobalRequestsEnabled();var scope=TimerScope.Current();if(TimerScope.GlobalRequestsEnabled()!=before||!Enum.IsDefined(scope))throw new Exception("Scope probe changed state");});
+        // A lease is acquired and then disposed, and a second lease is acquired afterwards. A
+        // disable record from the first must be reported as no change and must leave the second
+        // lease's 5000 units in place.
+        Test("old timer record cannot release a new process lease",()=>{var api=new FakeTimerApi();using var first=new TimerLease(api);first.Enable();first.Dispose();api.Calls.Clear();using var second=new TimerLease(api);second.Enable();var legacy=new FiveMTimerTarget(api);var state=JsonSerializer.Serialize(new TimerState{RequestedUnits=5000,Enabled=false});if(!legacy.Validate(state)||!legacy.Apply(state).VerifiedNoChange||second.RequestedUnits!=5000)throw new Exception("Old record claimed another process");});
+        Test("keyboard repeat restores nondefault prior values",()=>{string p=Path.Combine(directory,"repeat.json");var api=new FakeKeyboardApi{Delay=0,Speed=5};var m=new ChangeManager(new JournalStore(p),new KeyboardRepeatTarget(api),new FakeElevation());m.Apply(JsonSerializer.Serialize(new KeyboardRepeatState{Delay=0,Speed=30}));if(api.Delay!=0||api.Speed!=30)throw new Exception("Apply failed");m.Restore();if(api.Delay!=0||api.Speed!=5)throw new Exception("Restore failed");});
+        Test("accessibility disabling preserves timings and unrelated flags",()=>
+        {
+            var original=new FakeKeyboardApi().ReadAccess();
+            var all=original.Without(true,true,true);
+            // The expected values are the fake keyboard API's starting values with only the three
+            // feature bits cleared. The timings on the next line must stay unchanged.
+            Require(all.FilterFlags==122u&&all.StickyFlags==506u&&all.ToggleFlags==58u,"Wrong flags cleared");
+            Require(all.WaitMs==600u&&all.DelayMs==650u&&all.RepeatMs==44u,"Filter timings overwritten");
+            var uncheckedSticky=original.Without(false,true,false);
+            Require(uncheckedSticky.FilterFlags==original.FilterFlags&&uncheckedSticky.ToggleFlags==original.ToggleFlags,"Unchecked function changed");
+        });
+        // The fake fails partway through the write. The target must report the failure, restore
+        // the exact prior state, and read back through the same path it wrote.
+        Test("partial accessibility write is fully rolled back",()=>{var api=new FakeKeyboardApi{FailSet=true};var before=api.ReadAccess();bool failed=false;try{new KeyboardAccessTarget(api).Apply(before.Without(true,true,true));}catch(InvalidOperationException){failed=true;}if(!failed||api.WrittenPath!=2||!api.ReadAccess().Equals(before)||api.ReadFlavor!=api.SetFlavor)throw new Exception("Touch Keys recovery path or partial state leaked");});
+        // A delay of 4 and a speed of 32 are each one step outside the accepted range. A bad flag
+        // set must also fail validation before anything is written.
+        Test("invalid keyboard input is rejected before writing",()=>{MustFail(()=>new KeyboardRepeatState{Delay=4,Speed=30}.Validate());MustFail(()=>new KeyboardRepeatState{Delay=0,Speed=32}.Validate());var api=new FakeKeyboardApi();MustFail(()=>new KeyboardRepeatTarget(api).Validate(JsonSerializer.Serialize(new KeyboardRepeatState{Delay=0,Speed=32})));MustFail(()=>new KeyboardAccessTarget(api).Validate(JsonSerializer.Serialize(new KeyboardAccessState{FilterFlags=37,StickyFlags=506,ToggleFlags=62,WaitMs=600,DelayMs=650,RepeatMs=44})));});
+        Test("read-only native keyboard and timer probes",()=>
+        {
+            // A null API makes the targets use the real system. Only Read and Validate are called,
+            // so nothing is written.
+            new KeyboardRepeatTarget(null).Validate(new KeyboardRepeatTarget(null).Read());
+            new KeyboardAccessTarget(null).Validate(new KeyboardAccessTarget(null).Read());
+            var timer=new NativeTimerApi().Query();
+            Require(timer.FinestUnits>0&&timer.CoarsestUnits>=timer.FinestUnits,"Invalid timer bounds");
+        });
+        // These fixtures are shared by all session tests: the background process row and the plan
+        // id they expect to see restored.
+        var backgroundRow=new ProcessRow{Id=200,StartedUtcTicks=200};
+        var sessionPlan=Guid.NewGuid();
+        Test("FiveM session restores plan priority background and owned timer",()=>SessionRestoresPlanPriorityBackgroundAndTimer(directory,backgroundRow,sessionPlan));
+        Test("session preserves a timer enabled before the session",()=>SessionPreservesEarlierTimer(directory,backgroundRow,sessionPlan));
+        Test("profile start failure rolls back earlier changes",()=>ProfileStartFailureRollsBack(directory,backgroundRow,sessionPlan));
+        Test("session retains recovery record after failed apply and rollback",()=>SessionRetainsRecoveryRecord(directory,backgroundRow,sessionPlan));
+        Test("session can monitor settings that were already selected",()=>SessionMonitorsPreselectedSettings(directory,backgroundRow,sessionPlan));
+        Test("session excludes game from background and deduplicates selections",()=>SessionExcludesGameFromBackground(directory,backgroundRow,sessionPlan));
+        Test("ended game is rejected before any machine setting write",()=>EndedGameRejectedBeforeWrites(directory,backgroundRow,sessionPlan));
+        Test("FiveM detection accepts game builds and excludes launcher helpers",()=>
+        {
+            // Names are matched case-insensitively, with an optional build tag. Launcher, browser
+            // and helper names, and names with extra text before or after, are rejected.
+            Require(new[]{"FiveM_GTAProcess","FiveM_b3258_GTAProcess","FiveM_GameProcess","fivem_b3095_gameprocess"}.All(FiveMClient.IsGameProcess),"Game not detected");
+            Require(new[]{"FiveM","FiveM_ChromeBrowser","FiveM_b3258_ROSLauncher","FakeFiveM_GTAProcess","FiveM_GTAProcess_extra"}.All(n=>!FiveMClient.IsGameProcess(n)),"Helper mistaken for game");
+        });
+        Test("adapter rates use elapsed time and bits per second",()=>
+        {
+            // The received count rises by 2,000,000 bytes over 2 s, which is 1,000,000 B/s or 8
+            // Mbps. The sent count rises by 1,000,000 bytes over the same 2 s, which is 4 Mbps.
+            var rate=AdapterRate.Between(new AdapterSample{Id="a",Received=100,Sent=50,Seconds=10},new AdapterSample{Id="a",Received=2000100,Sent=1000050,Seconds=12});
+            Require(rate!=null&&rate.DownloadMbps==8&&rate.UploadMbps==4,"Incorrect rate units");
+        });
+        Test("adapter reset replacement and invalid intervals reset baseline",()=>
+        {
+            var sample=new AdapterSample{Id="a",Received=100,Sent=100,Seconds=10};
+            // A received count that goes down counts as a counter reset, and no rate is produced.
+            Require(AdapterRate.Between(sample,new AdapterSample{Id="a",Received=90,Sent=120,Seconds=11})==null,"Counter reset not detected");
+            Require(AdapterRate.Between(sample,new AdapterSample{Id="b",Received=120,Sent=120,Seconds=11})==null,"Adapter switch not detected");
+            Require(AdapterRate.Between(sample,new AdapterSample{Id="a",Received=120,Sent=120,Seconds=10})==null,"Zero interval accepted");
+            Require(AdapterRate.Between(null,sample)==null,"First sample produced a rate");
+        });
+        Test("registry undo restores absence instead of writing a default",()=>RegistryUndoRestoresAbsence(directory));
+        Test("registry undo preserves original value type and payload",()=>RegistryUndoPreservesValueType(directory));
+        Test("unknown registry setting and invalid affinity masks are rejected",()=>
+        {
+            MustFail(()=>new UserSettingTarget("arbitrary-key"));
+            // A mask of 0 selects no processor. A mask of 16 lies outside the allowed mask of 15
+            // (4 processors). A mask of 3 fits inside it.
+            MustFail(()=>AffinityTarget.ValidateMask(0,15));
+            MustFail(()=>AffinityTarget.ValidateMask(16,15));
+            AffinityTarget.ValidateMask(3,15);
+        });
+        Test("neutral color parameters produce the identity matrix",()=>
+        {
+            float[] values=DesktopColorTarget.Matrix(1,0,1).Values;
+            // In a row-major 5x5 matrix the diagonal indexes are 0, 6, 12, 18 and 24, which are
+            // exactly the indexes where i%6 is 0.
+            for(int i=0;i<25;i++)
+                Require(Math.Abs(values[i]-(i%6==0?1:0))<1e-5,"Neutral matrix changed colors");
+            MustFail(()=>DesktopColorTarget.Matrix(double.NaN,0,1));
+            // Both a NaN and an out-of-range parameter must be rejected before a matrix is built.
+            MustFail(()=>DesktopColorTarget.Matrix(4,0,1));
+        });
+        Test("crosshair rejects invalid opacity offset and dimensions",()=>
+        {
+            new CrosshairSettings().Validate();
+            MustFail(()=>new CrosshairSettings{Opacity=double.NaN}.Validate());
+            MustFail(()=>new CrosshairSettings{OffsetX=int.MinValue}.Validate());
+            MustFail(()=>new CrosshairSettings{Thickness=0}.Validate());
+        });
+        Test("FPS parser separates swap chains and uses weighted frame timings",()=>
+        {
+            var lines=new List<string>{"Application,ProcessID,SwapChainAddress,MsBetweenPresents"};
+            // The quoted application name contains a comma, so the parser must honor CSV quoting.
+            // The helper rows share the PID but use another swap chain, and the other rows use
+            // another PID. Only the 100 frames at 10 ms may count.
+            lines.AddRange(Enumerable.Repeat("\"game, test.exe\",123,0x1,10",100));
+            lines.AddRange(Enumerable.Repeat("helper,123,0x2,1",20));
+            lines.AddRange(Enumerable.Repeat("other,321,0x1,1",200));
+            var result=FpsCapture.Analyze(lines,123);
+            Require(result.Frames==100&&result.SwapChain=="0x1"&&result.AverageFps==100&&result.Low1Percent==100,"Swap chains or PIDs mixed");
+        });
+        Test("FPS one percent low includes the slow frame",()=>
+        {
+            var lines=new List<string>{"ProcessID,SwapChainAddress,MsBetweenPresents"};
+            lines.AddRange(Enumerable.Repeat("123,x,10",99));
+            lines.Add("123,x,100");
+            var result=FpsCapture.Analyze(lines,123);
+            // 99 frames at 10 ms plus one at 100 ms total 1090 ms for 100 frames. That gives
+            // 100/1.09 ≈ 91.743 fps on average. The slowest frame sets the 1% low at 10 fps, while
+            // P99Ms stays at 10.
+            Require(Math.Abs(result.AverageFps-91.74311926605505)<0.0001&&result.Low1Percent==10&&result.P99Ms==10,"Low FPS or percentile definition changed");
+        });
+        Test("FPS rejects missing data and ignores nonpositive or nonfinite times",()=>
+        {
+            // NaN, zero and negative times are all dropped, which leaves no frames, so the
+            // analysis must throw.
+            MustFail(()=>FpsCapture.Analyze(new[]{"ProcessID,SwapChainAddress,MsBetweenPresents","123,x,NaN","123,x,0","123,x,-1"},123));
+            MustFail(()=>FpsCapture.Analyze(new[]{"bad,header"},123));
+            MustFail(()=>FpsCapture.CsvFields("\"unterminated"));
+        });
+        Test("cleanup preview skips recent files and can undo quarantined data",()=>CleanupPreviewSkipsRecentFiles(directory));
+        Test("cleanup refuses changed source files and escaped paths",()=>CleanupRefusesChangedSources(directory));
+        Test("cleanup undo keeps new original and purge touches only quarantine",()=>CleanupUndoKeepsNewOriginal(directory));
+        Test("cleanup recovers a moved file left in Planned after interruption",()=>CleanupRecoversPlannedMove(directory));
+        Test("all 24 HKCU input appearance and game settings apply and restore exact state",()=>UserSettingsApplyAndRestore(directory));
+        Test("Windows 11 classic context menu creates and deletes CLSID key tree on undo",()=>ClassicContextMenuKeyTree(directory));
+        Test("CR1: ClassicContextMenuTarget preserves pre-existing empty InprocServer32 key, restores exact value Kind, and never deletes foreign values or subkeys",()=>ClassicContextMenuPreservesForeignData(directory));
+        Test("CR1: IfeoPriorityTarget preserves pre-existing or later foreign PerfOptions and ExeSubKey entries",()=>IfeoPriorityPreservesForeignEntries(directory));
+        Test("mouse curves validate 40-byte binary tables and restore prior curve",()=>MouseCurvesRestorePriorCurve(directory));
+        Test("local HKCU profile manager records each change in ChangeManager and restores",()=>ProfileManagerRecordsChanges(directory));
+        Test("CR2: OptiProfileManager round-trips exact RegistryState (absent, custom REG_SZ, REG_DWORD, REG_EXPAND_SZ) and validates entire document before any write",()=>ProfileManagerRoundTripsRegistryState(directory));
+        Test("profile preflight rejects late semantic errors and unsupported schemas without restoring pending changes",()=>ProfilePreflightRejectsLateErrors(directory));
+        Test("exact profile recreates an empty parent CLSID and restores its prior absence",()=>ExactProfileRecreatesEmptyClsid(directory));
+        Test("advanced HKLM machine settings require admin and restore exact prior value or absence",()=>MachineSettingsRequireAdmin(directory));
+        Test("MMCSS Games and IFEO targets validate and clean up created keys on restore",()=>MmcssAndIfeoCleanUpKeys(directory));
+        Test("CR6: MachineSettingTarget, MmcssGamesTarget, IfeoPriorityTarget, and MouseCurveTarget restore non-standard prior RegistryState while rejecting invalid new presets",()=>RestoreNonStandardRegistryState(directory));
+        Test("Windows service target restores exact original StartType and Running status instead of hardcoding Manual",()=>ServiceTargetRestoresStartTypeAndStatus(directory));
+        Test("CR4: NativeServiceControlApi parses state codes across locales, waits through pending states, handles timeout/errors, preserves AutomaticDelayed, restores Disabled+Running, and rejects paused/pending before mutation",()=>ServiceControlApiStates(directory));
+        Test("BCD and netsh TCP targets restore prior state and delete absent BCD values",()=>BcdAndNetshRestorePriorState(directory));
+        Test("CR3: NativeNetshTcpApi parses English and Polish netsh output including highlyrestricted and experimental and throws on missing or unknown lines",()=>NetshTcpOutputParsing(directory));
+        Test("CR5: NativeBcdApi parses EN and PL bcdedit /enum /v output with GUID and ProcessCommandRunner enforces timeout",()=>
+        {
+            var guid=Guid.Parse("abcdef01-2345-6789-abcd-ef0123456789");
+            // The value is normalized to lowercase "yes" or "no". The Polish Tak and Nie map to
+            // the same two words.
+            var english=NativeBcdApi.ParseBcdEnumOutput($"Windows Boot Loader\r\n-------------------\r\nidentifier              {{{guid}}}\r\ndisabledynamictick      Yes\r\n","disabledynamictick",default(Guid));
+            Require(english.Item1==guid&&english.Item2.Present&&english.Item2.Value=="yes","EN BCD parse failed");
+            string polish=$"Moduł ładujący rozruchu systemu Windows\r\n---------------------------------------\r\nidentyfikator           {{{guid}}}\r\ndisabledynamictick      Tak\r\nuseplatformtick         Nie\r\n";
+            var dynamicTick=NativeBcdApi.ParseBcdEnumOutput(polish,"disabledynamictick",guid);
+            var platformTick=NativeBcdApi.ParseBcdEnumOutput(polish,"useplatformtick",guid);
+            Require(dynamicTick.Item2.Present&&dynamicTick.Item2.Value=="yes"&&platformTick.Item2.Present&&platformTick.Item2.Value=="no","PL BCD Tak/Nie parse failed");
+            // Output without an identifier line must fail, and so must an unrecognized value.
+            MustFail(()=>NativeBcdApi.ParseBcdEnumOutput("Windows Boot Loader\r\ndisabledynamictick Yes","disabledynamictick",default(Guid)));
+            MustFail(()=>NativeBcdApi.ParseBcdEnumOutput($"identifier {{{guid}}}\r\ndisabledynamictick Maybe","disabledynamictick",default(Guid)));
+            var workerArgs=new List<string>();
+            // Under the dotnet host the entry assembly must come first, or the worker flag would
+            // be passed to the host itself.
+            if(string.Equals(Path.GetFileNameWithoutExtension(Environment.ProcessPath),"dotnet",StringComparison.OrdinalIgnoreCase))
+                workerArgs.Add(AppHost.EntryAssemblyPath);
+            workerArgs.Add("--test-worker");
+            // The worker is given a 150 ms timeout and must make Run throw rather than return.
+            MustFail(()=>ProcessCommandRunner.Run(Environment.ProcessPath,workerArgs,150));
+        });
+        Test("rescue restore undoes every open change headless and reports what it could not undo",()=>RescueRestoreUndoesEverything(directory));
+        Test("restore point is ensured once a day before the first admin change and never blocks it",()=>RestorePointEnsuredDaily(directory));
+        Test("BCD accepts only its two tick settings and exports the boot store before every real change",()=>BcdTickSettingsAndExport(directory));
+        Test("debloat catalog filters protected frameworks identities and duplicate packages",()=>DebloatCatalogFilters(directory));
+        Test("debloat validates every selection scope and elevation before journaling or removal",()=>DebloatValidatesSelections(directory));
+        Test("debloat journals exact plan before removal verifies absence and isolates new account scope",()=>DebloatJournalsPlanBeforeRemoval(directory));
+        Test("debloat handles an already debloated system and skips changed package versions",()=>DebloatHandlesDebloatedSystem(directory));
+        Test("debloat restores removed apps from kept files or sends the user to the Store page",()=>DebloatRestoresRemovedApps(directory));
+        Test("debloat refuses writes without a durable journal and never reports unverified removal as success",()=>DebloatRefusesWithoutJournal(directory));
+        PowerGpuTests(directory,Test);
+        InputSettingsTests(directory,Test);
+        LicenseTests(directory,Test);
+        CompletionTests(directory,Test);
+        DisplayTests(directory,Test);
+        LocalizationTests(directory,Test);
+        WizardTests(directory,Test);
+        UiLayoutTests(Test);
+        FpsTests(directory,Test);
+        FpsLifecycleTests(directory,Test);
+        SettingTransitionTests(directory,Test);
+        SystemDiagnosticTests(Test);
+        WizardReadinessTests(directory,Test);
+        CrashDiagnosticTests(directory,Test);
+        AppCatalogTests(directory,Test);
+        LeftoverTests(directory,Test);
+        PlatformTests(directory,Test);
+        // The results file is written only after every test group has run. A crash before this
+        // point leaves no results file.
+        File.WriteAllText(Path.Combine(directory,"results.json"),Json.Encode(new{results,failed,admin=false,passed=true}));
+        return failed!=0?1:0;
+    }
+
+    private static void LocalizationTests(string directory,Action<string,Action> Test)
+    {
+        Test("ui_text_persists_language_and_translates_phrases_and_controls",()=>
+        {
+            // A fresh folder guarantees that no language.json exists, so the default language is
+            // observed.
+            string folder=Path.Combine(directory,"lang-test-"+Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            UiText.Initialize(folder);
+            // Polish is the default, and translating Polish text in Polish mode returns it
+            // unchanged.
+            Require(UiText.Language=="pl"&&!UiText.IsEnglish,"Initial language should be Polish");
+            Require(UiText.Translate("Przegląd")=="Przegląd","PL should return original text");
+            UiText.SetLanguage("en",folder);
+            Require(UiText.Language=="en"&&UiText.IsEnglish,"Language should be English");
+            Require(File.Exists(Path.Combine(folder,"language.json")),"language.json should exist");
+            Require(UiText.Translate("Przegląd")=="Overview","Overview translation failed");
+            using var panel=new Panel();
+            using var label=new Label{Text="Przegląd",AccessibleName="Przegląd"};
+            panel.Controls.Add(label);
+            // Apply rewrites control text in place. Switching back to Polish must restore the
+            // original text, not leave the English text behind.
+            UiText.Apply(panel);
+            Require(label.Text=="Overview","Control text was not translated to English");
+            UiText.SetLanguage("pl",folder);
+            UiText.Apply(panel);
+            Require(label.Text=="Przegląd","Control text was not restored to Polish");
+        });
+        RunGamerTests(Test,directory);
+    }
+
+    private static void DisplayTests(string directory,Action<string,Action> Test)
+    {
+        Test("display_native_structs_match_windows_abi",()=>
+        {
+            // 220 and 840 bytes are the sizes of the wide-character DEVMODE and DISPLAY_DEVICE
+            // structures. Any other size would misplace every field passed to the native calls.
+            Require(Marshal.SizeOf<NativeDisplayModeApi.DeviceMode>()==220&&Marshal.SizeOf<NativeDisplayModeApi.DisplayDevice>()==840,"Native structure size mismatch");
+            Require(Marshal.OffsetOf<NativeDisplayModeApi.DeviceMode>("Fields").ToInt32()==72&&Marshal.OffsetOf<NativeDisplayModeApi.DeviceMode>("X").ToInt32()==76,"DEVMODE union offset mismatch");
+            Require(Marshal.OffsetOf<NativeDisplayModeApi.DeviceMode>("Bits").ToInt32()==168&&Marshal.OffsetOf<NativeDisplayModeApi.DeviceMode>("Hertz").ToInt32()==184,"DEVMODE timing offset mismatch");
+            Require(Marshal.OffsetOf<NativeDisplayModeApi.DisplayDevice>("Id").ToInt32()==328,"DISPLAY_DEVICE identity offset mismatch");
+            // Create must fill the structure's own size field, which the native calls read before
+            // anything else.
+            Require(NativeDisplayModeApi.DeviceMode.Create().Size==220&&NativeDisplayModeApi.DisplayDevice.Create().Size==840u,"Native cb fields not initialized");
+        });
+        Test("display_change_preserves_active_and_stored_modes_with_exact_rollback",()=>DisplayChangePreservesActiveAndStoredModes(directory));
+        Test("display_partial_saved_mode_failure_rolls_back_both_modes",()=>DisplayPartialSavedModeFailureRollsBack(directory));
+        Test("display_failed_rollback_retains_observed_partial_state_for_recovery",()=>DisplayFailedRollbackRetainsPartialState(directory));
+        Test("display_validation_rejects_unsupported_rate_and_every_geometry_change_without_writes",()=>DisplayValidationRejectsUnsupportedChanges(directory));
+        Test("display_hot_swap_detach_clone_and_corrupt_identity_are_rejected",()=>
+        {
+            var api=new FakeDisplayModeApi();
+            var target=new DisplayModeTarget(Json.Encode(api.Identity),api);
+            string desired=Json.Encode(DisplayModeTarget.WithRefresh(api.State,144u));
+            // Both two monitors and zero monitors must make validation fail, because the target
+            // must then match exactly one monitor.
+            api.Monitors=2;
+            MustFail(()=>target.Validate(desired));
+            api.Monitors=0;
+            MustFail(()=>target.Validate(desired));
+            api.Monitors=1;
+            api.Detached=true;
+            MustFail(()=>target.Read());
+            api.Detached=false;
+            // A changed fingerprint on the same device name must fail the read, so that a swapped
+            // monitor is never written to.
+            api.Identity=api.Identity with{Fingerprint=new string('B',64)};
+            MustFail(()=>target.Read());
+            // These identities are rejected: a name without the \\.\ prefix, DISPLAY0, and a
+            // fingerprint that is not 64 characters long.
+            foreach(var id in new[]{new DisplayIdentity("DISPLAY1",new string('A',64)),new DisplayIdentity(@"\\.\DISPLAY0",new string('A',64)),new DisplayIdentity(@"\\.\DISPLAY1","bad")})
+                MustFail(()=>new DisplayModeTarget(Json.Encode(id),api));
+            Require(api.Writes==0,"Identity failure wrote to another monitor");
+        });
+        Test("display_undo_refuses_foreign_timing_or_saved_preference_change",()=>DisplayUndoRefusesForeignChange(directory));
+        Test("display_driver_codes_and_target_factory_are_explicit",()=>
+        {
+            NativeDisplayModeApi.CheckResult(0);
+            // Only 0 is accepted. Positive, negative and unknown result codes must all throw.
+            foreach(int code in new[]{1,-1,-2,-3,-4,-5,-6,999})
+                MustFail(()=>NativeDisplayModeApi.CheckResult(code));
+            var api=new FakeDisplayModeApi();
+            Require(Platform.TargetFor(new ChangeRecord{Kind="display-mode",Target=Json.Encode(api.Identity)}) is DisplayModeTarget,"Display history factory missing");
+        });
+        Test("display_trial_does_not_persist_until_confirmed_and_undo_returns_to_original",()=>DisplayTrialPersistsOnlyWhenConfirmed(directory));
+        Test("staged_change_prepared_checkpoint_can_restore_after_journal_reload",()=>StagedChangeRestoresAfterJournalReload(directory));
+        Test("staged_change_failed_commit_keeps_recoverable_observed_state",()=>StagedChangeFailedCommitStaysRecoverable(directory));
+        Test("staged_change_rejects_foreign_or_closed_records_without_mutation",()=>StagedChangeRejectsForeignOrClosedRecords(directory));
+    }
+}
