@@ -14,9 +14,12 @@ public sealed class ChangeRecord {
   public bool Pending => Status is "Prepared" or "Applied" or "NeedsRecovery"; public string Seal { get; set; }=""; }
 public interface IChangeTarget { string Kind { get; } string Target { get; } string Title { get; } bool RequiresAdmin { get; }
   string Read(); void Write(string state); bool Equivalent(string a, string b); bool HasEnded { get; }
-  IEnumerable<(string Kind,string Target)> ConflictsWith => [];
-  string EndedDetail => "Proces właściciela zakończył się. Ustawienie sesyjne już nie obowiązuje.";
-  void Validate(string state){} }
+}
+// net48 has no default interface members: a target's own public member is used when it has one.
+public static class ChangeTargetDefaults { extension(IChangeTarget target) {
+  public IEnumerable<(string Kind,string Target)> ConflictsWith => target.GetType().GetProperty("ConflictsWith")?.GetValue(target) as IEnumerable<(string,string)> ?? [];
+  public string EndedDetail => target.GetType().GetProperty("EndedDetail")?.GetValue(target) as string ?? "Proces właściciela zakończył się. Ustawienie sesyjne już nie obowiązuje.";
+  public void Validate(string state){ if (target.GetType().GetMethod("Validate", [typeof(string)]) is { IsStatic: false } own) ((Action<string>)Delegate.CreateDelegate(typeof(Action<string>), target, own))(state); } } }
 public sealed class ChangeStore {
   readonly string path; public List<ChangeRecord> Records { get; private set; } public string DirectoryPath { get; }
   public ChangeStore(string directory){DirectoryPath=Path.GetFullPath(directory);Directory.CreateDirectory(DirectoryPath);path=Path.Combine(DirectoryPath,"changes.json");

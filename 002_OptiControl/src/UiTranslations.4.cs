@@ -7,7 +7,7 @@ namespace OptiControl;
 /// exactly, character for character, so any change to a Polish string elsewhere needs the same
 /// change to its key here, or that text goes untranslated.
 /// </summary>
-internal static class UiTranslations
+internal static partial class UiTranslations
 {
     /// <summary>
     /// Fills the given dictionary in place, so the caller owns it and passes it in. Entries are set

@@ -2,7 +2,6 @@ using System.Text;
 
 namespace OptiControl;
 
-public sealed record WizardOption(string Id, string Module, int Tier, string Title, string Description, bool Session);
 public static class WizardCatalog
 {
     public static readonly WizardOption[] Options =

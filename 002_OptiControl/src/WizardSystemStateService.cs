@@ -3,8 +3,6 @@ using Microsoft.Win32;
 
 namespace OptiControl;
 
-public interface IMemoryCompressionApi { bool Read(); void Write(bool enabled); }
-
 public sealed class NativeMemoryCompressionApi : IMemoryCompressionApi
 {
     /// <summary>

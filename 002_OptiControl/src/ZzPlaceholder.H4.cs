@@ -1,0 +1,2 @@
+namespace OptiControl;
+public partial class DetectedGame {} public partial class ProcessRow {}
