@@ -8,6 +8,7 @@ public enum AppReadState
     Read,
     Partial,
     Unavailable,
+    Failed,
 }
 
 public enum AppTweakKind
@@ -39,6 +40,7 @@ public enum CrashReadState
     Read,
     Partial,
     Unavailable,
+    Failed,
 }
 
 public enum DebloatScope
@@ -52,6 +54,7 @@ public enum DiagnosticState
     Read,
     Attention,
     Unavailable,
+    Failed,
 }
 
 /// <summary>

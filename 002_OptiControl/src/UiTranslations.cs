@@ -9,6 +9,12 @@ internal static partial class UiTranslations
 {
     public static IReadOnlyDictionary<string, string> En => lazyEn.Value;
 
+    /// <summary>
+    /// The embedded table (Base64 of gzip JSON). It ships empty: every entry comes from the
+    /// extended and WPF tables that Load adds.
+    /// </summary>
+    private const string Payload = "H4sIAAAAAAAC/6uuBQBDv6ajAgAAAA==";
+
     private static Dictionary<string, string> Load()
     {
         try
