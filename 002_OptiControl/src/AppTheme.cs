@@ -86,7 +86,7 @@ internal static class AppTheme
         var state = RegistryHiveHelper.ReadValue(Microsoft.Win32.Registry.CurrentUser, "Software\\Microsoft\\Windows\\CurrentVersion\\Themes\\Personalize", "AppsUseLightTheme");
         // Only a DWORD equal to 0 counts as dark; a missing value or one of another kind means
         // light.
-        return state.Exists && state.Kind == Microsoft.Win32.RegistryValueKind.DWord && Json.Decode<int>(state.Data) == 0;
+        return state.Exists && state.Kind == (int)Microsoft.Win32.RegistryValueKind.DWord && Json.Decode<int>(state.Data) == 0;
     }
     public static void Apply(string mode, string accent, bool? windowsDark = null)
     {

@@ -12,7 +12,7 @@ public static KeyboardResponseState OptimizedState()=>new(){KeyPresent=true,Valu
 /// Accepts digits only (NumberStyles.None rejects signs, spaces and separators) in the range
 /// 0–20000; Flags is excluded because it is not a time.
 /// </summary>
-public static uint ParseMilliseconds(KeyboardResponseState state,string name){if(!ValueNames.Contains(name)||name=="Flags")throw new ArgumentException("Nieprawidłowa nazwa czasu powtarzania.");if(!state.Values.TryGetValue(name,out var value)||!value.Exists||value.Kind!=RegistryValueKind.String||!uint.TryParse(Json.Decode<string>(value.Data),System.Globalization.NumberStyles.None,System.Globalization.CultureInfo.InvariantCulture,out var milliseconds)||milliseconds>20000)throw new ArgumentException($"Czas {name} musi być zapisaną jako REG_SZ liczbą 0–20000 ms.");return milliseconds;}
+public static uint ParseMilliseconds(KeyboardResponseState state,string name){if(!ValueNames.Contains(name)||name=="Flags")throw new ArgumentException("Nieprawidłowa nazwa czasu powtarzania.");if(!state.Values.TryGetValue(name,out var value)||!value.Exists||value.Kind!=(int)RegistryValueKind.String||!uint.TryParse(Json.Decode<string>(value.Data),System.Globalization.NumberStyles.None,System.Globalization.CultureInfo.InvariantCulture,out var milliseconds)||milliseconds>20000)throw new ArgumentException($"Czas {name} musi być zapisaną jako REG_SZ liczbą 0–20000 ms.");return milliseconds;}
 /// <summary>
 /// A snapshot must hold exactly the five names, no more and no fewer, and cannot carry existing
 /// values while the key is absent.
@@ -25,7 +25,7 @@ public string Read()=>Json.Encode(new KeyboardResponseState{KeyPresent=registry.
 /// both filter times 0.
 /// </summary>
 public void Validate(string state){var snapshot=Json.Decode<KeyboardResponseState>(state);ValidateSnapshot(snapshot);if(!snapshot.KeyPresent)throw new ArgumentException("Nowy profil musi zawierać klucz Keyboard Response.");
-foreach(var name in ValueNames){var value=snapshot.Values[name];if(!value.Exists||value.Kind!=RegistryValueKind.String)throw new ArgumentException("Nowy profil wymaga wartości REG_SZ.");}
+foreach(var name in ValueNames){var value=snapshot.Values[name];if(!value.Exists||value.Kind!=(int)RegistryValueKind.String)throw new ArgumentException("Nowy profil wymaga wartości REG_SZ.");}
 var delay=ParseMilliseconds(snapshot,"AutoRepeatDelay");var rate=ParseMilliseconds(snapshot,"AutoRepeatRate");var bounce=ParseMilliseconds(snapshot,"BounceTime");var acceptance=ParseMilliseconds(snapshot,"DelayBeforeAcceptance");if(delay!=150||rate!=15||bounce!=0||acceptance!=0||Json.Decode<string>(snapshot.Values["Flags"].Data)!="27")throw new ArgumentException("Dozwolony eksperymentalny profil to 150/15 ms, Flags=27, BounceTime=0 i DelayBeforeAcceptance=0.");}
 /// <summary>
 /// Key is created before writing only when the snapshot has it; when absent, values are written

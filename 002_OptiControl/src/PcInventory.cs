@@ -73,7 +73,7 @@ public sealed record PcInventory(
         RegistryState s = RegistryHiveHelper.ReadValue(Registry.LocalMachine,
             @"SYSTEM\CurrentControlSet\Control\SecureBoot\State", "UEFISecureBootEnabled");
         // Only a DWORD equal to 1 means on; any other number means off.
-        return !s.Exists || s.Kind != RegistryValueKind.DWord ? null
+        return !s.Exists || s.Kind != (int)RegistryValueKind.DWord ? null
             : Json.Decode<int>(s.Data) == 1;
     }
 
