@@ -151,7 +151,7 @@ public sealed record FpsComparison(FpsResult Before, FpsResult After, double Ave
 	public static FpsComparison Create(FpsResult before, FpsResult after)
 	{
 		ArgumentNullException.ThrowIfNull(before); ArgumentNullException.ThrowIfNull(after);
-		foreach (FpsResult result in (FpsResult[])[before, after]) result.ValidateMetrics();
+		foreach (FpsResult run in (FpsResult[])[before, after]) run.ValidateMetrics();
 		// Two results pointing at the same CSV are the same measurement, even when they are
 		// separate objects.
 		if (ReferenceEquals(before, after) || (!string.IsNullOrWhiteSpace(before.Csv) && string.Equals(before.Csv, after.Csv, StringComparison.OrdinalIgnoreCase))) throw new ArgumentException("Wybierz dwa różne pomiary.");

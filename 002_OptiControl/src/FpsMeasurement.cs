@@ -30,6 +30,15 @@ public sealed class FpsBeforeAfter
         }
     }
 
+    /// <summary>The saved assistant state; a missing or unreadable file starts the assistant anew.</summary>
+    public static FpsBeforeAfter Load(string directory)
+    {
+        var path = Path.Combine(directory, FileName);
+        if (!File.Exists(path)) return new();
+        try { return Json.Decode<FpsBeforeAfter>(File.ReadAllText(path)); }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or System.Text.Json.JsonException or InvalidDataException) { return new(); }
+    }
+
     public void Save(string directory)
     {
         Directory.CreateDirectory(directory);
