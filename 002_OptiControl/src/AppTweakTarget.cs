@@ -66,7 +66,7 @@ public sealed class AppTweakTarget : IChangeTarget
                     var value = RegistryHiveHelper.ReadValue(Registry.CurrentUser, tweak.Location, tweak.Key);
                     // A value of another kind, such as a string "0", is reported as absent rather
                     // than misread as a DWORD.
-                    return Json.Encode(!value.Exists || value.Kind != RegistryValueKinds.Dword
+                    return Json.Encode(!value.Exists || value.Kind != (int)RegistryValueKind.DWord
                         ? new AppTweakState()
                         : new AppTweakState { Exists = true, Value = Json.Decode<int>(value.Data).ToString(System.Globalization.CultureInfo.InvariantCulture) });
                 }

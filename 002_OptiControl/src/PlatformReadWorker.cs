@@ -57,7 +57,7 @@ public sealed class PlatformReadWorker
     private static Task<string> DefaultRun(string kind, CancellationToken token)
     {
         var command = Command(Environment.ProcessPath ?? throw new IOException("Brak hosta procesu."), AppHost.EntryAssemblyPath, kind);
-        return Maintenance.Run(command.File, command.Arguments, timeoutSeconds: 15, ct: token);
+        return Maintenance.Run(command.File, command.Arguments, timeoutSeconds: 15, cancellationToken: token);
     }
 
     internal static string Frame(PlatformReadEnvelope value) => Prefix + Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(Json.Encode(value)));
