@@ -59,7 +59,7 @@ internal static class NativeGpuMemory
     /// </summary>
     private static T Method<T>(nint instance, int slot) where T : Delegate
         => Marshal.GetDelegateForFunctionPointer<T>(
-            Marshal.ReadIntPtr(Marshal.ReadIntPtr(instance), slot * IntPtr.Size));
+            Marshal.ReadIntPtr(Marshal.ReadIntPtr(instance), slot * nint.Size));
 
     /// <summary>
     /// Failure("OPTIONS16", unchecked((int)0x80070057)) gives "OPTIONS16 · HRESULT 0x80070057".
