@@ -19,7 +19,7 @@ sealed class FakeUpdateServer : HttpMessageHandler
         return Task.FromResult(new HttpResponseMessage(HttpStatusCode.OK) {
             Content = request.RequestUri!.AbsolutePath.EndsWith(".msi") ? new ByteArrayContent(Msi) : new StringContent(Manifest) });
     }
-    public static (string PrivateKey, string PublicKey) Keys() => License.NewKeyPair();
+    public static (string privateKey, string publicKey) Keys() => License.NewKeyPair();
     /// <summary>
     /// Uppercase hex SHA-256, as produced by Convert.ToHexString.
     /// </summary>
