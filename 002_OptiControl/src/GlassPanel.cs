@@ -46,13 +46,13 @@ public sealed class PerformanceCheckRow : Control
 public sealed class GamingCheckRow(GamingCheck.Verdict verdict, string title, string detail, Button? action, Font headFont, Font bodyFont) : Control
 {
     /// <summary>
-    /// Ready, Improve and Unsafe map to good, bad and risk colours; any other verdict falls back to
+    /// Good, Improve and Unsafe map to good, bad and risk colours; any other verdict falls back to
     /// Info.
     /// </summary>
-    readonly Color accent = verdict == GamingCheck.Verdict.Ready ? PerformanceCheckRow.Good : verdict == GamingCheck.Verdict.Improve ? PerformanceCheckRow.Bad : verdict == GamingCheck.Verdict.Unsafe ? PerformanceCheckRow.Risk : PerformanceCheckRow.Info, background = verdict == GamingCheck.Verdict.Ready ? PerformanceCheckRow.GoodSoft : verdict == GamingCheck.Verdict.Improve ? PerformanceCheckRow.BadSoft : verdict == GamingCheck.Verdict.Unsafe ? PerformanceCheckRow.RiskSoft : PerformanceCheckRow.InfoSoft;
+    readonly Color accent = verdict == GamingCheck.Verdict.Good ? PerformanceCheckRow.Good : verdict == GamingCheck.Verdict.Improve ? PerformanceCheckRow.Bad : verdict == GamingCheck.Verdict.Unsafe ? PerformanceCheckRow.Risk : PerformanceCheckRow.Info, background = verdict == GamingCheck.Verdict.Good ? PerformanceCheckRow.GoodSoft : verdict == GamingCheck.Verdict.Improve ? PerformanceCheckRow.BadSoft : verdict == GamingCheck.Verdict.Unsafe ? PerformanceCheckRow.RiskSoft : PerformanceCheckRow.InfoSoft;
     /// <summary>
     /// The status level follows the same verdict mapping as the colours.
     /// </summary>
-    readonly Domain.Statuses levelName = verdict == GamingCheck.Verdict.Ready ? Domain.Statuses.Ok : verdict == GamingCheck.Verdict.Improve ? Domain.Statuses.Warning : verdict == GamingCheck.Verdict.Unsafe ? Domain.Statuses.Critical : Domain.Statuses.Info;
+    readonly Domain.Statuses levelName = verdict == GamingCheck.Verdict.Good ? Domain.Statuses.Ok : verdict == GamingCheck.Verdict.Improve ? Domain.Statuses.Warning : verdict == GamingCheck.Verdict.Unsafe ? Domain.Statuses.Critical : Domain.Statuses.Info;
     readonly string heading = title, note = detail;
 }

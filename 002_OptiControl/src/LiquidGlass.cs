@@ -83,9 +83,12 @@ internal static class LiquidGlass
     /// <summary>
     /// Depth edge + glass body + gradient rim. Hovered and pressed states
     /// shift the body colors; hover also brings out the accent rim.
+    /// A selected surface takes the accent rim like hover; a non-neutral one
+    /// tints its body with the accent; edgeScale widens the rim pen.
     /// </summary>
     public static void PaintGlassSurface(Graphics g, Rectangle bounds, int radius,
-        bool isHovered = false, bool isPressed = false, float glowIntensity = 1f)
+        bool isHovered = false, bool isPressed = false, float glowIntensity = 1f,
+        bool selected = false, bool neutral = true, float edgeScale = 1f)
     {
         // Below 4 px a rounded path would degenerate, so nothing is drawn.
         if (bounds.Width < 4 || bounds.Height < 4) return;
@@ -105,12 +108,18 @@ internal static class LiquidGlass
             bot = UiTheme.Adapt(Color.FromArgb(226, 232, 240));
         }
 
-        PaintBodyAndRim(g, bounds, radius, top, bot, isHovered);
+        if (!neutral)
+        {
+            top = UiTheme.Mix(top, RimMint, 0.08f);
+            bot = UiTheme.Mix(bot, RimMint, 0.14f);
+        }
+
+        PaintBodyAndRim(g, bounds, radius, top, bot, isHovered || selected, edgeScale);
     }
 
     /// <summary>Gradient body + inner highlight + gradient rim, shared by every glass surface.</summary>
     private static void PaintBodyAndRim(Graphics g, Rectangle bounds, int radius,
-        Color topColor, Color botColor, bool isHovered)
+        Color topColor, Color botColor, bool isHovered, float edgeScale = 1f)
     {
         using var path = UiTheme.Rounded(bounds, radius);
 
@@ -146,7 +155,7 @@ internal static class LiquidGlass
                 Colors = new[] { rimTop, rimMid, rimBot },
                 Positions = new[] { 0f, 0.5f, 1f }
             };
-            using var rim = new Pen(rimBrush, isHovered ? 1.4f : 1.1f);
+            using var rim = new Pen(rimBrush, (isHovered ? 1.4f : 1.1f) * edgeScale);
             g.DrawPath(rim, path);
         }
     }

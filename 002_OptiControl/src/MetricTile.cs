@@ -77,7 +77,7 @@ internal sealed class MetricTile : Control
         graphics.SmoothingMode = SmoothingMode.AntiAlias;
         // Clears the glass before the surface is filled.
         LiquidGlass.ClearParentGlass(graphics, this);
-        UiTheme.FillSurface(graphics, new Rectangle(0, 0, Width - 1, Height - 1), UiTheme.Panel, P(15), accent: false);
+        UiTheme.FillSurface(graphics, new Rectangle(0, 0, Width - 1, Height - 1), UiTheme.Panel, P(15), primary: false);
         using GraphicsPath path = UiTheme.Rounded(new Rectangle(0, 0, Width - 1, Height - 1), P(15));
         using Pen border = new(UiTheme.Border);
         graphics.DrawPath(border, path);

@@ -147,6 +147,8 @@ internal static class UiTheme
     /// </summary>
     public static int Px(Control control, int logical) =>
         Math.Max(1, (int)Math.Round(logical * control.DeviceDpi / 96.0));
+    /// <summary>SystemParametersInfo action that reads the "animate controls and elements" setting.</summary>
+    private const uint SPI_GETCLIENTAREAANIMATION = 0x1042;
     private static bool? systemMotion;
     private static bool systemMotionHooked;
 
@@ -176,6 +178,7 @@ internal static class UiTheme
 
     public static readonly System.Drawing.Color Blue = System.Drawing.Color.FromArgb(118, 182, 255);
     public static readonly System.Drawing.Color Amber = System.Drawing.Color.FromArgb(245, 158, 11);
+    public static readonly System.Drawing.Color ThemeTeal = System.Drawing.Color.FromArgb(35, 139, 144);
 
     /// <summary>
     /// Blends two colours linearly, where amount 0 gives first and 1 gives second. Alpha is dropped
