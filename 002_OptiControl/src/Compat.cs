@@ -124,6 +124,26 @@ internal static class Compat
 
     static readonly System.Runtime.CompilerServices.ConditionalWeakTable<TextBox, string> CueBanners = new();
 
+    static int? screenDpi;
+
+    extension(Control control)
+    {
+        /// <summary>Control.DeviceDpi; Mono's Windows Forms has no DeviceDpi, and there the screen's DPI is used.</summary>
+        public int Dpi
+        {
+            get
+            {
+                if (screenDpi is null)
+                    try { return DeviceDpi(control); }
+                    catch (MissingMethodException) { using var graphics = Graphics.FromHwnd(IntPtr.Zero); screenDpi = (int)Math.Round(graphics.DpiX); }
+                return screenDpi.Value;
+            }
+        }
+    }
+
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    static int DeviceDpi(Control control) => control.DeviceDpi;
+
     [DllImport("user32.dll", CharSet = CharSet.Unicode)]
     static extern IntPtr SendMessage(IntPtr window, int message, IntPtr wParam, string lParam);
 }

@@ -258,7 +258,7 @@ internal sealed class GlassSurfaceCache : IDisposable
     {
         var size = owner.ClientSize;
         if (size.Width < 2 || size.Height < 2) return null;
-        int dpi = owner.DeviceDpi;
+        int dpi = owner.Dpi;
         // A control inside another glass host gets a null backdrop and is rendered over the parent
         // color, not the window backdrop.
         var backdrop = NestedInGlass(owner) ? null : UiTheme.BackdropOffset(owner);

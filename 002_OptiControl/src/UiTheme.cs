@@ -146,7 +146,7 @@ internal static class UiTheme
     /// gives 12.
     /// </summary>
     public static int Px(Control control, int logical) =>
-        Math.Max(1, (int)Math.Round(logical * control.DeviceDpi / 96.0));
+        Math.Max(1, (int)Math.Round(logical * control.Dpi / 96.0));
     /// <summary>SystemParametersInfo action that reads the "animate controls and elements" setting.</summary>
     private const uint SPI_GETCLIENTAREAANIMATION = 0x1042;
     private static bool? systemMotion;
@@ -273,7 +273,7 @@ internal static class UiTheme
         // skipped.
         var totalBounds = new System.Drawing.Rectangle(area.X + left, area.Y + top,
             area.Width, area.Height);
-        float dpi = control.DeviceDpi / 96f;
+        float dpi = control.Dpi / 96f;
         // The clip and translate are saved and restored so the caller's Graphics state is left
         // unchanged.
         var previous = g.Save();
