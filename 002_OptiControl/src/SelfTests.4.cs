@@ -1,7 +1,7 @@
 using System.Diagnostics;
 using System.Text.Json;
 using OptiControl;
-using OptiControl.Services;
+using OptiControl;
 
 namespace OptiControl;
 
