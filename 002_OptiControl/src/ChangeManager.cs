@@ -120,6 +120,8 @@ public sealed class ChangeManager
         }
     }
     public ChangeRecord Apply(IChangeTarget target, string desired, Guid? previousRecordId = null, Guid? batchId = null, string? expectedBefore = null, string operationOwner = "") { lock (mutationGate) return ApplyCore(target, desired, previousRecordId, batchId, expectedBefore, operationOwner); }
+    /// <summary>Applies a change owned by one operation (for example a wizard profile or a session).</summary>
+    public ChangeRecord Apply(IChangeTarget target, string desired, string owner) => Apply(target, desired, operationOwner: owner);
     ChangeRecord ApplyCore(IChangeTarget target, string desired, Guid? previousRecordId, Guid? batchId = null, string? expectedBefore = null, string operationOwner = "")
     {
         if (target.RequiresAdmin && !isAdmin()) throw new InvalidOperationException("Ta operacja wymaga trybu administratora. Użyj przycisku u góry.");

@@ -32,5 +32,7 @@ sealed class CrashFixtureClock : TimeProvider
 {
     public int Reads;
     public DateTimeOffset Now = new(2026, 11, 8, 12, 0, 0, TimeSpan.Zero);
+    public CrashFixtureClock() { }
+    public CrashFixtureClock(DateTimeOffset now) => Now = now;
     public override DateTimeOffset GetUtcNow() { Reads++; return Now; }
 }

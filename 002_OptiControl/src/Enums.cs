@@ -9,6 +9,8 @@ public enum AppReadState
     Partial,
     Unavailable,
     Failed,
+    /// <summary>The source location does not exist; nothing could be missed there.</summary>
+    Missing,
 }
 
 public enum AppTweakKind

@@ -2,7 +2,7 @@ using System.Text.Json.Serialization;
 
 namespace OptiControl;
 
-public sealed record LeftoverFolder(string Area,string Path,string Name,string Matches,string Protection)
+public sealed record LeftoverFolder(string Area,string Path,string Name,string Matches="",string Protection="")
 {
   /// <summary>
   /// Protection wins over matches; empty strings mean none, so a protected folder is never reported

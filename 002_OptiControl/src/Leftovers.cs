@@ -72,8 +72,8 @@ public sealed class LeftoverScanner
      // previewed; one failing entry counts as a folder error without stopping the root.
      foreach(string source in Directory.EnumerateDirectories(r.Path)){token.ThrowIfCancellationRequested();if(count>=FolderLimit){limited=true;break;}count++;try{string full=Path.GetFullPath(source);string pos=Protection(full);if(!Ordinary(full))pos="Dowiązanie lub punkt ponownej analizy — bez odczytu zawartości.";found.Add(new(r.Area,full,Path.GetFileName(full),Match(full,apps.Apps),pos));}catch(Exception ex){bad++;reason=CrashDiagnostics.Bound(ex.Message,500);}}
      sources.Add(new(r.Area,r.Path,bad>0||limited?AppReadState.Partial:AppReadState.Read,count,$"Błędy folderów: {bad}."+(reason.Length>0?" "+reason:""),limited));
-    }catch(DirectoryNotFoundException){sources.Add(new(r.Area,r.Path,AppReadState.Read,0,"Katalog nie istnieje.",false));}
-    catch(FileNotFoundException){sources.Add(new(r.Area,r.Path,AppReadState.Read,0,"Katalog nie istnieje.",false));}
+    }catch(DirectoryNotFoundException){sources.Add(new(r.Area,r.Path,AppReadState.Missing,0,"Katalog nie istnieje.",false));}
+    catch(FileNotFoundException){sources.Add(new(r.Area,r.Path,AppReadState.Missing,0,"Katalog nie istnieje.",false));}
     catch(OperationCanceledException) when(token.IsCancellationRequested){throw;}
     catch(Exception ex){sources.Add(new(r.Area,r.Path,count>0?AppReadState.Partial:AppReadState.Unavailable,count,CrashDiagnostics.Bound(ex.Message,500),limited));}
    }
@@ -141,5 +141,5 @@ public sealed class LeftoverScanner
  /// that holds each original path, and that folder must pass the same protection check as scanning;
  /// a purge needs no allowed targets.
  /// </summary>
- public void Finish(CleanupBatch batch,bool purge){var allowed=new Dictionary<string,string>(StringComparer.OrdinalIgnoreCase);var roots=this.roots();if(!purge){foreach(var f in batch.Files){string full=Path.GetFullPath(f.Original);var root=roots.FirstOrDefault(r=>r.Error.Length==0&&r.Path.Length>0&&CleanupService.Under(full,r.Path));if(root is null||root.Path.StartsWith(@"\\",StringComparison.Ordinal))throw new IOException("Odtwarzanie poza lokalnymi katalogami bieżącego profilu jest zablokowane.");string first=Path.GetRelativePath(root.Path,full).Split(Path.DirectorySeparatorChar)[0];string target=Path.Combine(root.Path,first);if(!CleanupService.Under(full,target)||Protection(target).Length>0)throw new IOException("Niedozwolony folder odtworzenia.");allowed[target]=target;}}new CleanupService(Store,allowed).Finish(batch,purge);}
+ public void Finish(CleanupBatch batch,bool purge=false){var allowed=new Dictionary<string,string>(StringComparer.OrdinalIgnoreCase);var roots=this.roots();if(!purge){foreach(var f in batch.Files){string full=Path.GetFullPath(f.Original);var root=roots.FirstOrDefault(r=>r.Error.Length==0&&r.Path.Length>0&&CleanupService.Under(full,r.Path));if(root is null||root.Path.StartsWith(@"\\",StringComparison.Ordinal))throw new IOException("Odtwarzanie poza lokalnymi katalogami bieżącego profilu jest zablokowane.");string first=Path.GetRelativePath(root.Path,full).Split(Path.DirectorySeparatorChar)[0];string target=Path.Combine(root.Path,first);if(!CleanupService.Under(full,target)||Protection(target).Length>0)throw new IOException("Niedozwolony folder odtworzenia.");allowed[target]=target;}}new CleanupService(Store,allowed).Finish(batch,purge);}
 }

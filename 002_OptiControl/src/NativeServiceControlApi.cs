@@ -43,8 +43,8 @@ public sealed class NativeServiceControlApi : IServiceControlApi
             },
             runner: args => ProcessCommandRunner.Run(
                 Path.Combine(Environment.SystemDirectory, "sc.exe"), args, timeoutMs: 10_000),
-            statusTimeoutMs: 15000,
-            statusPollMs: 120)
+            pollMilliseconds: 120,
+            stopTimeoutSeconds: 15)
     {
     }
 
@@ -52,14 +52,14 @@ public sealed class NativeServiceControlApi : IServiceControlApi
         Func<string, (int Start, int Delayed)> registryReader,
         Action<string, int> delayedWriter,
         Func<IReadOnlyList<string>, (int ExitCode, string Stdout, string Stderr)> runner,
-        int statusTimeoutMs = 15000,
-        int statusPollMs = 20)
+        int pollMilliseconds = 20,
+        int stopTimeoutSeconds = 15)
     {
         readRegistryConfig = registryReader;
         writeDelayedAutoStart = delayedWriter;
         scRunner = runner;
-        waitTimeoutMs = statusTimeoutMs;
-        pollIntervalMs = statusPollMs;
+        waitTimeoutMs = stopTimeoutSeconds * 1000;
+        pollIntervalMs = pollMilliseconds;
     }
 
     /// <summary>

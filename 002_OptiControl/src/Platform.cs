@@ -41,6 +41,8 @@ public static class Platform
         ["classic-context-menu"] = _ => new ClassicContextMenuTarget(),
         ["ifeo-priority"] = id => new IfeoPriorityTarget(id),
         ["bcd-setting"] = id => new BcdSettingTarget(id),
+        ["netsh-tcp"] = id => new NetshTcpGlobalTarget(id),
+        ["affinity"] = id => new AffinityTarget(id),
         ["app-tweak"] = id => new AppTweakTarget(id),
         ["app-startup"] = _ => new ApplicationStartupTarget(),
         ["startup-item"] = id => new StartupItemTarget(id),

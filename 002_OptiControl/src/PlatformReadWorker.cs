@@ -1,6 +1,12 @@
 namespace OptiControl;
 
-public sealed record GpuMemoryEvidence(string Name, string Identity, uint VendorId, uint DeviceId, ulong DedicatedBytes, bool Software, uint Nodes, bool? Uma, bool? Upload, string Error)
+/// <summary>
+/// The committed and non-local (shared system) memory figures stay null with their error text
+/// until a reader supplies them; a missing figure is never shown as zero.
+/// </summary>
+public sealed record GpuMemoryEvidence(string Name, string Identity, uint VendorId, uint DeviceId, ulong DedicatedBytes, bool Software, uint Nodes, bool? Uma, bool? Upload, string Error,
+    ulong? CommittedTotalKb = null, ulong? CommittedUsedKb = null, string CommittedError = "Nie odczytano pamięci zatwierdzonej.",
+    ulong? NonLocalTotalKb = null, ulong? NonLocalUsedKb = null, string NonLocalError = "Nie odczytano pamięci współdzielonej.")
 {
     /// <summary>
     /// Binary gigabytes, so 8_589_934_592 bytes shows as "8.0 GB".

@@ -267,8 +267,8 @@ namespace OptiControl
                 // and AnotherKey stays separate per hive: 4 + views * 2.
                 Require(report.Apps.Count == 4 + views * 2 && report.Apps.Count(a => a.Name == "Shared") == 2
                     && report.Apps.Where(a => a.Name == "Shared").All(a => a.Views.Count == views), "Merged different hive/key/version or failed shared view merge");
-                Require(report.Apps.Where(a => a.Name == "Different").All(a => a.Views.All(v => v.View == v.Identity.View)), "Different registration lost view identity");
-                Require(report.Apps.Select(a => a.Identity.Stable).SequenceEqual(
+                Require(report.Apps.Where(a => a.Name == "Different").All(a => a.Views.All(v => v == a.Identity.View)), "Different registration lost view identity");
+                Require(report.Apps.Select(a => a.Name).SequenceEqual(
                     report.Apps.Select(a => a.Name).OrderBy(n => n, StringComparer.CurrentCultureIgnoreCase)), "Catalog order changed");
             });
             Record("InvalidRowsMutationAndPagination", () =>

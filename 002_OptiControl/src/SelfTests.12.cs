@@ -20,9 +20,9 @@ internal static partial class SelfTests
             var target = new FakeTarget { RequiresAdmin = true };
             var user = new FakeTarget { RequiresAdmin = false, Target = "user" };
             var failing = new FakeTarget { RequiresAdmin = true, Target = "failing" };
-            // The target factory always returns the same admin fake, so a restore of any record
-            // acts on target.
-            var manager = new ChangeManager(store, () => true, (ChangeRecord _) => target, seal) { ClosedRecords = closed };
+            // The target factory resolves each record to its own fake by Target, so a restore acts
+            // on the fake that made the change.
+            var manager = new ChangeManager(store, () => true, r => r.Target switch { "user" => user, "failing" => failing, _ => target }, seal) { ClosedRecords = closed };
 
             var old = manager.Apply(target, "2");
             manager.Restore(old);
@@ -344,8 +344,8 @@ internal static partial class SelfTests
             var api = new FakeKeyboardApi();
             var target = new KeyboardRepeatTarget(api);
             var store = new ChangeStore(Path.Combine(directory, "keyboard-invalid-" + Guid.NewGuid().ToString("N")));
-            // A delay of 3 is refused during validation, before any write or journal entry.
-            MustFail(() => new ChangeManager(store, () => false, _ => target).Apply(target, Json.Encode(new KeyboardRepeatState { Delay = 3, Speed = 31 })));
+            // A delay of 4 is refused during validation, before any write or journal entry.
+            MustFail(() => new ChangeManager(store, () => false, _ => target).Apply(target, Json.Encode(new KeyboardRepeatState { Delay = 4, Speed = 31 })));
             Require(api.Writes == 0 && store.Records.Count == 0, "Validation happened after mutation");
         }
 
@@ -461,7 +461,7 @@ internal static partial class SelfTests
 
         internal void RegistryTargetRestoresOriginalValueKind()
         {
-            var registry = new FakeRegistry { State = new RegistryState { Exists = true, Kind = RegistryValueKind.ExpandString, Data = Json.Encode("%USERPROFILE%") } };
+            var registry = new FakeRegistry { State = new RegistryState { Exists = true, Kind = (int)RegistryValueKind.ExpandString, Data = Json.Encode("%USERPROFILE%") } };
             var target = new UserSettingTarget("game-mode", registry);
             var before = target.Read();
             var manager = new ChangeManager(new ChangeStore(Path.Combine(directory, "registry-type")), () => false, _ => target);

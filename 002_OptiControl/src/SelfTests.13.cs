@@ -2,9 +2,9 @@ namespace OptiControl;
 
 internal static partial class SelfTests
 {
-    private static void CleanupTestOld()
+    private static void CleanupTestOld(string directory)
     {
-        var fixture = Fixture("cleanup-conflict");
+        var fixture = CleanupFixture(directory, "cleanup-conflict");
         var old = Path.Combine(fixture.directory, "old.txt");
         File.WriteAllText(old, "old");
         // Backdating ten days makes the file old enough for Preview to pick it up as stale temp
@@ -24,9 +24,9 @@ internal static partial class SelfTests
         Require(File.ReadAllText(old) == "new" && batch.Files.Single().State == "Purged", "Purge affected original");
     }
 
-    private static void CleanupInterruptedRestoresPlannedMove()
+    private static void CleanupInterruptedRestoresPlannedMove(string directory)
     {
-        var fixture = Fixture("cleanup-interrupted");
+        var fixture = CleanupFixture(directory, "cleanup-interrupted");
         var old = Path.Combine(fixture.directory, "old.txt");
         File.WriteAllText(old, "restore me");
         File.SetLastWriteTimeUtc(old, DateTime.UtcNow.AddDays(-10));
@@ -43,7 +43,7 @@ internal static partial class SelfTests
         Require(File.ReadAllText(old) == "restore me", "Recovered file did not restore");
     }
 
-    private static void AllHkcuSettingsOwnedAndRollback()
+    private static void AllHkcuSettingsOwnedAndRollback(string directory)
     {
         var reg = new FakeRegistry();
         // The count pins the catalogue size, so adding or removing a setting has to update this
@@ -65,7 +65,7 @@ internal static partial class SelfTests
             Require(target.Equivalent(prior, target.Read()), $"Setting did not restore to absent: {setting.Id}");
         }
     }
-    private static void OwnedClassicContextMenuCreatePrune()
+    private static void OwnedClassicContextMenuCreatePrune(string directory)
     {
         var reg = new FakeRegistry();
         var target = new ClassicContextMenuTarget(reg);
@@ -79,7 +79,7 @@ internal static partial class SelfTests
         Require(!reg.SubKeyExists(@"Software\Classes\CLSID\{86ca1aa0-34aa-4e8b-a509-50c905bae2a2}"), "CLSID key tree was not deleted on undo");
     }
 
-    private static void OwnedClassicContextMenuValueOnlyDelete()
+    private static void OwnedClassicContextMenuValueOnlyDelete(string directory)
     {
         var reg = new FakeRegistry();
         var target1 = new ClassicContextMenuTarget(reg);
@@ -120,7 +120,7 @@ internal static partial class SelfTests
         Require(after.Exists && after.Kind == 2 && targetKind.Equivalent(before, targetKind.Read()), "Prior REG_EXPAND_SZ Kind was not preserved");
     }
 
-    private static void IfeoOwnedPriorityCreateDeletePrune()
+    private static void IfeoOwnedPriorityCreateDeletePrune(string directory)
     {
         var reg = new FakeMachineRegistry();
         const string ExeKeyPath = @"SOFTWARE\Microsoft\Windows NT\CurrentVersion\Image File Execution Options\FiveM_GTAProcess.exe";
@@ -151,7 +151,7 @@ internal static partial class SelfTests
         Require(reg2.Read(ExeKeyPath2 + @"\PerfOptions", "PagePriority").Exists, "Foreign value added after Apply was deleted");
     }
 
-    private static void MouseCurveValidationAndDeclarativeUndo()
+    private static void MouseCurveValidationAndDeclarativeUndo(string directory)
     {
         var reg = new FakeRegistry();
         var target = new MouseCurveTarget(reg);
@@ -168,7 +168,7 @@ internal static partial class SelfTests
         Require(!Json.Decode<MouseCurveState>(target.Read()).XCurve.Exists, "Prior absent curve not restored");
     }
 
-    private static void ProfilesApplyCaptureAndUndo()
+    private static void ProfilesApplyCaptureAndUndo(string directory)
     {
         var reg = new FakeRegistry();
         var store = new ChangeStore(Path.Combine(directory, $"profiles-{Guid.NewGuid():N}"));
@@ -185,7 +185,7 @@ internal static partial class SelfTests
         Require(store.Records.All(r => !r.Pending), "Profile changes did not restore");
     }
 
-    private static void ExactProfileCaptureApplyPreservesCustomValues()
+    private static void ExactProfileCaptureApplyPreservesCustomValues(string directory)
     {
         var reg = new FakeRegistry();
         var delay = UserSettingTarget.Settings.First(s => s.Id == "menu-show-delay");
@@ -239,7 +239,7 @@ internal static partial class SelfTests
             "Invalid profile mutated registry before full validation");
     }
 
-    private static void LateInvalidExactProfileDoesNotRoll()
+    private static void LateInvalidExactProfileDoesNotRoll(string directory)
     {
         var reg = new FakeRegistry();
         var store = new ChangeStore(Path.Combine(directory, $"profile-preflight-{Guid.NewGuid():N}"));
@@ -279,7 +279,7 @@ internal static partial class SelfTests
         Require(store.Records.Count == 1 && priorRecord.Status == "Applied" && priorTarget.Read() == priorRaw,
             "Invalid schema or string caused writes");
     }
-    private static void CaptureProfileClassicContextOnlyCreatesParent()
+    private static void CaptureProfileClassicContextOnlyCreatesParent(string directory)
     {
         var reg0 = new FakeRegistry();
         // A CLSID key with no InprocServer32 child is a separate state that capture has to record
@@ -300,7 +300,7 @@ internal static partial class SelfTests
         Require(!reg.SubKeyExists(@"Software\Classes\CLSID\{86ca1aa0-34aa-4e8b-a509-50c905bae2a2}"), "Undo left a created parent behind");
     }
 
-    private static void MachineSettingsRequireAdminAndUndo()
+    private static void MachineSettingsRequireAdminAndUndo(string directory)
     {
         var reg = new FakeMachineRegistry();
         var store = new ChangeStore(Path.Combine(directory, $"hklm-settings-{Guid.NewGuid():N}"));
@@ -324,7 +324,7 @@ internal static partial class SelfTests
         MustFail(() => new MachineSettingTarget("system-responsiveness", reg).Validate(MachineSettingTarget.StateFor(0)));
     }
 
-    private static void MmcssAndIfeoRequireAdminAndUndo()
+    private static void MmcssAndIfeoRequireAdminAndUndo(string directory)
     {
         var reg = new FakeMachineRegistry();
         var manager = new ChangeManager(new ChangeStore(Path.Combine(directory, $"mmcss-ifeo-{Guid.NewGuid():N}")), () => true, r => r.Kind == "mmcss-games" ? new MmcssGamesTarget(reg) : new IfeoPriorityTarget(r.Target, reg));

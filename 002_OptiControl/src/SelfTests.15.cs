@@ -269,7 +269,7 @@ internal IChangeTarget jif(ChangeRecord r)
     // Every driver write must find the record already saved as pending, read back through a new
     // store from disk.
     api.OnWrite = _ => Require(new ChangeStore(store.DirectoryPath).Records.Single().Pending, "Display wrote before durable audit");
-    var record = manager.Apply(target, Json.Encode(requested), expectedBeforeValue: original);
+    var record = manager.Apply(target, Json.Encode(requested), expectedBefore: original);
     // Current and stored rates change together while the position stays put; two driver tests mean
     // each mode was tested before it was written.
     Require(api.State.Current.Hertz == 144 && api.State.Stored.Hertz == 144 && api.State.Current.X == -1920 && api.Tests == 2, "Hz or layout changed incorrectly");

@@ -363,7 +363,7 @@ internal static partial class SelfTests
 
         // 32 adapters is accepted; missing memory figures have to stay null with an error rather
         // than being turned into zero.
-        GpuMemoryEvidence[] rows = Enumerable.Range(0, 32).Select(_ => MemoryFixture()).ToArray();
+        GpuMemoryEvidence[] rows = Enumerable.Range(0, 32).Select(i => MemoryFixture() with { Identity = i.ToString() }).ToArray();
         GpuMemoryReport parsedRows = PlatformReadWorker.Parse(GpuFrame(rows), "gpu-memory").Gpu!;
         Require(parsedRows.Adapters.Count == 32 && parsedRows.Adapters.All(g =>
             g is

@@ -2,7 +2,6 @@ using Microsoft.Win32;
 
 namespace OptiControl;
 
-#if DEBUG
 /// <summary>Runtime proof of the safety invariants.</summary>
 internal static partial class SelfTests
 {
@@ -352,7 +351,7 @@ internal static partial class SelfTests
             var document = new OptiProfileDocument { Name = "Preview", OptimizedSettings = new Dictionary<string, bool> { [setting.Id] = true } };
             var before = new UserSettingTarget(setting.Id, (IUserRegistry)registry).Read();
             var plan = OptiProfileManager.Preview(manager, document, registry);
-            Require(plan.Count == 1 && plan[0].Before == before && Json.Decode<RegistryState>(plan[0].Desired).Kind == RegistryValueKind.String,
+            Require(plan.Count == 1 && plan[0].Before == before && Json.Decode<RegistryState>(plan[0].Desired).Kind == (int)RegistryValueKind.String,
                 "Preview lost exact value/type");
             var description = MainForm.DescribeProfilePlan(plan);
             Require(description.Contains("73") && description.Contains(setting.Description) && description.Contains(setting.RestartNote)
@@ -390,4 +389,3 @@ internal static partial class SelfTests
         }
     }
 }
-#endif

@@ -199,8 +199,8 @@ internal static partial class SelfTests
             // targets at their original values.
             MustFail(() => f.Manager.ApplyBatch(
             [
-                new PlannedChange(first, first.Read(), "2"),
-                new PlannedChange(second, second.Read(), "2")
+                new PlannedChange(first, first.Read(), "2", null, "", ""),
+                new PlannedChange(second, second.Read(), "2", null, "", "")
             ], "wizard:basic"));
             Require(first.Value == "fixture-original" && second.Value == "fixture-original" && !f.Store.Records.Any(r => r.Pending), "Partial package escaped compensation");
         }

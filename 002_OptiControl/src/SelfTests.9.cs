@@ -32,9 +32,9 @@ static partial class SelfTests
     internal static LeftoverPreview Preview(LeftoverFixture f, string path)
         => f.Scanner().PreviewAsync(f.Row(path), default).GetAwaiter().GetResult();
 
-    internal static string Frame(FirmwareSnapshot firmware) => PlatformReadWorker.Frame(new PlatformReadEnvelope(1, "firmware", firmware));
+    internal static string Frame(FirmwareSnapshot firmware) => PlatformReadWorker.Frame(new PlatformReadEnvelope(1, "firmware", firmware, null));
 
-    internal static SystemSecurityEvidence SecurityEvidence(
+    internal static SystemSecurityEvidence DiagnosticSnapshot(
         int? vbs = 2, int[]? configured = null, int[]? running = null, bool? boot = true)
         => new()
         {
@@ -43,13 +43,13 @@ static partial class SelfTests
             SecureBoot = boot
         };
 
-    internal static DiagnosticScanResult Security(SystemSecurityEvidence evidence)
+    internal static DiagnosticScanResult Scan(SystemSecurityEvidence evidence)
         => SystemSecurityDiagnostics.Parse(Json.Encode(evidence));
 
-    internal static DiagnosticCheck Check(DiagnosticScanResult result, string id)
+    internal static DiagnosticCheck Diagnostic(DiagnosticScanResult result, string id)
         => result.Checks.Single(c => c.Id == id);
 
-    internal static DashboardDiagnostics Diagnostics(
+    internal static DashboardDiagnostics Dashboard(
         Func<HealthSnapshot>? config = null,
         Func<DiskSpaceReading>? disk = null,
         Func<IReadOnlyList<ChangeRecord>>? journal = null,
@@ -58,7 +58,7 @@ static partial class SelfTests
             config ?? (() => new HealthSnapshot { Cpu = "fixture CPU", Power = "fixture plan" }),
             disk ?? (() => new DiskSpaceReading(200, 1000)),
             journal ?? (() => Array.Empty<ChangeRecord>()),
-            _ => security?.Invoke() ?? Task.FromResult(Security(SecurityEvidence())));
+            _ => security?.Invoke() ?? Task.FromResult(Scan(DiagnosticSnapshot())));
 
     internal static string[] FixtureWorkerArguments()
     {
