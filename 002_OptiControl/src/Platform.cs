@@ -38,6 +38,7 @@ public static class Platform
         ["graphics-pref"] = id => new GraphicsPreferenceTarget(id),
         ["display-mode"] = id => new DisplayModeTarget(id),
         ["desktop-color"] = _ => new DesktopColorTarget(),
+        ["dns"] = id => new DnsTarget(id),
         ["classic-context-menu"] = _ => new ClassicContextMenuTarget(),
         ["ifeo-priority"] = id => new IfeoPriorityTarget(id),
         ["bcd-setting"] = id => new BcdSettingTarget(id),

@@ -1,0 +1,19 @@
+namespace OptiControl;
+
+// The cleanup, BCD and debloat cases of SelfTests.2.cs, whose checks are written in SelfTests.12,
+// SelfTests.13 and SelfTests.15 (class yd) under the names used there.
+internal static partial class SelfTests
+{
+    static void CleanupPreviewSkipsRecentFiles(string directory) => new TestRun { directory = directory }.CleanupMovesOnlyOldPreviewedFilesAndRestoresThem();
+    static void CleanupRefusesChangedSources(string directory) => new TestRun { directory = directory }.CleanupRejectsUnknownChangedAndOutsidePaths();
+    static void CleanupUndoKeepsNewOriginal(string directory) => CleanupTestOld(directory);
+    static void CleanupRecoversPlannedMove(string directory) => CleanupInterruptedRestoresPlannedMove(directory);
+
+    static void BcdTickSettingsAndExport(string directory) => new yd { directory = directory }.jeb();
+    static void DebloatCatalogFilters(string directory) => new yd { directory = directory }.jec();
+    static void DebloatValidatesSelections(string directory) => new yd { directory = directory }.jed();
+    static void DebloatJournalsPlanBeforeRemoval(string directory) => new yd { directory = directory }.jee();
+    static void DebloatHandlesDebloatedSystem(string directory) => new yd { directory = directory }.jef();
+    static void DebloatRestoresRemovedApps(string directory) => new yd { directory = directory }.jeg();
+    static void DebloatRefusesWithoutJournal(string directory) => new yd { directory = directory }.jeh();
+}
