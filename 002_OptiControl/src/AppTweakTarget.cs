@@ -32,6 +32,12 @@ public sealed class AppTweakTarget : IChangeTarget
     {
     }
 
+    /// <summary>One catalog tweak against a given settings file, with the app's running state given.</summary>
+    internal AppTweakTarget(string id, string path, Func<bool> running)
+        : this(AppTweakCatalog.Get(id), _ => path, _ => running())
+    {
+    }
+
     internal AppTweakTarget(AppTweak tweak, Func<string, string> expand, Func<string[], bool> running)
     {
         this.tweak = tweak;

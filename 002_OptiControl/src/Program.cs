@@ -191,6 +191,14 @@ sealed class CommandPaletteDialog : Form
 
     private static readonly Font SearchGlyphFont = new("Segoe Fluent Icons", 12, FontStyle.Regular);
 
+    /// <summary>A palette over the catalog given through Commands, in the system font.</summary>
+    internal CommandPaletteDialog() : this([], SystemFonts.DefaultFont, SystemFonts.DefaultFont, SystemFonts.DefaultFont) { }
+
+    internal List<CommandEntry> Commands { get => catalog; init => catalog = value; }
+
+    /// <summary>Title of the first entry the query matches (the row Enter would run), or null.</summary>
+    internal string? MatchCount(string query) => catalog.FirstOrDefault(c => Matches(c, query))?.Title;
+
     /// <summary>
     /// Scales a design pixel value by the results box's DPI, used for both list rows and
     /// header-independent layout.

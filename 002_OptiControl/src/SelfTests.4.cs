@@ -343,14 +343,14 @@ internal static partial class SelfTests
                 && File.ReadAllText(prefs).Contains("app.autostart-mode=\"normal\"")
                 && !File.ReadAllText(prefs).Contains("ui.hardware_acceleration"), "Undo did not restore exact values or absence");
             // Every tweak must belong to an app that can be detected.
-            Require(AppTweakCatalog.Tweaks.All(t => AppTweakCatalog.Apps.Any(a => a.id == t.App)), "Tweak points to an app without detection");
+            Require(AppTweakCatalog.Tweaks.All(t => AppTweakCatalog.Apps.Any(a => a.Name == t.App)), "Tweak points to an app without detection");
         });
         test("themes_switch_palette_accent_and_adapt_light_colors", () =>
         {
             try
             {
                 AppTheme.Apply("dark", "violet", null);
-                Require(AppTheme.Current.Dark && AppTheme.Accent == AppTheme.Accents[1].color, "Dark violet theme not applied");
+                Require(AppTheme.Current.Dark && AppTheme.Accent == AppTheme.Accents[1].Dark, "Dark violet theme not applied");
                 var glass = UiTheme.Adapt(Color.White);
                 // On the dark theme a white surface is turned into a dark tinted colour.
                 Require(glass.R < 60 && glass.G < 70 && glass.B < 90, "White surface must become dark glass");
@@ -613,8 +613,8 @@ internal static partial class SelfTests
                 // Any restart wording means a restart is required; otherwise "przelog" means
                 // signing out again is enough.
                 var restart = notes.Contains("restart") || notes.Contains("ponowne uruchomienie") || notes.Contains("uruchom ponownie")
-                    ? TweakRestart.Required
-                    : notes.Contains("przelog") ? TweakRestart.Relog : TweakRestart.None;
+                    ? TweakRestart.Reboot
+                    : notes.Contains("przelog") ? TweakRestart.SignOut : TweakRestart.None;
                 if (admin != info.Admin)
                 {
                     mismatches.Add($"{option.Id}: admin {info.Admin} in catalog, plan says {admin}");
@@ -1025,7 +1025,7 @@ internal static partial class SelfTests
         test("cpu_topology_parses_windows_records", () =>
         {
             // One P-core (2 threads), one L3 cache in group 1 — the group changes the CPU numbers.
-            var core = BuildRecord(0, 48, r =>
+            var core = Relation(0, 48, r =>
             {
                 r[9] = 1; // EfficiencyClass
                 // Offset 30 holds the group count and offset 32 the group mask; mask 0b11 gives
@@ -1033,13 +1033,13 @@ internal static partial class SelfTests
                 BitConverter.GetBytes((ushort)1).CopyTo(r, 30);
                 BitConverter.GetBytes(0b11UL).CopyTo(r, 32);
             });
-            var cache = BuildRecord(2, 56, r =>
+            var cache = Relation(2, 56, r =>
             {
                 r[8] = 2; // L2, ignored
                 BitConverter.GetBytes(1 << 20).CopyTo(r, 12);
                 BitConverter.GetBytes(0b11UL).CopyTo(r, 40);
             });
-            var cache2 = BuildRecord(2, 56, r =>
+            var cache2 = Relation(2, 56, r =>
             {
                 r[8] = 3;
                 BitConverter.GetBytes(32 << 20).CopyTo(r, 12);
@@ -1049,7 +1049,7 @@ internal static partial class SelfTests
             });
             // Three trailing bytes are too short to be a record; the parser must stop there
             // instead of reading past the end.
-            var stream = core.Concat(cache).Concat(cache2).Concat([1, 2, 3]).ToArray(); // records never overrun
+            var stream = core.Concat(cache).Concat(cache2).Concat<byte>([1, 2, 3]).ToArray(); // records never overrun
             var (cores, caches) = CpuTopology.Parse(stream);
             Require(cores.Count == 1 && cores[0].EfficiencyClass == 1 && cores[0].Cpus.SequenceEqual(new[] { 0, 1 }),
                 "Core record misread");

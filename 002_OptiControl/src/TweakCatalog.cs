@@ -22,7 +22,7 @@ public static class TweakCatalog
         new("transparency", TweakRisk.Low, false, TweakRestart.None, false, ["user-setting/taskbar-transparency"]),
         new("game-dvr", TweakRisk.Low, false, TweakRestart.None, false, ["user-setting/background-capture", "user-setting/app-capture", "user-setting/gameconfig-dvr"]),
         new("power", TweakRisk.Low, false, TweakRestart.None, false, ["power/active-scheme"]),
-        new("core-parking", TweakRisk.Low, false, TweakRestart.None, false, ["power-timeout/*:core-parking"]),
+        new("core-parking", TweakRisk.Medium, false, TweakRestart.None, false, ["power-timeout/*:core-parking"]),
         new("min-cpu-state", TweakRisk.Medium, false, TweakRestart.None, false, ["power-timeout/*:min-cpu-state"]),
         new("usb-suspend", TweakRisk.Low, false, TweakRestart.None, false, ["power-timeout/*:usb-suspend"]),
         new("fast-startup", TweakRisk.Low, true, TweakRestart.None, false, ["machine-setting/fast-startup"]),
