@@ -1,0 +1,21 @@
+namespace OptiControl;
+
+internal static partial class SelfTests
+{
+    // The startup cases live in aey (SelfTests.20.cs); each run gets its own fixture on the
+    // self-test directory.
+    private static void StartupScopedSnapshotsRoundtripThroughJournal(string directory) => new aey { directory = directory }.jwy();
+    private static void StartupTaskUndoRejectsChangedDefinitionAndProtectsMicrosoft(string directory) => new aey { directory = directory }.jwz();
+    private static void StartupNativeFolderRestoresBytesMetadataAndRefusesForeignFile(string directory) => new aey { directory = directory }.jxa();
+    private static void StartupNativeFolderEnforcesSnapshotSizeBoundary(string directory) => new aey { directory = directory }.jxb();
+    private static void StartupInvalidIdentitiesAndNonAdminNeverWrite(string directory) => new aey { directory = directory }.jxc();
+
+    private sealed partial class aey
+    {
+        public string directory = "";
+        /// <summary>
+        /// Each store gets a fresh GUID folder so that tests never share journal files.
+        /// </summary>
+        public ChangeStore jwm() { return new ChangeStore(Path.Combine(directory, "startup-" + Guid.NewGuid().ToString("N"))); }
+    }
+}
