@@ -1,2 +1,2 @@
 namespace OptiControl;
-public partial class AppFixtureSource {} public partial class NativeCardGrid {} public partial class PolishGaps {}
+public partial class NativeCardGrid {} public partial class PolishGaps {}
