@@ -223,3 +223,21 @@ public sealed class ECDsa : IDisposable
 
     public void Dispose() { privateKey = publicKey = null; }
 }
+
+/// <summary>
+/// net48's TcpListener is not IDisposable and has no AcceptTcpClientAsync(CancellationToken):
+/// Dispose stops it, and cancelling stops the pending accept with OperationCanceledException.
+/// </summary>
+public sealed class TcpListener(System.Net.IPAddress address, int port) : System.Net.Sockets.TcpListener(address, port), IDisposable
+{
+    public async Task<System.Net.Sockets.TcpClient> AcceptTcpClientAsync(CancellationToken token)
+    {
+        token.ThrowIfCancellationRequested();
+        using (token.Register(Stop))
+            try { return await AcceptTcpClientAsync(); }
+            catch (Exception ex) when (token.IsCancellationRequested && ex is System.Net.Sockets.SocketException or ObjectDisposedException or InvalidOperationException)
+            { throw new OperationCanceledException(token); }
+    }
+
+    public void Dispose() => Stop();
+}

@@ -9,13 +9,4 @@ internal static partial class SelfTests
     private static void StartupNativeFolderRestoresBytesMetadataAndRefusesForeignFile(string directory) => new aey { directory = directory }.jxa();
     private static void StartupNativeFolderEnforcesSnapshotSizeBoundary(string directory) => new aey { directory = directory }.jxb();
     private static void StartupInvalidIdentitiesAndNonAdminNeverWrite(string directory) => new aey { directory = directory }.jxc();
-
-    private sealed partial class aey
-    {
-        public string directory = "";
-        /// <summary>
-        /// Each store gets a fresh GUID folder so that tests never share journal files.
-        /// </summary>
-        public ChangeStore jwm() { return new ChangeStore(Path.Combine(directory, "startup-" + Guid.NewGuid().ToString("N"))); }
-    }
 }
