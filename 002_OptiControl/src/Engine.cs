@@ -2,7 +2,7 @@ using System.Text;
 using System.Security.Cryptography;
 using Microsoft.Win32;
 namespace OptiControl;
-public sealed class ChangeRecord {
+public sealed partial class ChangeRecord {
   public Guid Id { get; set; } = Guid.NewGuid(); public DateTime CreatedUtc { get; set; }=DateTime.UtcNow; public string Kind { get; set; }="";
   public string Target { get; set; }=""; public string Title { get; set; }=""; public string Before { get; set; }=""; public string Desired { get; set; }=""; public string RecoveryObserved { get; set; }="";
   public Guid? PreviousRecordId { get; set; } public Guid? BatchId { get; set; }

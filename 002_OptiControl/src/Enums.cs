@@ -97,6 +97,8 @@ public enum WizardSetupAction
 {
     ChooseOptions,
     Settings,
+    /// <summary>Select the one option named by the OptionId.</summary>
+    SelectOption,
 }
 
 /// <summary>

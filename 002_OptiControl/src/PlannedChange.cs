@@ -3,4 +3,4 @@ namespace OptiControl;
 /// <summary>
 /// PreviousId is null when no earlier record precedes this change.
 /// </summary>
-public sealed record PlannedChange(IChangeTarget Target, string Before, string Desired, Guid? PreviousId, string Effect, string RestartNote);
+public sealed partial record PlannedChange(IChangeTarget Target, string Before, string Desired, Guid? PreviousId, string Effect, string RestartNote);

@@ -46,6 +46,7 @@ public static class Platform
         ["startup-item"] = id => new StartupItemTarget(id),
         ["startup-run"] = id => new StartupRegistrationTarget(id),
         ["priority"] = id => new PriorityTarget(id),
+        ["registry-value"] = RegistryValueTarget.FromIdentity,
         ["desktop-visibility"] = id => new DesktopVisibilityTarget(id, new NativeDesktopVisibilityApi()),
     };
 

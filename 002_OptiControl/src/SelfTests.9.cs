@@ -112,7 +112,7 @@ static partial class SelfTests
         public Func<bool> OnEnsure = () => true;
         public bool EnsureRecent() { Calls++; return OnEnsure(); }
     }
-    sealed class FakeTarget : IChangeTarget
+    sealed partial class FakeTarget : IChangeTarget
     {
         public string Title => "Test value";
         public Action<string>? OnWrite;

@@ -60,7 +60,7 @@ public static class WizardCatalog
     public static WizardOption Get(string id) => Options.SingleOrDefault(o => o.Id == id) ?? throw new ArgumentException("Nieznana opcja profilu: " + id);
 }
 
-public sealed class WizardModuleSettings
+public sealed partial class WizardModuleSettings
 {
     public bool Enabled { get; set; }
     public bool Autostart { get; set; }
@@ -76,7 +76,7 @@ public sealed class WizardModuleSettings
     public List<string> NeverGames { get; set; } = [];
     public List<string> GpuKeys { get; set; } = [];
 }
-public sealed class WizardSettings
+public sealed partial class WizardSettings
 {
     const int MaxProfileItems = 128;
     public int Version { get; set; } = 1;

@@ -29,7 +29,7 @@ public static class WizardPrerequisites
             if (selected.Any(id => WizardCatalog.Get(id).Session && id is not ("auto-games" or "fivem-session" or "fullscreen-games"))
                 && !selected.Overlaps(["auto-games", "fivem-session", "fullscreen-games"]))
                 issues.Add(new WizardSetupIssue("session-detector",
-                    "Opcje sesyjne wymagają Auto-sesji gier lub dedykowanej sesji FiveM.", WizardSetupAction.ChooseOptions, "auto-games"));
+                    "Opcje sesyjne wymagają Auto-sesji gier lub dedykowanej sesji FiveM.", WizardSetupAction.SelectOption, "auto-games"));
             if (selected.Contains("cpu-affinity") && config.CpuMask == 0)
                 issues.Add(new WizardSetupIssue("cpu", "Wybierz rdzenie CPU dla procesu gry.", WizardSetupAction.Settings, Section: "cpu"));
             if (selected.Contains("background-priority") && config.BackgroundProcesses.Count == 0)
@@ -38,7 +38,7 @@ public static class WizardPrerequisites
             if (selected.Contains("background-cores") && (config.BackgroundMask == 0 || config.BackgroundProcesses.Count == 0))
                 issues.Add(new WizardSetupIssue("background-cores", "Wybierz rdzenie dla programów w tle i wskaż te programy.", WizardSetupAction.Settings, Section: "background"));
             if (selected.Contains("timer-exclusions") && !selected.Contains("timer"))
-                issues.Add(new WizardSetupIssue("timer", "Lista wyjątków wymaga zaznaczenia opcji timera.", WizardSetupAction.ChooseOptions, "timer"));
+                issues.Add(new WizardSetupIssue("timer", "Lista wyjątków wymaga zaznaczenia opcji timera.", WizardSetupAction.SelectOption, "timer"));
         }
         var needsPlan = selected.Overlaps(["power", "usb-suspend", "mouse-usb", "core-parking", "min-cpu-state"]);
         // A null plan fails only for "power", which must name a scheme; the other power options

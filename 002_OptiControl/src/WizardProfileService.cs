@@ -6,7 +6,7 @@ namespace OptiControl;
 /// Builds, applies and restores the changes of one wizard profile, tagging every change with an
 /// owner string so a later restore undoes only that profile's work.
 /// </summary>
-public static class WizardProfileService
+public static partial class WizardProfileService
 {
     /// <summary>
     /// Unknown modules are rejected so an owner tag is only ever derived from a catalogued profile,
