@@ -6,7 +6,7 @@ namespace OptiControl;
 /// Scope "user"/"all" picks the per-user or common task/startup folder. Encoded as the target of
 /// a startup-item change.
 /// </summary>
-public sealed record StartupIdentity(string Type, string Scope, string Path, string Name, int View)
+public sealed partial record StartupIdentity(string Type, string Scope, string Path, string Name, int View = 64)
 {
     public string Encode() => Json.Encode(this);
 

@@ -64,7 +64,7 @@ public sealed class StartupItemTarget : IChangeTarget
     }
 }
 
-public sealed class NativeStartupBackend : IStartupBackend
+public sealed partial class NativeStartupBackend : IStartupBackend
 {
     private readonly Func<Environment.SpecialFolder, string> startupPath;
     public NativeStartupBackend() : this(folder => Environment.GetFolderPath(folder)) { }
