@@ -4,7 +4,7 @@ namespace OptiControl;
 /// Every public mutation takes mutationGate, and the *Core methods assume it is held, so batch and
 /// chain restores can call them without re-entering the lock.
 /// </summary>
-public sealed class ChangeManager
+public sealed partial class ChangeManager
 {
     readonly Func<bool> isAdmin; readonly Func<ChangeRecord, IChangeTarget> factory; readonly IRecordSeal? seal;
     public ChangeStore Store { get; }

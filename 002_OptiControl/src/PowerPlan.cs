@@ -4,7 +4,7 @@ using System.Text;
 namespace OptiControl;
 
 /// <summary>A power scheme present in Windows; the combo boxes show its name.</summary>
-public sealed class PowerPlan
+public sealed partial class PowerPlan
 {
     public Guid Id { get; set; }
     public string Name { get; set; } = "";

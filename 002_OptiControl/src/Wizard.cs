@@ -174,7 +174,7 @@ public sealed class WizardSettingsStore(string directory)
 /// Bundles the services used to carry out profile choices; each is a settable property so a caller
 /// can substitute its own.
 /// </summary>
-public sealed class WizardExecutionContext(string data)
+public class WizardExecutionContext(string data)
 {
     public CleanupService Cleanup { get; set; } = new(data);
     public Func<CleanupMoveTarget>? CleanupTarget { get; set; }

@@ -11,7 +11,7 @@ namespace OptiControl;
 /// background programs while games run. Each game's changes sit under their own owner, and the
 /// shared ones sit under GlobalOwner, so each group can be restored on its own.
 /// </summary>
-public sealed class WizardGameSessions(ChangeManager manager, WizardExecutionContext? context = null)
+public sealed partial class WizardGameSessions(ChangeManager manager, WizardExecutionContext? context = null)
 {
     private readonly ChangeManager manager = manager;
     private readonly WizardExecutionContext context = context ?? new(manager.Store.DirectoryPath) { Target = manager.ResolveTarget };
@@ -27,7 +27,7 @@ public sealed class WizardGameSessions(ChangeManager manager, WizardExecutionCon
     public IReadOnlyCollection<string> ActiveIdentities => sessions.Keys.ToArray();
     private static string SessionOwner(string identity) => "wizard:pro:session:" + identity;
 
-    public void Configure(WizardModuleSettings config)
+    public bool Configure(WizardModuleSettings config)
     {
         WizardReadiness.RequireRecovered("pro", manager.SnapshotRecords());
         WizardPrerequisites.Require("pro", config);
@@ -39,6 +39,7 @@ public sealed class WizardGameSessions(ChangeManager manager, WizardExecutionCon
         // FullscreenGames.Excluded.
         lock (FullscreenGames.Excluded) { FullscreenGames.Excluded.Clear(); foreach (var game in Settings.NeverGames ?? []) FullscreenGames.Excluded.Add(game); }
         FullscreenGames.Enabled = Settings.Selected.Contains("fullscreen-games");
+        return Enabled;
     }
 
     private IReadOnlyList<DetectedGame> Candidates(IReadOnlyList<DetectedGame> games)
