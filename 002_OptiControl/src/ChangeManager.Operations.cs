@@ -137,3 +137,51 @@ public sealed partial class ChangeManager : IDisposable
         }
     }
 }
+
+public sealed partial class ChangeManager
+{
+    /// <summary>
+    /// Second phase of a two-phase apply: writes each Prepared record in order and confirms it by a
+    /// read. A failure compensates the committed ones newest first and throws.
+    /// </summary>
+    public void CommitPrepared(IReadOnlyList<ChangeRecord> records)
+    {
+        lock (mutationGate)
+        {
+            var committed = new List<(ChangeRecord Record, IChangeTarget Target)>();
+            try
+            {
+                foreach (var record in records)
+                {
+                    if (record.Status != ModuleStates.Prepared || !Store.Records.Contains(record)) throw new InvalidOperationException("Wpis nie jest przygotowany do zatwierdzenia: " + record.Title);
+                    var target = factory(record);
+                    if (target.RequiresAdmin && !isAdmin()) throw new InvalidOperationException("Ta operacja wymaga trybu administratora. Użyj przycisku u góry.");
+                    if (!target.Equivalent(target.Read(), record.Before)) throw new InvalidOperationException("Stan zmienił się od przygotowania: " + record.Title);
+                    committed.Add((record, target));
+                    target.Write(record.Desired);
+                    var observed = target.Read();
+                    if (!target.Equivalent(observed, record.Desired)) throw new IOException("Odczyt kontrolny nie potwierdził zapisu: " + record.Title);
+                    record.ObservedTarget = observed; record.Status = ModuleStates.Applied; record.Detail = "Zastosowano i sprawdzono odczytem.";
+                    Store.Save();
+                }
+            }
+            catch (Exception error) when (error is not OutOfMemoryException)
+            {
+                var failures = new List<string>();
+                foreach (var (record, target) in committed.AsEnumerable().Reverse())
+                {
+                    try
+                    {
+                        if (!target.Equivalent(target.Read(), record.Before)) target.Write(record.Before);
+                        record.Status = ModuleStates.RolledBack;
+                    }
+                    catch (Exception restoreError) when (restoreError is not OutOfMemoryException) { record.Status = ModuleStates.NeedsRecovery; failures.Add(record.Title + ": " + restoreError.Message); }
+                }
+                foreach (var record in records.Where(r => r.Status == ModuleStates.Prepared)) record.Status = ModuleStates.RolledBack;
+                Store.Save();
+                throw new InvalidOperationException(failures.Count == 0 ? "Zmiany nie zostały zastosowane; cofnięto wykonane kroki. " + error.Message
+                    : "Przerwano. Nie udało się cofnąć wszystkich kroków; sprawdź Historię. " + string.Join("; ", failures), error);
+            }
+        }
+    }
+}

@@ -116,6 +116,8 @@ public sealed class ProcessForegroundPowerService(GameForegroundPowerService pow
     {
         var plan = seed.Plan ?? settings.PowerPlan;
         if (plan is not { } boost || boost == Guid.Empty) return false;
+        // The power child hangs off the CPU handoff node, which must have been seeded first.
+        if (!ProcessServiceSeeds.IsSeeded(ChangeManagerAppProcessCpu.IsolationOwner)) return false;
         var parent = seed.ParentOwner ?? $"{ChangeManagerAppProcessCpu.IsolationOwner}:{game.ProcessId}";
         var record = power.Activate(game, new PowerPlan(boost, boost.ToString(), false), parent);
         games[game.Key] = game;

@@ -1182,14 +1182,14 @@ internal static partial class SelfTests
     /// </summary>
     internal static UninstallReview AppReview(InstalledApp app) =>
         AppUninstallPlanner.Review(app, _ => true, value => value.Replace("%ROOT%", @"C:\Fixture"),
-            @"C:\Windows\System32", policyAllowsNonRegistered: false);
+            @"C:\Windows\System32", elevated: false);
 
     /// <summary>
     /// Same review, but unregistered paths are allowed and writability comes from the caller.
     /// </summary>
     internal static UninstallReview AppReview(InstalledApp app, Func<string, bool> writable) =>
         AppUninstallPlanner.Review(app, _ => true, value => value.Replace("%ROOT%", @"C:\Fixture"),
-            @"C:\Windows\System32", policyAllowsNonRegistered: true, writable);
+            @"C:\Windows\System32", elevated: true, writable);
 
     /// <summary>
     /// Builds a change from the target's current value to the given value.
