@@ -31,9 +31,9 @@ public sealed class StartupSettings
 /// <summary>
 /// Reads and writes AppSettings. Writes go to a flushed temporary file that is then swapped in.
 /// A wizard section is adopted on load only when the file is in the current format (files of
-/// version 1 predate the wizard) or when this store saved that exact wizard in this session; a
-/// sealed wizard must also carry a valid seal from the secret store. While open, the store holds
-/// an exclusive lock file next to the settings file.
+/// version 1 predate the wizard; a full Save migrates them) or when this store saved that exact
+/// wizard in this session; a sealed wizard must also carry a valid seal from the secret store.
+/// While open, the store holds an exclusive lock file next to the settings file.
 /// </summary>
 public sealed class SettingsStore : IDisposable
 {
@@ -61,8 +61,6 @@ public sealed class SettingsStore : IDisposable
         try { lockFile = new FileStream(this.path + ".lock", FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None); }
         catch (IOException error) { throw new InvalidOperationException("Plik ustawień jest już otwarty przez inną instancję OptiControl.", error); }
     }
-
-    public string FilePath => path;
 
     public AppSettings Load()
     {
@@ -100,6 +98,8 @@ public sealed class SettingsStore : IDisposable
         {
             ThrowIfDisposed();
             var root = ExistingRoot();
+            // A full save migrates a legacy file to the current format; a wizard-only save does not.
+            root["version"] = CurrentVersion;
             root["startup"] = JsonSerializer.SerializeToNode(settings.Startup, Options);
             var modules = root["modules"] as JsonObject ?? new JsonObject();
             foreach (var item in settings.Modules) modules[item.Key] = item.Value;
