@@ -50,6 +50,7 @@ public static class Platform
         ["startup-run"] = id => new StartupRegistrationTarget(id),
         ["priority"] = id => new PriorityTarget(id),
         ["power-throttling"] = id => new PowerThrottlingTarget(id),
+        ["registry-value"] = RegistryValueTarget.FromIdentity,
         ["desktop-visibility"] = id => new DesktopVisibilityTarget(id, new NativeDesktopVisibilityApi()),
     };
 
