@@ -389,12 +389,9 @@
             public Dictionary<string, UiFixture> fixtures;
             public int prematurePages;
             public int paintedPages;
-            public MainForm form;
             public int badFirstPaints;
             public StringBuilder output;
-            public string directory;
             public List<object> timings;
-            public ChangeStore store;
             public KeyboardResponseTarget inputRegistryTarget;
             public string originalInputRegistry;
             public int exit;

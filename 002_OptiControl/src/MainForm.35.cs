@@ -117,22 +117,6 @@ public sealed partial class MainForm
         changes.Restore(backup);
     }
 
-    private sealed class DebloatChoice
-    {
-        public DebloatSpec Spec { get; }
-        public DebloatCandidate? Candidate { get; }
-        private readonly bool scanned;
-        public DebloatChoice(DebloatSpec spec, DebloatCandidate? candidate, bool checkedScan) { Spec = spec; Candidate = candidate; scanned = checkedScan; }
-        public override string ToString() => Candidate == null
-            ? (scanned ? $"{Spec.Title} — nie wykryto. Może być usunięta, uszkodzona lub niedostępna dla tego konta." : $"{Spec.Title} — sprawdzanie w toku…")
-            : $"{Spec.Title}" + (Candidate.Package.IsFramework ? " — pakiet techniczny" : "");
-    }
-
-    private sealed class RemovedChoice(DebloatService.RemovedApp result)
-    {
-        public DebloatService.RemovedApp App { get; } = result;
-        public override string ToString() => $"{App.Spec?.Title ?? App.Entry.Package.Name}";
-    }
     private void BuildTools(int w)
     {
         // The narrow layout applies below 430 pixels of width. There the three buttons use

@@ -1,5 +1,5 @@
 using System.Diagnostics;
-using OptiControl.Native;
+using static OptiControl.Native;
 namespace OptiControl;
 
 public sealed partial class MainForm : Form

@@ -7,7 +7,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using OptiControl.Shell;
+using OptiControl;
 
 namespace OptiControl;
 
