@@ -1,0 +1,2 @@
+namespace OptiControl;
+public partial class NativeCardGrid {}
