@@ -466,7 +466,7 @@ public sealed partial class MainForm : Form
         }
     }
 
-    private sealed partial class eo
+    private sealed partial class AppCatalogChecks
     {
         public int primary;
 
@@ -489,12 +489,12 @@ public sealed partial class MainForm : Form
 
         internal AppFixtureSource FixtureSource(bool @partial = false)
         {
-            ep scope = new ep();
-            scope.dzr = this;
-            scope.@partial = @partial;
+            CatalogFixture scope = new CatalogFixture();
+            scope.checks = this;
+            scope.partialRead = @partial;
             return new AppFixtureSource
             {
-                OnScope = scope.dzs,
+                OnScope = scope.ReadScope,
                 OnRead = ReadRegistration
             };
         }

@@ -81,7 +81,7 @@ public sealed partial class MainForm : Form
         }
     }
 
-    private sealed partial class fd
+    private sealed partial class CrashUiHarness
     {
         public CrashFixtureClock clock;
         public MainForm form;

@@ -145,7 +145,7 @@ internal async void eec(object sender,EventArgs args){try{await Task.Delay(40);
    // passed=false. The form is closed only if not yet disposed, and ExitThread ends the message
    // loop the harness runs on.
    await edy(closeName,closeTest);}catch(Exception error){failed++;results.Add(new{name="native_fps_harness",passed=false,detail=error.ToString()});}finally{File.WriteAllText(Path.Combine(directory,"fps-ui-results.json"),Json.Encode(new{passed=failed==0,failed,results,closeRequested=true,buttonsNeutralized=false,legacyDeleteButtonAbsent=false}));if(!form.IsDisposed)form.Close();context.ExitThread();}}}
-private sealed partial class gf {
+private sealed partial class LeftoverHarness {
    public MainForm form;public List<object>results;public int failed;public string directory;public ChangeStore store;public ApplicationContext context;
    public Func<Task> eep;public Func<Task> eeq;public Func<string,string,bool> eer;public Func<Task> ees;public Func<Task> eet;public Func<Task> eeu;public Func<Task> eev;public Func<Task> eew;public Func<Task> eex;public Func<Task> eey;
    

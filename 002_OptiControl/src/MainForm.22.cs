@@ -7,7 +7,7 @@ namespace OptiControl;
 
 public sealed partial class MainForm
 {
-    private sealed partial class gr
+    private sealed partial class PlatformHarness
     {
         internal async Task ehg()
         {
@@ -354,7 +354,7 @@ public sealed partial class MainForm
 
         public string readName;
 
-        public gr owner;
+        public PlatformHarness owner;
 
         public PendingReadProbe()
         {
@@ -413,7 +413,7 @@ public sealed partial class MainForm
         }
     }
 
-    private sealed partial class hd
+    private sealed partial class PageLoadProbe
     {
         public int uiThread;
 
@@ -459,7 +459,7 @@ public sealed partial class MainForm
 
         public Func<Task> eir;
 
-        public hd()
+        public PageLoadProbe()
         {
         }
 

@@ -221,7 +221,7 @@ public sealed partial class MainForm : Form
         }
     }
 
-    private sealed partial class SessionMonitorProbe
+    private sealed partial class SessionMonitorHarness
     {
         public string directory;
         public List<object> results;

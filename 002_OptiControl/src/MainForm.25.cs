@@ -9,7 +9,7 @@ namespace OptiControl;
 
 public sealed partial class MainForm : Form
 {
-    private sealed partial class PageCheck
+    private sealed partial class UiHarness
     {
         internal async Task VerifyPage(string label, Control previous)
         {

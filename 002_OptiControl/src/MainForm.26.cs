@@ -18,7 +18,7 @@ using System.Net.Sockets;
 using System.Reflection;
 
 namespace OptiControl {
-public sealed partial class MainForm : Form {
+public sealed partial class MainForm : Form { private sealed partial class UiHarness {
  async Task Native() {
  // The opacity, taskbar and activation flags are checked together with the window's extended
  // style. The extended-style bit must be set so that silent runs cannot steal focus.
@@ -229,6 +229,7 @@ Ck(!retained.IsAlive,"Disposed page is still retained");Ck(form.uiFonts.Count==f
 form.ShowPage("dashboard");using(var p=Process.GetCurrentProcess()){p.Refresh();File.WriteAllText(Path.Combine(directory,"memory.json"),Json.Encode(new{WorkingSetMb=Math.Round(p.WorkingSet64/1048576.0,1),PrivateMb=Math.Round(p.PrivateMemorySize64/1048576.0,1),ManagedMb=Math.Round(GC.GetTotalMemory(false)/1048576.0,1),p.HandleCount,UiFonts=form.uiFonts.Count,WebView2Assemblies=AppDomain.CurrentDomain.GetAssemblies().Count(a=>a.GetName().Name.Contains("WebView",StringComparison.OrdinalIgnoreCase))}));exit=0;}
          }catch(Exception e){output.AppendLine("FAIL "+e);}
          finally{File.WriteAllText(Path.Combine(directory,"navigation-timings.json"),Json.Encode(timings));File.WriteAllText(Path.Combine(directory,"native-ui-results.txt"),output.ToString());Console.WriteLine(output.ToString());form.Close();}
+}
 }
 }
 }
