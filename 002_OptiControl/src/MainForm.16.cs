@@ -820,7 +820,7 @@ namespace OptiControl
                                         item.Visible))
                             {
                                 if (item is
-                                    not (Button or Label or
+                                    not (System.Windows.Forms.Button or System.Windows.Forms.Label or
                                     FlowLayoutPanel or
                                     DataGridView or CheckBox))
                                     continue;

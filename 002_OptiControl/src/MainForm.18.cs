@@ -214,7 +214,7 @@ public sealed partial class MainForm : Form
                         // the clipping check runs.
                         Ok(form.lastPageError==null && form.body.Controls[0].Bounds==form.body.ClientRectangle,"Crash view did not fill content");
                         foreach(var child in Walk(form.body))
-                            if(child.Visible && (child is Button or Label or FlowLayoutPanel or DataGridView or ComboBox))
+                            if(child.Visible && (child is System.Windows.Forms.Button or System.Windows.Forms.Label or FlowLayoutPanel or DataGridView or ComboBox))
                                 Ok(child.Right<=child.Parent!.ClientSize.Width-child.Parent.Padding.Right+1,
                                     "Clipped crash control at "+width+": "+child.Name+" "+child.Text);
                         // A screenshot is saved only at the middle width, after scrolling the

@@ -410,7 +410,7 @@ public sealed partial class MainForm : Form
                         Check(form.lastPageError is null && form.body.Controls[0].Bounds == form.body.ClientRectangle,
                             "Leftover view did not fill content");
                         foreach (var control in MainForm.Walk(form.body))
-                            if (control.Visible && (control is Button or Label or FlowLayoutPanel or DataGridView or CheckBox))
+                            if (control.Visible && (control is System.Windows.Forms.Button or System.Windows.Forms.Label or FlowLayoutPanel or DataGridView or CheckBox))
                                 Check(control.Right <= control.Parent!.ClientSize.Width - control.Parent.Padding.Right + 1,
                                     $"Clipped leftover control at {width}: {control.Name} {control.Text}");
                         // A screenshot is saved only at the middle width, after the card is

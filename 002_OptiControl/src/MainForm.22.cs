@@ -301,7 +301,7 @@ public sealed partial class MainForm
                         bkn(form.lastPageError is null && form.body.Controls[0].Bounds == form.body.ClientRectangle, "Hardware content did not fill body");
                         foreach (Control control in Walk(form.body))
                         {
-                            if (!control.Visible || control is not (Button or Label or FlowLayoutPanel or DataGridView))
+                            if (!control.Visible || control is not (System.Windows.Forms.Button or System.Windows.Forms.Label or FlowLayoutPanel or DataGridView))
                                 continue;
                             // The 1 px allowance accepts rounding at the edge of the parent's
                             // padded client area.

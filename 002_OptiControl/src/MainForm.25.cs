@@ -33,10 +33,10 @@ public sealed partial class MainForm : Form
             Require(!form.GetType().Assembly.GetReferencedAssemblies().Any(a => a.Name!.Contains("WebView", StringComparison.OrdinalIgnoreCase)), "browser dependency");
             foreach (Control c in MainForm.Walk(form.body)) if (c.Visible)
             {
-                if (c is Button or MetricTile)
+                if (c is System.Windows.Forms.Button or MetricTile)
                     Require(c.Width > 0 && c.Height > 0, label + ": empty control " + c.GetType().Name + " " + c.Text);
 
-                if (c is FlowLayoutPanel or TableLayoutPanel or MetricTile or Button or Label)
+                if (c is FlowLayoutPanel or TableLayoutPanel or MetricTile or System.Windows.Forms.Button or System.Windows.Forms.Label)
                     Require((c.Right <= c.Parent.ClientSize.Width - c.Parent.Padding.Right + 1), label + ": clipped " + c.GetType().Name + " " + c.Text + " bounds=" + c.Bounds + " parent=" + c.Parent.ClientSize + " maximum=" + c.MaximumSize);
             }
         }
