@@ -1,2 +1,0 @@
-namespace OptiControl;
-public partial class CrosshairSight {} public partial class CrosshairPreview {} public partial class CrosshairSettings {} public partial class FluentToggleSwitch {} public partial class CrosshairPixelEditor {} public partial class WizardMasterCard {} public partial class WizardSettingRow {} public partial class NativeSkeleton {} public partial class NativeToast {} public partial class NativeBarChart {} public partial class NativeSeriesChart {}

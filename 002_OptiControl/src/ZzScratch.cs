@@ -1,2 +1,0 @@
-namespace OptiControl;
-public partial class NativeCardGrid {}
