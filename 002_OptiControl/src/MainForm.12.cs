@@ -5,6 +5,8 @@ namespace OptiControl;
 
 public sealed partial class MainForm : Form
 {
+    private sealed partial class cx
+    {
     private bool Confirm(string kind, string message)
     {
         // A caller-supplied hook answers first; otherwise silent mode declines every prompt, so
@@ -92,7 +94,7 @@ public sealed partial class MainForm : Form
         filter.Enabled = false;
         sources.Visible = false;
         summary.Text = "Odczytywanie listy folderów i katalogu programów…";
-        await LeftoverWork(token => scanner.ReadAsync(token), found =>
+        await dpw(token => scanner.ReadAsync(token), found =>
         {
             report = found;
             filter.Enabled = true;
@@ -114,66 +116,8 @@ public sealed partial class MainForm : Form
         ResetPreview();
         var generation = epoch;
         summary.Text = "Odczytywanie metadanych wybranego folderu…";
-        await LeftoverWork(
-            ct => scanner.PreviewAsync(requested, includeRecent, ct),
-            found =>
-            {
-                // Drops a result that arrived after the selection, filter or recent toggle
-                // changed, since ResetPreview bumped epoch; without this an old folder's files
-                // would show under the new selection.
-                if (generation != epoch) return;
-                this.preview = found;
-                files.Visible = found.Files.Count > 0;
-                files.DataSource = found.Files;
-                // Sizes are converted from bytes with 1048576 bytes per MB, e.g. 5242880 bytes
-                // shows as 5.0 MB.
-                detail.Text = selected!.Path + "\r\n" + "Pliki: " + found.Files.Count + " · rozmiar: " + (found.Bytes / 1048576.0).ToString("F1") + " MB · starsze niż 90 dni: " + (found.OldBytes / 1048576.0).ToString("F1") + " MB" + (found.Recent != 0 ? " · poza domyślnym wyborem: " + found.Recent : "") + (found.Unsafe != 0 ? " · nie do masowej kwarantanny: " + found.Unsafe : "");
-                summary.Text = found.Files.Count == 0 ? "Wybrany folder nie zawiera zwykłych plików." : AppUninstallCatalog.StateText(found.Versions.State) + ": " + found.Versions.Note;
-            });
-    }
-
-    private async Task LeftoverWork<T>(Func<CancellationToken, Task<T>> action, Action<T> present)
-    {
-        // Only one operation runs at a time; a second request while loading is ignored rather than
-        // queued.
-        if (loading) return;
-
-        // The previous source is disposed before replacement, so Cancel and the quarantine step
-        // always act on the current operation's token.
-        cancellation?.Dispose();
-        cancellation = new CancellationTokenSource();
-        loading = true;
-        ApplyState();
-        try
-        {
-            var result = await action(cancellation.Token);
-            if (IsDisposed) return;
-            present(result);
-        }
-        catch (OperationCanceledException) when (IsDisposed) { }
-        catch (OperationCanceledException)
-        {
-            if (!IsDisposed) summary.Text = "Zatrzymano oczekiwanie. Niczego nie usunięto ani nie przeniesiono.";
-        }
-        catch (Exception error)
-        {
-            if (!IsDisposed) summary.Text = "Nie powiodło się: " + error.Message;
-        }
-        finally
-        {
-            // After the form is disposed no control may be touched, so only the token source is
-            // released.
-            if (IsDisposed) cancellation.Dispose();
-            else
-            {
-                loading = false;
-                // Set directly as well as through ApplyState so Read is usable again even before
-                // the other state is recomputed.
-                read.Enabled = true;
-                stop.Enabled = false;
-                ApplyState();
-            }
-        }
+        var request = new da { requested = requested, includeRecent = includeRecent, generation = generation, dqy = this };
+        await dpw(request.dqz, request.dra);
     }
 
     private void Cancel()
@@ -197,7 +141,7 @@ public sealed partial class MainForm : Form
 
     private async void LoadHistory()
     {
-        await LeftoverWork(_ => Task.Run(scanner.History), found =>
+        await dpw(_ => Task.Run(scanner.History), found =>
         {
             history.Items.Clear();
             foreach (var batch in found)
@@ -210,13 +154,9 @@ public sealed partial class MainForm : Form
     {
         if (history.SelectedItem is not CleanupBatch batch || loading) return;
         ResetPreview();
-        await Work(async () =>
-        {
-            // No token is passed, so a restore or purge once started runs to completion and the
-            // batch record stays consistent with the files on disk.
-            await Task.Run(() => scanner.Restore(batch, CancellationToken.None));
-            await RefreshHistory(batch.Id);
-        }, "Odtwarzanie zakończone. Sprawdź konflikty; nowe pliki nie są nadpisywane.", false);
+        // No token is passed, so a restore or purge once started runs to completion and the
+        // batch record stays consistent with the files on disk.
+        await Work(new de { batch = batch, dre = this }.drg, "Odtwarzanie zakończone. Sprawdź konflikty; nowe pliki nie są nadpisywane.", false);
     }
 
     private async void Purge()
@@ -229,11 +169,7 @@ public sealed partial class MainForm : Form
         // The confirmation is modal, so the list may have been disposed or its selection changed
         // meanwhile; purging only proceeds for the exact batch that was shown in the prompt.
         if (history.IsDisposed || history.SelectedItem != batch) return;
-        await Work(async () =>
-        {
-            await Task.Run(() => scanner.Purge(batch, CancellationToken.None));
-            await RefreshHistory(batch.Id);
-        }, "Próba trwałego usunięcia zakończona. Sprawdź wynik paczki.", false);
+        await Work(new df { batch = batch, dri = this }.drk, "Próba trwałego usunięcia zakończona. Sprawdź wynik paczki.", false);
     }
 
     private async void Export()
@@ -286,13 +222,7 @@ public sealed partial class MainForm : Form
         // filter or recent-toggle change bumps epoch or replaces preview, and the user must not
         // approve one preview while a different one is moved.
         if (generation != epoch || preview != approved || move.IsDisposed) return;
-        await Work(async () =>
-        {
-            // Uses the token of the current operation, so Stop can interrupt a running move
-            // partway.
-            await scanner.QuarantineAsync(approved, cancellation!.Token);
-            ApplyState();
-        }, "Próba kwarantanny zakończona. Sprawdź wynik i pominięte pliki.", false);
+        await Work(new dd { approved = approved, drc = this }.drd, "Próba kwarantanny zakończona. Sprawdź wynik i pominięte pliki.", false);
     }
 
     private void FilterChanged(object? sender, EventArgs e)
@@ -326,5 +256,6 @@ public sealed partial class MainForm : Form
                 + "\r\nPierwotne ścieżki (pierwsze 10):\r\n" + string.Join("\r\n", batch.Files.Take(10).Select(f => f.State + " · " + f.Original))
             : "Wybierz paczkę, aby sprawdzić pliki przed odtworzeniem lub usunięciem.";
         ApplyState();
+    }
     }
 }
