@@ -10,7 +10,7 @@ using System.Windows.Forms;
 namespace OptiControl;
 
 public sealed partial class MainForm : Form {
-    private sealed partial class iw {
+    private sealed partial class FirmwarePageScope {
     internal void UpdateButtons() {
             readBoot.Enabled = !readingFirmware && !confirming;
             stopBoot.Enabled = readingFirmware;

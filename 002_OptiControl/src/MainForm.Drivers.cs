@@ -13,11 +13,13 @@ public sealed partial class MainForm
         var flow = Page("Autostart i procesy", "Rzeczywiste procesy, zużycie RAM i ustawienia wybranej instancji programu.");
         StartupTabs(flow);
         var grid = Grid(300);
-        Column(grid, nameof(ProcessSnapshot.Name), "Proces", 34);
-        Column(grid, nameof(ProcessSnapshot.Id), "PID", 14);
-        Column(grid, nameof(ProcessSnapshot.MemoryMb), "RAM [MB]", 16);
-        Column(grid, nameof(ProcessSnapshot.Priority), "Priorytet", 18);
-        Column(grid, nameof(ProcessSnapshot.Publisher), "Wydawca", 24);
+        Column(grid, nameof(StartupProcessDisplayRow.Name), "Proces", 34);
+        Column(grid, nameof(StartupProcessDisplayRow.Id), "PID", 14);
+        Column(grid, nameof(StartupProcessDisplayRow.MemoryMb), "RAM [MB]", 16);
+        Column(grid, nameof(StartupProcessDisplayRow.Priority), "Priorytet", 18);
+        Column(grid, nameof(StartupProcessDisplayRow.Publisher), "Wydawca", 24);
+        // Cells are looked up by column name below, so each column is named after its property.
+        foreach (DataGridViewColumn column in grid.Columns) column.Name = column.DataPropertyName;
         grid.DefaultCellStyle.Font = UiFont(9.5F);
 
         var search = TextInput("");
@@ -27,7 +29,7 @@ public sealed partial class MainForm
         // Each keystroke rebuilds the grid from displayRows, which the load step below replaces,
         // so the filter always works on the latest snapshot. An empty or whitespace-only filter
         // shows every row, and matching ignores case.
-        search.TextChanged += (_, _) =>
+        EventHandler filter = (_, _) =>
         {
             var f = search.Text.Trim();
             grid.Rows.Clear();
@@ -35,10 +37,11 @@ public sealed partial class MainForm
             {
                 if (f.Length == 0 || row.Name.Contains(f, StringComparison.OrdinalIgnoreCase))
                 {
-                    grid.Rows.Add(row.Name, row.Id, row.MemoryMb, row.Priority, row.Publisher);
+                    grid.Rows[grid.Rows.Add(row.Name, row.Id, row.MemoryMb, row.Priority, row.Publisher)].Tag = row;
                 }
             }
         };
+        search.TextChanged += filter;
 
         var priorities = Combo();
         priorities.Items.AddRange(["AboveNormal (32768) · Priorytet wyższy", "Normal (32) · Domyślny", "BelowNormal (16384) · Tło / Ograniczony"]);
@@ -66,17 +69,29 @@ public sealed partial class MainForm
                 {
                     // No selected row or a null cell gives an empty name, which the check below
                     // turns into a message instead of starting a session.
-                    var name = grid.SelectedRows.Count > 0 ? grid.SelectedRows[0].Cells[nameof(ProcessSnapshot.Name)].Value?.ToString() ?? "" : "";
+                    var name = grid.SelectedRows.Count > 0 ? grid.SelectedRows[0].Cells[nameof(StartupProcessDisplayRow.Name)].Value?.ToString() ?? "" : "";
                     if (string.IsNullOrWhiteSpace(name))
                     {
                         ShowToast("Wybierz proces z tabeli przed rozpoczęciem sesji.");
                         return;
                     }
-                    var plan = sessionPlans.SelectedItem is PowerPlan pp ? pp.Target : null;
+                    // One session at a time, so the running one always stays reachable by Stop.
+                    if (session?.Active == true)
+                    {
+                        ShowToast("Najpierw zakończ aktywną sesję.");
+                        return;
+                    }
+                    if (sessionPlans.SelectedItem is not PowerPlan plan || grid.SelectedRows[0].Tag is not StartupProcessDisplayRow { RawProcess: { } process })
+                    {
+                        ShowToast("Wybierz plan zasilania sesji.");
+                        return;
+                    }
                     var timer = sessionTimerChoice.Checked;
-                    // Start runs off the UI thread. session is assigned only when it returns, so a
-                    // failure inside Work leaves the previous value in place.
-                    await Work(async () => session = await Task.Run(() => GameSessionController.Start(name, plan, timer)), "Sesja rozpoczęta i zapisana w Historii zmian.", false);
+                    // Start runs off the UI thread inside StartSession, which clears session again
+                    // when the start left it inactive and starts the timer that ends the session
+                    // with the process.
+                    var next = new GameSession(changes, process);
+                    await StartSession(next, () => next.Start(plan.Id, timer));
                     sessionStatus.Text = session?.Active == true ? "Aktywna sesja: " + session.Name : "Brak aktywnej sesji.";
                 }, true),
                 Button("Stop i przywróć", async () =>
@@ -95,15 +110,57 @@ public sealed partial class MainForm
         Finish(flow);
         LoadWhenVisible(flow, async () =>
         {
-            await Work(() => Task.Run(() =>
-            {
-                var list = Processes.List();
-                // displayRows is reassigned on a worker thread. The search handler picks up the
-                // new list on the next text change.
-                displayRows = list.Select(p => new StartupProcessDisplayRow(p.Name, p.Id.ToString(), p.MemoryMb.ToString(), p.Priority, p.Publisher)).ToList();
-            }), null, false);
+            await LoadProcessesAsync();
             search.Focus();
         });
+
+        // Lists the processes off the UI thread (publisher read once per executable path), then
+        // replaces displayRows and rebuilds the grid through the current filter.
+        Task LoadProcessesAsync() => ReadPageAsync(grid, token =>
+        {
+            var list = PriorityTarget.List();
+            var publishers = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+            return list.Select(p =>
+            {
+                token.ThrowIfCancellationRequested();
+                if (!publishers.TryGetValue(p.Path, out var publisher))
+                    publishers[p.Path] = publisher = p.Path.Length == 0 ? "" : StartupRegistrationTarget.Publisher("\"" + p.Path + "\"");
+                return new StartupProcessDisplayRow { Name = p.Name, Id = p.Id, MemoryMb = p.MemoryMb, Priority = p.Priority, Publisher = publisher, Identity = p.Identity, RawProcess = p };
+            }).ToList();
+        }, rows =>
+        {
+            displayRows = rows;
+            filter(search, EventArgs.Empty);
+        }, error => status.Text = "Nie odczytano listy procesów: " + error.Message);
+
+        // The row under the grid selection; null when nothing is selected.
+        StartupProcessDisplayRow? SelectedProcess() => grid.SelectedRows.Count > 0 ? grid.SelectedRows[0].Tag as StartupProcessDisplayRow : null;
+
+        void RefreshProcesses() => _ = LoadProcessesAsync();
+
+        // The priority goes through the journal for this exact process run (PID + start time).
+        async void ApplySelectedPriority()
+        {
+            if (SelectedProcess() is not { } row)
+            {
+                ShowToast("Wybierz proces z tabeli.");
+                return;
+            }
+            await Apply(new PriorityTarget(row.Identity), Json.Encode(priorityValues[priorities.SelectedIndex]), RefreshProcesses);
+        }
+
+        async void AskAndApplyAffinity()
+        {
+            if (SelectedProcess()?.RawProcess is { } process) await AffinityPicker(process);
+            else ShowToast("Wybierz proces z tabeli.");
+        }
+
+        // Asks the process to close its window; nothing is killed.
+        async void CloseSelectedWindow()
+        {
+            if (SelectedProcess()?.RawProcess is { } process) await CloseSelectedProcess(process, false);
+            else ShowToast("Wybierz proces z tabeli.");
+        }
     }
     private Func<Task> BindTweakState(
         Control owner,
@@ -187,10 +244,12 @@ public sealed partial class MainForm
     }
     private async Task SetTweak(IChangeTarget target, bool enabled, Func<string> desired)
     {
-        // Turning a switch off applies the shared off-state value rather than a value computed by
-        // desired, so desired is only evaluated when enabling.
+        // Turning a switch off restores the journaled state from before the first change of this
+        // setting rather than a value computed by desired, so desired is only evaluated when
+        // enabling. Enabling replaces a value this switch applied earlier without losing that
+        // original.
         await Work(
-            () => Task.Run(() => changes.Apply(target, enabled ? desired() : FluentToggleDesiredStates.OffState)),
+            () => Task.Run(() => { if (enabled) changes.SetDesired(target, desired); else changes.RestoreTarget(target); }),
             enabled ? "Zastosowano i potwierdzono ustawienie." : "Przywrócono dokładny stan sprzed zmiany.",
             false);
     }
@@ -211,7 +270,8 @@ public sealed partial class MainForm
     {
         await Work(() => Task.Run(() =>
         {
-            changes.Apply(target, desired());
+            // An active value of this setting is replaced, keeping the original for the restore.
+            changes.SetDesired(target, desired);
             // refresh is marshalled to the UI thread and runs only if Apply did not throw.
             if (refresh != null) InvokeIfNeeded(refresh);
         }), "Zastosowano i potwierdzono odczytem kontrolnym. Poprzedni stan zapisany w Historii.", false);
@@ -225,19 +285,12 @@ public sealed partial class MainForm
     {
         await Work(() => Task.Run(() =>
         {
-            var snapshot = changes.Snapshot();
-            // The newest still-Applied change for this kind and target is the one reverted. Its
-            // History entry is found by OperationId. Either lookup failing throws before anything
-            // is restored.
-            var pending = snapshot.Changes.Where(c => c.Status == "Applied")
-                .LastOrDefault(c => c.Kind == kind && c.TargetId == targetId)
-                ?? throw new InvalidOperationException("Brak odwracalnej zmiany dla tego ustawienia. Stan nie został zmieniony.");
-            var entry = snapshot.History.LastOrDefault(h => h.OperationId == pending.OperationId)
-                ?? throw new InvalidOperationException("Nie znaleziono dokładnego zapisu stanu sprzed zmiany w Historii.");
-            var target = CreateTarget(entry);
-            // The target is rebuilt from the history entry, so the restore uses the same kind and
-            // id that were recorded, not the page's current control.
-            changes.Restore(entry.Id, target.CurrentState);
+            // The target is rebuilt from the recorded kind and id, not taken from the page's
+            // current control. The pending change of this setting and every manual change it
+            // replaced are restored, newest first, back to the state before the first one; with
+            // no pending change the manager throws before anything is restored.
+            var target = changes.ResolveTarget(kind, targetId);
+            changes.RestoreTarget(target);
             if (refresh != null) InvokeIfNeeded(refresh);
         }), "Przywrócono i zweryfikowano dokładny stan sprzed zmiany.", false);
         if (refreshAsync != null)
@@ -255,11 +308,11 @@ public sealed partial class MainForm
             Math.Max(0, Array.IndexOf(tabKeys, tweakSection)),
             UiFont(9.2F, FontStyle.Bold))
         { AccessibleName = "Sekcje ustawień" };
-        tabs.TabSelected += index => ShowPage("tweaks_" + tabKeys[index]);
+        tabs.TabSelected += index => { tweakSection = tabKeys[index]; ShowPage("tweaks"); };
         Label? compliance = null;
         var rows = new List<SettingRow>();
         Control? tweakCards = null;
-        BadgeLabel? activeCounter = null;
+        Label? activeCounter = null;
         var countedSettings = Array.Empty<UserSetting>();
         var observedSettings = new Dictionary<string, bool?>();
         void RefreshTweakCounters()
@@ -277,17 +330,37 @@ public sealed partial class MainForm
                 compliance.Text = "Zastosowano " + applied + " z " + countedSettings.Length + " pojedynczych pozycji";
             }
         }
-        // The input section has no matching filter, so it gets an empty list and shows "0/0".
+        // One switch card: the state is read after the page shows (readTweakCards) and again after
+        // every flip, so the switch always shows what Windows reports, not what was asked for.
+        void TweakCard(string title, string riskLevel, string description, string technical,
+            Func<(bool Applied, string Summary)> read, Func<bool, Task> applyToggle, Action<bool?>? changed = null)
+        {
+            var safe = riskLevel == "Safe";
+            technical = description + "\r\n\r\n" + technical + (safe ? "" : "\r\n\r\nSprawdź przed zmianą — to ustawienie może mieć skutki uboczne.");
+            var toggle = new FluentToggleSwitch { AccessibleName = title, AccessibleDescription = description };
+            // Hidden relay: the text BindTweakState writes here becomes the card's detail line.
+            var detail = MonoLabel("", 9.2F, bold: false, color: Muted);
+            detail.Visible = false;
+            var card = new SettingRow(title, description.Length > 170 ? description[..167] + "…" : description, toggle, technical, techToolTip,
+                UiFont(10F, FontStyle.Bold), UiFont(9.2F), UiFont(8.6F)) { RecommendedOn = safe ? true : null };
+            card.Controls.Add(detail);
+            detail.TextChanged += (_, _) => card.Detail = detail.Text;
+            rows.Add(card);
+            (tweakCards?.Controls ?? flow.Controls).Add(card);
+            var refresh = BindTweakState(card, toggle, detail, read, value => { card.CurrentOn = value; changed?.Invoke(value); });
+            readTweakCards.Add(refresh);
+            // The state is read back even when applying fails.
+            toggle.UserToggled += async (_, _) =>
+            {
+                var on = toggle.Checked;
+                try { await applyToggle(on); }
+                finally { await refresh(); }
+            };
+        }
+        // Each switch-list section counts the HKCU settings it shows as switches.
         if (tweakSection is "games" or "appearance" or "input")
         {
-            countedSettings = UserSettingTarget.Settings
-                .Where(setting => tweakSection switch
-                {
-                    "games" => setting.Section.Contains("Xbox") || setting.Section.Contains("Shell"),
-                    "appearance" => setting.Section.Contains("wizualnych", StringComparison.OrdinalIgnoreCase),
-                    _ => false,
-                })
-                .ToArray();
+            countedSettings = SystemTweaks.CountedSettings(tweakSection).ToArray();
             // Every counted setting starts as unknown until its read completes.
             foreach (var setting in countedSettings)
             {
@@ -326,8 +399,8 @@ public sealed partial class MainForm
                     tweak.Description,
                     tweak.Technical,
                     tweak.Read,
-                    enabled => SetTweak(tweak, enabled),
-                    observed ? applied => RefreshTweakCounters() : null);
+                    enabled => ToggleSystemTweakAsync(tweak, enabled),
+                    observed ? applied => { observedSettings[tweak.Id] = applied; RefreshTweakCounters(); } : null);
             }
             if (tweakSection == "input")
             {
@@ -365,7 +438,7 @@ public sealed partial class MainForm
         var storedState = Label("");
         var liveState = Label("");
         var save = Button("Zapisz profil 150/15 ms", () => Work(
-            () => Task.Run(() => changes.Apply(target, KeyboardResponseTarget.FastRepeatState)),
+            () => Task.Run(() => changes.Apply(target, Json.Encode(KeyboardResponseTarget.OptimizedState()))),
             "Zapisano eksperymentalny profil klawiatury. Wymagane przelogowanie."));
         void Refresh()
         {
@@ -385,7 +458,7 @@ public sealed partial class MainForm
             liveState,
             Row(save,
                 Button("Cofnij zapis profilu", () => Work(() => Task.Run(() =>
-                    changes.Restore(target.CurrentState)), "Przywrócono zapisany stan FilterKeys sprzed zmiany.")),
+                    changes.RestoreTarget(target)), "Przywrócono zapisany stan FilterKeys sprzed zmiany.")),
                 Button("Odczytaj ponownie", Refresh)));
     }
     private void BuildTweaksProfilesSection(FlowLayoutPanel flow)
@@ -393,7 +466,7 @@ public sealed partial class MainForm
         var presetCombo = Combo();
         foreach (var name in OptiProfileManager.BuiltInPresets.Keys) presetCombo.Items.Add(name);
         presetCombo.SelectedIndex = 0;
-        var presetStatus = MonoLabel("Każda zmiana z profilu przechodzi przez ChangeManager i tworzy osobny wpis w Data/changes.json.", 9.4F, shrink: false, color: Muted);
+        var presetStatus = MonoLabel("Każda zmiana z profilu przechodzi przez ChangeManager i tworzy osobny wpis w Data/changes.json.", 9.4F, bold: false, color: Muted);
         flow.Controls.Add(Card("Wbudowane profile ustawień użytkownika (HKCU)",
             "Zastosowanie profilu sprawdza stan każdego ustawienia HKCU i zapisuje stan początkowy w Historii zmian. Nie zmienia opcji zaawansowanych HKLM, BCD ani usług.",
             presetCombo, presetStatus,
@@ -407,10 +480,13 @@ public sealed partial class MainForm
                     {
                         throw new InvalidOperationException("Nieprawidłowy preset.");
                     }
-                    presetStatus.Text = "Stosowanie ustawień: " + string.Join(", ", procs.Select(p => p.Value)) + "...";
-                    // The whole preset goes through ApplyBatch under one description, so its
-                    // changes are recorded in History together.
-                    changes.ApplyBatch(procs, "Aplikowanie presetu ustawień użytkownika: " + name);
+                    // The preview checks the document and reads every setting before anything is
+                    // written; settings already in the preset's state are left out.
+                    var plan = OptiProfileManager.Preview(changes, procs);
+                    presetStatus.Text = "Stosowanie ustawień: " + string.Join(", ", plan.Select(p => p.Target.Title)) + "...";
+                    // The whole preset goes through ApplyBatch as one batch, so its changes are
+                    // recorded in History together and stay manual (no owner).
+                    changes.ApplyBatch(plan);
                     presetStatus.Text = "Preset zastosowany i potwierdzony.";
                 }), "Preset został zastosowany i poprzedni stan zapisany w Historii.", false), true),
                 Button("Przejrzyj Historię zmian", () => ShowPage("rollback")))));
@@ -450,9 +526,9 @@ public sealed partial class MainForm
                     // An empty name falls back to a fixed default. Saving under an existing name
                     // replaces that profile.
                     var name = string.IsNullOrWhiteSpace(nameInput.Text) ? "Nowy profil HKCU" : nameInput.Text.Trim();
-                    saved[name] = OptiProfileManager.CaptureCurrent(name, "Bieżące ustawienia systemu użytkownika.");
+                    saved[name] = OptiProfileManager.CaptureCurrent(name);
                     // The whole dictionary is rewritten on every save or delete.
-                    File.WriteAllText(profilesFile, Json.Encode(saved, true));
+                    File.WriteAllText(profilesFile, Json.Encode(saved));
                     // The combo is refilled on the UI thread because this code runs inside
                     // Task.Run.
                     InvokeIfNeeded(RefreshSavedCombo);
@@ -463,9 +539,9 @@ public sealed partial class MainForm
                     {
                         throw new InvalidOperationException("Wybierz zapisany profil.");
                     }
-                    var plan = OptiProfileManager.ToPlan(profile);
+                    var plan = OptiProfileManager.Preview(changes, profile);
                     presetStatus.Text = $"Stosowanie zapisanego profilu HKCU ({plan.Count} ustawień)...";
-                    changes.ApplyBatch(plan, "Zastosowanie profilu: " + profile.Name);
+                    changes.ApplyBatch(plan);
                     presetStatus.Text = "Profil został zastosowany i potwierdzony.";
                 }), "Profil został zastosowany i poprzedni stan zapisany w Historii.", false), true),
                 Button("Usuń profil", () => Work(() => Task.Run(() =>
@@ -477,7 +553,7 @@ public sealed partial class MainForm
                     // Removing a name that is not present leaves the dictionary unchanged, but the
                     // file is still rewritten.
                     saved.Remove(name);
-                    File.WriteAllText(profilesFile, Json.Encode(saved, true));
+                    File.WriteAllText(profilesFile, Json.Encode(saved));
                     InvokeIfNeeded(RefreshSavedCombo);
                 }), "Profil usunięty."))),
             Row(
@@ -487,7 +563,7 @@ public sealed partial class MainForm
                     {
                         // The error is routed through Work so it is reported the same way as other
                         // failures.
-                        _ = Work(() => throw new InvalidOperationException("Wybierz profil do eksportu."));
+                        _ = Work(() => throw new InvalidOperationException("Wybierz profil do eksportu."), "");
                         return;
                     }
                     using var dialog = new SaveFileDialog
@@ -500,7 +576,7 @@ public sealed partial class MainForm
                     // this form.
                     if (Visible && dialog.ShowDialog(this) == DialogResult.OK)
                     {
-                        _ = Work(() => Task.Run(() => File.WriteAllText(dialog.FileName, Json.Encode(profile, true))), "Profil wyeksportowany do pliku .json.");
+                        _ = Work(() => Task.Run(() => File.WriteAllText(dialog.FileName, Json.Encode(profile))), "Profil wyeksportowany do pliku .json.");
                     }
                 }),
                 Button("Importuj i zastosuj z .json", () =>
@@ -512,9 +588,9 @@ public sealed partial class MainForm
                         // Decoding or mapping failures throw inside Work, before ApplyBatch, so
                         // nothing is applied from a bad file.
                         var profile = Json.Decode<OptiProfileDocument>(File.ReadAllText(dialog.FileName));
-                        var plan = OptiProfileManager.ToPlan(profile);
+                        var plan = OptiProfileManager.Preview(changes, profile);
                         presetStatus.Text = $"Importowanie ustawień: {plan.Count} procesów...";
-                        changes.ApplyBatch(plan, "Import profilu: " + (profile.Name ?? "Niepodpisany"));
+                        changes.ApplyBatch(plan);
                         presetStatus.Text = "Profil z JSON zastosowany pomyślnie.";
                     }), "Profil .json zaimportowany i zastosowany pomyślnie.");
                 }))));
@@ -553,50 +629,49 @@ public sealed partial class MainForm
             var target = new MachineSettingTarget(spec.Id);
             var risk = BadgeLabel(spec.RiskBadge, Color.FromArgb(40, 245, 158, 11), Color.FromArgb(251, 191, 36));
             var restart = BadgeLabel(spec.RestartNote, Color.FromArgb(35, 56, 189, 248), Color.FromArgb(56, 189, 248));
-            var statusLabel = MonoLabel("", 9.2F, shrink: false, color: Muted);
+            var statusLabel = MonoLabel("", 9.2F, bold: false, color: Muted);
             var picker = Combo();
             foreach (var opt in spec.Options) picker.Items.Add(opt.Label);
             void Refresh()
             {
-                statusLabel.Text = target.ReadSummary();
+                statusLabel.Text = target.DescribeCurrent();
                 // The picker is moved only when the current value maps to a known option.
                 // Otherwise it keeps its previous selection.
-                if (target.TryGetCurrentState(out _))
-                {
-                    if (target.TryGetCurrent(out var current)) picker.SelectedIndex = current.Index;
-                }
+                var state = target.Read();
+                var current = spec.Options.ToList().FindIndex(o => target.Equivalent(state, MachineSettingTarget.StateFor(o.Value)));
+                if (current >= 0) picker.SelectedIndex = current;
             }
             Refresh();
             flow.Controls.Add(Card(spec.Title, spec.Description,
                 Row(risk, restart),
                 statusLabel,
                 picker,
-                Row(Button("Zastosuj wybraną wartość", () => Work(() => Task.Run(() => changes.Apply(target, target.Options[picker.SelectedIndex].CanonicalValue)), "Zastosowano i potwierdzono wartość."), true),
+                Row(Button("Zastosuj wybraną wartość", () => Work(() => Task.Run(() => changes.Apply(target, MachineSettingTarget.StateFor(spec.Options[picker.SelectedIndex].Value))), "Zastosowano i potwierdzono wartość."), true),
                     Button("Cofnij zmianę z Historii", () => Work(() => Task.Run(() =>
                     {
                         // The newest still-Applied change for this target is restored. With no
                         // such change, an exception reports that there is nothing to undo.
-                        var last = changes.Snapshot().Changes.Where(c => c.Kind == target.Kind && c.TargetId == target.Id && c.Status == "Applied").LastOrDefault();
-                        if (last != null) changes.Restore(last.Id, target.CurrentState);
+                        var last = changes.SnapshotRecords().Where(c => c.Kind == target.Kind && c.Target == target.Target && c.Status == "Applied").LastOrDefault();
+                        if (last != null) changes.Restore(last);
                         else throw new InvalidOperationException("Brak historii zmian do przywrócenia.");
                     }), "Przywrócono poprzednią wartość sprzed zmiany.")))));
         }
         if (advancedChoiceId == "mmcss")
         {
             var mmcssTarget = new MmcssGamesTarget();
-            var mmcssStatus = MonoLabel("", 9.2F, shrink: false, color: Muted);
+            var mmcssStatus = MonoLabel("", 9.2F, bold: false, color: Muted);
             void RefreshMmcss() => mmcssStatus.Text = mmcssTarget.ReadSummary();
             RefreshMmcss();
             flow.Controls.Add(Card(
                 @"Profil MMCSS Tasks\Games (Priority = 6, High · GPU Priority = 8)",
                 @"Ustawia parametry profilu multimedialnego gier w HKLM\SOFTWARE\Microsoft\Windows NT\CurrentVersion\Multimedia\SystemProfile\Tasks\Games. Według oficjalnej dokumentacji Microsoft MMCSS o harmonogramowaniu wątków decydują Priority (1–8) oraz Scheduling Category (High/Medium/Low), natomiast wartość GPU Priority jest udokumentowana jako nieużywana przez system Windows. Cofnięcie przywraca dokładne wcześniejsze wartości i typy wszystkich trzech pól.",
                 mmcssStatus,
-                Row(Button("Zastosuj profil MMCSS Games", () => Work(() => Task.Run(() => changes.Apply(mmcssTarget, MmcssGamesTarget.OptimizedState)), "Zastosowano i potwierdzono profil MMCSS Games."), true),
-                    Button("Domyślny profil MMCSS", () => Work(() => Task.Run(() => changes.Apply(mmcssTarget, MmcssGamesTarget.DefaultState)), "Przywrócono wartości domyślne profilu MMCSS Games."), false),
+                Row(Button("Zastosuj profil MMCSS Games", () => Work(() => Task.Run(() => changes.Apply(mmcssTarget, MmcssGamesTarget.OptimizedState())), "Zastosowano i potwierdzono profil MMCSS Games."), true),
+                    Button("Domyślny profil MMCSS", () => Work(() => Task.Run(() => changes.Apply(mmcssTarget, MmcssGamesTarget.DefaultWindowsState())), "Przywrócono wartości domyślne profilu MMCSS Games."), false),
                     Button("Cofnij z Historii", () => Work(() => Task.Run(() =>
                     {
-                        var last = changes.Snapshot().Changes.Where(c => c.Kind == mmcssTarget.Kind && c.TargetId == mmcssTarget.Id && c.Status == "Applied").LastOrDefault();
-                        if (last != null) changes.Restore(last.Id, mmcssTarget.CurrentState);
+                        var last = changes.SnapshotRecords().Where(c => c.Kind == mmcssTarget.Kind && c.Target == mmcssTarget.Target && c.Status == "Applied").LastOrDefault();
+                        if (last != null) changes.Restore(last);
                         else throw new InvalidOperationException("Brak historii zmian MMCSS do przywrócenia.");
                     }), "Przywrócono dokładny stan profilu MMCSS sprzed zmiany.")))));
         }
@@ -606,19 +681,19 @@ public sealed partial class MainForm
             // the shared picker.
             if (advancedChoiceId != "ifeo:" + pair.Key) continue;
             var ifeoTarget = new IfeoPriorityTarget(pair.Key);
-            var ifeoStatus = MonoLabel("", 9.2F, shrink: false, color: Muted);
+            var ifeoStatus = MonoLabel("", 9.2F, bold: false, color: Muted);
             void RefreshIfeo() => ifeoStatus.Text = ifeoTarget.ReadSummary();
             RefreshIfeo();
             flow.Controls.Add(Card(
                 "IFEO PerfOptions — stały priorytet dla " + pair.Value,
                 "Zalecamy w pierwszej kolejności sesyjny profil w zakładce FiveM (AboveNormal tylko na czas gry). Ta opcja zaawansowana zapisuje stałe CpuPriorityClass w HKLM\\...\\Image File Execution Options, a przy cofnięciu usuwa utworzony klucz PerfOptions, jeśli wcześniej nie istniał.",
                 ifeoStatus,
-                Row(Button("Ustaw AboveNormal (6)", () => Work(() => Task.Run(() => changes.Apply(ifeoTarget, IfeoPriorityTarget.AboveNormal)), "Ustawiono IFEO PerfOptions: AboveNormal."), true),
-                    Button("Ustaw High (3)", () => Work(() => Task.Run(() => changes.Apply(ifeoTarget, IfeoPriorityTarget.High)), "Ustawiono IFEO PerfOptions: High."), false),
+                Row(Button("Ustaw AboveNormal (6)", () => Work(() => Task.Run(() => changes.Apply(ifeoTarget, IfeoPriorityTarget.PriorityState(6))), "Ustawiono IFEO PerfOptions: AboveNormal."), true),
+                    Button("Ustaw High (3)", () => Work(() => Task.Run(() => changes.Apply(ifeoTarget, IfeoPriorityTarget.PriorityState(3))), "Ustawiono IFEO PerfOptions: High."), false),
                     Button("Usuń wpis IFEO / Cofnij", () => Work(() => Task.Run(() =>
                     {
-                        var last = changes.Snapshot().Changes.Where(c => c.Kind == ifeoTarget.Kind && c.TargetId == ifeoTarget.Id && c.Status == "Applied").LastOrDefault();
-                        if (last != null) changes.Restore(last.Id, ifeoTarget.CurrentState);
+                        var last = changes.SnapshotRecords().Where(c => c.Kind == ifeoTarget.Kind && c.Target == ifeoTarget.Target && c.Status == "Applied").LastOrDefault();
+                        if (last != null) changes.Restore(last);
                         else throw new InvalidOperationException("Brak historii zmian IFEO do przywrócenia.");
                     }), "Przywrócono stan rejestru sprzed zmiany.")))));
         }
@@ -636,14 +711,10 @@ public sealed partial class MainForm
         {
             if (serviceChoiceId != "service:" + svc.ServiceName) continue;
             var svcTarget = new WindowsServiceTarget(svc.ServiceName);
-            var svcStatus = MonoLabel("Odczytywanie stanu usługi…", 9.2F, shrink: false, color: Muted);
-            pendingReads.Add(async () =>
-            {
-                // Presence and start type are both read on a worker thread. The label is updated
-                // after the await, back on the UI context.
-                var (present, start) = await Task.Run(() => (svcTarget.InitialState.Present, svcTarget.Read()));
-                svcStatus.Text = present ? "Obecny typ startu: " + start : "Usługa nie jest zainstalowana w tym systemie.";
-            });
+            var svcStatus = MonoLabel("Odczytywanie stanu usługi…", 9.2F, bold: false, color: Muted);
+            // Start type and state are read on a worker thread; a service missing from this system
+            // shows the read's own error in the label.
+            pendingReads.Add(WindowsServiceActions(svc, svcStatus, svcTarget).Refresh);
             flow.Controls.Add(Card(svc.DisplayName ?? "", svc.Description + " " + svc.ImpactWarning,
                 svcStatus,
                 Row(Button("Wyłącz i zatrzymaj (Disabled)", async () =>
@@ -654,7 +725,7 @@ public sealed partial class MainForm
                         var res = MessageBox.Show(this, msg, "Ostrzeżenie o usłudze systemowej", MessageBoxButtons.YesNo, MessageBoxIcon.Warning);
                         if (res == DialogResult.Yes)
                         {
-                            await Work(() => Task.Run(() => changes.Apply(svcTarget, WindowsServiceTarget.DisabledState)), "Usługa wyłączona. Dokładny stan sprzed zmiany zapisano w Historii.");
+                            await Work(() => Task.Run(() => changes.Apply(svcTarget, Json.Encode(new WindowsServiceState { StartType = "Disabled", Running = false }))), "Usługa wyłączona. Dokładny stan sprzed zmiany zapisano w Historii.");
                             // The page is rebuilt after Work so the card shows the state read
                             // after the change.
                             RefreshPage();
@@ -666,7 +737,7 @@ public sealed partial class MainForm
                         var res = MessageBox.Show(this, msg, "Ostrzeżenie o usłudze systemowej", MessageBoxButtons.YesNo, MessageBoxIcon.Warning);
                         if (res == DialogResult.Yes)
                         {
-                            await Work(() => Task.Run(() => changes.Apply(svcTarget, WindowsServiceTarget.ManualState)), "Usługa ustawiona na tryb ręczny.");
+                            await Work(() => Task.Run(() => changes.Apply(svcTarget, Json.Encode(new WindowsServiceState { StartType = "Manual", Running = false }))), "Usługa ustawiona na tryb ręczny.");
                             RefreshPage();
                         }
                     }, false),
@@ -674,8 +745,8 @@ public sealed partial class MainForm
                     {
                         await Work(() => Task.Run(() =>
                         {
-                            var last = changes.Snapshot().Changes.Where(c => c.Kind == svcTarget.Kind && c.TargetId == svcTarget.Id && c.Status == "Applied").LastOrDefault();
-                            if (last != null) changes.Restore(last.Id, svcTarget.CurrentState);
+                            var last = changes.SnapshotRecords().Where(c => c.Kind == svcTarget.Kind && c.Target == svcTarget.Target && c.Status == "Applied").LastOrDefault();
+                            if (last != null) changes.Restore(last);
                             else throw new InvalidOperationException("Brak historii zmian usługi do przywrócenia.");
                         }), "Przywrócono poprzednie ustawienia usługi.");
                         RefreshPage();
@@ -685,7 +756,7 @@ public sealed partial class MainForm
         {
             if (serviceChoiceId != "bcd:" + bcd.ElementName) continue;
             var bcdTarget = new BcdSettingTarget(bcd.ElementName);
-            var bcdStatus = MonoLabel("Odczyt BCD jest wykonywany na żądanie (wymaga uprawnień Administratora).", 9.2F, shrink: false, color: Muted);
+            var bcdStatus = MonoLabel("Odczyt BCD jest wykonywany na żądanie (wymaga uprawnień Administratora).", 9.2F, bold: false, color: Muted);
             flow.Controls.Add(Card(bcd.Title, bcd.Description,
                 bcdStatus,
                 Row(Button("Sprawdź w BCD", () =>
@@ -695,18 +766,19 @@ public sealed partial class MainForm
                             // The BCD read runs synchronously on the UI thread, only when the
                             // button is pressed. A failure is shown as an error toast instead of
                             // being thrown.
-                            var (exists, val) = bcdTarget.ReadBcdState();
+                            var read = Json.Decode<BcdSettingState>(bcdTarget.Read());
+                            var (exists, val) = (read.Present, read.Value);
                             bcdStatus.Text = exists ? "Bieżąca wartość w BCD: " + val : "Wpis nie istnieje w BCD (domyślne).";
                             ShowToast(bcdStatus.Text);
                         }
                         catch (Exception ex) { ShowToast(ex.Message, true); }
                     }, false),
-                    Button("Ustaw yes", () => Work(() => Task.Run(() => changes.Apply(bcdTarget, BcdSettingTarget.YesState)), "Zastosowano i potwierdzono bcdedit: wartość yes."), false),
-                    Button("Usuń wpis (deletevalue)", () => Work(() => Task.Run(() => changes.Apply(bcdTarget, BcdSettingTarget.AbsentState)), "Zastosowano i potwierdzono bcdedit: wpis usunięty."), false),
+                    Button("Ustaw yes", () => Work(() => Task.Run(() => changes.Apply(bcdTarget, bcdTarget.ValueState("yes"))), "Zastosowano i potwierdzono bcdedit: wartość yes."), false),
+                    Button("Usuń wpis (deletevalue)", () => Work(() => Task.Run(() => changes.Apply(bcdTarget, bcdTarget.AbsentState())), "Zastosowano i potwierdzono bcdedit: wpis usunięty."), false),
                     Button("Cofnij z Historii", () => Work(() => Task.Run(() =>
                     {
-                        var last = changes.Snapshot().Changes.Where(c => c.Kind == bcdTarget.Kind && c.TargetId == bcdTarget.Id && c.Status == "Applied").LastOrDefault();
-                        if (last != null) changes.Restore(last.Id, bcdTarget.CurrentState);
+                        var last = changes.SnapshotRecords().Where(c => c.Kind == bcdTarget.Kind && c.Target == bcdTarget.Target && c.Status == "Applied").LastOrDefault();
+                        if (last != null) changes.Restore(last);
                         else throw new InvalidOperationException("Brak historii zmian BCD do przywrócenia.");
                     }), "Przywrócono poprzedni wpis BCD sprzed zmiany."), true))));
         }
@@ -714,33 +786,27 @@ public sealed partial class MainForm
         {
             if (serviceChoiceId != "tcp:" + tcp.ParameterName) continue;
             var tcpTarget = new NetshTcpGlobalTarget(tcp.ParameterName);
-            var tcpStatus = MonoLabel("Odczytywanie parametrów TCP…", 9.2F, shrink: false, color: Muted);
+            var tcpStatus = MonoLabel("Odczytywanie parametrów TCP…", 9.2F, bold: false, color: Muted);
             var tcpCombo = Combo();
             foreach (var opt in tcp.AllowedValues) tcpCombo.Items.Add(opt.Label);
             // The combo stays disabled until the first read finishes, so index 0 cannot be applied
             // before the real value is known.
             tcpCombo.SelectedIndex = 0;
             tcpCombo.Enabled = false;
-            async Task RefreshTcp()
-            {
-                var state = await Task.Run(() => tcpTarget.Read());
-                tcpStatus.Text = tcpTarget.ReadSummary();
-                var match = Array.FindIndex(tcp.AllowedValues, o => o.CanonicalValue == state);
-                // A value outside the allowed list leaves the combo on its previous selection
-                // while still enabling it.
-                if (match >= 0) tcpCombo.SelectedIndex = match;
-                tcpCombo.Enabled = true;
-            }
+            // netsh is read on a worker thread; the read selects the current value and enables the
+            // combo, and a failed read shows netsh's error and leaves the combo disabled.
+            var tcpActions = NetshTcpActions(tcp, tcpStatus, tcpTarget, tcpCombo);
+            Task RefreshTcp() => tcpActions.Refresh();
             pendingReads.Add(RefreshTcp);
             flow.Controls.Add(Card(tcp.Title, tcp.Description,
                 tcpStatus,
                 tcpCombo,
-                Row(Button("Zastosuj parametr TCP", () => Work(() => Task.Run(() => changes.Apply(tcpTarget, tcpTarget.Options[tcpCombo.SelectedIndex].CanonicalValue)), "Zastosowano i potwierdzono parametr TCP globalny."), true),
+                Row(Button("Zastosuj parametr TCP", () => Work(() => Task.Run(() => changes.Apply(tcpTarget, Json.Encode(tcp.AllowedValues[tcpCombo.SelectedIndex].Value))), "Zastosowano i potwierdzono parametr TCP globalny."), true),
                     Button("Odśwież stan TCP", async () => await RefreshTcp(), false),
                     Button("Cofnij z Historii", () => Work(() => Task.Run(() =>
                     {
-                        var last = changes.Snapshot().Changes.Where(c => c.Kind == tcpTarget.Kind && c.TargetId == tcpTarget.Id && c.Status == "Applied").LastOrDefault();
-                        if (last != null) changes.Restore(last.Id, tcpTarget.CurrentState);
+                        var last = changes.SnapshotRecords().Where(c => c.Kind == tcpTarget.Kind && c.Target == tcpTarget.Target && c.Status == "Applied").LastOrDefault();
+                        if (last != null) changes.Restore(last);
                         else throw new InvalidOperationException("Brak historii zmian TCP do przywrócenia.");
                     }), "Przywrócono poprzednie parametry TCP sprzed zmiany."), false))));
         }
