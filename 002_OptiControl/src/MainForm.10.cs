@@ -24,7 +24,7 @@ public sealed partial class MainForm : Form
             var source = GamingCheckSource();
             // The Windows reads run on a worker thread so the form stays responsive; the source is
             // built first on the calling thread.
-            items = await Task.Run(() => Maintenance.GamingCheck(source));
+            items = await Task.Run(() => GamingCheck.Run(source));
         }
         catch (Exception ex)
         {
@@ -93,8 +93,8 @@ public sealed partial class MainForm : Form
             // Duplicates are dropped so each option is applied once even when several items point
             // to it.
             GamingCheck.Apply(changes, options.Distinct().ToArray());
-            return options.Length == 1 && options[0] == GamingCheck.HighPerformance
-                ? "Zastosowano zalecenie " + GamingCheck.HighPerformance + "."
+            return options.Length == 1 && options[0] == "power"
+                ? "Zastosowano zalecenie: plan Wysoka wydajność."
                 : "Zastosowano wybrane zalecenia.";
         });
         // Rerunning the check shows the post-change state; skipped if the form closed while the
@@ -114,16 +114,16 @@ public sealed partial class MainForm : Form
         await Task.Run(() => changes.RestoreOwned("game-manual:" + item.Identity));
         RefreshActiveGamesUi(false);
     }, "Cofnięto własną ręczną zmianę tej gry.", false);
-    private readonly GlassPanel header = new() { Name = "dashboard-header" };
-    private readonly FlowLayoutPanel texts = Panel();
+    private GlassPanel header = new() { Name = "dashboard-header" };
+    private FlowLayoutPanel texts = Panel();
     private IReadOnlyList<GamingCheck.Item>? lastItems;
     private bool arranging;
-    private readonly Button check = new() { Text = "Sprawdź komputer", Name = "gaming-check", TabStop = true, AccessibleName = UiText.Translate("Sprawdź komputer") };
-    private readonly Button recommend;
+    private Button check = new() { Text = "Sprawdź komputer", Name = "gaming-check", TabStop = true, AccessibleName = UiText.Translate("Sprawdź komputer") };
+    private Button recommend = null!;
     private async Task RunGamingCheckOptionsAsync() { if (lastItems != null) await RunGamingCheckOptionsAsync(lastItems.Where(i => i.Verdict == GamingCheck.Verdict.Improve && i.OptionId != null).Select(i => i.OptionId!).Distinct().ToArray()); }
-    private readonly ScoreRing scoreRing;
-    private readonly Label scoreText = Label("", 9.4f), scoreTitle = Label("", 10f, true);
-    private readonly FlowLayoutPanel results = Panel();
+    private ScoreRing scoreRing = null!;
+    private Label scoreText = Label("", 9.4f), scoreTitle = Label("", 10f, true);
+    private FlowLayoutPanel results = Panel();
     private void Arrange()
     {
         // Setting the header height can raise a resize that calls back into this method; the flag

@@ -31,14 +31,14 @@ public sealed partial class MainForm
         var info = Label("Wybierz grę.");
         // The combo items are added in the same order as this list, so games.SelectedIndex indexes
         // detected directly.
-        var detected = GameConfigBackup.Catalog.Where(g => service.IsInstalled(g)).ToList();
+        var detected = GameConfigBackup.Catalog.Where(g => service.Find(g).Count > 0).ToList();
         foreach (var g in detected) games.Items.Add(g.Name);
         void ShowSnapshots()
         {
             snapshots.Items.Clear();
             // Restore passes snapshots.SelectedIndex to the service. This list must therefore
             // mirror service.Snapshots order and be rebuilt after every save or restore.
-            foreach (var s in service.Snapshots(detected[games.SelectedIndex])) snapshots.Items.Add(s.Display(UiText.Translate));
+            foreach (var s in service.List(detected[games.SelectedIndex])) snapshots.Items.Add(s.CreatedLocal.ToString("dd.MM.yyyy HH:mm") + " — " + UiText.Translate(s.Reason));
             if (snapshots.Items.Count > 0) snapshots.SelectedIndex = 0;
         }
         games.SelectedIndexChanged += (_, _) => ShowSnapshots();
@@ -47,9 +47,9 @@ public sealed partial class MainForm
         var save = Button("Zapisz kopię ustawień", async () =>
         {
             var game = detected[games.SelectedIndex];
-            string description = UiText.Translate("Zostanie skopiowany plik ") + game.PlayerFile + UiText.Translate(": ") + game.Description + UiText.Translate(". Plik lokalny pozostaje na tym komputerze.");
-            if (!Confirm(description, UiText.Translate("Kopia ustawień gry"))) return;
-            await Work(() => Task.Run(() => service.Save(game)), UiText.Translate("Zapisano kopię ustawień gry."));
+            string description = UiText.Translate("Zostanie skopiowany plik ") + string.Join(", ", service.Find(game).Select(Path.GetFileName)) + UiText.Translate(": ") + game.Name + UiText.Translate(". Plik lokalny pozostaje na tym komputerze.");
+            if (!Confirm(UiText.Translate("Kopia ustawień gry"), description)) return;
+            await Work(() => Task.Run(() => service.Backup(game)), UiText.Translate("Zapisano kopię ustawień gry."));
             // Saving adds a snapshot, so the list is reloaded to keep indices in step with the
             // service.
             ShowSnapshots();
@@ -60,8 +60,9 @@ public sealed partial class MainForm
             if (snapshots.SelectedIndex < 0) { status.Text = UiText.Translate("Wybierz kopię w pierwszym okienku."); return; }
             // The translated text may contain a {0} placeholder, which is filled with the game's
             // file name.
-            if (!Confirm(UiText.Translate("Poprzedni plik gry zostanie zapisany jako nowa kopia przed jego zastąpieniem. Przywrócić ").Replace("{0}", game.PlayerFile) + snapshots.Text + UiText.Translate("?"), UiText.Translate("Przywracanie ustawień gry"))) return;
-            await Work(() => Task.Run(() => service.Restore(game, snapshots.SelectedIndex)), UiText.Translate("Przywrócono wybrane ustawienia gry."));
+            if (!Confirm(UiText.Translate("Przywracanie ustawień gry"), UiText.Translate("Poprzedni plik gry zostanie zapisany jako nowa kopia przed jego zastąpieniem. Przywrócić ").Replace("{0}", string.Join(", ", service.Find(game).Select(Path.GetFileName))) + snapshots.Text + UiText.Translate("?"))) return;
+            var chosen = service.List(game)[snapshots.SelectedIndex];
+            await Work(() => Task.Run(() => service.Restore(game, chosen)), UiText.Translate("Przywrócono wybrane ustawienia gry."));
             // Restoring first saves the current file as a new snapshot, so the indices shift and
             // the list must be reloaded.
             ShowSnapshots();
@@ -236,7 +237,7 @@ public sealed partial class MainForm
         {
             if (gamerBoostBtn is null || gamerBoostBtn.IsDisposed) return;
             gamerBoostBtn.Enabled = true;
-            gamerBoostBtn.Text = readiness.SwitchOn ? "Otwórz historię pakietu" : readiness.State == WizardSetupState.NotConfigured ? "Wybierz opcje pakietu" : readiness.State == WizardSetupState.NeedsSetup ? "Uzupełnij konfigurację" : "Przejrzyj i zastosuj pakiet";
+            gamerBoostBtn.Text = readiness.SwitchOn ? "Otwórz historię pakietu" : readiness.State == WizardSetupState.NeedsSelection ? "Wybierz opcje pakietu" : readiness.State == WizardSetupState.NeedsSetup ? "Uzupełnij konfigurację" : "Przejrzyj i zastosuj pakiet";
             gamerBoostBtn.AccessibleDescription = readiness.Caption;
         });
 

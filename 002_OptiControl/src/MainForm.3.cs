@@ -237,7 +237,7 @@ public sealed partial class MainForm : Form
             // scaling. For example, 1800 px at 144 DPI is 1200 logical and stays wide. The sidebar
             // is only touched when the compact state flips, so an ordinary resize never undoes a
             // manual collapse.
-            var compact = ClientSize.Width * 96.0 / DeviceDpi < 1200;
+            var compact = ClientSize.Width * 96.0 / this.Dpi < 1200;
             if (compact == compactLayout) return;
             compactLayout = compact;
             SetSidebarCollapsed(compact, animate: false);

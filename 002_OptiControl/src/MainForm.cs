@@ -48,7 +48,8 @@ public sealed partial class MainForm : Form {
             // from changing the selection set, and the index check guards against events that
             // arrive while the items are being cleared.
             if (rebuilding || e.Index < 0 || e.Index >= list.Items.Count) return;
-            string key = ((DebloatCandidate)list.Items[e.Index]!).Key;
+            if (list.Items[e.Index] is not DebloatChoice { Candidate: { } candidate }) { e.NewValue = CheckState.Unchecked; return; }
+            string key = candidate.Package.PackageFullName;
             bool checkedNow = e.NewValue == CheckState.Checked;
             bool checkedBefore = e.CurrentValue == CheckState.Checked;
             // ItemCheck also fires when the state does not change. Skipping those events keeps the
@@ -57,60 +58,62 @@ public sealed partial class MainForm : Form {
             if (checkedNow) selected.Add(key); else selected.Remove(key);
             if (remove is not null) remove.Text = $"Usuń zaznaczone ({selected.Count})";
         };
-        list.SelectedIndexChanged += (_, _) => impact.Text = list.SelectedItem is DebloatCandidate candidate ? candidate.Info.Details : "Wybierz pozycję, aby zobaczyć jej funkcję i skutki usunięcia.";
+        list.SelectedIndexChanged += (_, _) => impact.Text = list.SelectedItem is DebloatChoice choice ? choice.Spec.Impact : "Wybierz pozycję, aby zobaczyć jej funkcję i skutki usunięcia.";
         void RebuildList() {
             rebuilding = true;
             list.Items.Clear();
             string filter = search.Text.Trim();
-            foreach (DebloatCandidate item in detected) {
-                // Xbox and Game Pass games are never listed, so they can never be selected here,
-                // whatever the filter.
-                if (item.Info.Category == "Gry Xbox i Game Pass") continue;
-                if (!showAbsent.Checked && item.PackageName is null) continue;
-                if (filter.Length > 0 && !item.DisplayName.Contains(filter, StringComparison.CurrentCultureIgnoreCase) && !item.Info.Category.Contains(filter, StringComparison.CurrentCultureIgnoreCase)) continue;
-                int i = list.Items.Add(item);
-                // A rebuild re-checks only items that are still selected. The list is rebuilt from
-                // scratch, so check state never comes from the old items.
-                if (selected.Contains(item.Key)) list.SetItemChecked(i, true);
+            // Every catalog entry is listed; an entry the last scan did not find has no package.
+            foreach (DebloatSpec spec in DebloatService.Catalog) {
+                List<DebloatCandidate> found = detected.Where(c => c.Spec == spec).ToList();
+                if (!showAbsent.Checked && found.Count == 0) continue;
+                if (filter.Length > 0 && !spec.Title.Contains(filter, StringComparison.CurrentCultureIgnoreCase) && !spec.Name.Contains(filter, StringComparison.CurrentCultureIgnoreCase)) continue;
+                if (found.Count == 0) { list.Items.Add(new DebloatChoice(spec, null!, scanned)); continue; }
+                foreach (DebloatCandidate item in found) {
+                    int i = list.Items.Add(new DebloatChoice(spec, item, scanned));
+                    // A rebuild re-checks only items that are still selected. The list is rebuilt from
+                    // scratch, so check state never comes from the old items.
+                    if (selected.Contains(item.Package.PackageFullName)) list.SetItemChecked(i, true);
+                }
             }
             rebuilding = false;
             if (remove is not null) remove.Text = $"Usuń zaznaczone ({selected.Count})";
         }
         search.TextChanged += (_, _) => RebuildList();
         showAbsent.CheckedChanged += (_, _) => RebuildList();
-        Button scan = Button("Przeskanuj aplikacje", () => {
-            detected = service.Detect();
+        Button scan = Button("Przeskanuj aplikacje", async () => {
+            scanStatus.Text = "Odczytywanie pakietów Windows…";
+            try { detected = await service.ScanAsync(debloatScope); } catch (Exception ex) { scanStatus.Text = "Skan nie powiódł się: " + ex.Message; return; }
             scanned = true;
             // A new scan drops all earlier choices, so nothing carries over to a fresh detection
             // result. This keeps the promise that nothing is preselected.
             selected.Clear();
             RebuildList();
-            int installed = detected.Count(item => item.PackageName is not null);
-            scanStatus.Text = $"Przeskanowano: {installed} obecnych, {detected.Count - installed} nieobecnych. Nic nie zostało zaznaczone automatycznie.";
+            int installed = detected.Count;
+            scanStatus.Text = $"Przeskanowano: {installed} obecnych, {DebloatService.Catalog.Count(spec => detected.All(c => c.Spec != spec))} nieobecnych. Nic nie zostało zaznaczone automatycznie.";
         });
         remove = Button("Usuń zaznaczone (0)", async () => {
             // The items to remove come from the last scan intersected with the selection. After a
             // removal, detected is emptied, so pressing remove again finds nothing until the next
             // scan.
-            List<DebloatCandidate> items = detected.Where(item => selected.Contains(item.Key)).ToList();
+            List<DebloatCandidate> items = detected.Where(item => selected.Contains(item.Package.PackageFullName)).ToList();
             if (items.Count == 0) { MessageBox.Show(this, "Najpierw zaznacz aplikację, którą chcesz usunąć.", "Debloat Windows"); return; }
             // There are two confirmations, a warning dialog and then a typed confirmation. Either
             // one being declined ends the action with nothing removed.
             if (MessageBox.Show(this, $"Usunąć zaznaczone aplikacje? {debloatScope.Display()}\r\n\r\nUsunięte pakiety zainstalujesz ponownie ze Sklepu, jeśli będzie ich potrzebować. Dziennik otworzy folder C:\\ProgramData\\OptiControl\\Logs.", "Debloat Windows", MessageBoxButtons.OKCancel, MessageBoxIcon.Warning) != DialogResult.OK) return;
             if (!Confirm("Usuwanie Windows Debloat", debloatScope.Display(), "USUŃ")) return;
             await RunSafe(async () => {
-                DebloatRunResult result = await service.RemoveAsync(items, debloatScope);
+                DebloatRun result = await service.RemoveAsync(items);
                 results.Text = result.Text;
                 // After a removal the selection and the scan are reset on purpose. A rescan is
                 // left to the user, so that items are not checked again without being asked.
                 selected.Clear();
                 scanned = false;
                 detected = [];
-                // The list of removed items is reloaded here from DebloatRemovedState.All(), while
-                // RefreshRemoved uses changes.CompletedRemovals().
-                DebloatRemovedState[] removed = DebloatRemovedState.All();
+                // The list of removed items is reloaded here from the service's run journal.
+                RemovedChoice[] removed = service.Removed().Select(app => new RemovedChoice(app)).ToArray();
                 removedBox.Items.Clear();
-                foreach (DebloatRemovedState row in removed) removedBox.Items.Add(row);
+                foreach (RemovedChoice row in removed) removedBox.Items.Add(row);
                 RebuildList();
                 scanStatus.Text = "Usunięcie zakończone. Wybierz przycisk „Przeskanuj ponownie” nie zostało uruchomione automatycznie, aby uniknąć ponownego zaznaczenia.";
                 MessageBox.Show(this, result.Text, "Debloat Windows");
@@ -121,16 +124,16 @@ public sealed partial class MainForm : Form {
         flow.Controls.Add(Card("Wybierz aplikacje", "Aplikacje już usunięte są widoczne, ale nie można ich zaznaczyć.", [search, showAbsent, list, impact, scanStatus, results]));
 
         Button restore = Button("Przywróć zaznaczoną", async () => {
-            if (removedBox.SelectedItem is not DebloatRemovedState removed) { restoreStatus.Text = "Najpierw zaznacz aplikację na liście."; return; }
-            if (!Confirm("Przywracanie aplikacji", $"Przywrócić {removed.DisplayName}? Windows najpierw spróbuje odtworzyć pakiet na tym komputerze, a gdy plików już nie ma, otworzy jego stronę w Sklepie. Dane aplikacji nie wrócą same.", "PRZYWRÓĆ")) return;
-            string message = await changes.RestoreDebloatAsync(removed);
+            if (removedBox.SelectedItem is not RemovedChoice removed) { restoreStatus.Text = "Najpierw zaznacz aplikację na liście."; return; }
+            if (!Confirm("Przywracanie aplikacji", $"Przywrócić {removed.App.Spec?.Title ?? removed.App.Entry.Package.Name}? Windows najpierw spróbuje odtworzyć pakiet na tym komputerze, a gdy plików już nie ma, otworzy jego stronę w Sklepie. Dane aplikacji nie wrócą same.", "PRZYWRÓĆ")) return;
+            string message = await RestoreDebloatAsync(service, removed.App);
             restoreStatus.Text = message;
             MessageBox.Show(this, restoreStatus.Text, "Debloat Windows");
         });
         void RefreshRemoved() {
             removedBox.Items.Clear();
-            DebloatRemovedState[] removed = changes.CompletedRemovals();
-            foreach (DebloatRemovedState row in removed) removedBox.Items.Add(row);
+            RemovedChoice[] removed = service.Removed().Select(app => new RemovedChoice(app)).ToArray();
+            foreach (RemovedChoice row in removed) removedBox.Items.Add(row);
             restoreStatus.Text = removed.Length == 0
                 ? "Nie zarejestrowano usuniętych aplikacji z OptiControl."
                 : $"W rejestrze OptiControl: {removed.Length}. Przywracane tylko te pozycje — zewnętrzne narzędzia nie są szukane.";
@@ -160,7 +163,7 @@ public sealed partial class MainForm : Form {
             loading = true; SetBusy(true);
             // The apply-and-rollback call runs on a worker thread, and the confirmation callback
             // is given the same 15 seconds as the rollback window.
-            try { DisplayModeChangeResult result = await Task.Run(() => api.ApplyWithRollbackAsync(screen, option, TimeSpan.FromSeconds(15), () => ConfirmDisplayMode(this, TimeSpan.FromSeconds(15)))); current.Text = result.Message; }
+            try { DisplayModeChangeResult result = await Task.Run(() => api.ApplyWithRollbackAsync(screen, option, TimeSpan.FromSeconds(15), () => (bool)Invoke(new Func<bool>(() => ConfirmDisplayMode(this, TimeSpan.FromSeconds(15)))))); current.Text = result.Message; }
             catch (Exception ex) { current.Text = "Nie ustawiono nowego Hz: " + ex.Message; }
             finally { loading = false; SetBusy(false); }
             // After any outcome the modes are read again, so the screen list shows the real
@@ -278,12 +281,13 @@ public sealed partial class MainForm : Form {
                 // The risk check runs before any change is made. If a background process looks
                 // like part of the FiveM session, the start is refused and nothing is modified.
                 try { BackgroundPriorityRisk.Assess(selected, background.CheckedItems.OfType<ProcessRow>())?.ThrowIfDangerous(); } catch (Exception ex) { Show(ex.Message, "Program w tle wygląda na proces sesji FiveM", OperationPhase.Error); return; }
-                Guid planId = ((PlanOption)plans.SelectedItem!).Id;
+                Guid planId = ((PowerPlan)plans.SelectedItem!).Id;
                 List<ProcessRow> selectedBackground = background.CheckedItems.OfType<ProcessRow>().ToList();
-                session = new GameSession(changes, selected, planId, timer.Checked, selectedBackground, background.Items.OfType<ProcessRow>());
-                StartOperation("FiveM", "Trwa uruchamianie sesji FiveM…", false, () => session.StartAsync());
+                GameSession next = new(changes, selected); bool useTimer = timer.Checked;
+                session = next;
+                StartOperation("FiveM", "Trwa uruchamianie sesji FiveM…", false, () => Task.Run(() => next.Start(planId, useTimer, selectedBackground)));
             }, true),
-            Button("Stop i przywróć", () => StartOperation("FiveM", "Trwa przywracanie po FiveM…", false, async () => { if (session is not null) await session.StopAsync(); }))])
+            Button("Stop i przywróć", () => StartOperation("FiveM", "Trwa przywracanie po FiveM…", false, async () => { if (session is { } running) await Task.Run(running.Stop); }))])
         ]));
         flow.Controls.Add(Card("Więcej czasu CPU dla gry", "Zaznacz programy, które mogą działać wolniej na czas gry. Nie są zamykane.", [background]));
         flow.Controls.Add(Card("Sprawdź efekt", "Zmierz FPS przed i po włączeniu profilu, na tym samym serwerze i tej samej trasie.", [
