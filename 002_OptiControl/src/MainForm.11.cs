@@ -109,11 +109,11 @@ public sealed partial class MainForm
                 _inventory.Controls.Add(ValueRow(
                     "Secure Boot",
                     i.SecureBoot == true ? "Firmware sprawdza ścieżkę startu, zanim ruszy Windows. Wymagany przez część gier z anticheatem." : "Część gier (np. z anticheatem Vanguard / FACEIT) wymaga Secure Boot. Włączysz go w UEFI.",
-                    FlagText(i.SecureBoot, "Włączone", "Wyłączone")));
+                    OnOffText(i.SecureBoot, "Włączone", "Wyłączone")));
                 _inventory.Controls.Add(ValueRow(
                     "Wirtualizacja",
                     i.Hypervisor == true ? "Windows korzysta z wirtualizacji (np. izolacja pamięci, WSL). Ustawienie Windows, nie tylko przełącznik BIOS." : "Wirtualizacja procesora w UEFI (SVM / VT-x).",
-                    i.Hypervisor == true ? "Włączona (Windows jej używa)" : FlagText(i.VirtualizationFirmware, "Włączona w UEFI", "Wyłączona w UEFI")));
+                    i.Hypervisor == true ? "Włączona (Windows jej używa)" : OnOffText(i.VirtualizationFirmware, "Włączona w UEFI", "Wyłączona w UEFI")));
                 // Highest configured speed across modules; with no modules it falls back to 0 so
                 // Max does not throw on an empty sequence.
                 uint speed = i.Memory.Select(m => m.ConfiguredMts).DefaultIfEmpty(0u).Max();

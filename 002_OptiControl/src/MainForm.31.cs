@@ -6,6 +6,8 @@ namespace OptiControl;
 
 public sealed partial class MainForm : Form
 {
+    private sealed partial class TweaksSection
+    {
     async Task RefreshProcessPage()
     {
         // Runs the listing and publisher lookup off the UI thread; the result callback assigns the
@@ -50,7 +52,7 @@ public sealed partial class MainForm : Form
         try{await StopSession(false);await Task.Run(()=>next.Start(plan.Id,useTimer));}
         catch(Exception ex)
         {
-            Show("Plan "+plan.Name+" nie został aktywowany. "+ex.Message);
+            NativeDialog.Show(DialogOwner,"Plan "+plan.Name+" nie został aktywowany. "+ex.Message);
             // After a failed start, the session is stopped again so no half-started session stays
             // active; a failure of that second stop is swallowed so the first error is what the
             // user sees.
@@ -133,16 +135,14 @@ public sealed partial class MainForm : Form
     }
     void AddSystemTweakCard(SystemTweak s)
     {
-        AddTweakCard(s.Title,s.Risk,s.Description,s.TechnicalTooltip,
-            ()=>s.Number==102||s.Number is(320 or 321 or 322 or 324 or 325 or 326 or 327)
-                ?(SystemTweaks.Read(s.Number,s.Value),"odczyt SPI/Internal + potwierdzenie HKLM/HKCU, bez PnP ani pamięci HID")
-                :HardwareSettingVerifier.ReadDisplay(s.Number,s.Value),
-            async value=>await ToggleSystemTweakAsync(s,value,false),value=>{observedSettings[s.Id]=value;UpdateTweakCounter();});
+        AddTweakCard(s.Title,s.Safe?"Safe":"Advanced",s.Description,s.Technical,
+            s.Read,
+            async value=>await ToggleSystemTweakAsync(s,value,false),value=>{if(observedSettings.ContainsKey(s.Id))observedSettings[s.Id]=value;UpdateTweakCounter();});
         UpdateTweakCounter();
     }
     void AddInfoCard(SystemTweak s)
     {
-        SettingRow card=null!;card=new SettingRow(s.Title,s.Description,null,s.TechnicalTooltip,techToolTip,UiFont(10f,FontStyle.Bold),UiFont(9.2f,FontStyle.Regular),UiFont(8.6f,FontStyle.Regular));card.MouseEnter+=(_,__)=>card.Hover=true;card.MouseLeave+=(_,__)=>card.Hover=false;rows.Add(card);(tweakCards?.Controls??flow.Controls).Add(card);
+        SettingRow card=null!;card=new SettingRow(s.Title,s.Description,null,s.Technical,techToolTip,UiFont(10f,FontStyle.Bold),UiFont(9.2f,FontStyle.Regular),UiFont(8.6f,FontStyle.Regular));rows.Add(card);(tweakCards?.Controls??flow.Controls).Add(card);
     }
     void AddKeyboardResponseCard(KeyboardResponseTarget target)
     {
@@ -178,22 +178,19 @@ public sealed partial class MainForm : Form
     }
     void PopulateTweaks()
     {
-        // The index is copied per iteration so each tab handler captures its own key.
-        for(int i=0;i<tabKeys.Length;i++){int index=i;tweakSectionTabs.Add(tabKeys[index],null!,()=>{tweakSection=tabKeys[index];ShowPage("tweaks");},tweakSection==tabKeys[index]);}
-        // Templates 103, 328 and 329 render as custom, info or pack cards, not toggles, so they
-        // are left out of the active counter.
-        countedSettings=[.. SystemTweaks.Targets.Where(s=>BelongsToSection(s)&&s.Template is not(103 or 328 or 329))];
+        // Choosing a tab keeps the section and builds the page again for it.
+        tweakSectionTabs.TabSelected+=index=>{tweakSection=tabKeys[index];ShowPage("tweaks");};
+        // Only the catalogued HKCU settings of the section are counted; the timer switches and the
+        // keyboard response card are left out of the active counter.
+        countedSettings=[.. SystemTweaks.CountedSettings(tweakSection)];
         // Every counted setting starts as null (unread) until its card reports a state.
         observedSettings=countedSettings.ToDictionary(s=>s.Id,_=>(bool?)null,StringComparer.Ordinal);
-        if(tweakSection=="recommended")tweakCards.SurfaceTokenProvider=RecommendedTweakTokens;
-        var keyboardResponse=KeyboardResponseTarget.Instance;
-        foreach(var s in SystemTweaks.Targets.Where(s=>BelongsToSection(s)))
+        var keyboardResponse=new KeyboardResponseTarget();
+        foreach(var s in SystemTweaks.For(tweakSection,changes))
         {
-            if(s.Template==103)AddKeyboardResponseCard(keyboardResponse);
-            else if(s.Template==328)AddInfoCard(s);
-            else if(s.Template is 329)AddRecommendedPackCard();
-            else AddSystemTweakCard(s);
+            AddSystemTweakCard(s);
         }
+        if(tweakSection=="input")AddKeyboardResponseCard(keyboardResponse);
         UpdateTweakCounter();
     }
     Task RefreshTweaksAsync()=>Task.WhenAll(readTweakCards.Select(load=>load()));
@@ -207,9 +204,9 @@ public sealed partial class MainForm : Form
         {
             if(presetCombo.SelectedItem is not string name||!OptiProfileManager.BuiltInPresets.TryGetValue(name,out var doc))return;
             await Work(async()=>{
-                // Each value routes through the change tracker; the desired-value factory encodes
-                // the setting's current read state.
-                await OptiProfileManager.ApplyAsync(doc,(name,value)=>SystemTweakAdapter.ApplyValue(name,value,s=>changes.SetDesired(new SystemTweakTarget(s,null),()=>SystemTweaks.Encode(s,SystemTweaks.Read(null,s)))),DefaultHardwareAdapter);
+                // The profile is applied as one batch through the change manager, so every setting
+                // gets its own History record.
+                await Task.Run(()=>OptiProfileManager.ApplyProfile(changes,doc));
                 RefreshSystemPage();
             },"Zakończono przegląd presetu HKCU.");
         }
@@ -240,7 +237,7 @@ public sealed partial class MainForm : Form
     {
         if(savedCombo.SelectedItem is not string name||!saved.TryGetValue(name,out var doc))return;
         await Work(async()=>{
-            await OptiProfileManager.ApplyAsync(doc,(name,value)=>SystemTweakAdapter.ApplyValue(name,value,s=>changes.SetDesired(new SystemTweakTarget(s,null),()=>SystemTweaks.Encode(s,SystemTweaks.Read(null,s)))),DefaultHardwareAdapter);
+            await Task.Run(()=>OptiProfileManager.ApplyProfile(changes,doc));
             RefreshSystemPage();
         },"Zakończono przegląd zapisanego profilu HKCU.");
     }
@@ -258,5 +255,6 @@ public sealed partial class MainForm : Form
         // The exported profile uses the name text untrimmed and without the 1–40 character check.
         try{var doc=OptiProfileManager.CaptureCurrent(nameInput.Text,null);File.WriteAllText(d.FileName,Json.Encode(doc));status.Text="Wyeksportowano profil do pliku JSON.";}
         catch(Exception ex){NativeDialog.Show(DialogOwner,ex.Message);}
+    }
     }
 }

@@ -9,6 +9,8 @@ namespace OptiControl;
 
 public sealed partial class MainForm : Form
 {
+    private sealed partial class RepairSection
+    {
     async void ConfirmServices()
     {
         await ReadPageTaskAsync(output, Maintenance.Services, text => output.Text = text, error => output.Text = "Nie odczytano: " + error.Message);
@@ -29,8 +31,11 @@ public sealed partial class MainForm : Form
     {
         // SFC and DISM scans run without asking; only the repair variant asks for confirmation.
         if (repair && MessageBox.Show(this, "Naprawa zmienia pliki Windows i nie ma cofnięcia w Historii. Zalecany punkt przywracania. Kontynuować?", "Naprawa Windows", MessageBoxButtons.YesNo, MessageBoxIcon.Information) != DialogResult.Yes) return;
-        await Work(() => Maintenance.Repair(dism, repair), (dism ? "DISM" : "SFC"));
+        await Work(async () => output.Text = await Maintenance.Repair(dism, repair), (dism ? "DISM" : "SFC"));
     }
+    }
+    private sealed partial class HardwareSection
+    {
 
     async Task RefreshDisplayScreens()
     {
@@ -78,7 +83,7 @@ public sealed partial class MainForm : Form
         bool handled = false;
         var entry = screens.SelectedItem as DisplayEntry;
         if (entry is null) return;
-        await ReadPageAsync(current, _ => new(api.Read(entry.Identity), api.Modes(entry.Identity)), data =>
+        await ReadPageAsync(current, _ => (State: api.Read(entry.Identity), Modes: api.Modes(entry.Identity)), data =>
         {
             if (version != refreshGeneration) return; handled = true; snapshot = data.State;
             current.Text = "Ekran: " + entry.Monitor + "\r\nGPU: " + entry.Adapter + "\r\nAktywny: " + snapshot.Current + "\r\nZapisany w Windows: " + snapshot.Stored;
@@ -140,5 +145,6 @@ public sealed partial class MainForm : Form
         catch (Exception ex) { current.Text = ex.Message; }
     }
 
-    async void ReadSecurity() => await ReadSecurityAsync();
+    async void ReadSecurity() => await ReadSecurityStateAsync();
+    }
 }

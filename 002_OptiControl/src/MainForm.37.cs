@@ -5,6 +5,8 @@ using Microsoft.Win32;
 namespace OptiControl;
 public sealed partial class MainForm : Form
 {
+    private sealed partial class HardwareSection
+    {
     private async Task ReadSecurityStateAsync()
     {
         // A second click while a read is still in flight returns at once, so two readers never
@@ -73,9 +75,12 @@ public sealed partial class MainForm : Form
         }
         catch (Exception error) { NativeDialog.Show(DialogOwner, error.Message); }
     }
+    }
 }
 public sealed partial class MainForm : Form
 {
+    private sealed partial class FpsSection
+    {
     private void BeforePicker_SelectedIndexChanged(object? sender, EventArgs e)
     {
         // Any change to the selection drops the stored comparison, so the JSON export can only
@@ -153,7 +158,7 @@ public sealed partial class MainForm : Form
                 history.Text = UiText.Translate(
                     $"Pomiary: {report.Results.Length} · pominięte błędne/nieobsługiwane: {report.Rejected} · bez surowego CSV: {report.MissingRawCsv}")
                     + (report.Truncated ? "\r\nPokazano najnowsze 100 plików podsumowań." : "")
-                    + "\r\n\r\n" + string.Join("\r\n\r\n", report.Results);
+                    + "\r\n\r\n" + string.Join<FpsResult>("\r\n\r\n", report.Results);
             },
             error => history.Text = "Nie udało się odczytać historii FPS: " + error.Message);
     }
@@ -258,4 +263,5 @@ public sealed partial class MainForm : Form
     /// Processes and history load in parallel; each one fills its own page.
     /// </summary>
     private Task RefreshFpsPageAsync() => Task.WhenAll(RefreshProcessesAsync(), LoadHistoryAsync());
+    }
 }
