@@ -34,7 +34,7 @@ public sealed partial class MainForm
             Name = "hardware-overview", AutoSize = true, FlowDirection = FlowDirection.TopDown, WrapContents = false,
             BackColor = Color.Transparent, Margin = new Padding(0, 4, 0, 12)
         };
-        flow.Controls.Add(Row(tabs, Button("Odczytaj ponownie", RefreshInventory, false), Button("Restart do UEFI", ShowBootCard, false)));
+        flow.Controls.Add(Row(tabs, Button("Odczytaj ponownie", RefreshInventory, false), Button("Ustawienia UEFI", ShowBootCard, false)));
         flow.Controls.Add(_status);
         flow.Controls.Add(_inventory);
         new HardwareSection(this).Build(flow);
@@ -47,6 +47,7 @@ public sealed partial class MainForm
     private void FpsPage()
     {
         var flow = Page("Pomiar FPS", "Średnie FPS, 1% low, 0,1% low i P99 liczone z czasów klatek (PresentMon).");
+        flow.Controls.Add(FpsOverlayCard());
         var section = new FpsSection(this, flow);
         section.Build();
         Finish(flow);
