@@ -17,7 +17,7 @@ namespace OptiControl;
 
 public sealed partial class MainForm : Form
 {
-    private sealed partial class ec
+    private sealed partial class BlockListScope
     {
         internal void SaveFilter()
         {
@@ -287,7 +287,7 @@ public sealed partial class MainForm : Form
 
         internal void AddSection(string title, params Control[] rows)
         {
-            Label label = form.Label(title, push: true);
+            Label label = form.Label(title, heading: true);
             label.Font = form.UiFont(11.5f, FontStyle.Bold, UiTheme.DisplayFamily);
             label.Margin = new Padding(0, 12, 0, 4);
             flow.Controls.Add(label);
@@ -423,7 +423,7 @@ public sealed partial class MainForm : Form
 
         internal void AddSection(string title, params Control[] rows)
         {
-            Label label = form.Label(title, push: true);
+            Label label = form.Label(title, heading: true);
             label.Font = form.UiFont(11.5f, FontStyle.Bold, UiTheme.DisplayFamily);
             label.Margin = new Padding(0, 12, 0, 4);
             flow.Controls.Add(label);

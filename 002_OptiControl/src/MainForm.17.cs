@@ -9,7 +9,7 @@ namespace OptiControl;
 
 public sealed partial class MainForm : Form
 {
-    private sealed partial class fb
+    private sealed partial class ColorPage
     {
         internal void LoadSelectedProfile()
         {

@@ -4,6 +4,8 @@ namespace OptiControl;
 
 public sealed partial class MainForm
 {
+    private sealed partial class StartupPage
+    {
     private async Task LoadStartupAsync()
     {
         await ReadPageTaskAsync(grid, async token =>
@@ -42,7 +44,6 @@ public sealed partial class MainForm
         },
         ex => detail.Text = $"Nie odczytano autostartu: {ex.Message}");
     }
-    private int selectionVersion;
     private async Task LoadRegistrationAsync()
     {
         // Each call takes a new version number. Callbacks that compare against selectionVersion
@@ -115,6 +116,7 @@ public sealed partial class MainForm
         // Without one the restore throws rather than guessing a previous value.
         var backup = changes.Store.Records.LastOrDefault(r => r.Pending && r.Kind == target.Kind && r.Target == target.Target) ?? throw new InvalidOperationException("Brak poprzedniego wpisu do odtworzenia. Użyj ustawień aplikacji lub Menedżera zadań.");
         changes.Restore(backup);
+    }
     }
 
     private void BuildTools(int w)
@@ -220,7 +222,7 @@ public sealed partial class MainForm
         debloatCard.Controls.Add(scanStatus = new Label { Text = $"Pozycji w katalogu: {DebloatService.Catalog.Count}. Kliknij Skanuj aplikacje.", Bounds = new Rectangle(24, by + 86, Math.Max(320, w - 48), 44), Font = new Font("Segoe UI", 10, FontStyle.Bold) });
         var openDebloatFolder = AddSecondary("Folder Debloat", 24, by + 140, 180, 38);
         debloatCard.Controls.Add(openDebloatFolder);
-        var service = new DebloatService(EngineTaskFactory);
+        var service = new DebloatService(changes.Store.DirectoryPath);
         string DebloatReportPath() { var dir = Path.Combine(changes.Store.DirectoryPath, "Debloat"); Directory.CreateDirectory(dir); return Path.Combine(dir, "last-debloat.txt"); }
         // A new scan replaces the detected set and clears the selection. Full names chosen from an
         // earlier scan can then never be sent for removal.
@@ -247,8 +249,8 @@ public sealed partial class MainForm
             if (answer != DialogResult.Yes) return;
             await Work(async () =>
             {
-                var results = await service.RemoveAsync(selection, debloatScope);
-                await details(results.Select(r => $"{r.When:yyyy-MM-dd HH:mm:ss} | {OptiControl.StartupManagement.X(r.Spec?.Title ?? r.Entry.Package.Name)} ({r.Entry.Package.Name}) | {r.Outcome}"), report);
+                var run = await service.RemoveAsync(selection);
+                await details(run.Entries.Select(e => new DebloatService.RemovedApp(run, e)).Select(r => $"{r.Run.Utc.ToLocalTime():yyyy-MM-dd HH:mm:ss} | {r.Spec?.Title ?? r.Entry.Package.Name} ({r.Entry.Package.Name}) | {r.Entry.State}: {r.Entry.Detail}"), report);
             }, "Zakończono próbę usuwania. Szczegóły zapisano w Data/Debloat.", false);
         };
         int restoreY = by + 180;
@@ -279,8 +281,8 @@ public sealed partial class MainForm
             string report = Path.Combine(changes.Store.DirectoryPath, "Debloat", "last-restore.txt");
             await Work(async () =>
             {
-                var restored = await service.RestoreAsync([choice.App], debloatScope);
-                await details(restored.Select(r => $"{r.When:yyyy-MM-dd HH:mm:ss} | {OptiControl.StartupManagement.X(r.Spec?.Title ?? r.Entry.Package.Name)} ({r.Entry.Package.Name}) | {r.Outcome}"), report);
+                var restored = await service.RestoreAsync(choice.App);
+                await details(new[] { choice.App }.Select(r => $"{DateTime.Now:yyyy-MM-dd HH:mm:ss} | {r.Spec?.Title ?? r.Entry.Package.Name} ({r.Entry.Package.Name}) | {restored}"), report);
             }, "Sprawdzono przywracanie aplikacji.", false);
         }
         removedRefresh.Click += (_, __) => RefreshRemoved();
