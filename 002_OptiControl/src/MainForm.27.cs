@@ -153,7 +153,7 @@ namespace OptiControl
             }
         }
 
-        sealed class WizardGuidanceHarness
+        sealed partial class WizardGuidanceHarness
         {
             public List<object> results;
             public int failed;

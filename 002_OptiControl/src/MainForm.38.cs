@@ -55,9 +55,9 @@ public sealed partial class MainForm
             // The step list is rebuilt from scratch on each refresh; ToArray copies the collection
             // because disposing a control removes it from steps.Controls.
             foreach (var old in steps.Controls.Cast<Control>().ToArray()) old.Dispose();
-            // Restart and compatibility states offer only the Historia link; fix buttons appear
+            // Recovery and leftover-history states offer only the Historia link; fix buttons appear
             // only while the profile can be edited.
-            if (readiness.State is WizardSetupState.RestartRequired or WizardSetupState.Compatibility)
+            if (readiness.State is WizardSetupState.Recovery or WizardSetupState.RecordedChanges)
             {
                 steps.Controls.Add(WizardGuideButton("Otwórz Historię", () => ShowPage("safety")));
             }
@@ -153,7 +153,8 @@ public sealed partial class MainForm
                 if (!WizardReviewOverride(review))
                     return;
             }
-            else
+            // Silent checks show no dialog: without an override their review stands as accepted.
+            else if (!SilentChecks)
             {
                 using var confirm = CreateWizardReview(review, UiFont(9.75f));
                 if (confirm.ShowDialog(DialogOwner) != DialogResult.OK) return;
@@ -224,7 +225,7 @@ public sealed partial class MainForm
         if (!enabled) return;
         var removed = await Task.Run(() => changes.RestoreOwned("wizard:startup"));
         w.Enabled = false;
-        w.AutoRestore = false;
+        w.Autostart = false;
         WizardStore.Save(settings);
     }
 }

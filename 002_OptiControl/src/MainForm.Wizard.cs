@@ -34,7 +34,7 @@ public sealed partial class MainForm
             {
                 // The snapshot check runs off the UI thread; any exception is kept and handled
                 // below rather than ending the pass.
-                needed = await Task.Run(() => runtime.NeedsSnapshot(games));
+                needed = await Task.Run(() => runtime.NeedsReconcile(games));
             }
             catch (Exception error)
             {
@@ -50,31 +50,14 @@ public sealed partial class MainForm
             {
                 try
                 {
-                    var settings = WizardStore.Load();
-                    var config = settings.Module("pro");
-                    // With automatic games deselected, the recorded game state is cleared and
-                    // saved instead of observing games, so stale game keys are not kept.
-                    if (!config.Selected.Contains(WizardCatalog.AutoGames))
-                    {
-                        var state = StateFor("pro") with
-                        {
-                            WizardRuntime = config with
-                            {
-                                LegacySettings = [], LastGameActive = false, LastGameKeys = []
-                            }
-                        };
-                        await Task.Run(() => changes.SaveModuleState(state, null, null, null));
-                        return;
-                    }
-                    runtime.wizard = config;
-                    // Reporting is turned off only for this one observation when the snapshot read
-                    // failed; the finally turns it back on even if ObserveGames throws.
-                    runtime.report = readError is null;
-                    runtime.ObserveGames(games);
+                    // A failed read is not observed again here: it goes straight to the rollback
+                    // below, like a failed apply, so a half-known session never stays active.
+                    if (readError is not null) throw readError;
+                    await Task.Run(() => runtime.Reconcile(games));
                 }
-                finally
+                catch (Exception error)
                 {
-                    runtime.report = true;
+                    await RollBackProSessionAsync(runtime, error);
                 }
             }, "Zaktualizowano sesję gier i jej historię.", true);
             refreshWizardGuidance?.Invoke();
@@ -129,10 +112,10 @@ public sealed partial class MainForm
             MasterEnabled = running,
             AutostartEnabled = config.Autostart && shownAutostart,
             AutostartSubtitle = "Uruchamia OptiControl i wybrany profil przy logowaniu do tego konta.",
-            TelemetryBadge = $"WYBRANO {config.Selected.Count} · W HISTORII {changes.SnapshotRecords().Count(r => r.ModuleId == module && (r.State == ChangeState.Active || r.Cleanup is not null || (r.Cleanup is null && r.State is not (ChangeState.Restored or ChangeState.Superseded or ChangeState.RetiredKept))))}",
+            TelemetryBadge = $"WYBRANO {config.Selected.Count} · W HISTORII {changes.SnapshotRecords().Count(r => r.Pending && WizardReadiness.Owns(module, r))}",
             FeaturePills = [("\uE73E", "Podgląd przed zapisem"), ("\uE81C", "Cofanie własnych zmian")],
-            MasterToggled = enabled => enabled ? SaveWizardAsync(module) : SaveWizardAsync(module, restoreOwnedSettings: true),
-            AutostartToggled = enabled => SaveWizardAsync(module, autostart: enabled)
+            MasterToggled = enabled => enabled ? SetWizardModuleAsync(module, true) : SetWizardModuleAsync(module, false),
+            AutostartToggled = enabled => SetWizardAutostartAsync(module, enabled)
         };
         page.Controls.Add(guide);
         var refreshGuidance = AddWizardGuidance(page, module, guide, null);
@@ -148,9 +131,9 @@ public sealed partial class MainForm
             TabSelected = i => { chooseTab(i); this.ShowPage(ModulePage(module)); }
         };
         card.Controls.Add(cardHeader);
-        // Only options whose category text equals the selected tab caption are listed, so the
-        // catalog categories and the tab names must match exactly.
-        foreach (var option in WizardCatalog.Options.Where(o => o.ModuleId == module && o.Category == tabs[tab]))
+        // Only the catalog options of this module on the selected tab are listed; the tab captions
+        // follow the catalog's tab numbers.
+        foreach (var option in WizardCatalog.Options.Where(o => o.Module == module && o.Tab == tab))
         {
             var row = new WizardSettingRow("\uE713", option.Title, option.Description, config.Selected.Contains(option.Id), false, false)
             {
@@ -165,7 +148,7 @@ public sealed partial class MainForm
         if (module == "pro" && tab == 0)
         {
             card.Controls.Add(Button("Rzeczywisty odczyt pamięci RAM →",
-                () => changes.EnsureRamTelemetry("Sekcja pamięci w panelu Wyniki i Podgląd"), false));
+                () => ShowPage("memory"), false));
         }
         if (module == "peripherals" && tab == 3)
         {
@@ -370,8 +353,8 @@ public sealed partial class MainForm
             {
                 try
                 {
-                    config.TimerExclusions = TokenList(exclusions.Text).ToList();
-                    config.BackgroundProcesses = TokenList(background.Text).ToList();
+                    config.TimerExclusions = ParseProcessList(exclusions.Text).ToList();
+                    config.BackgroundProcesses = ParseProcessList(background.Text).ToList();
                     // The placeholder entry is a string, not a PowerPlan, so choosing it stores
                     // null.
                     config.PowerPlan = (plans.SelectedItem as PowerPlan)?.Id;
@@ -381,7 +364,7 @@ public sealed partial class MainForm
                     foreach (int i in cpus.CheckedIndices) config.CpuMask |= 1UL << i;
                     config.BackgroundMask = 0;
                     foreach (int i in bgCpus.CheckedIndices) config.BackgroundMask |= 1UL << i;
-                    config.NeverGames = TokenList(neverGames.Text).ToList();
+                    config.NeverGames = ParseProcessList(neverGames.Text).ToList();
                     // GPU keys are replaced only after a successful probe; otherwise the empty
                     // list would wipe the saved choice.
                     if (gpuRead) config.GpuKeys = gpu.CheckedItems.Cast<GpuOption>().Select(o => o.Key).ToList();

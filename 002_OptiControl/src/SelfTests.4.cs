@@ -384,13 +384,13 @@ internal static partial class SelfTests
         {
             var roots = CleanupService.DefaultRoots();
             // Every cockpit group may only name folders from the allowed cleanup roots.
-            Require(MainForm.CockpitCleanupGroups.All(g => g.roots.All(roots.ContainsKey)), "Cockpit cleanup points to an unknown folder");
+            Require(MainForm.CockpitCleanupGroups.All(g => g.Kinds.All(roots.ContainsKey)), "Cockpit cleanup points to an unknown folder");
             var local = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
             Require(roots["AMD VkCache"] == Path.Combine(local, "AMD\\VkCache")
                 && roots["Intel ShaderCache"].EndsWith("AppData\\LocalLow\\Intel\\ShaderCache", StringComparison.OrdinalIgnoreCase),
                 "Shader cache paths are wrong");
             // No cockpit group may name a root starting with FiveM.
-            Require(!MainForm.CockpitCleanupGroups.SelectMany(g => g.roots).Any(r => r.StartsWith("FiveM", StringComparison.Ordinal)),
+            Require(!MainForm.CockpitCleanupGroups.SelectMany(g => g.Kinds).Any(r => r.StartsWith("FiveM", StringComparison.Ordinal)),
                 "Cockpit must not clean FiveM caches");
         });
         test("pc_condition_score_counts_only_good_and_improve", () =>
@@ -1241,7 +1241,7 @@ internal static partial class SelfTests
         });
         test("command_palette_finds_features_by_player_words_without_diacritics", () =>
         {
-            var entries = MainForm.PaletteShortcuts.Select(s => new CommandPaletteDialog.CommandEntry(s.group, s.label, () => { })).ToList();
+            var entries = MainForm.PaletteShortcuts.Select(s => new CommandPaletteDialog.CommandEntry(s.Label, s.Area, () => { })).ToList();
             string? topMatch(string query)
             {
                 using var dialog = new CommandPaletteDialog { Commands = entries };
@@ -1258,7 +1258,7 @@ internal static partial class SelfTests
             // Every jump target is a page the sidebar actually has.
             var pages = new[] { "keyboard", "mouse", "timer", "processes", "startup", "power", "network", "storage", "debloat",
                 "tweaks", "addons", "fps", "gamer", "hardware", "memory", "tools", "safety", "settings" };
-            Require(MainForm.PaletteShortcuts.All(s => pages.Contains(s.page)), "Palette shortcut points to an unknown page");
+            Require(MainForm.PaletteShortcuts.All(s => pages.Contains(s.Page)), "Palette shortcut points to an unknown page");
         });
         test("english_ui_translates_menu_search_and_pc_check", () =>
         {
@@ -1287,10 +1287,10 @@ internal static partial class SelfTests
 
                 foreach (var group in MainForm.NavigationLayout)
                 {
-                    mustTranslate(group.caption);
-                    foreach (var entry in group.items)
+                    mustTranslate(group.Category);
+                    foreach (var entry in group.Items)
                     {
-                        mustTranslate(entry.label);
+                        mustTranslate(entry.Label);
                     }
                 }
 
@@ -1303,8 +1303,8 @@ internal static partial class SelfTests
 
                 foreach (var entry in MainForm.PaletteShortcuts)
                 {
-                    mustTranslate(entry.group);
-                    mustTranslate(entry.label);
+                    mustTranslate(entry.Label);
+                    mustTranslate(entry.Area);
                 }
 
                 var source = new FakeCheckSource
