@@ -104,7 +104,7 @@ public sealed partial class MainForm : Form
                     // Re-fit only when the form holding this control is the one currently shown in
                     // body; a result that arrives for a page no longer displayed is presented but
                     // leaves the layout alone.
-                    if (ReferenceEquals(body.Controls.Count > 0 ? body.Controls[0] : null, owner.FindForm())) FitContents(owner, 0);
+                    if (ReferenceEquals(body.Controls.Count > 0 ? body.Controls[0] : null, owner.FindForm())) FitContents(owner);
                 });
             }
             catch (OperationCanceledException) when (token.IsCancellationRequested) { }
@@ -375,14 +375,14 @@ public sealed partial class MainForm : Form
             RestorePoint? restore = null;
             // For these system-level targets a Windows restore point is attempted first; if
             // creating it fails, the change still goes ahead with its history entry only.
-            if (target is PowerPlanTarget or AppLauncherPriorityTarget or GameElevationTarget or Dx9AffinityTarget or ServiceStartupTarget or TimerResolutionTarget or TimerLeaseTarget)
+            if (target is PowerTarget or IfeoPriorityTarget or WindowsServiceTarget or TimerLeaseTarget)
             {
                 // While the wait cursor is on, no restore point is created, and restore stays
                 // null.
-                restore = System.Windows.Forms.Application.UseWaitCursor ? null : new RestorePoint().Create("OptiControl: " + target.Name);
+                restore = System.Windows.Forms.Application.UseWaitCursor ? null : new RestorePoint().Create("OptiControl: " + target.Title);
                 if (restore == null) ShowSafetyNotice("Nie utworzono punktu Przywracania Windows; kontynuacja używa wyłącznie baseline i cofnięcia OptiControl.");
             }
-            WriteResult observed = target.Observe();
+            string observed = target.Read();
             // applied is assigned inside the lambda and read afterwards; it stays null if Work
             // skipped the action or Apply threw.
             applied = changes.Apply(target, desired);
@@ -392,7 +392,7 @@ public sealed partial class MainForm : Form
         // An undo is offered only for a change that is still pending, and never in silent or
         // hosted mode.
         if (applied != null && applied.Pending && !SilentChecks && !HostedByShell)
-            toast.ShowMessage(this, "Zapisano zmianę. Poprzedni stan jest w Historii.", false, () => Work(() => changes.Restore(applied), "Przywrócono poprzedni stan.", true));
+            toast.ShowMessage(this, "Zapisano zmianę. Poprzedni stan jest w Historii.", false, () => Work(() => Task.Run(() => changes.Restore(applied)), "Przywrócono poprzedni stan.", true));
     }
 
     void MousePage()
@@ -418,10 +418,10 @@ public sealed partial class MainForm : Form
         flow.Controls.Add(Card("Prędkość i przyspieszenie", "Wyłączenie przyspieszenia usuwa nieliniową krzywą Windows. Cofnięcie przywraca dokładny zapisany stan.", current, speedLabel, speed, acceleration, apply));
         var curveTarget = new MouseCurveTarget();
         var curveStatus = MonoLabel("Odczytywanie krzywych SmoothMouseXCurve / SmoothMouseYCurve…", 9.5f);
-        void RefreshCurves() { try { curveStatus.Text = "Aktualnie: " + Json.Decode<MouseCurveState>(curveTarget.Read()); } catch (Exception e) { curveStatus.Text = "Odczyt krzywych niedostępny: " + e.Message; } }
+        void RefreshCurves() { try { curveStatus.Text = "Aktualnie: " + (curveTarget.Equivalent(curveTarget.Read(), MouseCurveTarget.LinearState()) ? "liniowa 1:1" : "krzywa Windows lub własna"); } catch (Exception e) { curveStatus.Text = "Odczyt krzywych niedostępny: " + e.Message; } }
         RefreshCurves();
-        var linear = Button("Zastosuj krzywą liniową 1:1", () => Apply(curveTarget, Json.Encode(MouseCurveState.Linear), RefreshCurves), true);
-        var windows = Button("Domyślna krzywa Windows", () => Apply(curveTarget, Json.Encode(MouseCurveState.WindowsDefault), RefreshCurves));
+        var linear = Button("Zastosuj krzywą liniową 1:1", () => Apply(curveTarget, MouseCurveTarget.LinearState(), RefreshCurves), true);
+        var windows = Button("Domyślna krzywa Windows", () => Apply(curveTarget, MouseCurveTarget.DefaultWindowsState(), RefreshCurves));
         flow.Controls.Add(Card("Tablice krzywych SmoothMouseXCurve / SmoothMouseYCurve (40 B REG_BINARY)", "Zapisuje 5-punktowe tablice 40-bajtowe w HKCU\\Control Panel\\Mouse. Uwaga: Windows używa tych tablic głównie wtedy, gdy akceleracja wskaźnika jest włączona, a gry korzystające z Raw Input odczytują ruch bezpośrednio z urządzenia. Wymaga przelogowania, a cofnięcie odtwarza dokładne wcześniejsze bajty.", curveStatus, Row(linear, windows)));
         Finish(flow);
     }
@@ -443,7 +443,7 @@ public sealed partial class MainForm : Form
             var speedText = MonoLabel("Tempo: " + speed.Value + "/31");
             speed.ValueChanged += (_, _) => speedText.Text = "Tempo: " + speed.Value + "/31";
             flow.Controls.Add(Card("Powtarzanie przy przytrzymaniu", "Zmienia czas rozpoczęcia i tempo powtarzania znaków w Windows.", currentLabel, Label("Opóźnienie powtarzania"), delay, speedText, speed,
-                Row(Button("Najszybsze (0 / 31)", () => { delay.SelectedIndex = 0; speed.Value = 31; }), Button("Zastosuj powtarzanie", () => Apply(target, Json.Encode(new KeyboardRepeatState(delay.SelectedIndex, speed.Value)), () => ShowPage("keyboard")), true))));
+                Row(Button("Najszybsze (0 / 31)", () => { delay.SelectedIndex = 0; speed.Value = 31; }), Button("Zastosuj powtarzanie", () => Apply(target, Json.Encode(new KeyboardRepeatState { Delay = delay.SelectedIndex, Speed = speed.Value }), () => ShowPage("keyboard")), true))));
 
             var access = new KeyboardAccessTarget();
             var accessCurrent = MonoLabel("Obecnie:\r\n" + Json.Decode<KeyboardAccessState>(access.Read()));
@@ -452,7 +452,7 @@ public sealed partial class MainForm : Form
             var sticky = Choice("Wyłącz Sticky Keys i skrót 5x Shift");
             var toggle = Choice("Wyłącz Toggle Keys i skrót Num Lock");
             flow.Controls.Add(Card("Funkcje dostępności i ich skróty", "Usuwa wyłącznie bity ON=1 i HOTKEYACTIVE=4.", accessCurrent, filter, sticky, toggle,
-                Button("Wyłącz zaznaczone funkcje", () => Apply(access, Json.Encode(new KeyboardAccessState(filter.Checked, sticky.Checked, toggle.Checked)), () => ShowPage("keyboard")), true)));
+                Button("Wyłącz zaznaczone funkcje", () => Apply(access, Json.Encode(Json.Decode<KeyboardAccessState>(access.Read()).Without(filter.Checked, sticky.Checked, toggle.Checked)), () => ShowPage("keyboard")), true)));
         }
         catch (Exception exception) { flow.Controls.Add(Card("Odczyt klawiatury niedostępny", exception.Message)); }
 

@@ -53,7 +53,7 @@ public sealed partial class MainForm : Form
         // gpuCard is captured by the scroll button's lambda before it is assigned; it is filled in
         // further down, before the page can be clicked.
         Control? gpuCard=null;
-        flow.Controls.Add(Row(Button("Przejdź do NVIDIA / AMD ↓",()=>ScrollTo(gpuCard)),Button("Zasilanie w ustawieniach Windows",()=>Browser.Open(NaturalText.SystemPage("Zasilanie","powercfg.cpl",new("Power","power-and-sleep","aboutpower"))))));
+        flow.Controls.Add(Row(Button("Przejdź do NVIDIA / AMD ↓",()=>ScrollTo(gpuCard)),Button("Zasilanie w ustawieniach Windows",()=>OpenWindows("power"))));
         PowerModeCards(flow);
         var plans=PlanPicker(); var current=MonoLabel("Aktywny: "+plans.SelectedItem,10,true);
         flow.Controls.Add(Card("Wybierz aktywny plan zasilania","Dostępne są wyłącznie plany obecne w systemie.",current,plans,Button("Zastosuj wybrany plan",()=>this.RunStatusQuiet(async()=>{var selected=(PowerPlan)plans.SelectedItem!; await Work(()=>new PowerTarget().Enable(selected.Id),$"Plan „{selected.Name}” włączony."); this.RunQuiet(()=>Refresh(System.Threading.CancellationToken.None),$"Plan „{selected.Name}” włączony.");},"Plan"),primary:true)));
@@ -75,11 +75,11 @@ public sealed partial class MainForm : Form
         if(duplicates.Count>0)
             flow.Controls.Add(Card("Powielone plany zasilania",$"Znaleziono {duplicates.Count} kopii planów o tej samej nazwie (zwykle po programach do optymalizacji). Zostanie po jednym planie z każdej nazwy; aktywny i wbudowane plany Windows zostają. Każdy usunięty plan jest najpierw zapisywany do pliku, więc cofniesz to w Historii zmian.",
                 Label(string.Join(Environment.NewLine,duplicates.GroupBy(p=>p.Name.Trim(),StringComparer.OrdinalIgnoreCase).Select(g=>$"• {g.Key}: {g.Count()} do usunięcia")),false),
-                Button($"Usuń powielone plany ({duplicates.Count})",()=>DeleteDuplicatePowerPlans(duplicates)),primary:true));
+                Button($"Usuń powielone plany ({duplicates.Count})",()=>DeleteDuplicatePowerPlans(duplicates),primary:true)));
         if(existingUltimate is null)
             flow.Controls.Add(Card("Plan Najwyższa wydajność",
             "Ukryty plan Windows dla komputerów stacjonarnych: procesor i dyski nie przechodzą w stany oszczędzania. Większy pobór energii; na laptopie zwykle bez zysku. Plan zostanie dodany i włączony; cofniesz to w Historii zmian.",
-            Button("Dodaj i włącz plan Najwyższa wydajność",()=>CreateUltimatePlan()),primary:true));
+            Button("Dodaj i włącz plan Najwyższa wydajność",()=>CreateUltimatePlan(),primary:true)));
         PowerTimeoutCards(flow,plans);
         gpuCard=GpuProfilesCard();
         flow.Controls.Add(gpuCard);
@@ -97,7 +97,7 @@ public sealed partial class MainForm : Form
                 Row("Historia i cofanie","Każdą zmianę cofniesz, poza usuniętymi plikami z kwarantanny, usuniętymi aplikacjami Windows i naprawami systemu.",Button("Historia zmian",()=>ShowPage("history")))]),
             ("Wersja",[
                 Row("Zainstalowana wersja","Pliki aplikacji i folder Data obok OptiControl.exe.",MonoLabel(AppVersion)),
-                Row("Folder danych",changes.Store.DirectoryPath,Button("Otwórz folder",()=>Browser.OpenFolder(changes.Store.DirectoryPath)))]));
+                Row("Folder danych",changes.Store.DirectoryPath,Button("Otwórz folder",new HelpPageScope{form=this}.OpenDataFolder))]));
         AppSettingsCards(flow,
             ("Dokumentacja",[
                 Row("Co robi każdy przycisk","Dokładne wpisy rejestru, funkcje Windows i komendy wykonywane przez każdą funkcję.",OpenDocument("Otwórz","docs\\JAK_DZIALAJA_FUNKCJE.md")),
@@ -259,32 +259,32 @@ public sealed partial class MainForm : Form
         var flow=Page("Ustawienia aplikacji","Wygląd i zachowanie OptiControl. Ustawienia dotyczą tylko tej aplikacji.");
         var language=new NativeComboBox{Width=UiTheme.Px(this,220),Font=UiFont(9.5f)};
         language.Items.Add("Polski (Polish)");language.Items.Add("English (Angielski)");language.SelectedIndex=UiText.IsEnglish?1:0;
-        // The busy flag blocks re-entry while the language is saved; the app restarts with the new
-        // language as an argument so the change applies at once.
-        language.SelectedIndexChanged+=(_,_)=> this.RunStatusQuiet(async()=>{ if(busy) return; busy=true; try{var value=language.SelectedIndex==1?"en":"pl"; await Task.Run(()=>DesktopSettings.AppLanguage=value); Browser.RestartWithArguments($"--language={value}");}finally{busy=false;}},"Język");
+        // The choice is saved in the data folder and applies at once: the window translates itself
+        // and the page is built again in the new language.
+        language.SelectedIndexChanged+=new SettingsPageScope{form=this,langCombo=language}.OnLanguageChanged;
         var themeCombo=new NativeComboBox{Width=UiTheme.Px(this,260),Font=UiFont(9.5f),AccessibleName="Motyw"};
-        foreach(var mode in AppTheme.Modes) themeCombo.Items.Add(UiText.Translate(mode.Name));
+        foreach(var mode in AppTheme.Modes) themeCombo.Items.Add(UiText.Translate(mode.Caption));
         // FindIndex returns -1 for an unknown stored id, and Math.Max falls back to the first
         // entry.
         themeCombo.SelectedIndex=Math.Max(0,Array.FindIndex(AppTheme.Modes,m=>m.Id==AppTheme.Mode));
         var accentCombo=new NativeComboBox{Width=UiTheme.Px(this,260),Font=UiFont(9.5f),AccessibleName="Kolor akcentu"};
-        foreach(var accent in AppTheme.Accents) accentCombo.Items.Add(UiText.Translate(accent.Name));
+        foreach(var accent in AppTheme.Accents) accentCombo.Items.Add(UiText.Translate(accent.Caption));
         accentCombo.SelectedIndex=Math.Max(0,Array.FindIndex(AppTheme.Accents,a=>a.Id==AppTheme.AccentId));
         var glassCombo=new NativeComboBox{Width=UiTheme.Px(this,260),Font=UiFont(9.5f),AccessibleName="Szkło ramki okna"};
-        foreach(var setting in AppTheme.Glasses) glassCombo.Items.Add(UiText.Translate(setting.Name));
+        foreach(var setting in AppTheme.Glasses) glassCombo.Items.Add(UiText.Translate(setting.Caption));
         glassCombo.SelectedIndex=Math.Max(0,Array.FindIndex(AppTheme.Glasses,g=>g.Id==AppTheme.Glass));
-        // The indices are read on the UI thread before Task.Run, since the combos must not be
-        // touched from the worker; each index is used directly into the matching
-        // Modes/Accents/Glasses array.
-        var apply=Button("Zastosuj wygląd i uruchom ponownie",()=>this.RunStatusQuiet(async()=>{ if(busy) return; busy=true; try{var mode=themeCombo.SelectedIndex;var accent=accentCombo.SelectedIndex;var glass=glassCombo.SelectedIndex;await Task.Run(()=>{AppTheme.Mode=AppTheme.Modes[mode].Id;AppTheme.AccentId=AppTheme.Accents[accent].Id;AppTheme.Glass=AppTheme.Glasses[glass].Id;}); Browser.Restart();}finally{busy=false;}},"Wygląd"),primary:true);
+        // Each combo index is used directly into the matching Modes/Accents/Glasses array; the
+        // three choices are written to theme.json before the restart (ThemeRestart replaces the
+        // restart in the checks).
+        var apply=Button("Zastosuj wygląd i uruchom ponownie",new SettingsPageScope{form=this,themeCombo=themeCombo,accentCombo=accentCombo,glassCombo=glassCombo}.SaveThemeAndRestart,primary:true);
         apply.Name="theme-apply";apply.Width=TextRenderer.MeasureText(apply.Text,apply.Font).Width+UiTheme.Px(this,48);
         var guardian=new FluentToggleSwitch{Checked=SystemGuardian.IsEnabled(changes.Store.DirectoryPath),AccessibleName="Strażnik systemu"};
         // When enabling or disabling fails, the restore action resets the switch to the stored
         // state so it does not show a value that was never saved.
-        guardian.UserToggled+=(_,_)=>this.RunRestoreQuiet(async()=>{await Task.Run(()=>SystemGuardian.SetEnabled(guardian.Checked,changes.Store.DirectoryPath!));status.Text=(guardian.Checked?"✔ Strażnik został włączony. ":"Strażnik został wyłączony. ")+"Zmiana: Ustawienia aplikacji → Obsługa";},()=>guardian.Checked=SystemGuardian.IsEnabled(changes.Store.DirectoryPath));
+        guardian.UserToggled+=(_,_)=>this.RunRestoreQuiet(async()=>{await Task.Run(()=>SystemGuardian.SetEnabled(changes.Store.DirectoryPath,guardian.Checked));status.Text=(guardian.Checked?"✔ Strażnik został włączony. ":"Strażnik został wyłączony. ")+"Zmiana: Ustawienia aplikacji → Obsługa";},()=>guardian.Checked=SystemGuardian.IsEnabled(changes.Store.DirectoryPath));
         var simple=new FluentToggleSwitch{Checked=SimpleView,AccessibleName="Widok uproszczony"};
-        simple.UserToggled+=(_,_)=>this.RunQuiet(async()=>{await Task.Run(()=>SimpleView=simple.Checked);Self.Text=BuildTitle();LoadRoute(activePage);Render();status.Text=(simple.Checked?"✔ Widok uproszczony włączony. ":"Widok pełny włączony. ")+"Zmiana: Ustawienia aplikacji → Obsługa";},"Uproszczony widok zależy od aplikacji, z której uruchomiono program");
-        var motion=new FluentToggleSwitch{Checked=UiTheme.UserAnimations,AccessibleName="Krótkie animacje interfejsu"};motion.UserToggled+=(_,_)=>this.RunQuiet(async()=>{await Task.Run(()=>UiTheme.UserAnimations=motion.Checked);status.Text=UiTheme.MotionEnabled ? "✔ Krótkie animacje włączone. Zmiana: Ustawienia aplikacji → Obsługa" : "Krótkie animacje wyłączone w ustawieniach aplikacji lub przez Windows.";},"Animacje są zależne od aplikacji i ustawień Windows");
+        simple.UserToggled+=(_,_)=>this.RunQuiet(async()=>{await Task.Yield();SetSimpleView(simple.Checked,true);status.Text=(simple.Checked?"✔ Widok uproszczony włączony. ":"Widok pełny włączony. ")+"Zmiana: Ustawienia aplikacji → Obsługa";},"Uproszczony widok zależy od aplikacji, z której uruchomiono program");
+        var motion=new FluentToggleSwitch{Checked=UiTheme.UserAnimations,AccessibleName="Krótkie animacje interfejsu"};motion.UserToggled+=(_,_)=>this.RunQuiet(async()=>{await Task.Run(()=>UiTheme.UserAnimations=motion.Checked);SaveAppearance();status.Text=UiTheme.MotionEnabled ? "✔ Krótkie animacje włączone. Zmiana: Ustawienia aplikacji → Obsługa" : "Krótkie animacje wyłączone w ustawieniach aplikacji lub przez Windows.";},"Animacje są zależne od aplikacji i ustawień Windows");
         AppSettingsCards(flow,
             ("Język",[Row("Język","Polski albo angielski. Zmiana działa od razu i jest zapisywana w folderze Data.",language)]),
             ("Wygląd",[

@@ -30,15 +30,7 @@ public sealed partial class MainForm
         // Selecting the first adapter triggers the handler above, so the current DNS is read when
         // the page opens.
         if (adapters.Items.Count > 0) adapters.SelectedIndex = 0;
-        var providers = new (string Name, string Primary, string Secondary, bool Automatic)[]
-        {
-            ("Cloudflare Primary", "1.1.1.1", "1.0.0.1", false),
-            ("Google Public DNS", "8.8.8.8", "8.8.4.4", false),
-            ("Quad9 Security DNS", "9.9.9.9", "149.112.112.112", false),
-            ("Cloudflare Malware Block", "1.1.1.2", "1.0.0.2", false),
-            ("Cisco OpenDNS", "208.67.222.222", "208.67.220.220", false),
-            ("Automatycznie (DHCP)", "", "", true)
-        };
+        var providers = DnsProviders;
         var providerPicker = Combo();
         foreach (var provider in providers)
             providerPicker.Items.Add(provider.Automatic ? provider.Name : $"{provider.Name} ({provider.Primary}, {provider.Secondary})");
@@ -68,11 +60,11 @@ public sealed partial class MainForm
             // DHCP is modelled as the automatic state, not as an empty server list.
             var selected = providers[providerPicker.SelectedIndex];
             var desired = selected.Automatic
-                ? DnsState.Automatic(adapter.Subject)
-                : new DnsState(adapter.Subject, [selected.Primary, selected.Secondary], false);
+                ? new DnsState { Automatic = true }
+                : new DnsState { Automatic = false, Servers = [selected.Primary, selected.Secondary] };
             var prompt = selected.Automatic ? "DHCP" : $"{selected.Name}: {selected.Primary}, {selected.Secondary}";
             // Cancel is the default, so the adapter is not reconfigured without an explicit OK.
-            if (NativeDialog.Show(DialogOwner, UiText.Translate("Zastosować ") + prompt + UiText.Translate(" dla karty ") + adapter.Alias + "?\r\n\r\nPoprzednia konfiguracja całej karty zostanie zapisana i przywrócona jednym kliknięciem.",
+            if (NativeDialog.Show(DialogOwner, UiText.Translate("Zastosować ") + prompt + UiText.Translate(" dla karty ") + adapter.Name + "?\r\n\r\nPoprzednia konfiguracja całej karty zostanie zapisana i przywrócona jednym kliknięciem.",
                 UiText.Translate("Potwierdź zmianę DNS"), MessageBoxButtons.OKCancel, MessageBoxIcon.Question, MessageBoxDefaultButton.Button2) != DialogResult.OK) return;
             IChangeTarget target;
             // The adapter may have disappeared since the list was filled. In that case an error is
@@ -80,7 +72,8 @@ public sealed partial class MainForm
             try { target = TryGetDnsTarget(adapter) ?? throw new InvalidOperationException("Nie znaleziono wybranej karty sieciowej."); }
             catch (Exception ex) when (ex is InvalidOperationException or IOException or UnauthorizedAccessException) { NativeDialog.Show(DialogOwner, ex.Message, UiText.Translate("DNS"), MessageBoxButtons.OK, MessageBoxIcon.Error, MessageBoxDefaultButton.Button1); return; }
             await Work(() => Task.Run(() => changes.SetDesired(target, () => Json.Encode(desired))), UiText.Translate("Zastosowano i potwierdzono odczytem kontrolnym. Poprzedni stan zapisany w Historii."));
-            currentDns.Text = UiText.Translate("Bieżący DNS: ") + adapter.Subject.Split('|')[1];
+            try { currentDns.Text = UiText.Translate("Bieżący DNS: ") + FormatDnsState(await Task.Run(target.Read)); }
+            catch (Exception ex) when (ex is InvalidOperationException or IOException or UnauthorizedAccessException) { currentDns.Text = ex.Message; }
         }, true);
         var flush = Button("Wyczyść cache DNS", async () =>
         {
@@ -125,7 +118,7 @@ public sealed partial class MainForm
         output.Visible = false;
         root.Controls.Add(Card("Punkt przywracania Windows",
             "Dodatkowa ochrona przed zmianami systemowymi. Wymaga administratora i włączonej ochrony systemu. Nie zastępuje kopii plików użytkownika.",
-            Row(Button("Utwórz punkt przywracania", () => _ = RunPowerShellScript("Safe-RestorePoint.ps1"), true), Button("Odzyskiwanie Windows", () => Platform.OpenExecutable("RecoveryDrive.exe", ""), false)), output));
+            Row(Button("Utwórz punkt przywracania", async () => await Work(async () => { output.Visible = true; output.Text = await Maintenance.RestorePoint(); }, "Sprawdzono wynik tworzenia punktu przywracania."), true), Button("Odzyskiwanie Windows", () => Platform.OpenExecutable("RecoveryDrive.exe", ""), false)), output));
 
         var filter = Combo();
         filter.Items.AddRange(["Wszystkie", "Otwarte", "Do odzyskania", "Przywrócone"]);
@@ -168,7 +161,7 @@ public sealed partial class MainForm
                 {
                     // ConfigureAwait(true) brings the continuation back to the UI thread, which
                     // the status label and the dialog below need.
-                    await Task.Run(() => changes.Revert(record)).ConfigureAwait(true);
+                    await Task.Run(() => changes.Restore(record)).ConfigureAwait(true);
                     status.Text = UiText.Translate("✓ Cofnięto zmianę: ") + record.Title + ".";
                 }
                 catch (Exception ex) when (ex is InvalidOperationException or IOException or UnauthorizedAccessException)

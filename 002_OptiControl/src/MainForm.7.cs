@@ -56,7 +56,7 @@ public sealed partial class MainForm : Form
         StopFpsOverlay();
 
         (int, IReadOnlyList<string>) result = (0, Array.Empty<string>());
-        await Work(async () => result = await changes.RestoreAll(), "Przywrócono stan sprzed zmian OptiControl.");
+        await Work(async () => result = await Task.Run(changes.RestoreAllPending), "Przywrócono stan sprzed zmian OptiControl.");
         // Count what is still pending after RestoreAll. A record that could not be restored, for
         // example one needing administrator rights, changes the summary text.
         int unresolved = changes.SnapshotRecords().Count(r => r.Pending);
@@ -137,10 +137,11 @@ public sealed partial class MainForm : Form
 
     internal Task ApplyDesktopColorFromShell(ColorMatrixState? desired) => WorkFromShell(async () =>
     {
-        var target = new GammaColorTarget(desired);
+        var target = new DesktopColorTarget();
         try
         {
-            await RunRestartable("wizard-color", () => changes.Apply(target, Json.Encode(desired)));
+            // No matrix means the screen goes back to the colours it had before the first effect.
+            await RunRestartable("wizard-color", () => { if (desired is null) RestoreDesktopColor(); else changes.Apply(target, Json.Encode(desired)); });
         }
         catch (Exception ex) when (ex is IOException or InvalidOperationException or UnauthorizedAccessException or ArgumentException)
         {
@@ -185,19 +186,11 @@ public sealed partial class MainForm : Form
         // work.
         if (!approved.Evidence.CanEnterSetup || !firmwareAdmin() || busy) return "Restart do UEFI jest teraz niedostępny (wymaga administratora i obsługi firmware).";
         var message = "";
-        await Work(async () =>
-        {
-            var svc = new FirmwareRestartService(() => Task.FromResult(approved), (_, _) => Task.CompletedTask, () => Task.FromResult(FirmwareEntryResult.Success), FirmwareBootEntryApi.Schedule);
-            firmwareService = svc;
-            var outcome = await svc.StartAsync();
-            message = outcome switch
-            {
-                FirmwareRestartOutcome.Requested => "Windows ustawił jednorazowy wpis firmware i zapytał o restart.",
-                FirmwareRestartOutcome.LinuxOrManualControlRequired => "To urządzenie nie udostępnia tej procedury z Windows — użyj menu producenta podczas startu.",
-                _ => "Linux lub inny firmware zwykle wymaga własnej sekwencji wejścia; nic nie zresetowano."
-            };
-        }, "Zakończono obsługę żądania UEFI. Sprawdź wynik.");
-        return message;
+        // The request is the same audited one the classic platform card sends; its message
+        // (the audit id, or why Windows did not confirm) is returned to the shell.
+        var request = new FirmwareRestartRequest { owner = this, approved = approved };
+        await Work(request.RequestRestartAsync, "Zakończono obsługę żądania UEFI. Sprawdź wynik.");
+        return request.message ?? message;
     }
     internal AppUninstallCatalog? AppCatalogForShell => appCatalog;
     internal UninstallReview? ReviewAppFromShell(InstalledApp app) => appReview!(app);
@@ -234,7 +227,7 @@ public sealed partial class MainForm : Form
         }
     }
     internal async Task SetAppAutostartFromShellAsync(bool enabled, bool minimized)
-        => await WorkFromShell(() => RunRestartable("wizard-app-autostart", () => changes.Apply(new ApplicationStartupTarget(changes.Store.DirectoryPath), Json.Encode(enabled ? new AppAutostartState(true, minimized) : AppAutostartState.Disabled)), false), enabled ? "OptiControl będzie uruchamiany razem z Windows." : "Wyłączono uruchamianie z Windows.");
+        => await WorkFromShell(() => RunRestartable("wizard-app-autostart", new StartupSettingsUpdate { owner = this, enabled = enabled, minimized = minimized }.ApplyAsync, false), enabled ? "OptiControl będzie uruchamiany razem z Windows." : "Wyłączono uruchamianie z Windows.");
     internal void SetStartMinimizedFromShell(bool minimized) { var settings = WizardStore.Load(); settings.StartMinimized = minimized; WizardStore.Save(settings); }
     internal void SetAnimationsFromShell(bool on) { UiTheme.UserAnimations = on; SaveAppearance(); }
     internal List<string> EditProgramListFromShell(string title, string description, IEnumerable<string> current) => EditProgramList(title, description, current);
@@ -250,9 +243,9 @@ public sealed partial class MainForm : Form
             if (parent is ScrollableControl scroller && scroller.AutoScroll) { scroller.ScrollControlIntoView(card!); break; }
     }
 
-    private void StartupTabs(FlowLayoutPanel flow) => Row(flow,
+    private void StartupTabs(FlowLayoutPanel flow) => flow.Controls.Add(Row(
         Button("Autostart", () => { startupSection = "startup"; ShowPage("startup"); }, false),
-        Button("Procesy", () => { startupSection = "processes"; ShowPage("startup"); }, false));
+        Button("Procesy", () => { startupSection = "processes"; ShowPage("startup"); }, false)));
 
     private void StartupEntriesPage()
     {
@@ -267,60 +260,23 @@ public sealed partial class MainForm : Form
         var search = TextInput(""); search.PlaceholderText = "Szukaj programu, źródła lub polecenia…";
         var detail = Label("Wybierz wpis, aby zobaczyć polecenie uruchomienia.", false);
         var registration = new FluentToggleSwitch { AccessibleName = "Obecność wybranego wpisu Run w autostarcie" };
-        var rows = new List<StartupDisplayRow>(); var icons = new List<Image>(); var syncing = false;
+        var rows = new List<StartupDisplayRow>(); var icons = new List<Image>();
+        // Reading the list, the filter, the state of the selected entry and the switch run in
+        // StartupPage; this method builds the page and wires it.
+        var view = new StartupPage { owner = this, grid = grid, rows = rows, icons = icons, search = search, registration = registration, detail = detail };
         // Row icons are owned by this page and freed when its layout is disposed. A failure there
         // is reported, not thrown.
-        flow.Disposed += (_, _) => { try { foreach (var image in icons) image.Dispose(); } catch (Exception ex) { ProcessTools.Report("zwolnienie ikon autostartu", ex); } };
-        search.TextChanged += (_, _) => UiAsync.RunLatest(DialogOwner, StartupRowsAsync, Matches, (filtered, _) => Bind(filtered), "Wiersze autostartu", detail, "Nie udało się przeliczyć listy autostartu");
-        int selectionVersion = 0;
-        grid.SelectionChanged += (_, _) => UiAsync.RunLatest(this, async _ =>
-        {
-            var row = rows.Where(r => r.Selected).Select(r => r.Source).FirstOrDefault();
-            StartupRegistrationState? state = row is not null && row.CanSetRegistration
-                ? await Task.Run(() => new StartupRegistrationTarget(row.RegistryKey!, row.RegistryName!, row.Machine).Read(), CancellationToken.None)
-                : null;
-            return (query: search.Text, selected: row?.Id, state);
-        }, (data, token) =>
-        {
-            // Drop the result if the search text changed while the registration state was being
-            // read. A newer filter has already rebuilt the rows, so this data describes a stale
-            // list.
-            if (data.query != search.Text)
-                return;
-
-            var row = rows.Where(r => r.Selected).Select(r => r.Source).FirstOrDefault();
-            detail.Text = row?.CommandPreview ?? "Wybierz wpis, aby zobaczyć polecenie uruchomienia.";
-            syncing = true;
-            // The switch shows "on" only when the state that was read belongs to the row that is
-            // still selected. A selection that changed mid-read gives an unchecked switch, not
-            // another entry's state.
-            registration.Checked = data.selected == row?.Id && data.state == StartupRegistrationState.Present;
-            registration.Enabled = row?.CanSetRegistration == true;
-            detail.AccessibleName = row is null ? null : registration.Enabled
-                ? "Polecenie programu autostartu: " + row.CommandPreview
-                : "Polecenie programu autostartu: " + row.CommandPreview + ". " + row.RegistrationReason;
-            syncing = false;
-        }, null, "Szczegóły autostartu", detail, "Nie udało się pobrać szczegółów autostartu");
-
-        registration.UserToggled += (_, _) =>
-        {
-            // Programmatic changes to Checked in the selection handler set syncing, so they don't
-            // count as a user choice and never write to the registry.
-            if (syncing) return;
-            var row = rows.Where(r => r.Selected).Select(r => r.Source).FirstOrDefault();
-            // The entry is applied only after the user confirms. Declining leaves the switch as
-            // toggled, with no write.
-            if (row is null || !ConfirmStartupRegistrationChange(registration.Checked)) return;
-            _ = WorkAfterConfirmationAsync(async () => await RunRestartable("startup-registration", () => changes.Apply(
-                new StartupRegistrationTarget(row.RegistryKey!, row.RegistryName!, row.Machine),
-                Json.Encode(new StartupRegistrationState(registration.Checked)))),
-                () => { search.Text = "\0"; search.Text = ""; },
-                () => registration.Checked = !registration.Checked,
-                "Zmieniono obecność wpisu w autostarcie przez OptiControl. Pełną kopię cofającą zachowano w Historii zmian.");
-        };
-        Card(flow, "Autostart użytkownika i systemu", "Programy uruchamiane z Windows. Wyłączenie można cofnąć.", search, grid, Row(Label("Wybrany wpis włączony", false), registration), detail, Row(Button("Odśwież", () => _ = LoadStartupAsync(), false), Button("Autostart w Windows", () => _ = LoadAppStartupEntryAsync(), false)));
+        flow.Disposed += (_, _) => { try { view.DisposeIcons(flow, EventArgs.Empty); } catch (Exception ex) { ProcessTools.Report("zwolnienie ikon autostartu", ex); } };
+        search.TextChanged += view.SearchChanged;
+        // Each selection reads the state of its own entry; a read for an earlier selection that
+        // finishes later is dropped.
+        grid.SelectionChanged += (_, _) => view.Reload();
+        // Programmatic changes of the switch while a state is shown set syncing in StartupPage, so
+        // they never count as a user choice; disabling an entry asks first.
+        registration.UserToggled += view.RegistrationChanged;
+        Card(flow, "Autostart użytkownika i systemu", "Programy uruchamiane z Windows. Wyłączenie można cofnąć.", search, grid, Row(Label("Wybrany wpis włączony", false), registration), detail, Row(Button("Odśwież", () => view.RefreshClicked(flow, EventArgs.Empty), false), Button("Autostart w Windows", view.OpenSettings, false)));
         Finish(flow);
-        LoadWhenVisible(flow, LoadStartupAsync);
+        LoadWhenVisible(flow, () => ReadPageTaskAsync(grid, view.LoadRowsAsync, view.ShowRows, view.ShowLoadError));
     }
     private async Task RunSystemGuardianAsync()
     {
@@ -497,16 +453,16 @@ public sealed partial class MainForm : Form
     private void ToolsPage()
     {
         var flow = Page("Narzędzia", "Porządkowanie plików, naprawa Windows i diagnostyka.");
-        Row(flow,
+        flow.Controls.Add(Row(
             Button("Pliki", () => { toolsSection = "files"; ShowPage("tools"); }, false),
             Button("Debloat Windows", () => { toolsSection = "debloat"; ShowPage("tools"); }, false),
             Button("Programy", () => { toolsSection = "apps"; ShowPage("tools"); }, false),
             Button("Windows", () => { toolsSection = "windows"; ShowPage("tools"); }, false),
-            Button("Diagnostyka", () => { toolsSection = "diagnostics"; ShowPage("tools"); }, false));
+            Button("Diagnostyka", () => { toolsSection = "diagnostics"; ShowPage("tools"); }, false)));
         // Any unrecognised section, including the initial one, falls through to diagnostics.
         if (toolsSection == "files")
         {
-            Row(flow, Button("Przegląd pozostałości AppData", () => { toolsSection = "leftovers"; ShowPage("tools"); }, false));
+            flow.Controls.Add(Row(Button("Przegląd pozostałości AppData", () => { toolsSection = "leftovers"; ShowPage("tools"); }, false)));
             CleanupPage(flow);
         }
         else if (toolsSection == "debloat") DebloatPage(flow);

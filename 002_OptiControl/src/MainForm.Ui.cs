@@ -65,21 +65,9 @@ public sealed partial class MainForm : Form
         table.AccessibleName = "Dostęp CPU do pamięci GPU";
         table.Visible = false;
 
-        CancellationTokenSource? bootCancel = null;
-        CancellationTokenSource? gpuCancel = null;
-        FirmwareReadingResult? firmware = null;
-        MemoryResourceBarReading? memory = null;
-        Button? readBoot = null;
-        Button? stopBoot = null;
-        Button? restart = null;
-        Button? readGpu = null;
-        Button? stopGpu = null;
-        Button? export = null;
-        FlowLayoutPanel? gpuCard = null;
-        bool restartNeedsRead = false;
-        bool confirming = false;
-        bool readingFirmware = false;
-        bool readingGpu = false;
+        // The reads (through the form's firmware and GPU readers), the two confirmations of the
+        // UEFI restart and the export run in iw; this method builds the cards and wires them.
+        iw view = new() { eoj = this, bootStatus = bootStatus, bootDetail = bootDetail, gpuStatus = gpuStatus, gpuDetail = gpuDetail, table = table };
 
         void AddColumn(string header, string property, float weight) =>
             table.Columns.Add(new DataGridViewTextBoxColumn
@@ -90,205 +78,32 @@ public sealed partial class MainForm : Form
                 FillWeight = weight
             });
 
-        void UpdateControls()
-        {
-            if (readBoot != null) readBoot.Enabled = !readingFirmware && !confirming;
-            if (stopBoot != null) stopBoot.Visible = readingFirmware;
-            // Restart also waits for the window-wide busy flag, so it cannot start while another
-            // operation runs. This method does not track when busy changes, so the button
-            // refreshes only on its own local events.
-            if (restart != null) restart.Enabled = !readingFirmware && !confirming && !busy && firmware?.CanRestartToFirmware == true;
-            if (readGpu != null) readGpu.Enabled = !readingGpu;
-            if (stopGpu != null) stopGpu.Visible = readingGpu;
-            // Export is enabled when either reading exists. The snapshot then writes null for the
-            // one that was not read.
-            if (export != null) export.Enabled = firmware != null || memory != null;
-        }
-
-        void SetFirmwareResult(FirmwareReadingResult result)
-        {
-            firmware = result;
-            bootDetail.Text = result.Detail;
-            bootStatus.Text = result.Message;
-            UpdateControls();
-            FitContents(flow);
-        }
-
-        void SetMemoryResult(MemoryResourceBarReading result)
-        {
-            memory = result;
-            gpuStatus.Text = result.Message;
-            gpuDetail.Text = result.Detail;
-            // ToList takes a copy so the grid binds to a list that does not change. The grid shows
-            // only if the reading returned at least one adapter.
-            table.DataSource = result.Adapters.ToList();
-            table.Visible = table.Rows.Count > 0;
-            UpdateControls();
-            if (gpuCard != null) FitContents(gpuCard);
-        }
-
-        string Snapshot() => Json.Encode(new { Firmware = firmware, Gpu = memory });
-
         AddColumn("Adapter", "Name", 34);
         AddColumn("Pamięć dedykowana", "Memory", 17);
         AddColumn("Architektura", "Architecture", 25);
         AddColumn("GPU Upload Heaps", "UploadText", 20);
 
-        readBoot = Button("Odczytaj tryb i obsługę UEFI", async () =>
-        {
-            if (confirming || readingFirmware) return;
-
-            CancellationTokenSource currentCancel = new();
-            bootCancel = currentCancel;
-            readingFirmware = true;
-            // Clearing the previous result here keeps the restart and export buttons disabled
-            // until this read succeeds. If the read fails, they stay disabled.
-            firmware = null;
-            restartNeedsRead = false;
-            UpdateControls();
-            bootStatus.Text = "Odczytuję tryb rozruchu i wejście do UEFI…";
-            bootDetail.Text = "Sprawdzany jest Windows 11 24H2 oraz sposób uruchomienia UEFI. Operacja jest tylko do odczytu.";
-
-            try
-            {
-                FirmwareReadingResult result = await FirmwareReader.ReadAsync(currentCancel.Token).ConfigureAwait(true);
-                SetFirmwareResult(result);
-            }
-            catch (Exception error)
-            {
-                bootStatus.Text = error.Message;
-            }
-            finally
-            {
-                // The source is disposed before the field is cleared. In the meantime the stop
-                // button can reach a disposed source, and Cancel on a disposed
-                // CancellationTokenSource throws ObjectDisposedException.
-                currentCancel.Dispose();
-                // Clear the field only if it still holds this read's token source. A newer read
-                // may already have replaced it, and that newer source must stay reachable for its
-                // stop button.
-                if (ReferenceEquals(bootCancel, currentCancel)) bootCancel = null;
-                readingFirmware = false;
-                UpdateControls();
-            }
-        }, false);
+        Button readBoot = Button("Odczytaj tryb i obsługę UEFI", view.ReadFirmware, false);
         readBoot.Name = "platform-boot-read";
 
-        stopBoot = Button("Przerwij odczyt", () => bootCancel?.Cancel(), false);
+        Button stopBoot = Button("Przerwij odczyt", view.StopFirmware, false);
         stopBoot.Name = "platform-boot-stop";
 
-        restart = Button("Uruchom ponownie do UEFI", async () =>
-        {
-            // The restart button can be clicked only after a read has reported that firmware
-            // restart is possible; a read that is in flight or an open confirmation dialog also
-            // blocks it.
-            if (firmware is not { CanRestartToFirmware: true } || readingFirmware || confirming) return;
-
-            // After one restart request has been issued, the earlier reading is treated as stale
-            // and is read again before the next attempt. If that fresh read says restart is no
-            // longer possible, the method stops.
-            if (restartNeedsRead)
-            {
-                readingFirmware = true;
-                UpdateControls();
-                try
-                {
-                    // This read uses no token, so the stop button cannot cut it short. Without a
-                    // token source, bootCancel stays null and Cancel has nothing to act on.
-                    SetFirmwareResult(await FirmwareReader.ReadAsync(CancellationToken.None).ConfigureAwait(true));
-                }
-                catch (Exception error)
-                {
-                    bootStatus.Text = error.Message;
-                    // Return from inside the try still runs the finally block, so readingFirmware
-                    // is cleared and the controls are updated even when the read fails.
-                    return;
-                }
-                finally
-                {
-                    readingFirmware = false;
-                    UpdateControls();
-                }
-
-                if (firmware is not { CanRestartToFirmware: true }) return;
-            }
-
-            // The confirming flag stays set while the modal dialog is open. It disables the read
-            // and restart buttons so that a click queued meanwhile cannot start a second action.
-            confirming = true;
-            UpdateControls();
-            DialogResult result = MessageBox.Show(DialogOwner,
-                "Windows zamknie aplikacje i uruchomi ponownie komputer do ustawień UEFI. Zapisz wszystko przed kontynuacją.",
-                "Zrestartować i wejść do UEFI?",
-                MessageBoxButtons.YesNo,
-                MessageBoxIcon.Warning);
-            confirming = false;
-            UpdateControls();
-
-            if (result != DialogResult.Yes) return;
-
-            await Work(FirmwareStarter.RestartToFirmware, "Reset do UEFI został zlecony. Nie wyłączaj zasilania.");
-            // The flag is set after Work returns, whatever the outcome. As a result, the next
-            // restart attempt always begins with a new firmware read.
-            restartNeedsRead = true;
-            UpdateControls();
-            FitContents(flow);
-        }, false);
+        // Restart stays disabled until a read shows that Windows can enter the firmware setup,
+        // the app runs as administrator and no earlier request is pending.
+        Button restart = Button("Uruchom ponownie do UEFI", view.RequestRestart, false);
         restart.Name = "platform-restart";
 
-        Button recovery = Button("Odzyskiwanie Windows", () =>
-        {
-            try
-            {
-                FirmwareStarter.OpenWindowsRecovery();
-                Log("Otwarto Odzyskiwanie systemu Windows.");
-            }
-            catch (Exception error)
-            {
-                Fail(error);
-            }
-        }, false);
+        Button recovery = Button("Odzyskiwanie Windows", view.OpenRecovery, false);
         recovery.Name = "platform-recovery";
 
-        readGpu = Button("Sprawdź dostęp do VRAM", async () =>
-        {
-            if (readingGpu) return;
-
-            CancellationTokenSource currentCancel = new();
-            gpuCancel = currentCancel;
-            readingGpu = true;
-            memory = null;
-            UpdateControls();
-            gpuStatus.Text = "Odczytuję adaptery DirectX…";
-
-            try
-            {
-                SetMemoryResult(await MemoryResourceBarReader.ReadAsync(currentCancel.Token).ConfigureAwait(true));
-            }
-            catch (Exception error)
-            {
-                gpuStatus.Text = error.Message;
-            }
-            finally
-            {
-                currentCancel.Dispose();
-                // The same ownership check as the boot read: only the read that still owns
-                // gpuCancel clears it.
-                if (ReferenceEquals(gpuCancel, currentCancel)) gpuCancel = null;
-                readingGpu = false;
-                UpdateControls();
-            }
-        }, false);
+        Button readGpu = Button("Sprawdź dostęp do VRAM", view.ReadGpu, false);
         readGpu.Name = "platform-gpu-read";
 
-        stopGpu = Button("Przerwij odczyt", () => gpuCancel?.Cancel(), false);
+        Button stopGpu = Button("Przerwij odczyt", view.StopGpu, false);
         stopGpu.Name = "platform-gpu-stop";
 
-        export = Button("Zapisz odczyty platformy JSON", () =>
-        {
-            using SaveFileDialog dialog = new() { Filter = "Raport JSON|*.json", FileName = "OptiControl-Platform.json" };
-            if (dialog.ShowDialog(DialogOwner) == DialogResult.OK) File.WriteAllText(dialog.FileName, Snapshot());
-        }, false);
+        Button export = Button("Zapisz odczyty platformy JSON", view.Export, false);
         export.Name = "platform-export";
 
         foreach (Button button in new[] { readBoot, stopBoot, restart, recovery, readGpu, stopGpu, export })
@@ -304,7 +119,7 @@ public sealed partial class MainForm : Form
         bootCard.Name = "platform-boot-card";
         flow.Controls.Add(bootCard);
 
-        gpuCard = Card("ReBAR i dostęp CPU do pamięci GPU",
+        FlowLayoutPanel gpuCard = Card("ReBAR i dostęp CPU do pamięci GPU",
             "Sprawdza, czy procesor ma bezpośredni dostęp do pamięci karty graficznej.",
             Row(readGpu, stopGpu), gpuStatus, table, gpuDetail,
             Label("ReBAR włączysz w BIOS/UEFI (Above 4G Decoding + Re-Size BAR). Stan sprawdzisz też w panelu NVIDIA lub AMD Software.", false),
@@ -312,18 +127,27 @@ public sealed partial class MainForm : Form
         gpuCard.Name = "platform-gpu-card";
         flow.Controls.Add(gpuCard);
 
+        view.readBoot = readBoot;
+        view.stopBoot = stopBoot;
+        view.restart = restart;
+        view.readGpu = readGpu;
+        view.stopGpu = stopGpu;
+        view.export = export;
+        view.gpuCard = gpuCard;
+
+        table.SelectionChanged += view.ShowAdapter;
         table.SelectionChanged += (_, _) =>
         {
             // The detail box is shown only while a row is selected. The card's height is then
             // refitted, because FitContents sizes the card to the controls that are visible.
             gpuDetail.Visible = table.SelectedRows.Count > 0;
-            if (gpuCard != null) FitContents(gpuCard);
+            FitContents(gpuCard);
         };
 
-        UpdateControls();
+        view.UpdateButtons();
         // The caller gets the snapshot function so it can serialise the latest boot and GPU
         // readings at any later time, including any that arrive after this method returns.
-        return Snapshot;
+        return view.ExportJson;
     }
 
     private void PowerModeCards(FlowLayoutPanel flow)
@@ -434,7 +258,7 @@ public sealed partial class MainForm : Form
             // ItemCheck fires before the checked state changes. That is why the handler uses
             // e.NewValue rather than the list's CheckedItems. Items that are not GpuProfileOption
             // are ignored.
-            if (list.Items[e.Index] is not GpuProfileOption option) return;
+            if (list.Items[e.Index] is not GpuOption option) return;
 
             if (e.NewValue == CheckState.Checked) selected.Add(option.Key);
             else selected.Remove(option.Key);
@@ -442,7 +266,7 @@ public sealed partial class MainForm : Form
         };
         list.SelectedIndexChanged += (_, _) =>
         {
-            if (list.SelectedItem is GpuProfileOption option) detail.Text = option.Description;
+            if (list.SelectedItem is GpuOption option) detail.Text = option.Description;
         };
 
         apply = Button("Zastosuj wybrany profil globalny", async () =>
@@ -451,7 +275,10 @@ public sealed partial class MainForm : Form
             // through while the set is being cleared during detection.
             if (selected.Count == 0) return;
 
-            await Work(() => api.ApplyGlobalAsync(selected.ToArray()), "Zastosowano wybrany profil globalny GPU.");
+            // Each option goes through the change journal, so the previous driver value is kept in
+            // History for undo.
+            var choices = list.Items.Cast<GpuOption>().Where(o => selected.Contains(o.Key)).ToArray();
+            await Work(() => Task.Run(() => GpuProfileService.Apply(changes, api, choices)), "Zastosowano wybrany profil globalny GPU.");
         }, true);
         apply.Enabled = false;
 
@@ -463,7 +290,7 @@ public sealed partial class MainForm : Form
 
                 try
                 {
-                    var options = await api.DetectAsync();
+                    var options = (await Task.Run(api.Probe)).Options;
                     list.Items.Clear();
                     // The selection is cleared together with the items. Keys from the previous
                     // driver read could otherwise be applied to options that no longer exist, so
@@ -548,7 +375,7 @@ public sealed partial class MainForm : Form
             (string?)button.Tag == "gamer" ? "GRACZ" : "MODUŁ",
             () => ShowPage((string)button.Tag!))));
         entries.AddRange(PaletteShortcuts.Select(s => new CommandPaletteDialog.CommandEntry(
-            s.Title, s.Group, () => OpenShortcut(s.Key))));
+            s.Label, s.Area, () => OpenShortcut(s.Page))));
         entries.Add(new("Eksportuj raport historii zmian (JSON)", "POLECENIE", ExportReport));
         entries.Add(new("Zwiń lub rozwiń pasek boczny (Ctrl+B)", "UKŁAD",
             () => ToggleSidebarCollapse(true)));
@@ -646,41 +473,45 @@ public sealed partial class MainForm : Form
         // reason every exception is caught inside the method and none escapes to the message loop.
         async void Scan()
         {
-            // busy is shared with the other window operations, and scanning guards against
-            // re-entry from this button. Both are cleared in finally, so a failed scan does not
-            // leave the window locked.
+            // The scan is a page read, not a window operation: busy stays free, so navigation and
+            // other actions remain available, and leaving the page cancels the scan and drops its
+            // result. scanning guards against re-entry from this button and is cleared in
+            // finally, so a failed scan does not leave the button locked.
             if (Equals(busy, true) || scanning) return;
 
-            busy = true;
             scanning = true;
             if (scanButton != null) scanButton.Enabled = false;
-            diagnostic.Controls.Clear();
             diagnosticProgress.Text = "Trwa odczyt konfiguracji, dysku, dziennika i bezpieczeństwa.";
             diagnosticSkeleton.Visible = true;
+            // Step messages of the scan; one arriving after the result is dropped.
+            Progress<string> steps = new(message => { if (scanning && !diagnosticProgress.IsDisposed) diagnosticProgress.Text = message; });
 
             try
             {
-                DiagnosticScanResult result = await SmartDiagnosticScanner.ScanAsync(changes.Store);
-                diagnosticSkeleton.Visible = false;
-                PresentDiagnosticChecks(diagnostic, result, compact: true);
-                diagnosticProgress.Text = result.AttentionCount == 0
-                    ? "Diagnostyka zakończona. " + result.UnavailableCount + " odczyt(ów) wymaga uprawnienia lub jest niedostępny."
-                    : "Diagnostyka zakończona. Elementy ze statusem SPRAWDŹ są proponowane, nie zastosowane bez Twojej decyzji.";
-                Log("Scan zdrowia systemu zakończony.");
-            }
-            catch (Exception error)
-            {
-                diagnosticSkeleton.Visible = false;
-                // The failure label is created only to be announced; it is not added to a panel.
-                Label failed = Label("Diagnostyka nie zakończyła się: " + error.Message, false);
-                AccessibilityAnnouncer.Announce(failed, "Błąd diagnostyki: " + error.Message);
-                Log(error.Message);
+                await ReadPageTaskAsync(diagnostic, token => (dashboardDiagnostics ??= DashboardDiagnostics.For(changes, securityReader)).ScanAsync(token, steps), result =>
+                {
+                    scanning = false;
+                    diagnosticSkeleton.Visible = false;
+                    // The old result rows are disposed and replaced.
+                    PresentDiagnosticChecks(diagnostic, result, compact: true);
+                    diagnosticProgress.Text = $"Diagnostyka zakończona: odczytano {result.Checks.Count - result.UnavailableCount} z {result.Checks.Count}. Do sprawdzenia: {result.AttentionCount} · brak odczytu: {result.UnavailableCount}."
+                        + (result.AttentionCount == 0 ? "" : " Elementy ze statusem SPRAWDŹ są proponowane, nie zastosowane bez Twojej decyzji.");
+                    Log("Scan zdrowia systemu zakończony.");
+                }, error =>
+                {
+                    diagnosticSkeleton.Visible = false;
+                    // The failure label is created only to be announced; it is not added to a panel.
+                    Label failed = Label("Diagnostyka nie zakończyła się: " + error.Message, false);
+                    AccessibilityAnnouncer.Announce(failed, "Błąd diagnostyki: " + error.Message);
+                    diagnosticProgress.Text = failed.Text;
+                    Log(error.Message);
+                });
             }
             finally
             {
                 scanning = false;
-                busy = false;
-                if (scanButton != null) scanButton.Enabled = true;
+                if (!diagnosticSkeleton.IsDisposed) diagnosticSkeleton.Visible = false;
+                if (scanButton is { IsDisposed: false }) scanButton.Enabled = true;
             }
         }
         scanButton = Button("Uruchom diagnostykę", Scan, true);
@@ -717,7 +548,7 @@ public sealed partial class MainForm : Form
         {
             historyItems.Add(Label(c.Title, true));
             historyItems.Add(Label( $"{c.CreatedUtc.ToLocalTime():dd.MM HH:mm} · {ChangeStatus(c.Status)}", false));
-            if (c.Pending) historyItems.Add(Button("Cofnij tę zmianę", () => _ = Work(()=> changes.Revert(c.Id), "Pomoc!"), false));
+            if (c.Pending) historyItems.Add(Button("Cofnij tę zmianę", () => _ = Work(()=> Task.Run(() => changes.Restore(c)), "Pomoc!"), false));
         }
         if (historyItems.Count == 0)
             historyItems.Add(Label("Brak zapisanych zmian. Zacznij od odczytu wybranego modułu.", false));

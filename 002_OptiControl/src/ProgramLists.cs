@@ -5,7 +5,7 @@ namespace OptiControl;
 
 // Dialog do wpisywania programów do list.
 // Lewa kolumna: działające programy. Prawa: Twoja lista i ręczny wpis.
-internal sealed class ProgramListDialog : Form
+internal sealed partial class ProgramListDialog : Form
 {
     private readonly bool single;
     private readonly List<RunningApp> running = new();
