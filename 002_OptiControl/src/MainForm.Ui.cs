@@ -66,8 +66,9 @@ public sealed partial class MainForm : Form
         table.Visible = false;
 
         // The reads (through the form's firmware and GPU readers), the two confirmations of the
-        // UEFI restart and the export run in iw; this method builds the cards and wires them.
-        iw view = new() { eoj = this, bootStatus = bootStatus, bootDetail = bootDetail, gpuStatus = gpuStatus, gpuDetail = gpuDetail, table = table };
+        // UEFI restart and the export run in FirmwarePageScope; this method builds the cards and
+        // wires them.
+        FirmwarePageScope view = new() { owner = this, bootStatus = bootStatus, bootDetail = bootDetail, gpuStatus = gpuStatus, gpuDetail = gpuDetail, table = table };
 
         void AddColumn(string header, string property, float weight) =>
             table.Columns.Add(new DataGridViewTextBoxColumn
