@@ -19,7 +19,7 @@ public sealed partial class MainForm
 
     private void AddonsPage()
     {
-        var flow = Page("Nakładka", "Celownik i licznik FPS na wierzchu gry, własny wzór celownika, lista programów, trening celowania i kolor pulpitu.");
+        var flow = Page("Nakładka", "Celownik na wierzchu gry, własny wzór celownika, lista programów, trening celowania i kolor pulpitu.");
         var key = Array.Exists(AddonSections, s => s.Key == addonSection) ? addonSection : "overlay";
         flow.Controls.Add(Row([.. AddonSections.Select(section =>
             (Control)Button(section.Title, () => { addonSection = section.Key; ShowPage("addons"); }, section.Key == key))]));
@@ -164,7 +164,6 @@ public sealed partial class MainForm
         flow.Controls.Add(Card("Profile celownika", "Pełna konfiguracja (wzór, kolor, skala, przesunięcie, klawisze) w Data/crosshair-presets.json.",
             AddonField("Profil", view.saved), AddonField("Nazwa", view.name),
             Row(Button("Zapisz jako profil", view.dta, true), Button("Wczytaj", view.dtb, false), Button("Usuń profil", view.dtc, false))));
-        flow.Controls.Add(FpsOverlayCard());
         flow.Controls.Add(Card("Dźwięk w grze", "Głośność gry, komunikatora i przeglądarki ustawisz osobno w mikserze Windows.",
             Button("Otwórz mikser głośności", view.dso, false)));
     }
