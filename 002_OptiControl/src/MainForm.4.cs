@@ -19,7 +19,7 @@ public sealed partial class MainForm : Form
         {
             // Width in 96-DPI units, so the 1600 threshold is the same on every scale; at 192 DPI
             // a 3200-pixel client area counts as 1600.
-            double width = ClientSize.Width * 96.0 / DeviceDpi;
+            double width = ClientSize.Width * 96.0 / this.Dpi;
             // Above 1600 logical pixels, content is centred at 1440 px, e.g. a 2000 px wide panel
             // gets (2000 - 1440) / 2 = 280 px per side, but never less than the 24 px minimum
             // gutter.
@@ -95,7 +95,7 @@ public sealed partial class MainForm : Form
                 // Checked again after the await because the page may have been left or disposed
                 // while the read ran off the UI thread; BeginInvoke needs a created handle.
                 if (token.IsCancellationRequested || owner.IsDisposed || IsDisposed || !owner.IsHandleCreated) return;
-                owner.BeginInvoke(() =>
+                OnUiThread(owner, () =>
                 {
                     // Between BeginInvoke and execution the page can still be replaced, so the
                     // same checks repeat on the UI thread before touching controls.
@@ -111,7 +111,7 @@ public sealed partial class MainForm : Form
             catch (Exception exception)
             {
                 if (token.IsCancellationRequested || owner.IsDisposed || IsDisposed || !owner.IsHandleCreated) return;
-                owner.BeginInvoke(() =>
+                OnUiThread(owner, () =>
                 {
                     if (token.IsCancellationRequested || owner.IsDisposed || IsDisposed) return;
                     if (error != null) error(exception);
