@@ -95,7 +95,7 @@ public sealed partial class MainForm : Form
                 // Checked again after the await because the page may have been left or disposed
                 // while the read ran off the UI thread; BeginInvoke needs a created handle.
                 if (token.IsCancellationRequested || owner.IsDisposed || IsDisposed || !owner.IsHandleCreated) return;
-                OnUiThread(owner, () =>
+                await OnUiThread(owner, () =>
                 {
                     // Between BeginInvoke and execution the page can still be replaced, so the
                     // same checks repeat on the UI thread before touching controls.
@@ -111,7 +111,7 @@ public sealed partial class MainForm : Form
             catch (Exception exception)
             {
                 if (token.IsCancellationRequested || owner.IsDisposed || IsDisposed || !owner.IsHandleCreated) return;
-                OnUiThread(owner, () =>
+                await OnUiThread(owner, () =>
                 {
                     if (token.IsCancellationRequested || owner.IsDisposed || IsDisposed) return;
                     if (error != null) error(exception);

@@ -453,10 +453,15 @@ public sealed partial class MainForm : Form
         var flow = Page("Przegląd", "Użycie procesora, pamięci i dysku, diagnostyka oraz skróty do najczęstszych zadań.");
         // Before the first telemetry sample arrives, a one-off sample is taken here so the
         // dashboard does not open empty.
-        SystemLoadReading reading = currentLoad ?? SystemLoad.Sample();
         dashboardHero = new(Row(Button("Przejrzyj ustawienia  ↗", () => ShowPage("tweaks"), true),
             Button("Aplikacje Windows", () => ShowPage("debloat"), false)));
-        dashboardHero.SetReading(reading);
+        // A reading Windows refuses leaves the gauge empty and says why in the status line; the
+        // rest of the dashboard still opens.
+        try { dashboardHero.SetReading(currentLoad ?? SystemLoad.Sample()); }
+        catch (Exception error) when (error is DllNotFoundException or EntryPointNotFoundException or System.ComponentModel.Win32Exception)
+        {
+            status.Text = UiText.Translate("Odczyt procesora i pamięci niedostępny: ") + error.Message;
+        }
         flow.Controls.Add(dashboardHero);
 
         FlowLayoutPanel diagnostic = new()
