@@ -384,8 +384,9 @@ public sealed partial class MainForm : Form
             }
             string observed = target.Read();
             // applied is assigned inside the lambda and read afterwards; it stays null if Work
-            // skipped the action or Apply threw.
-            applied = changes.Apply(target, desired);
+            // skipped the action, Apply threw, or the value was already active. A value this
+            // window applied earlier is replaced, keeping the original for the undo.
+            applied = changes.SetDesired(target, () => desired);
             RunSafetyHealthCheck();
             refresh?.Invoke();
         }, "Zastosowano i potwierdzono odczytem kontrolnym. Poprzedni stan zapisany w Historii.");

@@ -29,11 +29,18 @@ public sealed partial class MainForm : Form
     private void Column(DataGridView grid,string property,string title,int weight){var column=new DataGridViewTextBoxColumn{DataPropertyName=property,HeaderText=title.ToUpperInvariant(),FillWeight=weight};if(property is "Id" or "MemoryMb" or "ProcessId" or "Bytes"){column.DefaultCellStyle.Alignment=DataGridViewContentAlignment.MiddleRight;column.DefaultCellStyle.Font=MonoFont(9f);}grid.Columns.Add(column);}
     private ComboBox PlanPicker()
     {
-        var combo=Combo(); var current=Json.Decode<Guid>(new PowerTarget().Read());
+        var combo=Combo();
+        // A plan list Windows refuses leaves the picker empty and says why in the status line,
+        // so the rest of the page still opens.
+        try
+        {
+        var current=Json.Decode<Guid>(new PowerTarget().Read());
         foreach(var plan in PowerTarget.Plans()) combo.Items.Add(plan);
         // The active plan is matched by Guid; when no plan matches, the combo keeps no selection
         // and the label reads "Aktywny: ".
         if(combo.Items.Cast<PowerPlan>().FirstOrDefault(p=>p.Id==current) is {} selected) combo.SelectedItem=selected;
+        }
+        catch(Exception error) when (error is DllNotFoundException or EntryPointNotFoundException or System.ComponentModel.Win32Exception) { status.Text=UiText.Translate("Nie odczytano planów zasilania: ")+error.Message; }
         return combo;
     }
     private void ProcessesPage() => StartupProcessManagerPage();
@@ -57,7 +64,7 @@ public sealed partial class MainForm : Form
         PowerModeCards(flow);
         var plans=PlanPicker(); var current=MonoLabel("Aktywny: "+plans.SelectedItem,10,true);
         flow.Controls.Add(Card("Wybierz aktywny plan zasilania","Dostępne są wyłącznie plany obecne w systemie.",current,plans,Button("Zastosuj wybrany plan",()=>this.RunStatusQuiet(async()=>{var selected=(PowerPlan)plans.SelectedItem!; await Work(()=>new PowerTarget().Enable(selected.Id),$"Plan „{selected.Name}” włączony."); this.RunQuiet(()=>Refresh(System.Threading.CancellationToken.None),$"Plan „{selected.Name}” włączony.");},"Plan"),primary:true)));
-        // Plan reads may throw Win32Exception; the page then renders with an empty list and
+        // Plan reads may fail (Win32Exception, or no power API); the page then renders with an empty list and
         // Guid.Empty as active, so no duplicate or existing-plan card has a match.
         List<PowerPlan> allPlans=[]; var activePlan=Guid.Empty;
         try
@@ -65,7 +72,7 @@ public sealed partial class MainForm : Form
             allPlans=PowerTarget.Plans();
             activePlan=Json.Decode<Guid>(new PowerTarget().Read());
         }
-        catch(System.ComponentModel.Win32Exception) { }
+        catch(Exception error) when (error is DllNotFoundException or EntryPointNotFoundException or System.ComponentModel.Win32Exception) { }
         var existingUltimate=PowerSchemeTarget.ExistingUltimate(allPlans,activePlan);
         // An existing plan that is already active needs no enable card; the create card below
         // appears only when no such plan exists, so the two are never shown together.
@@ -284,7 +291,7 @@ public sealed partial class MainForm : Form
         guardian.UserToggled+=(_,_)=>this.RunRestoreQuiet(async()=>{await Task.Run(()=>SystemGuardian.SetEnabled(changes.Store.DirectoryPath,guardian.Checked));status.Text=(guardian.Checked?"✔ Strażnik został włączony. ":"Strażnik został wyłączony. ")+"Zmiana: Ustawienia aplikacji → Obsługa";},()=>guardian.Checked=SystemGuardian.IsEnabled(changes.Store.DirectoryPath));
         var simple=new FluentToggleSwitch{Checked=SimpleView,AccessibleName="Widok uproszczony"};
         simple.UserToggled+=(_,_)=>this.RunQuiet(async()=>{await Task.Yield();SetSimpleView(simple.Checked,true);status.Text=(simple.Checked?"✔ Widok uproszczony włączony. ":"Widok pełny włączony. ")+"Zmiana: Ustawienia aplikacji → Obsługa";},"Uproszczony widok zależy od aplikacji, z której uruchomiono program");
-        var motion=new FluentToggleSwitch{Checked=UiTheme.UserAnimations,AccessibleName="Krótkie animacje interfejsu"};motion.UserToggled+=(_,_)=>this.RunQuiet(async()=>{await Task.Run(()=>UiTheme.UserAnimations=motion.Checked);SaveAppearance();status.Text=UiTheme.MotionEnabled ? "✔ Krótkie animacje włączone. Zmiana: Ustawienia aplikacji → Obsługa" : "Krótkie animacje wyłączone w ustawieniach aplikacji lub przez Windows.";},"Animacje są zależne od aplikacji i ustawień Windows");
+        var motion=new FluentToggleSwitch{Checked=UiTheme.UserAnimations,AccessibleName="Krótkie animacje interfejsu"};motion.UserToggled+=(_,_)=>this.RunQuiet(async()=>{await Task.Run(()=>UiTheme.UserAnimations=motion.Checked);SaveAppearance();status.Text=MotionOn() ? "✔ Krótkie animacje włączone. Zmiana: Ustawienia aplikacji → Obsługa" : "Krótkie animacje wyłączone w ustawieniach aplikacji lub przez Windows.";},"Animacje są zależne od aplikacji i ustawień Windows");
         AppSettingsCards(flow,
             ("Język",[Row("Język","Polski albo angielski. Zmiana działa od razu i jest zapisywana w folderze Data.",language)]),
             ("Wygląd",[
@@ -292,7 +299,7 @@ public sealed partial class MainForm : Form
                 Row("Kolor akcentu","Kolor przycisków, zaznaczeń i wskaźników.",accentCombo),
                 Row("Szkło ramki okna","Efekt Windows 11 na pasku tytułu okna: Mica, Akryl albo bez szkła.",glassCombo),
                 Row("Zastosuj wygląd","Aplikacja uruchomi się ponownie — ustawienia i historia zostają.",apply),
-                Row("Krótkie animacje",UiTheme.MotionEnabled ? "Animacje menu i przełączników." : "Animacje są ograniczone przez ustawienia aplikacji lub Windows.",motion)]),
+                Row("Krótkie animacje",MotionOn() ? "Animacje menu i przełączników." : "Animacje są ograniczone przez ustawienia aplikacji lub Windows.",motion)]),
             ("Obsługa",[
                 Row("Strażnik systemu","Gdy zmiana zostanie przerwana przez zawieszenie, restart albo awarię, przy następnym starcie aplikacja przywróci stan sprzed niej.",guardian),
                 Row("Widok uproszczony","W menu tylko najważniejsze funkcje. Resztę pokaże „Wszystkie funkcje” albo Ctrl+K.",simple),
