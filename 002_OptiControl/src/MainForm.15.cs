@@ -17,7 +17,7 @@ namespace OptiControl;
 
 public sealed partial class MainForm : Form
 {
-    private sealed partial class ec
+    private sealed partial class BlockListScope
     {
         internal void SaveFilter()
         {
@@ -287,7 +287,7 @@ public sealed partial class MainForm : Form
 
         internal void AddSection(string title, params Control[] rows)
         {
-            Label label = form.Label(title, push: true);
+            Label label = form.Label(title, heading: true);
             label.Font = form.UiFont(11.5f, FontStyle.Bold, UiTheme.DisplayFamily);
             label.Margin = new Padding(0, 12, 0, 4);
             flow.Controls.Add(label);
@@ -423,7 +423,7 @@ public sealed partial class MainForm : Form
 
         internal void AddSection(string title, params Control[] rows)
         {
-            Label label = form.Label(title, push: true);
+            Label label = form.Label(title, heading: true);
             label.Font = form.UiFont(11.5f, FontStyle.Bold, UiTheme.DisplayFamily);
             label.Margin = new Padding(0, 12, 0, 4);
             flow.Controls.Add(label);
@@ -466,7 +466,7 @@ public sealed partial class MainForm : Form
         }
     }
 
-    private sealed partial class eo
+    private sealed partial class AppCatalogChecks
     {
         public int primary;
 
@@ -489,12 +489,12 @@ public sealed partial class MainForm : Form
 
         internal AppFixtureSource FixtureSource(bool @partial = false)
         {
-            ep scope = new ep();
-            scope.dzr = this;
-            scope.@partial = @partial;
+            CatalogFixture scope = new CatalogFixture();
+            scope.checks = this;
+            scope.partialRead = @partial;
             return new AppFixtureSource
             {
-                OnScope = scope.dzs,
+                OnScope = scope.ReadScope,
                 OnRead = ReadRegistration
             };
         }

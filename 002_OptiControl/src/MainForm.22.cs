@@ -7,7 +7,7 @@ namespace OptiControl;
 
 public sealed partial class MainForm
 {
-    private sealed partial class gr
+    private sealed partial class PlatformHarness
     {
         internal async Task ehg()
         {
@@ -301,7 +301,7 @@ public sealed partial class MainForm
                         bkn(form.lastPageError is null && form.body.Controls[0].Bounds == form.body.ClientRectangle, "Hardware content did not fill body");
                         foreach (Control control in Walk(form.body))
                         {
-                            if (!control.Visible || control is not (Button or Label or FlowLayoutPanel or DataGridView))
+                            if (!control.Visible || control is not (System.Windows.Forms.Button or System.Windows.Forms.Label or FlowLayoutPanel or DataGridView))
                                 continue;
                             // The 1 px allowance accepts rounding at the edge of the parent's
                             // padded client area.
@@ -354,7 +354,7 @@ public sealed partial class MainForm
 
         public string readName;
 
-        public gr owner;
+        public PlatformHarness owner;
 
         public PendingReadProbe()
         {
@@ -413,7 +413,7 @@ public sealed partial class MainForm
         }
     }
 
-    private sealed partial class hd
+    private sealed partial class PageLoadProbe
     {
         public int uiThread;
 
@@ -459,7 +459,7 @@ public sealed partial class MainForm
 
         public Func<Task> eir;
 
-        public hd()
+        public PageLoadProbe()
         {
         }
 

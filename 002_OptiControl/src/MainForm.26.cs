@@ -18,7 +18,7 @@ using System.Net.Sockets;
 using System.Reflection;
 
 namespace OptiControl {
-public sealed partial class MainForm : Form {
+public sealed partial class MainForm : Form { private sealed partial class UiHarness {
  async Task Native() {
  // The opacity, taskbar and activation flags are checked together with the window's extended
  // style. The extended-style bit must be set so that silent runs cannot steal focus.
@@ -66,7 +66,7 @@ output.AppendLine("PASS native_page_"+page+"_"+size.Width);}
 // Subtests are split only at the first colon, so IDs such as "ifeo:x" keep their own colons. The
 // state each section depends on is set before ShowPage. Tweaks without a detail id fall back to
 // the first machine setting or to DiagTrack.
-foreach(var subtest in subtests){var before=form.body.Controls.Count>0?form.body.Controls[0]:null;var parts=subtest.Split(new[]{':'},2);if(parts[0]=="fivem")form.fiveMSection=parts[1];if(parts[0]=="addons")form.addonSection=parts[1];if(parts[0]=="startup")form.startupSection=parts[1];if(parts[0]=="tools"){form.toolsSection=parts[1].StartsWith("debloat",StringComparison.Ordinal)?"debloat":parts[1];form.debloatScope=parts[1]=="debloat-new"?DebloatScope.Unenrolled:DebloatScope.All;}if(parts[0]=="tweaks"){var tweakParts=parts[1].Split(new[]{'/'},2);form.tweakSection=tweakParts[0];if(form.tweakSection=="advanced")form.advancedChoiceId=tweakParts.Length==2?tweakParts[1]:MachineSettingTarget.Settings[0].Id;if(form.tweakSection=="services")form.serviceChoiceId=tweakParts.Length==2?tweakParts[1]:"service:DiagTrack";}var navTime=Stopwatch.StartNew();form.ShowPage(parts[0]);timings.Add(new{Page=subtest,Width=size.Width,Milliseconds=navTime.Elapsed.TotalMilliseconds});await ElementVisiblePaint(subtest+"_"+size.Width,before);if(subtest=="startup:startup"&&size.Width==1380){Ck(Walk(form.body).OfType<DataGridView>().Single().Columns.Cast<DataGridViewColumn>().Any(c=>c.DataPropertyName=="Source"),"Startup source column missing");using(var shot=new Bitmap(form.Width,form.Height)){form.DrawToBitmap(shot,new Rectangle(Point.Empty,shot.Size));shot.Save(Path.Combine(directory,"startup-entries.png"));}output.AppendLine("PASS native_startup_catalog_source_column");}
+foreach(var subtest in subtests){var before=form.body.Controls.Count>0?form.body.Controls[0]:null;var parts=subtest.Split(new[]{':'},2);if(parts[0]=="fivem")form.fiveMSection=parts[1];if(parts[0]=="addons")form.addonSection=parts[1];if(parts[0]=="startup")form.startupSection=parts[1];if(parts[0]=="tools"){form.toolsSection=parts[1].StartsWith("debloat",StringComparison.Ordinal)?"debloat":parts[1];form.debloatScope=parts[1]=="debloat-new"?DebloatScope.NewUsers:DebloatScope.CurrentUser;}if(parts[0]=="tweaks"){var tweakParts=parts[1].Split(new[]{'/'},2);form.tweakSection=tweakParts[0];if(form.tweakSection=="advanced")form.advancedChoiceId=tweakParts.Length==2?tweakParts[1]:MachineSettingTarget.Settings[0].Id;if(form.tweakSection=="services")form.serviceChoiceId=tweakParts.Length==2?tweakParts[1]:"service:DiagTrack";}var navTime=Stopwatch.StartNew();form.ShowPage(parts[0]);timings.Add(new{Page=subtest,Width=size.Width,Milliseconds=navTime.Elapsed.TotalMilliseconds});await ElementVisiblePaint(subtest+"_"+size.Width,before);if(subtest=="startup:startup"&&size.Width==1380){Ck(Walk(form.body).OfType<DataGridView>().Single().Columns.Cast<DataGridViewColumn>().Any(c=>c.DataPropertyName=="Source"),"Startup source column missing");using(var shot=new Bitmap(form.Width,form.Height)){form.DrawToBitmap(shot,new Rectangle(Point.Empty,shot.Size));shot.Save(Path.Combine(directory,"startup-entries.png"));}output.AppendLine("PASS native_startup_catalog_source_column");}
 if(subtest=="tweaks:input"){Ck(Walk(form.body).OfType<FluentToggleSwitch>().Count()==5,"Input registry settings are missing or leaked into another category");Ck(Walk(form.body).OfType<Button>().Any(b=>b.Text==UiText.Translate("Zapisz profil 150/15 ms")),"Experimental response action is missing");Ck(Walk(form.body).OfType<Label>().Any(l=>l.Text.StartsWith("Aktywny stan Windows:",StringComparison.Ordinal)||l.Text.StartsWith("Active Windows state:",StringComparison.Ordinal)),"Stored and active keyboard state are not distinguished");if(size.Width==1380){using(var shot=new Bitmap(form.Width,form.Height)){form.DrawToBitmap(shot,new Rectangle(Point.Empty,shot.Size));shot.Save(Path.Combine(directory,"input.png"));}}}
 // An item is checked programmatically and must be refused, because nothing has been scanned. The
 // catalog must be listed in full with no item preselected.
@@ -140,7 +140,7 @@ await Task.Delay(50);
 using(var shot=new Bitmap(form.Width,form.Height)){form.DrawToBitmap(shot,new Rectangle(Point.Empty,shot.Size));shot.Save(Path.Combine(directory,"pc-check.png"));}
 // Drive the recommendation selection and the review deterministically so nothing
 // depends on live hardware counters while the measurement above stays real.
-IReadOnlyList<GamingCheck.Item> offered=null;form.RecommendedOverride=items=>{offered=items;return new[]{GamingCheck.Bronze};};string reviewed=null;form.WizardReviewOverride=text=>{reviewed=text;return false;};
+IReadOnlyList<GamingCheck.Item> offered=null;form.RecommendedOverride=items=>{offered=items;return items.Where(i=>i.Verdict==GamingCheck.Verdict.Improve&&i.OptionId!=null).Select(i=>i.OptionId!).Distinct().ToArray();};string reviewed=null;form.WizardReviewOverride=text=>{reviewed=text;return false;};
 ((Button)fix).PerformClick();
 // Give the review and the page time to settle before inspecting.
 for(int attempt=0;attempt<400&&reviewed==null;attempt++)await Task.Delay(25);
@@ -229,6 +229,7 @@ Ck(!retained.IsAlive,"Disposed page is still retained");Ck(form.uiFonts.Count==f
 form.ShowPage("dashboard");using(var p=Process.GetCurrentProcess()){p.Refresh();File.WriteAllText(Path.Combine(directory,"memory.json"),Json.Encode(new{WorkingSetMb=Math.Round(p.WorkingSet64/1048576.0,1),PrivateMb=Math.Round(p.PrivateMemorySize64/1048576.0,1),ManagedMb=Math.Round(GC.GetTotalMemory(false)/1048576.0,1),p.HandleCount,UiFonts=form.uiFonts.Count,WebView2Assemblies=AppDomain.CurrentDomain.GetAssemblies().Count(a=>a.GetName().Name.Contains("WebView",StringComparison.OrdinalIgnoreCase))}));exit=0;}
          }catch(Exception e){output.AppendLine("FAIL "+e);}
          finally{File.WriteAllText(Path.Combine(directory,"navigation-timings.json"),Json.Encode(timings));File.WriteAllText(Path.Combine(directory,"native-ui-results.txt"),output.ToString());Console.WriteLine(output.ToString());form.Close();}
+}
 }
 }
 }
