@@ -36,4 +36,33 @@ public class SelfTestSwitchTests
         Assert.False(report.GetProperty("ok").GetBoolean());
         Assert.Contains("ntdll", report.GetProperty("error").GetString());
     }
+
+    [Theory]
+    [InlineData("--read-only-probe", "read-only-probe.json")]
+    [InlineData("--fps-trace-probe", "fps-trace-probe.json")]
+    [InlineData("--leftover-probe", "leftover-probe.json")]
+    [InlineData("--platform-probe", "platform-probe.json")]
+    [InlineData("--security-probe", "system-security-probe.json")]
+    [InlineData("--startup-probe", "startup-probe.json")]
+    [InlineData("--app-catalog-test", "app-catalog-results.json")]
+    [InlineData("--debloat-probe", null)]
+    [InlineData("--gpu-probe", null)]
+    public void ProbeEndsWithItsOwnExitCodeAndReportWhereWindowsIsMissing(string probe, string? report)
+    {
+        var dir = TestDirectory.Create();
+        var code = probe switch
+        {
+            "--read-only-probe" => SelfTests.ProbeReadOnly(dir),
+            "--fps-trace-probe" => SelfTests.ProbeFpsTrace(dir),
+            "--leftover-probe" => SelfTests.ProbeLeftovers(dir),
+            "--platform-probe" => SelfTests.ProbePlatform(dir),
+            "--security-probe" => SelfTests.ProbeSystemSecurity(dir),
+            "--startup-probe" => SelfTests.ProbeStartup(dir),
+            "--app-catalog-test" => SelfTests.VerifyAppCatalog(dir),
+            "--debloat-probe" => SelfTests.ProbeDebloat(dir),
+            _ => SelfTests.ProbeGpu(dir),
+        };
+        Assert.Equal(1, code);
+        if (report is not null) Assert.True(Report(dir, report).ValueKind == JsonValueKind.Object);
+    }
 }
