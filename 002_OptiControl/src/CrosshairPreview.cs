@@ -51,8 +51,8 @@ internal sealed class CrosshairPreview : Control
         g.TranslateTransform(bounds.Width / 2f + settings.OffsetX * ratio, bounds.Height / 2f + settings.OffsetY * ratio);
         if (lean != 0) g.RotateTransform(lean);
         float opacity = (float)Math.Clamp(double.IsNaN(settings.Opacity) ? 1 : settings.Opacity, 0, 1);
-        if (settings.UseSightImage && sight is not null) DrawSight(g, sight, opacity);
-        else DrawCross(g, opacity);
+        if (settings.UseSightImage && sight is not null) DrawSight(g, settings, sight, opacity);
+        else DrawCross(g, settings, opacity);
         g.Restore(state);
 
         if (settings.ShowHud)
@@ -70,7 +70,8 @@ internal sealed class CrosshairPreview : Control
         g.DrawRectangle(border, 0, 0, bounds.Width - 1, bounds.Height - 1);
     }
 
-    private void DrawSight(Graphics g, CrosshairSight pattern, float opacity)
+    /// <summary>Also draws the in-game overlay (CrosshairOverlay), so preview and overlay match.</summary>
+    internal static void DrawSight(Graphics g, CrosshairSettings settings, CrosshairSight pattern, float opacity)
     {
         using var image = pattern.RenderBitmap(Math.Clamp(settings.ColorMaskR, 0, 255), Math.Clamp(settings.ColorMaskG, 0, 255),
             Math.Clamp(settings.ColorMaskB, 0, 255), Math.Clamp(settings.ColorMaskA, 0, 255));
@@ -85,7 +86,7 @@ internal sealed class CrosshairPreview : Control
         g.DrawImage(image, target, 0, 0, pattern.Width, pattern.Height, GraphicsUnit.Pixel, attributes);
     }
 
-    private void DrawCross(Graphics g, float opacity)
+    internal static void DrawCross(Graphics g, CrosshairSettings settings, float opacity)
     {
         var color = Color.FromArgb(settings.Argb);
         color = Color.FromArgb((int)(color.A * opacity), color);
