@@ -4,8 +4,8 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Media;
 using System.Windows.Threading;
-using OptiControl.Core.Changes;
-using OptiControl.Core.History;
+using OptiControl;
+using OptiControl;
 
 namespace OptiControl.Wpf;
 

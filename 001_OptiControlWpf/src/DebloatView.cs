@@ -9,7 +9,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Automation;
 using System.Windows.Controls;
-using OptiControl.Core;
+using OptiControl;
 
 namespace OptiControl.Wpf;
 

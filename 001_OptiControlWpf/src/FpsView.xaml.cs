@@ -2,7 +2,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Threading;
-using OptiControl.Core;
+using OptiControl;
 
 namespace OptiControl.Wpf;
 

@@ -8,7 +8,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using Microsoft.Win32;
-using OptiControl.Core;
+using OptiControl;
 
 namespace OptiControl.Wpf;
 

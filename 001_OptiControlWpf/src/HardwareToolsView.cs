@@ -10,7 +10,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
-using OptiControl.Core;
+using OptiControl;
 using Win = System.Windows;
 
 namespace OptiControl.Wpf;

@@ -2,8 +2,8 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
-using OptiControl.Core.Models;
-using OptiControl.Core.Services;
+using OptiControl;
+using OptiControl;
 
 namespace OptiControl.Wpf;
 

@@ -8,7 +8,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
-using OptiControl.Core;
+using OptiControl;
 namespace OptiControl.Wpf;
 public sealed class ProgramsToolsView : GlassPage
 {

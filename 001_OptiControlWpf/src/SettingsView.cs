@@ -2,7 +2,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Text.Json;
 using Microsoft.Win32;
-using OptiControl.Core;
+using OptiControl;
 using WpfButton = System.Windows.Controls.Button;
 
 namespace OptiControl.Wpf;

@@ -2,7 +2,7 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows;
 using System.Windows.Media;
-using OptiControl.Classic;
+using OptiControl;
 
 namespace OptiControl.Wpf;
 

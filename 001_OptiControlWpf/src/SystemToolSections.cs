@@ -1,6 +1,6 @@
 using Microsoft.Win32;
-using OptiControl.Ai;
-using OptiControl.Core;
+using OptiControl;
+using OptiControl;
 using System.Windows;
 using System.Windows.Controls;
 namespace OptiControl.Wpf;

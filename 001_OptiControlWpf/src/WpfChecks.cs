@@ -4,7 +4,7 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
-using OptiControl.Core;
+using OptiControl;
 
 namespace OptiControl.Wpf;
 

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
-using OptiControl.Core;
+using OptiControl;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
