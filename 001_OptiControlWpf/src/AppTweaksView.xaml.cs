@@ -39,7 +39,7 @@ public partial class AppTweaksView : UserControl
             rows.AddRange(appRows);
             var stack = new StackPanel();
             stack.Children.Add(new TextBlock { Text = app.Name, Style = (Style)FindResource("CardTitle"), FontSize = 19 });
-            stack.Children.Add(new TextBlock { Text = UiText.Translate(app.Description), Style = (Style)FindResource("Muted"), Margin = new Thickness(0, 0, 0, 10) });
+            stack.Children.Add(new TextBlock { Text = UiText.Translate(app.What), Style = (Style)FindResource("Muted"), Margin = new Thickness(0, 0, 0, 10) });
             stack.Children.Add(new ItemsControl { ItemTemplate = (DataTemplate)FindResource("TweakRow"), ItemsSource = appRows });
             AppCards.Children.Add(new Border { Style = (Style)FindResource("GlassCard"), Child = stack });
         }
@@ -79,7 +79,7 @@ public partial class AppTweaksView : UserControl
     {
         var target = new AppTweakTarget(tweak.Id);
         // Registry tweaks show the full HKCU path. Other kinds show location → key = value.
-        var location = tweak.Kind == AppTweakKind.RegistryDword
+        var location = tweak.Kind == AppTweakKind.UserRegistryDword
             ? @"HKCU\" + tweak.Location + @"\" + tweak.Key + " = " + tweak.Value
             : tweak.Location + " → " + tweak.Key + " = " + tweak.Value;
         return new SystemTweak(tweak.Id, tweak.Title, true, tweak.Description,
@@ -121,7 +121,7 @@ public partial class AppTweaksView : UserControl
         // itself.
         bool requested = box.IsChecked == true;
         row.Ready = false;
-        try { await classic.ToggleSystemTweakAsync(row.Tweak, requested, notifyErrors: true); }
+        try { await classic.ToggleSystemTweakAsync(row.Tweak, requested, fromShell: true); }
         catch (Exception ex) when (ex is InvalidOperationException or ArgumentException)
         { shell.SetStatus(UiText.Translate("Nie wykonano całej operacji: ") + ex.Message); }
         finally { await ReadAsync(row); }

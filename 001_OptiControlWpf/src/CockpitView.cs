@@ -36,10 +36,10 @@ public partial class CockpitView : UserControl
         InitializeComponent();
         foreach (var group in MainForm.CockpitCleanupGroups)
         {
-            var box = new CheckBox { Content = UiText.Translate(group.Title), IsChecked = group.Selected, FontWeight = FontWeights.SemiBold, Margin = new Thickness(0, 6, 0, 0) };
+            var box = new CheckBox { Content = UiText.Translate(group.Name), IsChecked = group.Default, FontWeight = FontWeights.SemiBold, Margin = new Thickness(0, 6, 0, 0) };
             CleanGroups.Children.Add(box);
-            CleanGroups.Children.Add(new TextBlock { Text = UiText.Translate(group.Detail), Margin = new Thickness(28, 0, 0, 2), TextWrapping = TextWrapping.Wrap, Foreground = (Brush?)FindResource("OptiMuted") });
-            cleanBoxes.Add((box, group.Extensions));
+            CleanGroups.Children.Add(new TextBlock { Text = UiText.Translate(group.Description), Margin = new Thickness(28, 0, 0, 2), TextWrapping = TextWrapping.Wrap, Foreground = (Brush?)FindResource("OptiMuted") });
+            cleanBoxes.Add((box, group.Kinds));
         }
         // Pozostałe narzędzia jako przyciski przenoszące do pełnego widoku.
         foreach (var (title, key) in new[] { ("Grafika w grze", "tools:0"), ("Kopie ustawień gier", "tools:1"), ("Rozpoznawane gry", "tools:2"), ("Wstrzymaj aktualizacje", "tools:3") })
@@ -83,10 +83,10 @@ public partial class CockpitView : UserControl
 
     private void Show(IReadOnlyList<Item> list)
     {
-        var atRisk = list.Count(i => i.Verdict == Verdict.Risk);
+        var atRisk = list.Count(i => i.Verdict == Verdict.Improve);
         // Only Risk items that have an option id can be fixed automatically. Duplicate ids are
         // counted once, so the number on the button matches what gets applied.
-        var fixable = list.Where(i => i.Verdict == Verdict.Risk && i.OptionId != null).Select(i => i.OptionId!).Distinct().ToArray();
+        var fixable = list.Where(i => i.Verdict == Verdict.Improve && i.OptionId != null).Select(i => i.OptionId!).Distinct().ToArray();
         var score = GamingCheck.Score(list);
 
         ScoreText.Text = score?.ToString() ?? "—";
@@ -108,8 +108,8 @@ public partial class CockpitView : UserControl
     {
         var (glyph, color) = item.Verdict switch
         {
-            Verdict.Ok => ("✓", Color.FromRgb(16, 163, 112)),
-            Verdict.Risk => ("!", Color.FromRgb(234, 88, 12)),
+            Verdict.Good => ("✓", Color.FromRgb(16, 163, 112)),
+            Verdict.Improve => ("!", Color.FromRgb(234, 88, 12)),
             _ => ("i", Color.FromRgb(100, 116, 139))
         };
         return new CheckRowModel
@@ -120,7 +120,7 @@ public partial class CockpitView : UserControl
             Glyph = glyph,
             Tone = new SolidColorBrush(color),
             BadgeBackground = new SolidColorBrush(Color.FromArgb(40, color.R, color.G, color.B)),
-            ActionText = item.Verdict != Verdict.Risk || item.Page == null ? "" : item.OptionId != null ? UiText.Translate("Popraw") : UiText.Translate("Zmień"),
+            ActionText = item.Verdict != Verdict.Improve || item.Page == null ? "" : item.OptionId != null ? UiText.Translate("Popraw") : UiText.Translate("Zmień"),
         };
     }
 
@@ -184,7 +184,7 @@ public partial class CockpitView : UserControl
             // Core parking and USB suspend reuse any chosen plan. Only a missing or empty plan id
             // is replaced by the currently active plan.
             if (selected.Any(o => o is "core-parking" or "usb-suspend") && (basic.PowerPlan == null || basic.PowerPlan == Guid.Empty))
-                basic.PowerPlan = Source().ActivePowerPlan()?.Id;
+                basic.PowerPlan = Source().ActivePowerPlan()?.Guid;
             // The list can only be empty here if "power" was the sole option and was just removed,
             // which is why the message names the missing plan.
             if (selected.Count == 0) { shell.SetStatus("Brak planu Wysoka wydajność w Windows. Wybierz plan w Zasilaniu."); return; }

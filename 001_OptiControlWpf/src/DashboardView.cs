@@ -210,10 +210,10 @@ public sealed class DashboardView : GlassPage
 
     private Border CheckRow(DiagnosticCheck check)
     {
-        Brush tone = check.State == DiagnosticState.Warning
+        Brush tone = check.State == DiagnosticState.Attention
             ? new SolidColorBrush(Color.FromRgb(217, 119, 6))
             : check.State == DiagnosticState.Unavailable ? B("OptiMuted") : B("OptiAccent");
-        string label = check.State == DiagnosticState.Warning ? "SPRAWDŹ"
+        string label = check.State == DiagnosticState.Attention ? "SPRAWDŹ"
             : check.State == DiagnosticState.Unavailable ? "BRAK ODCZYTU" : "ODCZYTANO";
         StackPanel actions = new() { Orientation = Orientation.Horizontal };
         actions.Children.Add(Pill(label, tone));

@@ -140,7 +140,7 @@ public sealed class DebloatView : GlassPage
         try
         {
             DebloatService.RestoreOutcome outcome = await service.RestoreAsync(app);
-            if (outcome == DebloatService.RestoreOutcome.OpenedInStore)
+            if (outcome == DebloatService.RestoreOutcome.OpenStore)
             {
                 // Nothing of the removed package remains on disk, so the Store page is opened instead.
                 Open(app.Spec?.StoreUri ?? "ms-windows-store://home");
@@ -148,7 +148,7 @@ public sealed class DebloatView : GlassPage
             }
             else
             {
-                restoreStatus.Text = (outcome == DebloatService.RestoreOutcome.Restored ? T("Przywrócono: ") : T("Już zainstalowana: ")) + title;
+                restoreStatus.Text = (outcome == DebloatService.RestoreOutcome.Registered ? T("Przywrócono: ") : T("Już zainstalowana: ")) + title;
             }
             // Reloads the removed list after any outcome that did not throw, including a Store
             // redirect.
@@ -238,7 +238,7 @@ public sealed class DebloatView : GlassPage
         // This also covers the case where the detected list was cleared by a previous removal.
         if (selection.Length == 0) { scanStatus.Text = T("Najpierw wykonaj skan i zaznacz aplikacje."); return; }
         string message = "Usunięcie może skasować dane lokalne aplikacji. Aplikację przywrócisz później w sekcji „Usunięte wcześniej”, ale bez jej danych lokalnych.\n" +
-            (scope == DebloatScope.AllUsers ? "Zakres: pakiety dla nowych kont Windows.\n" : "Zakres: bieżące konto Windows.\n") +
+            (scope == DebloatScope.NewUsers ? "Zakres: pakiety dla nowych kont Windows.\n" : "Zakres: bieżące konto Windows.\n") +
             "\n" + string.Join("\n", selection.Select(candidate => "• " + candidate.Spec.Title)) + "\n\nUsunąć te pozycje?";
         if (!Confirm(message)) return;
         await Classic.WorkFromShell(async () =>

@@ -128,7 +128,7 @@ public sealed class HardwareToolsView : GlassPage
             {
                 // The first stage records the trial. The desired state, with the stored mode
                 // updated, is committed only after the user confirms a readable picture.
-                ChangeRecord record = await Task.Run(() => Changes.Apply(target, Json.Encode(trial), expectedPreviousJson: Json.Encode(expected)));
+                ChangeRecord record = await Task.Run(() => Changes.Apply(target, Json.Encode(trial), expectedBefore: Json.Encode(expected)));
                 try
                 {
                     if (!Classic.ConfirmDisplayModeFromShell()) return;
@@ -278,9 +278,9 @@ public sealed class HardwareToolsView : GlassPage
                     // The amber brush marks checks that need action. Unknown results use the muted
                     // brush and everything else the accent brush; the pill labels follow the same
                     // three states.
-                    Brush state = check.State == DiagnosticState.Action ? new SolidColorBrush(Color.FromRgb(217, 119, 6))
-                        : check.State == DiagnosticState.Unknown ? B("OptiMuted") : B("OptiAccent");
-                    list.Children.Add(Row(check.Title, check.Value, Pill(check.State == DiagnosticState.Action ? "SPRAWDŹ" : check.State == DiagnosticState.Unknown ? "BRAK ODCZYTU" : "ODCZYTANO", state), check.Detail));
+                    Brush state = check.State == DiagnosticState.Attention ? new SolidColorBrush(Color.FromRgb(217, 119, 6))
+                        : check.State == DiagnosticState.Unavailable ? B("OptiMuted") : B("OptiAccent");
+                    list.Children.Add(Row(check.Title, check.Value, Pill(check.State == DiagnosticState.Attention ? "SPRAWDŹ" : check.State == DiagnosticState.Unavailable ? "BRAK ODCZYTU" : "ODCZYTANO", state), check.Detail));
                 }
                 status.Text = report.CapturedUtc.ToLocalTime().ToString("dd.MM.yyyy HH:mm:ss") + " · " + T(report.Summary);
                 // This text is what the CSV export writes for security. Until a check runs, the

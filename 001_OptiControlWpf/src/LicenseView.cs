@@ -48,7 +48,7 @@ public sealed class LicenseView : GlassPage
     {
         foreach (var group in MainForm.NavigationLayout)
             foreach (var item in group.Items)
-                if (item.Key == key) return item.Title;
+                if (item.Page == key) return item.Label;
         return key switch { "hardware-tools" => "Narzędzia sprzętu", "windows-tools" => "Narzędzia Windows", _ => key };
     }
 

@@ -36,12 +36,12 @@ public partial class SettingsView : System.Windows.Controls.UserControl
 
         foreach (var mode in AppTheme.Modes)
         {
-            Theme.Items.Add(UiText.Translate(mode.Label));
+            Theme.Items.Add(UiText.Translate(mode.Caption));
         }
 
         // FindIndex returns -1 when the current mode is not in the list; Math.Max turns that into
         // the first entry instead of leaving the box empty.
-        Theme.SelectedIndex = Math.Max(0, Array.FindIndex(AppTheme.Modes, m => m.Mode == AppTheme.Mode));
+        Theme.SelectedIndex = Math.Max(0, Array.FindIndex(AppTheme.Modes, m => m.Id == AppTheme.Mode));
         BuildAccents();
         Animations.IsChecked = UiTheme.UserAnimations;
         Guardian.IsChecked = SystemGuardian.IsEnabled(dataDirectory);
@@ -71,7 +71,7 @@ public partial class SettingsView : System.Windows.Controls.UserControl
             try
             {
                 var settings = OnboardingSettings.Load(dataDirectory);
-                settings.Caution = SafeRecommendations.IsChecked == true ? CautionLevel.Safe : CautionLevel.Advice;
+                settings.Caution = SafeRecommendations.IsChecked == true ? CautionLevel.Safe : CautionLevel.Standard;
                 settings.Save(dataDirectory);
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
@@ -83,8 +83,8 @@ public partial class SettingsView : System.Windows.Controls.UserControl
         try
         {
             var startup = classic.AppAutostartState();
-            AppAutostart.IsChecked = startup.Enabled;
-            StartMinimized.IsChecked = startup.StartHidden;
+            AppAutostart.IsChecked = startup.Autostart;
+            StartMinimized.IsChecked = startup.StartMinimized;
         }
         catch (Exception ex) when (ex is IOException or JsonException or ArgumentException)
         {
@@ -102,7 +102,7 @@ public partial class SettingsView : System.Windows.Controls.UserControl
             {
                 // Re-reads the real state even when the call throws, so the box shows what
                 // actually took effect rather than what was clicked.
-                AppAutostart.IsChecked = classic.AppAutostartState().Enabled;
+                AppAutostart.IsChecked = classic.AppAutostartState().Autostart;
                 AppAutostart.IsEnabled = true;
             }
         };
@@ -143,7 +143,7 @@ public partial class SettingsView : System.Windows.Controls.UserControl
             if (!loading)
             {
                 // Only the mode changes here; the accent in use is carried over unchanged.
-                ApplyLook(AppTheme.Modes[Theme.SelectedIndex].Mode, AppTheme.AccentId);
+                ApplyLook(AppTheme.Modes[Theme.SelectedIndex].Id, AppTheme.AccentId);
             }
         };
         Restart.Click += (_, _) => shell.RestartApp();
@@ -183,7 +183,7 @@ public partial class SettingsView : System.Windows.Controls.UserControl
         CheckUpdates.Click += async (_, _) =>
         {
             CheckUpdates.IsEnabled = false;
-            try { var check = await shell.CheckForUpdatesAsync(manual: true); ShowUpdateState(check.Message); }
+            try { var check = await shell.CheckForUpdatesAsync(interactive: true); ShowUpdateState(check.Message); }
             finally { CheckUpdates.IsEnabled = shell.UpdatesAvailableForChecks; }
         };
         OpenHistory.Click += (_, _) => shell.Navigate("safety");
@@ -290,7 +290,7 @@ public partial class SettingsView : System.Windows.Controls.UserControl
                 Height = 34,
                 Margin = new System.Windows.Thickness(0, 0, 8, 0),
                 Cursor = System.Windows.Input.Cursors.Hand,
-                ToolTip = UiText.Translate(accent.Label),
+                ToolTip = UiText.Translate(accent.Caption),
                 Tag = accent.Id,
                 Template = SwatchTemplate(),
                 Background = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(color.R, color.G, color.B)),
@@ -298,7 +298,7 @@ public partial class SettingsView : System.Windows.Controls.UserControl
                     ? (System.Windows.Media.Brush)FindResource("OptiText")
                     : System.Windows.Media.Brushes.Transparent
             };
-            System.Windows.Automation.AutomationProperties.SetName(swatch, UiText.Translate(accent.Label));
+            System.Windows.Automation.AutomationProperties.SetName(swatch, UiText.Translate(accent.Caption));
             // The accent id comes from the Tag while the current mode is kept.
             swatch.Click += (_, _) => ApplyLook(AppTheme.Mode, (string)swatch.Tag);
             Accents.Children.Add(swatch);

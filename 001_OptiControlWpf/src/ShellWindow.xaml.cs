@@ -237,7 +237,7 @@ public partial class ShellWindow : Window
         var directory = changes.Store.DirectoryPath;
         var client = UpdateClientFactory(directory);
         if (client is null)
-            return new UpdateCheck(UpdateState.Unavailable, null, "Kanał aktualizacji nie jest skonfigurowany w tej wersji.");
+            return new UpdateCheck(UpdateState.NotConfigured, null, "Kanał aktualizacji nie jest skonfigurowany w tej wersji.");
         var result = await client.CheckAsync();
         // A background check that finds an update only reports it in the status line. The download
         // prompt appears only for interactive checks.

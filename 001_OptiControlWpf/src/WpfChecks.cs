@@ -448,7 +448,7 @@ public static class WpfChecks
                     Dialogs.ReviewOverride = q => { updateQuestion = q; return true; };
                     try
                     {
-                        var box = await shell.CheckForUpdatesAsync(silent: true);
+                        var box = await shell.CheckForUpdatesAsync(interactive: true);
                         Require(box.State == UpdateState.Available, "Test update not found: " + box.Message);
                     }
                     finally
@@ -512,7 +512,7 @@ public static class WpfChecks
 
                     // Koniec ogonów: każdy ekran otwiera się w WPF, nie w klasycznym
                     // oknie — i nie rusza systemu, zanim ktoś nie kliknie przycisku.
-                    var mapped = MainForm.NavigationLayout.SelectMany(g => g.Pages).Select(p => p.Key)
+                    var mapped = MainForm.NavigationLayout.SelectMany(g => g.Items).Select(p => p.Page)
                         .Concat(new[] { "settings", "about" }).Where(k => !shell.HasWpfPage(k)).ToList();
                     // Every page key in the navigation layout, plus settings and about, must have
                     // a WPF page.

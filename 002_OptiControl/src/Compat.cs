@@ -30,6 +30,10 @@ public readonly record struct DateOnly(int DayNumber) : IComparable<DateOnly>
     public override string ToString() => ToString("yyyy-MM-dd");
 }
 
+public enum HighDpiMode { PerMonitorV2 = 3 }
+
+public enum SystemColorMode { Classic }
+
 internal static class Compat
 {
     const StringSplitOptions Trim = (StringSplitOptions)2;
@@ -52,6 +56,24 @@ internal static class Compat
     extension(Environment)
     {
         public static long TickCount64 => System.Diagnostics.Stopwatch.GetTimestamp() * 1000 / System.Diagnostics.Stopwatch.Frequency;
+
+        /// <summary>The program's executable. Under Mono the process image is the runtime itself, so the entry
+        /// assembly stands for it: Mono's Process.Start runs a managed .exe through the runtime.</summary>
+        public static string? ProcessPath => Type.GetType("Mono.Runtime") != null && System.Reflection.Assembly.GetEntryAssembly()?.Location is { Length: > 0 } entry
+            ? entry : System.Diagnostics.Process.GetCurrentProcess().MainModule?.FileName;
+    }
+
+    extension(Application)
+    {
+        /// <summary>Sets the process DPI awareness through user32; false where it cannot be set.</summary>
+        public static bool SetHighDpiMode(HighDpiMode mode)
+        {
+            try { return SetProcessDpiAwarenessContext(new IntPtr(-4)); }
+            catch (Exception ex) when (ex is DllNotFoundException or EntryPointNotFoundException) { return false; }
+        }
+
+        /// <summary>net48 Windows Forms draws with the classic system colours only.</summary>
+        public static void SetColorMode(SystemColorMode mode) { }
     }
 
     extension(Path)
@@ -143,6 +165,9 @@ internal static class Compat
 
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     static int DeviceDpi(Control control) => control.DeviceDpi;
+
+    [DllImport("user32.dll")]
+    static extern bool SetProcessDpiAwarenessContext(IntPtr context);
 
     [DllImport("user32.dll", CharSet = CharSet.Unicode)]
     static extern IntPtr SendMessage(IntPtr window, int message, IntPtr wParam, string lParam);

@@ -148,7 +148,7 @@ public sealed class NativeCrashEvidenceSource : ICrashEvidenceSource
                 try { description = record.FormatDescription() ?? ""; unavailable = string.IsNullOrWhiteSpace(description); if (unavailable) description = "Brak opisu w dzienniku."; }
                 catch (Exception e) { description = "Nie odczytano opisu: " + e.Message; unavailable = true; }
                 // The truncation flag compares the unbounded description length with MessageLimit.
-                rows.Add(new(log, record.Id, record.ProviderName ?? "Brak dostawcy", record.TimeCreated is { } t ? new DateTimeOffset(t).ToUniversalTime() : null, record.RecordId, CrashDiagnostics.Bound(description, CrashDiagnostics.MessageLimit), unavailable, description.Length > CrashDiagnostics.MessageLimit));
+                rows.Add(new(log, record.Id, record.ProviderName ?? "Brak dostawcy", record.TimeCreated is { } t ? new DateTimeOffset(t).ToUniversalTime() : null, record.RecordId, CrashDiagnostics.Bound(description, CrashDiagnostics.MessageLimit), unavailable, description.Length > CrashDiagnostics.MessageLimit, record.Level?.ToString() ?? "", record.Task?.ToString() ?? "", record.Keywords is { } k ? "0x" + k.ToString("X") : ""));
             }
         }
         catch (Exception e) { token.ThrowIfCancellationRequested(); error = CrashDiagnostics.Bound(e.Message, 1200); }

@@ -14,7 +14,10 @@ public sealed record CrashEventRow(
     long? RecordId,
     string Description,
     bool DescriptionUnavailable,
-    bool DescriptionTruncated)
+    bool DescriptionTruncated,
+    string Level = "",
+    string Task = "",
+    string Keywords = "")
 {
     /// <summary>Local display time; kept out of the JSON export, which carries TimeUtc.</summary>
     [JsonIgnore]

@@ -20,6 +20,8 @@ sealed class ScoreRing : Control
     /// Null is allowed for no score yet; any assignment repaints the ring.
     /// </summary>
     public int? Score { get => score; set { score = value; Invalidate(); } }
+    /// <summary>Ring colour: good from 85, the score the check calls almost ready; below it bad; no score yet is neutral.</summary>
+    public static Color Tone(int? score) => score is null ? PerformanceCheckRow.Info : score >= 85 ? PerformanceCheckRow.Good : PerformanceCheckRow.Bad;
 }
 
 /// <summary>Status check where the symbol pops only when state changes, then settles.</summary>
