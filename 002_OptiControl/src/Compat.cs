@@ -266,3 +266,44 @@ public sealed class TcpListener(System.Net.IPAddress address, int port) : System
 
     public void Dispose() => Stop();
 }
+
+/// <summary>
+/// A named mutex that also holds between processes under Mono, whose named Mutex is private to
+/// one process: there the name stands for a lock file in the temp folder, held with a byte-range
+/// lock while owned; the system drops the lock when its owner dies. Elsewhere it is the kernel mutex.
+/// </summary>
+public sealed class Mutex : IDisposable
+{
+    readonly System.Threading.Mutex? kernel;
+    readonly FileStream? file;
+    bool held;
+
+    public Mutex(bool initiallyOwned, string name)
+    {
+        if (Type.GetType("Mono.Runtime") == null) { kernel = new System.Threading.Mutex(initiallyOwned, name); return; }
+        file = new FileStream(Path.Combine(Path.GetTempPath(), name.Replace('\\', '-') + ".lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite | FileShare.Delete);
+        if (initiallyOwned) WaitOne(TimeSpan.Zero);
+    }
+
+    public bool WaitOne(TimeSpan timeout)
+    {
+        if (kernel != null) return kernel.WaitOne(timeout);
+        var wait = System.Diagnostics.Stopwatch.StartNew();
+        while (!held)
+        {
+            try { file!.Lock(0, 1); held = true; }
+            catch (IOException) when (wait.Elapsed < timeout) { Thread.Sleep(100); }
+            catch (IOException) { return false; }
+        }
+        return true;
+    }
+
+    public void ReleaseMutex()
+    {
+        if (kernel != null) { kernel.ReleaseMutex(); return; }
+        file!.Unlock(0, 1);
+        held = false;
+    }
+
+    public void Dispose() { kernel?.Dispose(); file?.Dispose(); }
+}
