@@ -1,0 +1,87 @@
+using System.Diagnostics;
+using System.Runtime.InteropServices;
+
+namespace OptiControl.Tests;
+
+/// <summary>Starts OptiControl.exe as a user does (Mono runs a managed .exe given to Process.Start).</summary>
+static class ProgramRun
+{
+    public static Process Start(params string[] args)
+    {
+        var start = new ProcessStartInfo(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "OptiControl.exe"))
+        { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+        foreach (var arg in args) start.ArgumentList.Add(arg);
+        return Process.Start(start)!;
+    }
+
+    public static (int Code, string Output, string Error) Run(params string[] args)
+    {
+        using var process = Start(args);
+        var error = process.StandardError.ReadToEndAsync();
+        var output = process.StandardOutput.ReadToEnd();
+        Assert.True(process.WaitForExit(120_000), "OptiControl.exe did not end");
+        return (process.ExitCode, output, error.Result);
+    }
+}
+
+/// <summary>Top-level windows on the test's X display, closed as a window manager's close button closes them.</summary>
+static class X11
+{
+    const string Lib = "libX11.so.6";
+    [DllImport(Lib)] static extern IntPtr XOpenDisplay(IntPtr name);
+    [DllImport(Lib)] static extern int XCloseDisplay(IntPtr display);
+    [DllImport(Lib)] static extern IntPtr XDefaultRootWindow(IntPtr display);
+    [DllImport(Lib)] static extern int XQueryTree(IntPtr display, IntPtr window, out IntPtr root, out IntPtr parent, out IntPtr children, out int count);
+    [DllImport(Lib)] static extern int XFetchName(IntPtr display, IntPtr window, out IntPtr name);
+    [DllImport(Lib)] static extern int XFree(IntPtr data);
+    [DllImport(Lib)] static extern IntPtr XInternAtom(IntPtr display, string name, bool onlyIfExists);
+    [DllImport(Lib)] static extern int XSendEvent(IntPtr display, IntPtr window, bool propagate, IntPtr mask, long[] xevent);
+
+    /// <summary>Titles of the top-level windows, by window id.</summary>
+    public static Dictionary<IntPtr, string> Windows()
+    {
+        var display = XOpenDisplay(IntPtr.Zero);
+        try
+        {
+            XQueryTree(display, XDefaultRootWindow(display), out _, out _, out var children, out var count);
+            var found = new Dictionary<IntPtr, string>();
+            for (var i = 0; i < count; i++)
+            {
+                var window = Marshal.ReadIntPtr(children, i * IntPtr.Size);
+                found[window] = XFetchName(display, window, out var name) != 0 && name != IntPtr.Zero ? Marshal.PtrToStringAnsi(name)! : "";
+                if (name != IntPtr.Zero) XFree(name);
+            }
+            if (children != IntPtr.Zero) XFree(children);
+            return found;
+        }
+        finally { XCloseDisplay(display); }
+    }
+
+    public static IntPtr WaitFor(Func<KeyValuePair<IntPtr, string>, bool> match, int seconds = 60)
+    {
+        var wait = Stopwatch.StartNew();
+        while (wait.Elapsed.TotalSeconds < seconds)
+        {
+            var window = Windows().FirstOrDefault(match);
+            if (window.Key != IntPtr.Zero) return window.Key;
+            Thread.Sleep(250);
+        }
+        return IntPtr.Zero;
+    }
+
+    /// <summary>Sends WM_DELETE_WINDOW, the close request of the title bar's close button.</summary>
+    public static void Close(IntPtr window)
+    {
+        var display = XOpenDisplay(IntPtr.Zero);
+        // An XClientMessageEvent laid out in 64-bit longs: type, serial, send_event, display,
+        // window, message_type, format, then data.l[0..4].
+        var message = new long[24];
+        message[0] = 33;
+        message[4] = window.ToInt64();
+        message[5] = XInternAtom(display, "WM_PROTOCOLS", false).ToInt64();
+        message[6] = 32;
+        message[7] = XInternAtom(display, "WM_DELETE_WINDOW", false).ToInt64();
+        XSendEvent(display, window, false, IntPtr.Zero, message);
+        XCloseDisplay(display);
+    }
+}
