@@ -13,7 +13,7 @@ using MessageBox = System.Windows.MessageBox;
 
 namespace OptiControl.Wpf
 {
-    public abstract class GlassPage : UserControl
+    public abstract partial class GlassPage : UserControl
     {
         protected readonly ShellWindow Shell;
         protected readonly MainForm Classic;

@@ -92,7 +92,7 @@ public partial class HardwareView : UserControl
         try
         {
             PcInventory found = await (classic.InventoryReader?.Invoke()
-                ?? PcInventory.ReadAsync());
+                ?? PcInventory.ReadAsync(CancellationToken.None));
             classic.InventoryCache = found;
             SetStatus("");
         }
@@ -183,7 +183,7 @@ public partial class HardwareView : UserControl
             });
         grid.Children.Add(text);
 
-        FrameworkElement side = action ?? new Border
+        FrameworkElement side = (FrameworkElement?)action ?? new Border
         {
             Style = (Style)FindResource("Pill"),
             Child = new TextBlock
@@ -422,7 +422,7 @@ public partial class HardwareView : UserControl
         try
         {
             IReadOnlyList<GpuSensors> sensors = await (classic.GpuSensorReader?.Invoke()
-                ?? GpuSensors.ReadAsync());
+                ?? GpuSensors.ReadAsync(CancellationToken.None));
             // Fill bumps generation on every rebuild, so a read that finishes after a tab switch
             // or re-read would otherwise write into tiles of a host that is no longer shown, or
             // create tiles in a detached panel.
