@@ -297,8 +297,8 @@ public sealed class GamerToolsView : GlassPage
         Add(Card("Twoje gry", "Gry, których OptiControl jeszcze nie zna: wybierz z uruchomionych programów albo wpisz nazwę procesu.",
             custom, Buttons(Btn("Edytuj listę gier…", () => EditText("Twoje gry", "Nazwy procesów .exe, jedna na wiersz", string.Join(Environment.NewLine, store.Load().CustomGames), value =>
             {
-                List<string> names = value.Split(new[] { '\r', '\n', ',' }, StringSplitOptions.RemoveEmptyEntries).Select(n => n.Trim()).Distinct().Take(WizardSettings.MaximumCustomGames).ToList();
-                store.Save(store.Load() with { CustomGames = names });
+                List<string> names = value.Split(new[] { '\r', '\n', ',' }, StringSplitOptions.RemoveEmptyEntries).Select(n => n.Trim()).Distinct().Take(WizardSettings.MaxProfileItems).ToList();
+                var settings = store.Load(); settings.CustomGames = names; store.Save(settings);
                 ShowCustom();
             }), false))));
     }

@@ -94,7 +94,7 @@ public static class WpfChecks
                     // Picks every failing item with an option id, without duplicates, which is how
                     // the recommended selection stands in for the user's choice.
                     Dialogs.RecommendedOverride = list => list
-                        .Where(item => item.OptionId is not null && item.Verdict == GamingCheck.Verdict.Fail)
+                        .Where(item => item.OptionId is not null && item.Verdict == GamingCheck.Verdict.Improve)
                         .Select(item => item.OptionId!)
                         .Distinct()
                         .ToArray();

@@ -78,7 +78,7 @@ public sealed partial class WizardModuleSettings
 }
 public sealed partial class WizardSettings
 {
-    const int MaxProfileItems = 128;
+    internal const int MaxProfileItems = 128;
     public int Version { get; set; } = 1;
     public Dictionary<string, WizardModuleSettings> Modules { get; set; } = new();
     public List<string> CustomGames { get; set; } = [];
