@@ -14,6 +14,24 @@ static class ProgramRun
         return Process.Start(start)!;
     }
 
+    /// <summary>
+    /// The window start as an ordinary account: root counts as elevated, and the program refuses an
+    /// elevated start from a folder that users can write to. Its data folder is under home.
+    /// </summary>
+    public static Process StartAsUser(string home, params string[] args)
+    {
+        var data = Path.Combine(home, "data");
+        if (Environment.UserName != "root") return Start([.. args, "--data-dir", data]);
+        var display = Environment.GetEnvironmentVariable("XAUTHORITY");
+        if (display != null) File.Copy(display, Path.Combine(home, "xauth"), true);
+        Process.Start("chmod", "-R a+rwX " + home)!.WaitForExit();
+        var start = new ProcessStartInfo("setpriv") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+        foreach (var arg in new[] { "--reuid=65534", "--regid=65534", "--clear-groups", "env", "HOME=" + home, "XAUTHORITY=" + Path.Combine(home, "xauth"),
+            "mono", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "OptiControl.exe") }.Concat(args).Concat(["--data-dir", data]))
+            start.ArgumentList.Add(arg);
+        return Process.Start(start)!;
+    }
+
     public static (int Code, string Output, string Error) Run(params string[] args)
     {
         using var process = Start(args);
@@ -35,9 +53,10 @@ static class X11
     [DllImport(Lib)] static extern int XFetchName(IntPtr display, IntPtr window, out IntPtr name);
     [DllImport(Lib)] static extern int XFree(IntPtr data);
     [DllImport(Lib)] static extern IntPtr XInternAtom(IntPtr display, string name, bool onlyIfExists);
+    [DllImport(Lib)] static extern int XGetWindowAttributes(IntPtr display, IntPtr window, IntPtr attributes);
     [DllImport(Lib)] static extern int XSendEvent(IntPtr display, IntPtr window, bool propagate, IntPtr mask, long[] xevent);
 
-    /// <summary>Titles of the top-level windows, by window id.</summary>
+    /// <summary>Titles of the shown (mapped) top-level windows, by window id.</summary>
     public static Dictionary<IntPtr, string> Windows()
     {
         var display = XOpenDisplay(IntPtr.Zero);
@@ -45,12 +64,16 @@ static class X11
         {
             XQueryTree(display, XDefaultRootWindow(display), out _, out _, out var children, out var count);
             var found = new Dictionary<IntPtr, string>();
+            var attributes = Marshal.AllocHGlobal(256);
             for (var i = 0; i < count; i++)
             {
                 var window = Marshal.ReadIntPtr(children, i * IntPtr.Size);
+                // map_state of a 64-bit XWindowAttributes; 2 is IsViewable.
+                if (XGetWindowAttributes(display, window, attributes) == 0 || Marshal.ReadInt32(attributes, 92) != 2) continue;
                 found[window] = XFetchName(display, window, out var name) != 0 && name != IntPtr.Zero ? Marshal.PtrToStringAnsi(name)! : "";
                 if (name != IntPtr.Zero) XFree(name);
             }
+            Marshal.FreeHGlobal(attributes);
             if (children != IntPtr.Zero) XFree(children);
             return found;
         }

@@ -6,13 +6,13 @@ public class ProgramStartTests
     [Fact]
     public void ClassicStartShowsTheWindowASecondStartIsRefusedAndClosingExits()
     {
-        var dir = TestDirectory.Create();
-        using var first = ProgramRun.Start("--classic", "--data-dir", dir);
+        var home = TestDirectory.Create();
+        using var first = ProgramRun.StartAsUser(home, "--classic");
         var window = X11.WaitFor(w => w.Value == "OptiControl");
         Assert.NotEqual(IntPtr.Zero, window);
 
         var before = X11.Windows().Keys.ToHashSet();
-        using var second = ProgramRun.Start("--classic", "--data-dir", dir);
+        using var second = ProgramRun.StartAsUser(home, "--classic");
         // The second start waits for the first one's lock, then says that OptiControl is running.
         var notice = X11.WaitFor(w => !before.Contains(w.Key));
         Assert.NotEqual(IntPtr.Zero, notice);
