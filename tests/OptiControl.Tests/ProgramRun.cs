@@ -56,21 +56,21 @@ static class X11
     [DllImport(Lib)] static extern int XGetWindowAttributes(IntPtr display, IntPtr window, IntPtr attributes);
     [DllImport(Lib)] static extern int XSendEvent(IntPtr display, IntPtr window, bool propagate, IntPtr mask, long[] xevent);
 
-    /// <summary>Titles of the shown (mapped) top-level windows, by window id.</summary>
-    public static Dictionary<IntPtr, string> Windows()
+    /// <summary>The top-level windows by id: their title and whether they are shown (mapped).</summary>
+    public static Dictionary<IntPtr, (string Name, bool Shown)> Windows()
     {
         var display = XOpenDisplay(IntPtr.Zero);
         try
         {
             XQueryTree(display, XDefaultRootWindow(display), out _, out _, out var children, out var count);
-            var found = new Dictionary<IntPtr, string>();
+            var found = new Dictionary<IntPtr, (string, bool)>();
             var attributes = Marshal.AllocHGlobal(256);
             for (var i = 0; i < count; i++)
             {
                 var window = Marshal.ReadIntPtr(children, i * IntPtr.Size);
                 // map_state of a 64-bit XWindowAttributes; 2 is IsViewable.
-                if (XGetWindowAttributes(display, window, attributes) == 0 || Marshal.ReadInt32(attributes, 92) != 2) continue;
-                found[window] = XFetchName(display, window, out var name) != 0 && name != IntPtr.Zero ? Marshal.PtrToStringAnsi(name)! : "";
+                var shown = XGetWindowAttributes(display, window, attributes) != 0 && Marshal.ReadInt32(attributes, 92) == 2;
+                found[window] = (XFetchName(display, window, out var name) != 0 && name != IntPtr.Zero ? Marshal.PtrToStringAnsi(name)! : "", shown);
                 if (name != IntPtr.Zero) XFree(name);
             }
             Marshal.FreeHGlobal(attributes);
@@ -80,7 +80,10 @@ static class X11
         finally { XCloseDisplay(display); }
     }
 
-    public static IntPtr WaitFor(Func<KeyValuePair<IntPtr, string>, bool> match, int seconds = 60)
+    /// <summary>The X client that made a window: Xvfb gives each client its own block of 2^21 ids.</summary>
+    public static long Client(IntPtr window) => window.ToInt64() >> 21;
+
+    public static IntPtr WaitFor(Func<KeyValuePair<IntPtr, (string Name, bool Shown)>, bool> match, int seconds = 60)
     {
         var wait = Stopwatch.StartNew();
         while (wait.Elapsed.TotalSeconds < seconds)

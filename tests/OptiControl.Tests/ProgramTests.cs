@@ -7,14 +7,15 @@ public class ProgramStartTests
     public void ClassicStartShowsTheWindowASecondStartIsRefusedAndClosingExits()
     {
         var home = TestDirectory.Create();
+        var clients = X11.Windows().Keys.Select(X11.Client).ToHashSet();
         using var first = ProgramRun.StartAsUser(home, "--classic");
-        var window = X11.WaitFor(w => w.Value == "OptiControl");
+        var window = X11.WaitFor(w => w.Value == ("OptiControl", true) && !clients.Contains(X11.Client(w.Key)));
         Assert.NotEqual(IntPtr.Zero, window);
 
-        var before = X11.Windows().Keys.ToHashSet();
+        clients = X11.Windows().Keys.Select(X11.Client).ToHashSet();
         using var second = ProgramRun.StartAsUser(home, "--classic");
         // The second start waits for the first one's lock, then says that OptiControl is running.
-        var notice = X11.WaitFor(w => !before.Contains(w.Key));
+        var notice = X11.WaitFor(w => w.Value.Shown && !clients.Contains(X11.Client(w.Key)));
         Assert.NotEqual(IntPtr.Zero, notice);
         X11.Close(notice);
         Assert.True(second.WaitForExit(30_000));
