@@ -55,4 +55,31 @@ public sealed class GamingCheckRow(GamingCheck.Verdict verdict, string title, st
     /// </summary>
     readonly Domain.Statuses levelName = verdict == GamingCheck.Verdict.Good ? Domain.Statuses.Ok : verdict == GamingCheck.Verdict.Improve ? Domain.Statuses.Warning : verdict == GamingCheck.Verdict.Unsafe ? Domain.Statuses.Critical : Domain.Statuses.Info;
     readonly string heading = title, note = detail;
+
+    // The row shows its verdict strip, title and detail; the page's fix or settings button sits on
+    // the right, so the check's action can be clicked.
+    protected override void OnParentChanged(EventArgs e)
+    {
+        base.OnParentChanged(e);
+        if (action is { Parent: null }) Controls.Add(action);
+    }
+
+    int TextWidth => Math.Max(UiTheme.Px(this, 80), Width - UiTheme.Px(this, 36) - (action?.Width ?? 0));
+
+    protected override void OnLayout(LayoutEventArgs e)
+    {
+        base.OnLayout(e);
+        int pad = UiTheme.Px(this, 12), height = pad * 2 + headFont.Height + TextRenderer.MeasureText(note, bodyFont, new Size(TextWidth, 0), TextFormatFlags.WordBreak).Height;
+        if (Height != height) Height = height;
+        if (action is not null) action.Location = new Point(Width - pad - action.Width, (Height - action.Height) / 2);
+    }
+
+    protected override void OnPaint(PaintEventArgs e)
+    {
+        int pad = UiTheme.Px(this, 12), x = UiTheme.Px(this, 24);
+        using (var fill = new SolidBrush(background)) e.Graphics.FillRectangle(fill, ClientRectangle);
+        using (var strip = new SolidBrush(accent)) e.Graphics.FillRectangle(strip, pad / 2, pad, UiTheme.Px(this, 4), Height - pad * 2);
+        TextRenderer.DrawText(e.Graphics, heading, headFont, new Rectangle(x, pad, TextWidth, headFont.Height), accent, TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix);
+        TextRenderer.DrawText(e.Graphics, note, bodyFont, new Rectangle(x, pad + headFont.Height, TextWidth, Height - pad * 2 - headFont.Height), PerformanceCheckRow.Info, TextFormatFlags.WordBreak | TextFormatFlags.NoPrefix);
+    }
 }
