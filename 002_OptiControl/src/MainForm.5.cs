@@ -99,8 +99,8 @@ public sealed partial class MainForm : Form
         flow.Controls.Add(new SettingList{Controls={identity}});
         AppSettingsCards(flow,
             ("O aplikacji", [
-                Row("Do czego służy","Sprawdza komputer pod kątem gier i poprawia ustawienia Windows, zasilania, karty graficznej i programów w tle. Każda zmiana ma podgląd przed zapisem i cofanie w Historii.",Button("Otwórz Kokpit",()=>ShowPage("diagnostics"),primary:true)),
-                Row("Sesje gier (Premium)","Gdy grasz, podnosi priorytet gry i ogranicza programy w tle; po wyjściu z gry wszystko wraca.",Button("Optymalizacja Premium",()=>ShowPage("sessions"))),
+                Row("Do czego służy","Sprawdza komputer pod kątem gier i poprawia ustawienia Windows, zasilania, karty graficznej i programów w tle. Każda zmiana ma podgląd przed zapisem i cofanie w Historii.",Button("Otwórz Kokpit",()=>ShowPage("gamer"),primary:true)),
+                Row("Sesje gier (Premium)","Gdy grasz, podnosi priorytet gry i ogranicza programy w tle; po wyjściu z gry wszystko wraca.",Button("Optymalizacja Premium",()=>ShowPage("pro-opt"))),
                 Row("Historia i cofanie","Każdą zmianę cofniesz, poza usuniętymi plikami z kwarantanny, usuniętymi aplikacjami Windows i naprawami systemu.",Button("Historia zmian",()=>ShowPage("history")))]),
             ("Wersja",[
                 Row("Zainstalowana wersja","Pliki aplikacji i folder Data obok OptiControl.exe.",MonoLabel(AppVersion)),

@@ -320,7 +320,7 @@ public sealed partial class MainForm : Form {
             host, result, Button("Wykonaj 8 prób ICMP", async () => {
                 SetBusy(true); try { result.Text = "Pomiar opóźnienia…"; PingSummary ping = await NetworkMeasurement.MeasurePingAsync(host.Text); result.Text = $"Średnio {ping.AverageMs:F0} ms, jitter {ping.JitterMs:F0} ms, 95. percentyl {ping.P95Ms:F0} ms, udane próby {ping.Successful}/8.{(ping.Successful == 0 ? "\r\nPing ICMP zablokowany/niedostępny — to potwierdza, że nie wykonano pomiaru opóźnienia." : "")}"; } catch(Exception ex){ result.Text = "Nie wykonano pomiaru ICMP: " + ex.Message; } finally { SetBusy(false); }}, true)]));
         flow.Controls.Add(Card("Przepustowość a FPS", "Szybsze łącze pomaga tylko przy pobieraniu. FPS zależy głównie od CPU i GPU.", [
-            Row([Button("Pomiary w FiveM", () => ShowPage("fps")), Button("Ustawienia DNS", () => ShowPage("dns"))])]));
+            Row([Button("Pomiary w FiveM", () => ShowPage("fps")), Button("Ustawienia DNS", () => ShowPage("network"))])]));
         if (adapters.Items.Count > 0) adapters.SelectedIndex = 0;
     }
 
