@@ -53,12 +53,10 @@ internal static class LiquidGlass
                 // to the panel color first. DrawImage then paints only the overlap, and the rest
                 // shows a flat panel instead of stale pixels.
                 if (!bmpRect.Contains(dstRect)) g.Clear(UiTheme.Panel);
-                var prev = g.CompositingMode;
-                // SourceCopy makes the translucent, premultiplied surface pixels replace what is
-                // already in the buffer rather than blend over it.
-                g.CompositingMode = CompositingMode.SourceCopy;
+                // The cached surface is opaque (rendered over the backdrop or the parent colour), so
+                // drawing it over the buffer replaces what was there. No SourceCopy: Mono's
+                // libgdiplus loses a double-buffered paint that draws an image in SourceCopy.
                 g.DrawImage(bmp, child.ClientRectangle, dstRect, GraphicsUnit.Pixel);
-                g.CompositingMode = prev;
                 return;
             }
             if (parent is NativeCard or LiquidGlassCard or LiquidGamerHeroPanel)
@@ -298,14 +296,13 @@ internal sealed class GlassSurfaceCache : IDisposable
     /// </summary>
     public static void Blit(Graphics g, Bitmap surface, Rectangle clip)
     {
-        var prev = g.CompositingMode;
-        g.CompositingMode = CompositingMode.SourceCopy;
+        // Drawn over, not in SourceCopy: the surface is opaque, and Mono's libgdiplus loses a
+        // double-buffered paint that draws an image in SourceCopy.
         // Clipping to the surface bounds keeps source and destination identical, so the copy is
         // 1:1 and never reads outside the bitmap.
         clip.Intersect(new Rectangle(Point.Empty, surface.Size));
         if (clip.Width > 0 && clip.Height > 0)
             g.DrawImage(surface, clip, clip, GraphicsUnit.Pixel);
-        g.CompositingMode = prev;
     }
 
     public void Dispose()
