@@ -1,14 +1,48 @@
 using System.Drawing.Drawing2D;
+using System.Drawing.Text;
 
 namespace OptiControl;
 
 /// <summary>Glass card with a precise drop shadow and perimeter reflection.</summary>
-public sealed class GlassPanel : Panel
+public sealed class GlassPanel : Panel, IGlassSurfaceHost
 {
+    Bitmap? glass;
+    (Rectangle, Size) drawn;
+    /// <summary>Children (the score ring, labels) copy this card's surface, not the one of the card around it.</summary>
+    Bitmap IGlassSurfaceHost.Surface => Glass()!;
     public GlassPanel()
     {
+        // WinForms accepts a Transparent BackColor only with SupportsTransparentBackColor; with UserPaint and
+        // AllPaintingInWmPaint the panel paints its whole surface itself, double-buffered.
+        SetStyle(ControlStyles.SupportsTransparentBackColor | ControlStyles.UserPaint | ControlStyles.AllPaintingInWmPaint
+            | ControlStyles.OptimizedDoubleBuffer | ControlStyles.ResizeRedraw, true);
         // Transparent so the page behind shows through for the glass look.
         BackColor = Color.Transparent;
+    }
+    /// <summary>The card surface (shadow, glass body, rim and crest) rendered over the exact pixels of the parent's
+    /// glass, again whenever the panel or its parent moves or resizes.</summary>
+    Bitmap? Glass()
+    {
+        if (Width < 2 || Height < 2) return null;
+        if (glass == null || drawn != (Bounds, Parent?.Size ?? Size.Empty))
+        {
+            glass?.Dispose();
+            glass = new Bitmap(Width, Height, System.Drawing.Imaging.PixelFormat.Format32bppPArgb);
+            using (var g = Graphics.FromImage(glass))
+                LiquidGlass.RenderCardSurface(g, Size, UiTheme.Px(this, 14), false, UiTheme.ParentColor(this), this.Dpi, target => LiquidGlass.ClearParentGlass(target, this));
+            drawn = (Bounds, Parent?.Size ?? Size.Empty);
+        }
+        return glass;
+    }
+    protected override void OnPaintBackground(PaintEventArgs e)
+    {
+        if (Glass() is { } image) GlassSurfaceCache.Blit(e.Graphics, image, e.ClipRectangle);
+        else LiquidGlass.ClearParentGlass(e.Graphics, this);
+    }
+    protected override void Dispose(bool disposing)
+    {
+        if (disposing) glass?.Dispose();
+        base.Dispose(disposing);
     }
 }
 
@@ -22,6 +56,34 @@ sealed class ScoreRing : Control
     public int? Score { get => score; set { score = value; Invalidate(); } }
     /// <summary>Ring colour: good from 85, the score the check calls almost ready; below it bad; no score yet is neutral.</summary>
     public static Color Tone(int? score) => score is null ? PerformanceCheckRow.Info : score >= 85 ? PerformanceCheckRow.Good : PerformanceCheckRow.Bad;
+    static readonly Font ScoreFont = new(UiTheme.DisplayFamily, 18f, FontStyle.Bold), CaptionFont = new(UiTheme.TextFamily, 7.2f);
+    public ScoreRing()
+    {
+        SetStyle(ControlStyles.UserPaint | ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer
+            | ControlStyles.ResizeRedraw | ControlStyles.SupportsTransparentBackColor, true);
+        BackColor = Color.Transparent;
+    }
+    /// <summary>A faint track, the score arc from 12 o'clock clockwise in its tone (into violet, as in the shell),
+    /// the number ("—" before the first check) and "na 100" under it.</summary>
+    protected override void OnPaint(PaintEventArgs e)
+    {
+        int P(int value) => UiTheme.Px(this, value);
+        var g = e.Graphics;
+        LiquidGlass.ClearParentGlass(g, this);
+        g.SmoothingMode = SmoothingMode.AntiAlias;
+        // The P(20) margin keeps the P(8) pen clear of the glass card's rim around the ring.
+        int thickness = P(8), size = Math.Min(Width, Height) - P(20);
+        if (size < 20) return;
+        var ring = new Rectangle((Width - size) / 2, (Height - size) / 2, size, size);
+        using (var track = new Pen(Color.FromArgb(45, UiTheme.Muted), thickness)) g.DrawEllipse(track, ring);
+        if (score > 0)
+            using (var tone = new LinearGradientBrush(ring, Tone(score), Color.FromArgb(139, 92, 246), 45f))
+            using (var arc = new Pen(tone, thickness) { StartCap = LineCap.Round, EndCap = LineCap.Round })
+                g.DrawArc(arc, ring, -90f, Math.Min(100, score.Value) * 3.6f);
+        const TextFormatFlags centered = TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.SingleLine | TextFormatFlags.NoPrefix;
+        TextRenderer.DrawText(g, score?.ToString() ?? "—", ScoreFont, new Rectangle(0, Height / 2 - P(19), Width, P(28)), UiTheme.Text, centered);
+        TextRenderer.DrawText(g, UiText.Translate("na 100"), CaptionFont, new Rectangle(0, Height / 2 + P(8), Width, P(13)), UiTheme.Muted, centered);
+    }
 }
 
 /// <summary>Status check where the symbol pops only when state changes, then settles.</summary>
