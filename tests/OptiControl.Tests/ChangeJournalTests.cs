@@ -17,22 +17,6 @@ public class ChangeJournalTests
     }
 
     [Fact]
-    public void AppliedChangeSurvivesReloadAndIsRestoredFromTheReloadedJournal()
-    {
-        var dir = TestDirectory.Create();
-        var target = new ValueTarget();
-        new ChangeManager(new ChangeStore(dir), () => false, _ => target).Apply(target, "2");
-
-        var reloaded = new ChangeManager(new ChangeStore(dir), () => false, _ => target);
-        Assert.Equal("Applied", reloaded.Store.Records.Single().Status);
-        var (restored, failed) = reloaded.RestoreAllPending();
-        Assert.Equal(1, restored);
-        Assert.Empty(failed);
-        Assert.Equal("1", target.Value);
-        Assert.Equal("Restored", new ChangeStore(dir).Records.Single().Status);
-    }
-
-    [Fact]
     public void RestoreRefusesToOverwriteAValueChangedOutsideTheApp()
     {
         var target = new ValueTarget();

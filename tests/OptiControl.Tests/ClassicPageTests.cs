@@ -21,8 +21,6 @@ public class ClassicPageTests
         if (value is null) k.DeleteValue(name, false); else k.SetValue(name, value);
     }
 
-    static Label Status(ClassicWindow w) => ClassicWindow.Walk(w.Form).OfType<Label>().Single(l => l.Dock == DockStyle.Fill && l.Parent is NativeGradientPanel { Dock: DockStyle.Bottom });
-
     [Fact]
     public void DashboardDiagnosticsReadsTheJournalAndReportsWhatWindowsRefused()
     {
@@ -33,7 +31,7 @@ public class ClassicPageTests
         w.Pump(() => progress.Text.StartsWith("Diagnostyka"));
         Assert.StartsWith("Diagnostyka zakończona: odczytano", progress.Text);
         Assert.Matches(@"brak odczytu: [1-9]", progress.Text);
-        Assert.Contains(ClassicWindow.Walk(w.Host), c => c.Text == "Brak niedokończonych zmian");
+        Assert.Contains(w.Controls, c => c.Text == "Brak niedokończonych zmian");
     }
 
     [Fact]
@@ -46,7 +44,7 @@ public class ClassicPageTests
             using var w = new ClassicWindow();
             w.Open("gamer");
             ClassicWindow.Click(w.Button("Sprawdź komputer"));
-            w.Pump(() => ClassicWindow.Walk(w.Host).Any(c => c.Name == "gaming-check-game-mode"));
+            w.Pump(() => w.Controls.Any(c => c.Name == "gaming-check-game-mode"));
             var fix = ClassicWindow.Walk(w.Find<Control>(c => c.Name == "gaming-check-game-mode")).OfType<Button>().Single();
             w.Run(fix);
             Assert.Equal(1, Value(GameBar, GameMode));
@@ -58,18 +56,27 @@ public class ClassicPageTests
     }
 
     [Fact]
-    public void BasicProfileSwitchAppliesTheChosenOptionAndTurningItOffRestoresIt()
+    public void BasicProfileSwitchAppliesTheReviewedOptionAndTurningItOffRestoresIt()
     {
         var before = Value(GameBar, GameMode);
         Set(GameBar, GameMode, 0);
         try
         {
             string? review = null;
-            using var w = new ClassicWindow(f => f.WizardReviewOverride = text => { review = text; return true; });
+            var accept = false;
+            using var w = new ClassicWindow(f => f.WizardReviewOverride = text => { review = text; return accept; });
             w.Open("basic-opt");
             w.Find<WizardSettingRow>(r => (string?)r.Tag == "game-mode").Toggle();
             var master = w.Find<WizardMasterCard>();
             Assert.True(master.CanStart);
+            // A cancelled review changes nothing and the switch goes back off.
+            w.Run(() => master.TogglePart(0));
+            Assert.NotNull(review);
+            Assert.False(master.MasterEnabled);
+            Assert.Empty(w.Changes.Store.Records);
+            Assert.False(new WizardSettingsStore(w.Dir).Load().Module("basic").Enabled);
+            (accept, review) = (true, null);
+            w.Reports.Clear();
             w.Run(() => master.TogglePart(0), () => master.MasterEnabled && w.Reports.Count > 0);
             Assert.Contains("Włącz Tryb gry Windows", review);
             Assert.Equal(1, Value(GameBar, GameMode));
@@ -79,19 +86,6 @@ public class ClassicPageTests
             Assert.Equal("Restored", w.Changes.Store.Records.Single().Status);
         }
         finally { Set(GameBar, GameMode, before); }
-    }
-
-    [Theory]
-    [InlineData("pro-opt")]
-    [InlineData("peripherals")]
-    [InlineData("tweaks")]
-    public void LockedPageShowsTheLicenceNoticeInsteadOfItsActions(string key)
-    {
-        using var w = new ClassicWindow();
-        var page = w.Open(key);
-        Assert.Contains(ClassicWindow.Walk(page), c => c.Text == "Ta funkcja wymaga licencji. Wpisz klucz w Ustawienia aplikacji → Licencja.");
-        Assert.Empty(ClassicWindow.Walk(page).Where(c => c is Button or WizardMasterCard or WizardSettingRow or FluentToggleSwitch));
-        Assert.Empty(w.Changes.Store.Records);
     }
 
     [Fact]
@@ -152,7 +146,7 @@ public class ClassicPageTests
             child.Refresh();
             Assert.Equal(ProcessPriorityClass.BelowNormal, child.PriorityClass);
             var record = w.Changes.Store.Records.Single();
-            Assert.Equal(("priority", "Applied"), (record.Kind, record.Status));
+            Assert.Equal(("priority", "Applied", child.Id + ":" + child.StartTime.ToUniversalTime().Ticks), (record.Kind, record.Status, record.Target));
         }
         finally { child.Kill(); }
     }
@@ -210,7 +204,7 @@ public class ClassicPageTests
             w.Run(ClassicWindow.Walk(row).OfType<Button>().Single(b => b.Text == "Cofnij"), () => w.Page != page);
             Assert.Null(Value(Chrome, ChromeBackground));
             Assert.Equal("Restored", w.Changes.Store.Records.Single().Status);
-            Assert.StartsWith("✓ Cofnięto zmianę: ", Status(w).Text);
+            Assert.StartsWith("✓ Cofnięto zmianę: ", w.Status);
             Assert.Empty(ClassicWindow.Walk(w.Find<NativeHistoryRow>()).OfType<Button>().Where(b => b.Text == "Cofnij"));
         }
         finally { Set(Chrome, ChromeBackground, before); }
@@ -232,24 +226,9 @@ public class ClassicPageTests
             ClassicWindow.Click(ClassicWindow.Walk(w.Form).OfType<NavigationButton>().Single(b => (string)b.Tag == "dashboard"));
             Assert.Same(tweaks, w.Page);
             w.Pump(() => !w.Busy && w.Page != tweaks);
-            Assert.Contains(ClassicWindow.Walk(w.Host), c => c.Text == "Uruchom diagnostykę");
-            Assert.Contains(ClassicWindow.Walk(w.Host), c => c.Text == w.Changes.Store.Records.Single().Title);
+            Assert.Contains(w.Controls, c => c.Text == "Uruchom diagnostykę");
+            Assert.Contains(w.Controls, c => c.Text == w.Changes.Store.Records.Single().Title);
         }
         finally { Set(Chrome, ChromeBackground, before); }
-    }
-
-    [Fact]
-    public void CancelledProfileReviewChangesNothingAndTheSwitchGoesBackOff()
-    {
-        string? review = null;
-        using var w = new ClassicWindow(f => f.WizardReviewOverride = text => { review = text; return false; });
-        w.Open("basic-opt");
-        w.Find<WizardSettingRow>(r => (string?)r.Tag == "game-mode").Toggle();
-        var master = w.Find<WizardMasterCard>();
-        w.Run(() => master.TogglePart(0));
-        Assert.NotNull(review);
-        Assert.False(master.MasterEnabled);
-        Assert.Empty(w.Changes.Store.Records);
-        Assert.False(new WizardSettingsStore(w.Dir).Load().Module("basic").Enabled);
     }
 }

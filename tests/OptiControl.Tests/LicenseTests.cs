@@ -5,12 +5,13 @@ public class LicenseTests
     static readonly DateOnly Today = new(2026, 11, 11);
 
     [Fact]
-    public void SignedKeyVerifiesAndKeyFromAnotherSignerOrTamperedIsRefused()
+    public void KeyVerifiesOnlySignedUnchangedUnexpiredAndForThisMachine()
     {
         var (pem, pub) = License.NewKeyPair();
         var key = License.Issue(pem, "Jan", "Pro", Today, Today.AddDays(1), "AAAA-BBBB-CCCC-DDDD");
         Assert.True(License.TryVerify(" " + key + "\r\n", pub, Today, "aaaa-bbbb-cccc-dddd", out var info, out _));
         Assert.Equal(("Jan", "Pro", Today, (DateOnly?)Today.AddDays(1)), (info!.Name, info.Edition, info.Issued, info.Expires));
+        Assert.True(License.TryVerify(key, pub, Today.AddDays(1), "AAAA-BBBB-CCCC-DDDD", out _, out _));
 
         var foreign = License.Issue(License.NewKeyPair().PrivateKey, "Jan", "Pro", Today, null);
         Assert.False(License.TryVerify(foreign, pub, Today, "X", out _, out _));
@@ -18,14 +19,6 @@ public class LicenseTests
         var tampered = key.Substring(0, dot - 3) + (key[dot - 3] == 'A' ? 'B' : 'A') + key.Substring(dot - 2);
         Assert.False(License.TryVerify(tampered, pub, Today, "AAAA-BBBB-CCCC-DDDD", out _, out _));
         Assert.False(License.TryVerify("OC1-@@@.###", pub, Today, "X", out _, out _));
-    }
-
-    [Fact]
-    public void ExpiredKeyAndKeyForAnotherMachineAreRefusedWithTheirReason()
-    {
-        var (pem, pub) = License.NewKeyPair();
-        var key = License.Issue(pem, "A", "Pro", Today, Today.AddDays(1), "AAAA-BBBB-CCCC-DDDD");
-        Assert.True(License.TryVerify(key, pub, Today.AddDays(1), "AAAA-BBBB-CCCC-DDDD", out _, out _));
         Assert.False(License.TryVerify(key, pub, Today.AddDays(2), "AAAA-BBBB-CCCC-DDDD", out _, out var expired));
         Assert.Contains("wygasła", expired);
         Assert.False(License.TryVerify(key, pub, Today, "1111-2222-3333-4444", out _, out var wrongPc));
@@ -51,17 +44,5 @@ public class LicenseTests
             Assert.False(License.Unlocked);
         }
         finally { License.SetForChecks(saved); }
-    }
-
-    [Fact]
-    public void IssueToolRefusesAnUnboundKeyWithoutExplicitChoice()
-    {
-        var dir = TestDirectory.Create();
-        var keyPath = Path.Combine(dir, "private.pem");
-        File.WriteAllText(keyPath, License.NewKeyPair().PrivateKey);
-        Assert.Equal(2, License.RunTool(["--license-issue", "--private-key", keyPath, "--name", "A"]));
-        Assert.Equal(0, License.RunTool(["--license-issue", "--private-key", keyPath, "--name", "A", "--any-machine", "--out", keyPath + ".txt"]));
-        // The program's own check refuses a key that its embedded public key did not sign.
-        Assert.Equal(1, License.RunTool(["--license-check", "--key-file", keyPath + ".txt"]));
     }
 }

@@ -70,6 +70,7 @@ public class ProgramSwitchTests
         Assert.Equal(0, ProgramRun.Run("--restore-all", "--data-dir", dir, "--report", report).Code);
         Assert.Equal(Json.Encode(setting.NormalText), registry.ReadRaw(setting.Key, setting.Value).Data);
         Assert.Contains("1 z 1", File.ReadAllText(report));
+        Assert.Equal(0, ProgramRun.Run("--restore-all", "--data-dir", dir).Code);
     }
 
     [Fact]
@@ -79,6 +80,8 @@ public class ProgramSwitchTests
         string privateKey = Path.Combine(dir, "private.pem"), licence = Path.Combine(dir, "licence.txt");
         var keygen = ProgramRun.Run("--license-keygen", "--out", privateKey);
         Assert.Equal(0, keygen.Code);
+        // A key for any machine is issued only by explicit choice.
+        Assert.Equal(2, ProgramRun.Run("--license-issue", "--private-key", privateKey, "--name", "Jan").Code);
         Assert.Equal(0, ProgramRun.Run("--license-issue", "--private-key", privateKey, "--name", "Jan", "--any-machine", "--out", licence).Code);
         var own = ProgramRun.Run("--license-check", "--key-file", licence, "--public-key", keygen.Output.Trim());
         Assert.Equal((0, true), (own.Code, own.Output.StartsWith("Ważna licencja Pro · Jan")));

@@ -20,8 +20,11 @@ public class RegistryChangeTests
         using (var key = Registry.CurrentUser.OpenSubKey(setting.Key)) Assert.Equal("0", key!.GetValue(setting.Value));
 
         var restarted = new ChangeManager(new ChangeStore(dir), () => false, Platform.TargetFor);
-        Assert.Equal(1, restarted.RestoreAllPending().Restored);
+        Assert.Equal("Applied", restarted.Store.Records.Single().Status);
+        var (restored, failed) = restarted.RestoreAllPending();
+        Assert.Equal((1, 0), (restored, failed.Count));
         Assert.Equal("\"1\"", registry.ReadRaw(setting.Key, setting.Value).Data);
+        Assert.Equal("Restored", new ChangeStore(dir).Records.Single().Status);
     }
 
     [Fact]

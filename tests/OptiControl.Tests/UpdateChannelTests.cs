@@ -6,7 +6,7 @@ public class UpdateChannelTests
         new(version, published, "https://updates.invalid/OptiControl.msi", FakeUpdateServer.Sha(msi), "", disabled);
 
     [Fact]
-    public async Task CheckTrustsOnlyASignedManifestAndDownloadChecksTheInstallerHash()
+    public async Task CheckTrustsOnlyASignedNewerManifestAndDownloadChecksTheInstallerHash()
     {
         var dir = TestDirectory.Create();
         var (privateKey, publicKey) = FakeUpdateServer.Keys();
@@ -23,17 +23,8 @@ public class UpdateChannelTests
         await Assert.ThrowsAsync<InvalidDataException>(() => client.DownloadAsync(check.Manifest!, dir));
         server.Manifest = UpdateManifestCodec.Sign(FakeUpdateServer.Keys().privateKey, Manifest("9.0.1", msi, DateTime.UtcNow));
         Assert.Equal(UpdateState.Failed, (await client.CheckAsync()).State);
-    }
-
-    [Fact]
-    public async Task OlderManifestThanTheSavedOneIsRefusedAsAReplay()
-    {
-        var dir = TestDirectory.Create();
-        var (privateKey, publicKey) = FakeUpdateServer.Keys();
-        var server = new FakeUpdateServer { Manifest = UpdateManifestCodec.Sign(privateKey, Manifest("2.0.0", [1], new DateTime(2026, 12, 1))) };
-        var client = new UpdateClient(new HttpClient(server), "https://updates.invalid/manifest", publicKey, dir, new Version(1, 0, 0));
-        Assert.Equal(UpdateState.Available, (await client.CheckAsync()).State);
-        server.Manifest = UpdateManifestCodec.Sign(privateKey, Manifest("1.5.0", [1], new DateTime(2026, 11, 1)));
+        // A manifest published before the saved one is refused as a replay.
+        server.Manifest = UpdateManifestCodec.Sign(privateKey, Manifest("1.5.0", msi, DateTime.UtcNow.AddDays(-30)));
         Assert.Equal(UpdateState.Failed, (await client.CheckAsync()).State);
     }
 
