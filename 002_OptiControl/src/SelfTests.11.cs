@@ -168,7 +168,7 @@ namespace OptiControl
 
         internal static void RunAppUninstall(Action<string, Action> record, CrashFixtureClock clock, int views, int primary)
         {
-            InstalledApp sample = AppFixtureSource.App("Fixture", "HKCU", 32);
+            InstalledApp sample = AppFixtureSource.App("Fixture", "HKCU", primary);
             void Record(string name, Action run) => record(name, () =>
             {
                 // The fixture sync context is cleared while run() executes and restored in

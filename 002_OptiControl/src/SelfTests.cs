@@ -66,6 +66,7 @@ internal static partial class SelfTests
         record("app_uninstall_duplicate_and_live_process_guards_release_only_after_exit", () => UninstallDuplicateAndLiveProcessGuardsReleaseOnlyAfterExit(directory, clock, sample));
         record("app_uninstall_disposed_service_and_audit_id_cannot_launch_or_escape_directory", () => UninstallDisposedServiceAndAuditIdCannotLaunchOrEscapeDirectory(directory, clock, sample));
         record("app_uninstall_dispose_during_preparation_cancels_before_launch", () => UninstallDisposeDuringPreparationCancelsBeforeLaunch(directory, clock, sample));
+        RunAppUninstall(record, clock, views, primary);
     }
 
     public static int VerifyAppCatalog(string directory)
