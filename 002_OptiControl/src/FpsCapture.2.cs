@@ -284,7 +284,8 @@ public sealed class NativeFpsCaptureRuntime : IFpsCaptureRuntime
             var output = process.StandardOutput.ReadToEndAsync(); var error = process.StandardError.ReadToEndAsync();
             using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(timeoutSeconds));
             using var linked = CancellationTokenSource.CreateLinkedTokenSource(token, timeout.Token);
-            try { await process.WaitForExitAsync(linked.Token).ConfigureAwait(false); }
+            // Off the caller's context, as in Maintenance.RunCore: a blocking caller must not deadlock.
+            try { await Task.Run(() => process.WaitForExitAsync(linked.Token)).ConfigureAwait(false); }
             catch (OperationCanceledException)
             {
                 // On cancel or timeout the tool is killed and given five seconds each to exit and

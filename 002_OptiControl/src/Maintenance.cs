@@ -42,7 +42,9 @@ public static class Maintenance {
         // deadlocking on its own full pipe buffer while the caller waits.
         bool exited;
         // Only the wait is cancelled here; the process keeps running until it is killed below.
-        try { await process.WaitForExitAsync(lifetime.Token).ConfigureAwait(false); exited = true; }
+        // Started off the caller's context: on net48 the Polyfill wait can capture it before its
+        // first await, and a caller blocking on this task from a UI thread would never see it end.
+        try { await Task.Run(() => process.WaitForExitAsync(lifetime.Token)).ConfigureAwait(false); exited = true; }
         catch (OperationCanceledException) { exited = false; }
         if (!exited) {
             // A timed-out or cancelled tool is killed here so it does not keep running detached.
