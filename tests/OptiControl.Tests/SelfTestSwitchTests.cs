@@ -18,6 +18,25 @@ public class SelfTestSwitchTests
     }
 
     [Fact]
+    public void SelfTestReportsEveryCaseByNameAndFailsWhileAnyCaseFails()
+    {
+        // As program.cs runs it for a -test switch; the run takes minutes here (see README).
+        var dir = TestDirectory.Create();
+        License.SetForChecks(new LicenseInfo("Checks", "Pro", DateOnly.FromDateTime(DateTime.Today), null, null));
+        try { Assert.Equal(1, SelfTests.Run(dir)); }
+        finally { License.SetForChecks(null); }
+        var report = Report(dir, "results.json");
+        var results = report.GetProperty("results").EnumerateArray()
+            .ToDictionary(r => r.GetProperty("name").GetString()!, r => r);
+        var failed = results.Values.Where(r => !r.GetProperty("passed").GetBoolean()).ToList();
+        Assert.Equal(failed.Count, report.GetProperty("failed").GetInt32());
+        Assert.All(failed, r => Assert.False(string.IsNullOrEmpty(r.GetProperty("reason").GetString())));
+        Assert.True(results["DNS IPv4 validation"].GetProperty("passed").GetBoolean());
+        Assert.True(results["staged_changes"].GetProperty("passed").GetBoolean());
+        Assert.Contains("SystemParametersInfoW", results["read-only native mouse and power probes"].GetProperty("reason").GetString());
+    }
+
+    [Fact]
     public void ReadOnlyProbesReportWhatTheyReadWithoutChangingAnything()
     {
         var dir = TestDirectory.Create();
@@ -35,6 +54,15 @@ public class SelfTestSwitchTests
         var report = Report(dir, "timer-probe.json");
         Assert.False(report.GetProperty("ok").GetBoolean());
         Assert.Contains("ntdll", report.GetProperty("error").GetString());
+    }
+
+    [Fact]
+    public void DisplayProbeHasNoErrorPathSoTheMissingUser32CallSurfaces()
+    {
+        var dir = TestDirectory.Create();
+        var error = Assert.Throws<EntryPointNotFoundException>(() => SelfTests.ProbeDisplays(dir));
+        Assert.Contains("EnumDisplayDevicesW", error.Message);
+        Assert.False(File.Exists(Path.Combine(dir, "display-probe.json")));
     }
 
     [Theory]
