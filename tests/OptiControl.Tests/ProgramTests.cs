@@ -103,6 +103,25 @@ public class ProgramSwitchTests
         Assert.Equal(2, ProgramRun.Run("--update-sign", "--private-key", privateKey, "--version", "x", "--msi-url", "u", "--msi", msi).Code);
     }
 
+    [Fact]
+    public void LeftoverTestReportsEachCaseWithOnlyTheWindowsFileCasesFailing()
+    {
+        // Without MONO_IOMAP, which makes Mono rescan a folder for each of the 20 000 files a case creates.
+        var dir = TestDirectory.Create();
+        var iomap = Environment.GetEnvironmentVariable("MONO_IOMAP");
+        Environment.SetEnvironmentVariable("MONO_IOMAP", null);
+        try
+        {
+            var run = ProgramRun.Run("--leftover-test", "--data-dir", dir);
+            Assert.Equal(1, run.Code);
+            Assert.Contains("PASS leftovers_restore_rejects_foreign_or_protected_destinations", run.Output);
+            Assert.Equal(["leftovers_locked_file_is_skipped_and_interrupted_planned_history_recovers", "cleanup_atomic_manifest_failure_keeps_previous_valid_journal"],
+                run.Output.Split('\n').Where(l => l.StartsWith("FAIL ")).Select(l => l.Substring(5, l.IndexOf(':') - 5)));
+            Assert.True(File.Exists(Path.Combine(dir, "leftover-results.json")));
+        }
+        finally { Environment.SetEnvironmentVariable("MONO_IOMAP", iomap); }
+    }
+
     [Theory]
     [InlineData("9")]
     [InlineData("2001")]
