@@ -55,4 +55,37 @@ public sealed class GamingCheckRow(GamingCheck.Verdict verdict, string title, st
     /// </summary>
     readonly Domain.Statuses levelName = verdict == GamingCheck.Verdict.Good ? Domain.Statuses.Ok : verdict == GamingCheck.Verdict.Improve ? Domain.Statuses.Warning : verdict == GamingCheck.Verdict.Unsafe ? Domain.Statuses.Critical : Domain.Statuses.Info;
     readonly string heading = title, note = detail;
+    const TextFormatFlags Wrap = TextFormatFlags.NoPrefix | TextFormatFlags.WordBreak;
+
+    /// <summary>The row paints its verdict, heading and note; the fix or shortcut button is its only child, at the right.</summary>
+    protected override void OnParentChanged(EventArgs e)
+    {
+        base.OnParentChanged(e);
+        SetStyle(ControlStyles.UserPaint | ControlStyles.OptimizedDoubleBuffer | ControlStyles.ResizeRedraw, true);
+        AccessibleName = heading;
+        AccessibleDescription = levelName + ": " + note;
+        if (action is { Parent: null }) Controls.Add(action);
+        Arrange();
+    }
+
+    protected override void OnResize(EventArgs e) { base.OnResize(e); Arrange(); }
+
+    int TextWidth => Math.Max(80, Width - 24 - (action is null ? 0 : action.Width + 12));
+
+    /// <summary>The height follows the wrapped note; the button stays centred at the right edge.</summary>
+    void Arrange()
+    {
+        var height = TextRenderer.MeasureText(heading, headFont, new Size(TextWidth, 0), Wrap).Height + TextRenderer.MeasureText(note, bodyFont, new Size(TextWidth, 0), Wrap).Height + 22;
+        Height = Math.Max(height, (action?.Height ?? 0) + 16);
+        if (action is not null) action.Location = new Point(Width - action.Width - 12, (Height - action.Height) / 2);
+    }
+
+    protected override void OnPaint(PaintEventArgs e)
+    {
+        using (var fill = new SolidBrush(UiTheme.Adapt(background))) e.Graphics.FillRectangle(fill, ClientRectangle);
+        using (var bar = new SolidBrush(accent)) e.Graphics.FillRectangle(bar, 0, 0, 4, Height);
+        var top = TextRenderer.MeasureText(heading, headFont, new Size(TextWidth, 0), Wrap).Height;
+        TextRenderer.DrawText(e.Graphics, heading, headFont, new Rectangle(14, 9, TextWidth, top), UiTheme.AdaptText(Color.FromArgb(20, 28, 40)), Wrap);
+        TextRenderer.DrawText(e.Graphics, note, bodyFont, new Rectangle(14, 11 + top, TextWidth, Height - top - 11), UiTheme.AdaptText(Color.FromArgb(71, 85, 105)), Wrap);
+    }
 }

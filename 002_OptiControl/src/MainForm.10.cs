@@ -85,7 +85,7 @@ public sealed partial class MainForm : Form
         // resumes.
         if (body.Controls.Count > 0 && body.Controls[0] is FlowLayoutPanel page2) ResizePage(page2);
     }
-    /// <summary>Applies one or more verified gaming recommendations from the checklist.</summary>
+    /// <summary>Applies one or more verified gaming recommendations from the checklist through the basic profile's review.</summary>
     private async Task RunGamingCheckOptionsAsync(params string[] options)
     {
         var message = await Work(() =>
@@ -93,10 +93,10 @@ public sealed partial class MainForm : Form
             // Duplicates are dropped so each option is applied once even when several items point
             // to it.
             GamingCheck.Apply(changes, options.Distinct().ToArray());
-            return options.Length == 1 && options[0] == "power"
-                ? "Zastosowano zalecenie: plan Wysoka wydajność."
-                : "Zastosowano wybrane zalecenia.";
+            return "Dodano zalecenia do profilu Podstawowego. Sprawdź podgląd zmian.";
         });
+        // Nothing changes in Windows before the profile's review is accepted.
+        if (message != null) await SetWizardModuleAsync("basic", true);
         // Rerunning the check shows the post-change state; skipped if the form closed while the
         // work ran.
         if (!IsDisposed) RunGamingCheckAsync();
@@ -120,7 +120,7 @@ public sealed partial class MainForm : Form
     private bool arranging;
     private Button check = new() { Text = "Sprawdź komputer", Name = "gaming-check", TabStop = true, AccessibleName = UiText.Translate("Sprawdź komputer") };
     private Button recommend = null!;
-    private async Task RunGamingCheckOptionsAsync() { if (lastItems != null) await RunGamingCheckOptionsAsync(lastItems.Where(i => i.Verdict == GamingCheck.Verdict.Improve && i.OptionId != null).Select(i => i.OptionId!).Distinct().ToArray()); }
+    private async Task RunGamingCheckOptionsAsync() { if (lastItems != null) await RunGamingCheckOptionsAsync(RecommendedOverride?.Invoke(lastItems) ?? lastItems.Where(i => i.Verdict == GamingCheck.Verdict.Improve && i.OptionId != null).Select(i => i.OptionId!).Distinct().ToArray()); }
     private ScoreRing scoreRing = null!;
     private Label scoreText = Label("", 9.4f), scoreTitle = Label("", 10f, true);
     private FlowLayoutPanel results = Panel();

@@ -306,6 +306,7 @@ public sealed partial class MainForm : Form
 
     void ReleasePageReferences() { fpsCaptureOutput = null; fpsCaptureProgress = null; fpsCaptureStart = fpsCaptureStop = null; fpsCaptureReload = null; timerReadout = null; sessionStatus = null; fiveMNetworkStatus = null; fiveMAdapter = null; fiveMPrevious = null; cpuTile = ramTile = gpuTile = diskTile = null; memoryChart = null; memoryGauge = null; memorySummary = null; dashboardHero = null; gamerHero = null; gamerBoostBtn = null; gamerTechList = null; activeGamesList = null; refreshWizardGuidance = null;
         processRows.Clear();
+        _hardwareFlow = null!;
         // RemoveAll also drops the navigation tooltips, so they are set again from AccessibleName.
         techToolTip.RemoveAll(); foreach (Button button in navigation) techToolTip.SetToolTip(button, button.AccessibleName); }
     void NotifyOperation(string message, bool error)

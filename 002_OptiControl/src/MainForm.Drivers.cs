@@ -318,12 +318,12 @@ public sealed partial class MainForm
         void RefreshTweakCounters()
         {
             // Only a confirmed true is counted; false and null (unread or failed) are not. For
-            // example, 5 settings with 3 read as applied shows "3/5 zastosowane".
+            // example, 5 settings with 3 read as applied shows "Aktywne: 3 z 5".
             var applied = countedSettings.Count(setting =>
                 observedSettings.TryGetValue(setting.Id, out var value) && value == true);
             if (activeCounter != null)
             {
-                activeCounter.Text = applied + "/" + countedSettings.Length + " zastosowane";
+                activeCounter.Text = "Aktywne: " + applied + " z " + countedSettings.Length;
             }
             if (compliance != null)
             {
@@ -423,14 +423,9 @@ public sealed partial class MainForm
         }
         tweakCards?.ResumeLayout(false);
         Finish(flow);
-        // Reads run one at a time, in card order, and only after the page becomes visible.
-        if (readTweakCards.Count > 0) LoadWhenVisible(flow, async () =>
-        {
-            foreach (var read in readTweakCards)
-            {
-                await read();
-            }
-        });
+        // Every card's read starts together once the page becomes visible, so the page's reads
+        // are all pending until the last state is shown.
+        if (readTweakCards.Count > 0) LoadWhenVisible(flow, () => Task.WhenAll(readTweakCards.Select(read => read())));
     }
     private FlowLayoutPanel KeyboardResponseCard()
     {

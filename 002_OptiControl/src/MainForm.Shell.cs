@@ -464,6 +464,7 @@ public sealed partial class MainForm
             windows.Name = "apps-windows";
             card = form.Card("Zainstalowane programy", "Wpisy deinstalacji z rejestru (bieżące konto i komputer, 32 i 64 bit). Deinstalator programu uruchamiasz sam, po podglądzie polecenia; OptiControl nie cofnie jego działania.",
                 form.Row(read, stop), summary, sources, search, showProtected, count, table, details, form.Row(remove, windows));
+            card.Name = "apps-catalog";
         }
     }
 

@@ -78,6 +78,7 @@ public sealed partial class MainForm
                 throw new InvalidOperationException("Najpierw wyłącz profil, aby zmienić jego zakres.");
             if (selected) settings.Module(module).Selected.Add(id); else settings.Module(module).Selected.Remove(id);
             WizardStore.Save(settings);
+            refreshWizardGuidance?.Invoke();
         }
         catch (Exception error) { row.IsChecked = !selected; row.Invalidate(); NativeDialog.Show(DialogOwner, error.Message, "Wybór profilu"); }
     }

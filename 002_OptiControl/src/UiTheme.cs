@@ -168,9 +168,10 @@ internal static class UiTheme
             }
             if (systemMotion is bool cached) return cached;
             int enabled = 0;
-            // A failed query counts as motion off.
-            bool motion = SystemParameterRead(SPI_GETCLIENTAREAANIMATION,
-                0, ref enabled, 0) && enabled != 0;
+            // A failed query counts as motion off, also where user32 is missing (not Windows).
+            bool motion;
+            try { motion = SystemParameterRead(SPI_GETCLIENTAREAANIMATION, 0, ref enabled, 0) && enabled != 0; }
+            catch (Exception error) when (error is DllNotFoundException or EntryPointNotFoundException) { motion = false; }
             systemMotion = motion;
             return motion;
         }

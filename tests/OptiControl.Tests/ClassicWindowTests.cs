@@ -4,7 +4,7 @@ namespace OptiControl.Tests;
 public class ClassicWindowStartTests
 {
     [Fact]
-    public void WindowOpensOnItsFirstPageAndClosesCleanly()
+    public void WindowOpensOnItsFirstPageAndClosesCleanly() => WindowThread.Run(() =>
     {
         var dir = TestDirectory.Create();
         UiText.Initialize(dir);
@@ -15,7 +15,7 @@ public class ClassicWindowStartTests
         Assert.NotEmpty(host.Controls);
         form.Close();
         Assert.True(form.IsDisposed);
-    }
+    });
 }
 
 public class ClassicWindowPagesTests
@@ -23,7 +23,7 @@ public class ClassicWindowPagesTests
     static IEnumerable<Control> Walk(Control root) => root.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(Walk(c))).ToList();
 
     [Fact]
-    public void EverySidebarButtonOpensItsPage()
+    public void EverySidebarButtonOpensItsPage() => WindowThread.Run(() =>
     {
         var dir = TestDirectory.Create();
         UiText.Initialize(dir);
@@ -44,5 +44,5 @@ public class ClassicWindowPagesTests
         }
         form.Close();
         Assert.Empty(failed);
-    }
+    });
 }
