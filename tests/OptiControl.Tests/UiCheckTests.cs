@@ -3,8 +3,7 @@ using System.Text.Json;
 namespace OptiControl.Tests;
 
 /// <summary>
-/// The window's UI-check entries as program.cs calls them (Pro licence for checks, UiText and
-/// AppTheme over the data folder), under Xvfb and Mono. Each returns its harness's verdict and
+/// The window's UI-check switches of OptiControl.exe, under Xvfb and Mono. Each returns its harness's verdict and
 /// writes its report; the cases listed fail here for the reason noted, everything else passes.
 /// </summary>
 public class UiCheckTests
@@ -27,35 +26,15 @@ public class UiCheckTests
     public void UiCheckRunsItsHarnessAndReturnsItsVerdict(string check, string report, params string[] failing)
     {
         var dir = TestDirectory.Create();
-        License.SetForChecks(new LicenseInfo("Checks", "Pro", DateOnly.FromDateTime(DateTime.Today), null, null));
-        UiText.Initialize(dir);
-        AppTheme.Initialize(dir);
-        var console = Console.Out;
-        var output = new StringWriter();
-        Console.SetOut(output);
-        int code;
-        try
+        var run = ProgramRun.Run(check switch
         {
-            code = WindowThread.Run(() => check switch
-            {
-                "smoke" => MainForm.VerifyNativeUi(dir),
-                "responsiveness" => MainForm.VerifyTweakResponsiveness(dir),
-                "fps" => MainForm.VerifyFpsUi(dir),
-                "diagnostics" => MainForm.VerifyDiagnosticUi(dir),
-                "session-monitor" => MainForm.VerifySessionMonitor(dir),
-                "wizard-guidance" => MainForm.VerifyWizardGuidance(dir),
-                "crash" => MainForm.VerifyCrashUi(dir),
-                "app-catalog" => MainForm.VerifyAppCatalogUi(dir),
-                "leftover" => MainForm.VerifyLeftoverUi(dir),
-                "platform" => MainForm.VerifyPlatformUi(dir),
-                "memory" => MainForm.ProbeNativeMemory(dir),
-                _ => MainForm.StressNativeUi(dir, 1),
-            });
-        }
-        finally { Console.SetOut(console); License.SetForChecks(null); }
-        var failed = output.ToString().Split('\n').Where(line => line.StartsWith("FAIL ", StringComparison.Ordinal)).ToArray();
-        Assert.True(failing.Length == failed.Length && failing.All(name => failed.Any(line => line.Contains(name))), string.Join("\n", failed));
-        Assert.Equal(failing.Length == 0 ? 0 : 1, code);
+            "memory" => ["--memory-probe", "--data-dir", dir],
+            "stress" => ["--ui-stress-test", "--stress-cycles", "10", "--data-dir", dir],
+            _ => ["--ui-" + check + "-test", "--data-dir", dir],
+        });
+        var failed = run.Output.Split('\n').Where(line => line.StartsWith("FAIL ", StringComparison.Ordinal)).ToArray();
+        Assert.True(failing.Length == failed.Length && failing.All(name => failed.Any(line => line.Contains(name))), string.Join("\n", failed) + run.Error);
+        Assert.Equal(failing.Length == 0 ? 0 : 1, run.Code);
         Assert.Equal(failing.Length, Failures(Path.Combine(dir, report)));
     }
 
