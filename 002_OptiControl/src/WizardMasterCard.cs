@@ -160,6 +160,11 @@ internal sealed class WizardMasterCard : Control
     protected override void OnSizeChanged(EventArgs e)
     {
         base.OnSizeChanged(e);
+        FitHeight();
+    }
+
+    private void FitHeight()
+    {
         // Height follows the wrapped description: 18 top, title 30, description, pills 30,
         // counter 22, 18 bottom; in the narrow layout the two switch rows (2 × 68) come under it.
         int text = P(18) + P(30) + Measure(Description, TextFont, TextWidth) + (FeaturePills.Length > 0 ? P(34) : 0)
@@ -170,8 +175,9 @@ internal sealed class WizardMasterCard : Control
 
     protected override void OnPaint(PaintEventArgs e)
     {
-        // Texts and pills may have changed since the last layout; the height follows them.
-        OnSizeChanged(EventArgs.Empty);
+        // Texts and pills may have changed since the last layout; the height follows them. Not
+        // through OnSizeChanged, which drops the double buffer this paint draws into (Mono).
+        FitHeight();
         var g = e.Graphics;
         LiquidGlass.ClearParentGlass(g, this);
         g.SmoothingMode = SmoothingMode.AntiAlias;

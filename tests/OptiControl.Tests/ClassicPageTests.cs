@@ -21,6 +21,23 @@ public class ClassicPageTests
         if (value is null) k.DeleteValue(name, false); else k.SetValue(name, value);
     }
 
+    /// <summary>Whether the control's pixels on the screen are (nine in ten) the ones it paints.</summary>
+    static bool OnScreen(Control control)
+    {
+        using var painted = new Bitmap(control.Width, control.Height);
+        control.DrawToBitmap(painted, new Rectangle(Point.Empty, painted.Size));
+        using var screen = new Bitmap(control.Width, control.Height);
+        using (var g = Graphics.FromImage(screen)) g.CopyFromScreen(control.PointToScreen(Point.Empty), Point.Empty, screen.Size);
+        var same = 0;
+        for (var y = 0; y < screen.Height; y++)
+            for (var x = 0; x < screen.Width; x++)
+            {
+                Color a = painted.GetPixel(x, y), b = screen.GetPixel(x, y);
+                if (Math.Abs(a.R - b.R) + Math.Abs(a.G - b.G) + Math.Abs(a.B - b.B) < 30) same++;
+            }
+        return same * 10 > screen.Width * screen.Height * 9;
+    }
+
     [Fact]
     public void DashboardDiagnosticsReadsTheJournalAndReportsWhatWindowsRefused()
     {
@@ -68,6 +85,8 @@ public class ClassicPageTests
             w.Open("basic-opt");
             w.Find<WizardSettingRow>(r => (string?)r.Tag == "game-mode").Toggle();
             var master = w.Find<WizardMasterCard>();
+            // The head card shows on screen, not the pixels of the page shown before.
+            w.Pump(() => OnScreen(master));
             Assert.True(master.CanStart);
             // A cancelled review changes nothing and the switch goes back off.
             w.Run(() => master.TogglePart(0));
