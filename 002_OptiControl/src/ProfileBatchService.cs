@@ -164,6 +164,10 @@ static class BatchTargets
         {
             var reader = Reader(source, step.Hive, step.Path);
             if (ReadRaw(reader, step.Name!) != step.Before) throw new InvalidOperationException("Wartość rejestru zmieniła się od zapisania dziennika.");
+            // A value of another type than the one the step writes (e.g. a custom type 69) is not
+            // overwritten: the step fails and the batch rolls back.
+            if (step.Before is { } before && before.Substring(0, before.IndexOf(':')) != step.After!.Substring(0, step.After.IndexOf(':')))
+                throw new InvalidOperationException("Wartość rejestru ma inny typ niż zapisywany; nie nadpisano jej.");
             Commit(source, reader, step, step.After);
             return;
         }

@@ -13,11 +13,12 @@ internal sealed class AppFixtureSource : IAppCatalogSource
     public int ReadCalls => Volatile.Read(ref readCalls);
 
     /// <summary>
-    /// A vendor (non-MSI) registration keyed by its name, e.g. "Fixture" lists as "Gra Fixture" with the
-    /// quoted command "C:\Fixture\remove.exe" /uninstall and 2048 KiB.
+    /// A vendor (non-MSI) registration keyed by its name and listed under it, except the sample key
+    /// "Fixture", which lists as the game "Gra Fixture"; with the quoted command
+    /// "C:\Fixture\remove.exe" /uninstall and 2048 KiB.
     /// </summary>
     public static InstalledApp App(string name, string hive, int view) => new(new(hive, view, name),
-        new("Gra " + name, "1.0", "Fixture Vendor", @"C:\Fixture", "\"C:\\Fixture\\remove.exe\" /uninstall", 2048, "20261108",
+        new(name == "Fixture" ? "Gra Fixture" : name, "1.0", "Fixture Vendor", @"C:\Fixture", "\"C:\\Fixture\\remove.exe\" /uninstall", 2048, "20261108",
             false, false, false, "", ""), Array.AsReadOnly(new[] { view }));
 
     public AppCatalogPart ReadScope(string hive, int view, CancellationToken token)

@@ -33,6 +33,9 @@ public class SelfTestSwitchTests
         Assert.All(failed, r => Assert.False(string.IsNullOrEmpty(r.GetProperty("reason").GetString())));
         Assert.True(results["DNS IPv4 validation"].GetProperty("passed").GetBoolean());
         Assert.True(results["staged_changes"].GetProperty("passed").GetBoolean());
+        // A profile batch that meets a value of another registry type rolls back to the exact bytes.
+        Assert.True(results["hkcu_profile_late_registry_failure_restores_exact_custom_value_and_absence"].GetProperty("passed").GetBoolean());
+        Assert.True(results["IdentityMergeAndDeterministicOrder"].GetProperty("passed").GetBoolean());
         Assert.Contains("SystemParametersInfoW", results["read-only native mouse and power probes"].GetProperty("reason").GetString());
     }
 
