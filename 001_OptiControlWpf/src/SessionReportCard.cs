@@ -22,6 +22,11 @@ public sealed class SessionReportCard : Border
         // Unsubscribes on unload so the form's event does not keep a detached card alive or redraw
         // it.
         Unloaded += (_, _) => classic.SessionReportReady -= OnReady;
+        Loaded += (_, _) =>
+        {
+            classic.SessionReportReady -= OnReady;
+            classic.SessionReportReady += OnReady;
+        };
         // Shows the last saved report at once; a null result leaves the placeholder text until the
         // event fires.
         Show(GameSessionReport.Latest(directory));
