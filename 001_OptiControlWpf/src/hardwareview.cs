@@ -21,6 +21,7 @@ public partial class HardwareView : UserControl
     private readonly Dictionary<string, TextBlock> tiles = new();
     private System.Windows.Threading.DispatcherTimer? gpuTimer;
     private int generation;
+    private bool unloaded;
 
     internal Task Sensing { get; private set; } = Task.CompletedTask;
 
@@ -62,7 +63,15 @@ public partial class HardwareView : UserControl
                 System.Windows.Threading.DispatcherPriority.Loaded);
         };
         MoreTools.Click += (_, _) => shell.Navigate("hardware-tools");
-        Unloaded += (_, _) => StopGpuTimer();
+        Unloaded += (_, _) => { unloaded = true; StopGpuTimer(); };
+        Loaded += (_, _) =>
+        {
+            if (unloaded)
+            {
+                unloaded = false;
+                Fill();
+            }
+        };
         // First paint before the (possibly slow) WMI read and GPU polling: the
         // outgoing page stays on screen until the new one exists, so without this
         // the window looked frozen for a second. The async loads fill it in.
@@ -399,7 +408,7 @@ public partial class HardwareView : UserControl
                 Sensing = Sense(host, mine);
                 // With silent checks only the single read at line 413 runs; no timer is created,
                 // so the tiles keep that one reading.
-                if (!classic.SilentChecks)
+                if (!classic.SilentChecks && !unloaded)
                 {
                     gpuTimer = new System.Windows.Threading.DispatcherTimer
                     {
