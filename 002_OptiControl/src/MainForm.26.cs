@@ -107,9 +107,9 @@ await form.ApplyOrRestoreTarget(first,()=>throw new IOException("fixture panel d
 // and the value 20 must survive, and the UI must be released.
 first.OnWrite=value=>{if(value=="invalid")throw new IOException("fixture write failed");};await form.ApplyOrRestoreTarget(first,"invalid");first.OnWrite=null;Ck(first.Value=="20"&&replacement.Status=="Applied"&&store.Records.Last().Status=="RolledBack"&&!form.busy&&form.body.Enabled,"Panel failure did not compensate or release UI");output.AppendLine("PASS native_setting_failed_replacement_preserves_active_state");
 // The chain here is 7, then 20, 21 and 22, all under management. Turning the toggle off must land
-// on 7 and not on any intermediate value. That restore leaves no record for this target in the
-// Restored status.
-await form.ApplyOrRestoreTarget(first,"21");await form.SetTweak(first,true,()=>"22");await form.SetTweak(first,false,()=>throw new Exception("Disable evaluated desired"));Ck(first.Value=="7"&&!store.Records.Any(r=>r.Target==first.Target&&r.Status=="Restored"),"Toggle off did not restore full manual chain");output.AppendLine("PASS native_setting_replacement_chain_restores_original");
+// on 7 and not on any intermediate value. That restore leaves no pending record for this
+// target.
+await form.ApplyOrRestoreTarget(first,"21");await form.SetTweak(first,true,()=>"22");await form.SetTweak(first,false,()=>throw new Exception("Disable evaluated desired"));Ck(first.Value=="7"&&!store.Records.Any(r=>r.Target==first.Target&&r.Pending),"Toggle off did not restore full manual chain");output.AppendLine("PASS native_setting_replacement_chain_restores_original");
 // The second restore finds no history, which is expected here. It must only set the status text
 // and keep the UI usable, never throw.
 await form.ApplyOrRestoreTarget(first,"23");await form.ApplyOrRestoreTarget(first,"24");await form.RestorePendingTarget(first.Kind,first.Target);Ck(first.Value=="7"&&!store.Records.Any(r=>r.Target==first.Target&&r.Status=="RestoredManual"),"Detailed restore did not restore full chain");await form.RestorePendingTarget(first.Kind,first.Target);Ck(form.status.Text.Contains(UiText.Translate("Brak wcześniejszego stanu"))&&!form.busy&&form.body.Enabled,"Missing history did not report a recoverable silent error");output.AppendLine("PASS native_setting_restore_without_history_is_silent_and_recoverable");
