@@ -259,7 +259,7 @@ public sealed partial class MainForm
         debloatCard.Controls.Add(restoreStatus);
         var removedBox = new ListBox { Bounds = new Rectangle(24, restoreY + 80, Math.Max(320, w - 48), 330), Font = new Font("Segoe UI", 10) };
         debloatCard.Controls.Add(removedBox);
-        Button removedRefresh = AddSecondary("Sprawdź listę", 0, restoreY + 420, 185, 38), removedRestore = AddSecondary("Przywróć zaznaczone", 0, restoreY + 420, 185, 38), showDetail = AddSecondary("Szukaj aplikacji w Sklepie", 0, restoreY + 468, 40, 38);
+        Button removedRefresh = AddSecondary("Sprawdź listę", 0, restoreY + 420, 185, 38), removedRestore = AddSecondary("Przywróć zaznaczone", 185 + 16, restoreY + 420, 185, 38), showDetail = AddSecondary("Szukaj aplikacji w Sklepie", 0, restoreY + 468, 40, 38);
         debloatCard.Controls.Add(removedRefresh); debloatCard.Controls.Add(removedRestore); debloatCard.Controls.Add(showDetail);
         void RefreshRemoved()
         {
