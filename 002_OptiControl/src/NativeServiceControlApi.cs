@@ -140,9 +140,15 @@ public sealed class NativeServiceControlApi : IServiceControlApi
             if (desired.StartType == "Disabled")
             {
                 ConfigureStartType(serviceName, "Manual");
-                RunSc("start", serviceName);
-                WaitForStableStatus(serviceName, "RUNNING", waitTimeoutMs);
-                ConfigureStartType(serviceName, "Disabled");
+                try
+                {
+                    RunSc("start", serviceName);
+                    WaitForStableStatus(serviceName, "RUNNING", waitTimeoutMs);
+                }
+                finally
+                {
+                    ConfigureStartType(serviceName, "Disabled");
+                }
                 return;
             }
 
