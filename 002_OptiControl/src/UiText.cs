@@ -264,11 +264,14 @@ internal static class UiText
                 textBox.PlaceholderText = IsEnglish ? Translate(state.Placeholder) : state.Placeholder;
         }
 
-        // Only all-string combos are handled, and only while the item count matches the stored
-        // originals. The selection is restored because replacing items can reset it.
+        // Only all-string combos are handled. Items that differ from the last applied ones were set
+        // by the app and become the new originals. The selection is restored because replacing
+        // items can reset it.
         if (control is ComboBox combo && combo.Items.Count > 0 && combo.Items.Cast<object>().All(i => i is string))
         {
-            state.ComboItems ??= combo.Items.Cast<string>().ToArray();
+            string[] currentItems = combo.Items.Cast<string>().ToArray();
+            if (state.ComboItems == null || state.ComboApplied == null || !currentItems.SequenceEqual(state.ComboApplied))
+                state.ComboItems = currentItems;
             if (state.ComboItems.Length == combo.Items.Count)
             {
                 int selected = combo.SelectedIndex;
@@ -280,6 +283,7 @@ internal static class UiText
                 }
                 if (selected >= 0 && combo.SelectedIndex != selected) combo.SelectedIndex = selected;
                 combo.EndUpdate();
+                state.ComboApplied = combo.Items.Cast<string>().ToArray();
             }
         }
 
@@ -312,6 +316,7 @@ internal static class UiText
         public string? AccessibleDescription;
         public string? Placeholder;
         public string[]? ComboItems;
+        public string[]? ComboApplied;
         public string[]? Headers;
         public bool Suppress;
         public bool Hooked;
