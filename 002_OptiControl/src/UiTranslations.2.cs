@@ -1009,9 +1009,7 @@ static partial class UiTranslations
             d["MAKSYMALNA WYDAJNOŚĆ W GRACH · 1-KLIKNIĘCIE"] = "MAXIMUM GAMING PERFORMANCE · 1-CLICK";
             d["ZOPTYMALIZUJ SYSTEM POD GRY (1-KLIK)"] = "OPTIMIZE SYSTEM FOR GAMING (1-CLICK)";
             d["SYSTEM W PEŁNI ZOPTYMALIZOWANY ✓"] = "SYSTEM FULLY OPTIMIZED ✓";
-            // The key means undoing the optimizations, but the value reads "Restore
-            // optimizations". Only the English text shown to the user depends on this value.
-            d["Cofnij optymalizacje"] = "Restore optimizations";
+            d["Cofnij optymalizacje"] = "Undo optimizations";
             d["/ 100 PKT GRACZA"] = "/ 100 GAMING SCORE";
             d["MAKSYMALNY FPS"] = "MAXIMUM FPS";
             d["DOBRA WYDAJNOŚĆ"] = "GOOD PERFORMANCE";
