@@ -64,6 +64,7 @@ public partial class AppTweaksView : UserControl
         // Unsubscribing on unload stops the long-lived MainForm keeping this view alive and
         // sending it status text.
         Unloaded += (_, _) => classic.StatusChanged -= OnClassicStatus;
+        Loaded += (_, _) => { classic.StatusChanged -= OnClassicStatus; classic.StatusChanged += OnClassicStatus; };
         WpfText.Translate(this);
         // Every row is read in parallel. Reading completes when all reads finish, so callers can
         // await the initial state.

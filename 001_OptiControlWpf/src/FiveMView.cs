@@ -134,6 +134,8 @@ public sealed class FiveMView : GlassPage
         // With silent checks on, the first reading from the initial selection still shows, but no
         // live updates follow.
         if (!Classic.SilentChecks) timer.Start();
+        // Unload stops the timer; a page loaded again samples again.
+        Loaded += (_, _) => { if (!Classic.SilentChecks) timer.Start(); };
         Add(Card("Transfer na żywo", "Bieżący ruch sieciowy wybranej karty, odświeżany co sekundę.", adapters, state));
         var host = new TextBox { MinWidth = 320, HorizontalAlignment = System.Windows.HorizontalAlignment.Left, ToolTip = T("IP lub nazwa hosta serwera, bez portu i cfx.re/join/…") };
         var result = Mono(T("Pomiar rozpocznie się dopiero po kliknięciu."));

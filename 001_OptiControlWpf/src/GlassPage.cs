@@ -25,10 +25,11 @@ namespace OptiControl.Wpf
             Shell = shell; Classic = classic; Changes = changes;
             Content = Root;
             // The page listens to the classic form's status events. It unsubscribes on Unloaded so
-            // the long-lived form does not keep a removed page alive. A page that is unloaded and
-            // loaded again is not resubscribed.
+            // the long-lived form does not keep a removed page alive, and subscribes again when it
+            // is loaded again.
             classic.StatusChanged += OnClassicStatus;
             Unloaded += (_, _) => classic.StatusChanged -= OnClassicStatus;
+            Loaded += (_, _) => { classic.StatusChanged -= OnClassicStatus; classic.StatusChanged += OnClassicStatus; };
         }
 
         private void OnClassicStatus(string text) => Shell.SetStatus(text);

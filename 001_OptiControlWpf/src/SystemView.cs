@@ -90,6 +90,7 @@ public partial class SystemView : UserControl
         };
         classic.StatusChanged += OnClassicStatus;
         Unloaded += (_, _) => classic.StatusChanged -= OnClassicStatus;
+        Loaded += (_, _) => { classic.StatusChanged -= OnClassicStatus; classic.StatusChanged += OnClassicStatus; };
         WpfText.Translate(this);
         Show();
     }

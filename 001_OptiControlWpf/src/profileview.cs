@@ -104,6 +104,7 @@ public partial class ProfileView : UserControl
         // Unsubscribing on unload stops the classic form from sending status to a page that has
         // left the tree.
         Unloaded += (_, _) => classic.StatusChanged -= OnClassicStatus;
+        Loaded += (_, _) => { classic.StatusChanged -= OnClassicStatus; classic.StatusChanged += OnClassicStatus; };
         WpfText.Translate(this);
         Refresh();
     }
