@@ -406,7 +406,7 @@ public partial class HardwareView : UserControl
                 // generation.
                 int mine = generation;
                 Sensing = Sense(host, mine);
-                // With silent checks only the single read at line 413 runs; no timer is created,
+                // With silent checks only the single read above runs; no timer is created,
                 // so the tiles keep that one reading.
                 if (!classic.SilentChecks && !unloaded)
                 {

@@ -531,9 +531,9 @@ internal static partial class SelfTests
         {
             var game = new TrackedGame(777001, "cs2", "C:\\Gra\\wspólne-pliki");
             Require(game.WithRun(1) == "Counter-Strike 2 [777001.cs2|uruchomienie 1]", "First run experiment identity format changed");
-            // A 100 to 85 baseline gives about a 17.6% gain, which passes the 15% bar.
+            // 85 against a reference of 100 reaches the 85% bar (at most a 15% shortfall).
             Require(FpsBenchmarkService.Assessment(85, 100) == "Spełniony", "Achieved 15% gain was rejected");
-            // 84 gives about 19%, so these two cases do not place a boundary at exactly 15%.
+            // 84 falls just below it.
             Require(FpsBenchmarkService.Assessment(84, 100) == "Nie spełniony", "Missed 15% gain was accepted");
             // A zero baseline gives no usable ratio, so nothing is detected.
             Require(FpsBenchmarkService.Assessment(100, 0) == "Nie wykryto", "Zero baseline target gain was accepted");
