@@ -27,7 +27,7 @@ public sealed partial class MainForm
     /// <summary>Builds the page on screen again, so every card shows a fresh read.</summary>
     private void RefreshPage() => ShowPage(page);
 
-    /// <summary>The platform page's state: the handlers in MainForm.28 reach the window as eoj.</summary>
+    /// <summary>The platform page's state: the handlers in MainForm.FirmwarePage reach the window as eoj.</summary>
     private sealed partial class FirmwarePageScope
     {
         private MainForm eoj => owner;

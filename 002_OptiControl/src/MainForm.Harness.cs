@@ -11,7 +11,7 @@ public sealed partial class MainForm
     /// <summary>One result entry of a harness run: test name, passed, detail.</summary>
     private sealed record ad<TName, TPassed, TDetail>(TName name, TPassed passed, TDetail error);
 
-    // The fixture helpers of MainForm.8.cs under the names the harness bodies use.
+    // The fixture helpers of MainForm.HarnessFixtures.cs under the names the harness bodies use.
     private static UninstallReview bkf(InstalledApp app) => ReviewFixtureUninstall(app);
     private static void bkg(bool value, string message) => AssertUninstallFixture(value, message);
     private static DiagnosticScanResult bkj(bool available) => CreateSecurityScanFixture(available);

@@ -84,7 +84,7 @@ public sealed partial class MainForm
         return profiles;
     }
 
-    // ---- Crosshair overlay: settings, preview, profiles (dk in MainForm.13)
+    // ---- Crosshair overlay: settings, preview, profiles (dk in MainForm.PageClosures)
     private void AddonOverlaySection(FlowLayoutPanel flow)
     {
         var s = crosshairSettings;
@@ -168,7 +168,7 @@ public sealed partial class MainForm
             Button("Otwórz mikser głośności", view.dso, false)));
     }
 
-    // ---- Pixel editor of the selected sight (CrosshairEditorScope in MainForm.2.2)
+    // ---- Pixel editor of the selected sight (CrosshairEditorScope in MainForm.CrosshairEditorScope)
     private void AddonEditorSection(FlowLayoutPanel flow)
     {
         var sights = EnsureCrosshairSights();
@@ -212,7 +212,7 @@ public sealed partial class MainForm
         flow.Controls.Add(Card("Podgląd", "Tak wzór wygląda na nakładce z obecnymi ustawieniami koloru i skali.", editor.livePreview));
     }
 
-    // ---- Programs where the crosshair shows or hides (BlockListScope in MainForm.4.2 and .15)
+    // ---- Programs where the crosshair shows or hides (BlockListScope in MainForm.InputScopes and MainForm.PageScopes)
     private void AddonFilterSection(FlowLayoutPanel flow)
     {
         var scope = new BlockListScope

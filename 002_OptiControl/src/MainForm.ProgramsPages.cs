@@ -3,7 +3,8 @@ namespace OptiControl;
 /// <summary>
 /// Programs pages of the classic window: the crash report of the tools page (diagnostics section),
 /// the remaining parts of the startup list, the process filter list, the power plan, colour
-/// profile and debloat views whose bodies live in MainForm.15, .17, .34 and .35.
+/// profile and debloat views whose bodies live in MainForm.PageScopes, MainForm.ColorPageActions,
+/// MainForm.CrashStartupPages and MainForm.StartupDebloatCard.
 /// </summary>
 public sealed partial class MainForm
 {
@@ -143,7 +144,7 @@ public sealed partial class MainForm
         }
     }
 
-    // ---- Startup list (body in MainForm.34 and MainForm.35)
+    // ---- Startup list (body in MainForm.CrashStartupPages and MainForm.StartupDebloatCard)
     private static IChangeTarget blp(StartupDisplayRow row) => StartupTarget(row);
 
     private sealed partial class StartupPage
@@ -174,13 +175,13 @@ public sealed partial class MainForm
         }
     }
 
-    // ---- Process filter list of the crosshair overlay (body in MainForm.15)
+    // ---- Process filter list of the crosshair overlay (body in MainForm.PageScopes)
     private sealed partial class BlockListScope
     {
         private MainForm dvp => owner;
     }
 
-    // ---- Power plans (body in MainForm.15)
+    // ---- Power plans (body in MainForm.PageScopes)
     private sealed partial class eg
     {
         /// <summary>
@@ -202,14 +203,14 @@ public sealed partial class MainForm
         internal string ddy(IGrouping<string, PowerPlan> group) => $"• {group.Key}: {group.Count()} do usunięcia";
     }
 
-    // ---- Colour profiles and eDPI (body in MainForm.17)
+    // ---- Colour profiles and eDPI (body in MainForm.ColorPageActions)
     private sealed partial class ColorPage
     {
         private MainForm eah => form;
         private void ean() => RefreshSavedProfiles();
     }
 
-    // ---- Debloat card and check list painting (MainForm.35)
+    // ---- Debloat card and check list painting (MainForm.StartupDebloatCard)
     /// <summary>Colours of the chosen theme under the names the debloat card uses.</summary>
     private static class SelectedTheme
     {

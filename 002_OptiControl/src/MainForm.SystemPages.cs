@@ -1,14 +1,14 @@
 namespace OptiControl;
 
 /// <summary>
-/// The system pages of the classic window: "BIOS i Ekran" (hardware overview of MainForm.11 with
+/// The system pages of the classic window: "BIOS i Ekran" (hardware overview of MainForm.HardwareInventory with
 /// the screen, platform, security and specification cards of HardwareSection), the FPS page
 /// (capture, history and comparisons of FpsSection) and Narzędzia → Windows (RepairSection).
 /// The sections keep the controls of one page build; each page builds a new section.
 /// </summary>
 public sealed partial class MainForm
 {
-    // ---- Hardware overview of the "BIOS i Ekran" page (MainForm.11)
+    // ---- Hardware overview of the "BIOS i Ekran" page (MainForm.HardwareInventory)
     /// <summary>Read state of the overview; hidden while empty.</summary>
     private Label _status = null!;
     /// <summary>Rows of the selected overview tab, rebuilt by BuildInventory.</summary>

@@ -2,8 +2,8 @@ namespace OptiControl;
 
 internal static partial class SelfTests
 {
-    // The crash cases of CrashDiagnosticTests. Most bodies live in SelfTests.22.cs and
-    // SelfTests.23.cs under their own names; the ones in SelfTests.23.cs take no arguments and read
+    // The crash cases of CrashDiagnosticTests. Most bodies live in SelfTests.GameSessions.cs and
+    // SelfTests.CrashEvidence.cs under their own names; the ones in SelfTests.CrashEvidence.cs take no arguments and read
     // the clock and the run's folder from Clock and CrashDir.
     private static CrashFixtureClock Clock = new();
     private static string crashRoot = "";

@@ -5,7 +5,7 @@ internal static partial class SelfTests
     /// <summary>
     /// The input-settings cases of InputSettingsTests. The preset, typed-original and key-presence
     /// checks are the three blocks of TestKeyboardResponse, so each of those names runs it in its
-    /// own folder; the other cases come from the acr fixture (SelfTests.17.cs).
+    /// own folder; the other cases come from the acr fixture (SelfTests.InputSettings.cs).
     /// </summary>
     private static class KeyboardResponseTests
     {

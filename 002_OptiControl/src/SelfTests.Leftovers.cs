@@ -4,7 +4,7 @@ internal static partial class SelfTests
 {
     /// <summary>
     /// The leftover cases of LeftoverTests: the overview and preview checks come from the adg
-    /// fixture (SelfTestsOptimization.cs), the quarantine and restore checks from SelfTests.18.cs.
+    /// fixture (SelfTestsOptimization.cs), the quarantine and restore checks from SelfTests.QuarantineAndFirmware.cs.
     /// </summary>
     private static class LeftoverSelfTests
     {

@@ -4,8 +4,8 @@ internal static partial class SelfTests
 {
     /// <summary>
     /// The platform cases of PlatformTests: firmware reading and the worker protocol come from
-    /// SelfTests.11.cs and SelfTests.18.cs, the restart cases from the FirmwareRestartFixture
-    /// (SelfTests.19.cs).
+    /// SelfTests.AppCatalogRead.cs and SelfTests.QuarantineAndFirmware.cs, the restart cases from the FirmwareRestartFixture
+    /// (SelfTests.RestartAndHistory.cs).
     /// </summary>
     private static class PlatformSelfTests
     {

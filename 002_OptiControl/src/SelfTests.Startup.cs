@@ -2,7 +2,7 @@ namespace OptiControl;
 
 internal static partial class SelfTests
 {
-    // The startup cases live in aey (SelfTests.20.cs); each run gets its own fixture on the
+    // The startup cases live in aey (SelfTests.StartupAndTransitions.cs); each run gets its own fixture on the
     // self-test directory.
     private static void StartupScopedSnapshotsRoundtripThroughJournal(string directory) => new aey { directory = directory }.jwy();
     private static void StartupTaskUndoRejectsChangedDefinitionAndProtectsMicrosoft(string directory) => new aey { directory = directory }.jwz();

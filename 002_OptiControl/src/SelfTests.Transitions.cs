@@ -2,7 +2,7 @@ namespace OptiControl;
 
 /// <summary>
 /// The setting-transition cases of SettingTransitionTests; each one runs its check from the afy
-/// fixture (SelfTests.20.cs) against a fresh journal under directory.
+/// fixture (SelfTests.StartupAndTransitions.cs) against a fresh journal under directory.
 /// </summary>
 internal static partial class SelfTests
 {

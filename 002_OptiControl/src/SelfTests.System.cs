@@ -1,6 +1,6 @@
 namespace OptiControl;
 
-// The Run cases of SelfTests.2.cs whose checks are written in SelfTests.12/13/14 under the names
+// The Run cases of SelfTests.Run.cs whose checks are written in SelfTests.ChangeManager, SelfTests.RegistryTargets and SelfTests.AdminTargets under the names
 // used there: each case below runs that check against the self-test directory.
 internal static partial class SelfTests
 {

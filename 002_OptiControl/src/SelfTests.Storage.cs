@@ -1,7 +1,7 @@
 namespace OptiControl;
 
-// The cleanup, BCD and debloat cases of SelfTests.2.cs, whose checks are written in SelfTests.12,
-// SelfTests.13 and SelfTests.15 (class yd) under the names used there.
+// The cleanup, BCD and debloat cases of SelfTests.Run.cs, whose checks are written in SelfTests.ChangeManager,
+// SelfTests.RegistryTargets and SelfTests.DebloatAndDisplay (class yd) under the names used there.
 internal static partial class SelfTests
 {
     static void CleanupPreviewSkipsRecentFiles(string directory) => new TestRun { directory = directory }.CleanupMovesOnlyOldPreviewedFilesAndRestoresThem();

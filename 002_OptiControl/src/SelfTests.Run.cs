@@ -261,7 +261,9 @@ internal static partial class SelfTests
         AppCatalogTests(directory,Test);
         LeftoverTests(directory,Test);
         PlatformTests(directory,Test);
-        // Cases written in SelfTests.12, .16, .19, .20, .21 and .22 that nothing started before.
+        // Cases written in SelfTests.ChangeManager, SelfTests.FpsLifecycle,
+        // SelfTests.RestartAndHistory, SelfTests.StartupAndTransitions, SelfTests.WizardModules and
+        // SelfTests.GameSessions that nothing started before.
         var run=new TestRun{directory=directory};var history=new ChangeHistoryFixture{directory=directory};var wizard=new Fixture{directory=directory};
         Test("record_closed_history",run.RecordClosedHistory);
         Test("partial_write_keeps_restore_point",run.PartialWriteKeepsRestorePoint);

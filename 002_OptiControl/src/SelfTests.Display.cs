@@ -1,7 +1,7 @@
 namespace OptiControl;
 
-// The display and staged-change cases of DisplayTests (SelfTests.2.cs). The first five run the
-// checks written in SelfTests.15 (class aaf); the staged cases use ChangeManager.CommitStage.
+// The display and staged-change cases of DisplayTests (SelfTests.Run.cs). The first five run the
+// checks written in SelfTests.DebloatAndDisplay (class aaf); the staged cases use ChangeManager.CommitStage.
 internal static partial class SelfTests
 {
     static void DisplayChangePreservesActiveAndStoredModes(string directory) => new aaf { directory = directory }.jiv();
