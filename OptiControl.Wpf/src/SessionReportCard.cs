@@ -5,7 +5,7 @@ using System.Windows.Media;
 
 namespace OptiControl.Wpf;
 
-// Overlay v0.8 — short report that appears on the dashboard by itself AFTER the game
+// Short report that appears on the dashboard by itself AFTER the game
 // closes: which programs were eating the CPU while the player was in the game, and what
 // to do about it. Read-only: it never changes anything in the system.
 public sealed class SessionReportCard : Border
