@@ -74,7 +74,7 @@ public sealed partial class MainForm
     public static int VerifyFpsUi(string directory)
     {
         var store = CheckStore(directory);
-        var harness = new ga { results = [], directory = store.DirectoryPath, store = store, folder = Path.Combine(store.DirectoryPath, "Fps") };
+        var harness = new FpsHarness { results = [], directory = store.DirectoryPath, store = store, folder = Path.Combine(store.DirectoryPath, "Fps") };
         WriteFpsHistoryFixture(harness.folder);
         using var changes = new ChangeManager(store, () => false, Platform.TargetFor);
         using var form = CheckForm(changes);
@@ -88,7 +88,7 @@ public sealed partial class MainForm
     public static int VerifyDiagnosticUi(string directory)
     {
         var store = CheckStore(directory);
-        var harness = new fp { directory = store.DirectoryPath, store = store };
+        var harness = new DiagnosticsHarness { directory = store.DirectoryPath, store = store };
         using var changes = new ChangeManager(store, () => false, Platform.TargetFor);
         using var form = CheckForm(changes);
         harness.form = form;

@@ -340,7 +340,7 @@ public sealed partial class MainForm : Form
 
         internal async void RegistrationChanged(object? sender, EventArgs e)
         {
-            lv change = new lv();
+            StartupToggleRequest change = new StartupToggleRequest();
             change.fco = this;
             // This returns while the grid selection is being synced, so setting the toggle from
             // code does not apply a change.

@@ -8,7 +8,7 @@ namespace OptiControl;
 
 public sealed partial class MainForm : Form
 {
-    private sealed partial class fp
+    private sealed partial class DiagnosticsHarness
     {
         internal async void ecv(object sender, System.EventArgs e)
         {
@@ -372,7 +372,7 @@ public sealed partial class MainForm : Form
         }
     }
 
-    private sealed partial class ga
+    private sealed partial class FpsHarness
     {
         public System.Collections.Generic.List<object> results;
         public int failed;

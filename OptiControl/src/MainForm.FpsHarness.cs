@@ -1,6 +1,6 @@
 using System.Runtime.InteropServices;
 using System.Text; using System.Text.Json; using System.Text.Json.Serialization;
-namespace OptiControl; public sealed partial class MainForm { private sealed partial class ga {
+namespace OptiControl; public sealed partial class MainForm { private sealed partial class FpsHarness {
 internal async void eec(object sender,EventArgs args){try{await Task.Delay(40);
    string historyName="native_fps_history_loads_valid_rows_and_discloses_rejected_files";
    // Each test body is cached in its field with ??=, so a later eec call reuses the same delegate

@@ -120,7 +120,7 @@ public sealed partial class MainForm
     }
 
     /// <summary>Dashboard diagnostics and security card checks (--ui-diagnostics-test).</summary>
-    private sealed partial class fp
+    private sealed partial class DiagnosticsHarness
     {
         public List<object> results = [];
         public int failed;

@@ -9,7 +9,7 @@ namespace OptiControl;
 
 public sealed partial class MainForm
 {
-    private sealed partial class jm
+    private sealed partial class InstalledAppsView
     {
         internal void AddColumn(string title, string property, int weight)
         {

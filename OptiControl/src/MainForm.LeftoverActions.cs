@@ -5,7 +5,7 @@ namespace OptiControl;
 
 public sealed partial class MainForm : Form
 {
-    private sealed partial class cx
+    private sealed partial class LeftoverPageScope
     {
     private bool Confirm(string kind, string message)
     {
@@ -116,7 +116,7 @@ public sealed partial class MainForm : Form
         ResetPreview();
         var generation = epoch;
         summary.Text = "Odczytywanie metadanych wybranego folderu…";
-        var request = new da { requested = requested, includeRecent = includeRecent, generation = generation, dqy = this };
+        var request = new LeftoverPreviewRequest { requested = requested, includeRecent = includeRecent, generation = generation, dqy = this };
         await dpw(request.dqz, request.dra);
     }
 
@@ -156,7 +156,7 @@ public sealed partial class MainForm : Form
         ResetPreview();
         // No token is passed, so a restore or purge once started runs to completion and the
         // batch record stays consistent with the files on disk.
-        await Work(new de { batch = batch, dre = this }.drg, "Odtwarzanie zakończone. Sprawdź konflikty; nowe pliki nie są nadpisywane.", false);
+        await Work(new QuarantineRestoreAction { batch = batch, dre = this }.drg, "Odtwarzanie zakończone. Sprawdź konflikty; nowe pliki nie są nadpisywane.", false);
     }
 
     private async void Purge()
@@ -169,7 +169,7 @@ public sealed partial class MainForm : Form
         // The confirmation is modal, so the list may have been disposed or its selection changed
         // meanwhile; purging only proceeds for the exact batch that was shown in the prompt.
         if (history.IsDisposed || history.SelectedItem != batch) return;
-        await Work(new df { batch = batch, dri = this }.drk, "Próba trwałego usunięcia zakończona. Sprawdź wynik paczki.", false);
+        await Work(new QuarantinePurgeAction { batch = batch, dri = this }.drk, "Próba trwałego usunięcia zakończona. Sprawdź wynik paczki.", false);
     }
 
     private async void Export()
@@ -222,7 +222,7 @@ public sealed partial class MainForm : Form
         // filter or recent-toggle change bumps epoch or replaces preview, and the user must not
         // approve one preview while a different one is moved.
         if (generation != epoch || preview != approved || move.IsDisposed) return;
-        await Work(new dd { approved = approved, drc = this }.drd, "Próba kwarantanny zakończona. Sprawdź wynik i pominięte pliki.", false);
+        await Work(new LeftoverQuarantineAction { approved = approved, drc = this }.drd, "Próba kwarantanny zakończona. Sprawdź wynik i pominięte pliki.", false);
     }
 
     private void FilterChanged(object? sender, EventArgs e)

@@ -1,24 +1,24 @@
 namespace OptiControl;
 
 /// <summary>
-/// Narzędzia → Pozostałości AppData: the page state (cx) and its builder. Nothing is read until the
+/// Narzędzia → Pozostałości AppData: the page state (LeftoverPageScope) and its builder. Nothing is read until the
 /// user asks; folders, previews and the quarantine history all come from the LeftoverScanner over the
 /// data folder of the change journal.
 /// </summary>
 public sealed partial class MainForm
 {
     private void LeftoverPage(FlowLayoutPanel flow) =>
-        new cx { dpp = this, scanner = leftoverScanner ??= new LeftoverScanner(changes.Store.DirectoryPath) }.Build(flow);
+        new LeftoverPageScope { dpp = this, scanner = leftoverScanner ??= new LeftoverScanner(changes.Store.DirectoryPath) }.Build(flow);
 
     /// <summary>
     /// Yes/No question of the form's own pages (text, caption). Silent checks decline, and the
-    /// default button is No, so Enter approves nothing. (The leftover page asks through cx.Confirm
+    /// default button is No, so Enter approves nothing. (The leftover page asks through LeftoverPageScope.Confirm
     /// and its LeftoverConfirmation hook instead.)
     /// </summary>
     private bool Confirm(string text, string caption) =>
         !SilentChecks && NativeDialog.Show(DialogOwner, text, caption, MessageBoxButtons.YesNo, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button2) == DialogResult.Yes;
 
-    private sealed partial class cx
+    private sealed partial class LeftoverPageScope
     {
         public MainForm dpp = null!;
         public LeftoverScanner scanner = null!;

@@ -10,7 +10,7 @@ namespace OptiControl;
 
 public sealed partial class MainForm : Form
 {
-    private sealed partial class cx
+    private sealed partial class LeftoverPageScope
     {
         /// <summary>
         /// Starts a cancellable read and hands the result to present. A call made while another
@@ -19,7 +19,7 @@ public sealed partial class MainForm : Form
         /// </summary>
         internal async Task dpw<T>(Func<CancellationToken, Task<T>> action, Action<T> present)
         {
-            cz<T> request = new cz<T>();
+            LeftoverReadRequest<T> request = new LeftoverReadRequest<T>();
             request.dqu     = this;
             request.action  = action;
             request.present = present;
@@ -103,7 +103,7 @@ public sealed partial class MainForm : Form
     /// Holds one dpw request: the caller's read and presenter plus the token source owned by this
     /// request.
     /// </summary>
-    private sealed class cz<T>
+    private sealed class LeftoverReadRequest<T>
     {
         public CancellationTokenSource own;
 
@@ -111,9 +111,9 @@ public sealed partial class MainForm : Form
 
         public Action<T> present;
 
-        public cx dqu;
+        public LeftoverPageScope dqu;
 
-        public cz()
+        public LeftoverReadRequest()
         {
         }
 
@@ -161,7 +161,7 @@ public sealed partial class MainForm : Form
     /// <summary>
     /// Preview request for one folder. generation records the page epoch when the request was made.
     /// </summary>
-    private sealed class da
+    private sealed class LeftoverPreviewRequest
     {
         public LeftoverFolder requested;
 
@@ -169,9 +169,9 @@ public sealed partial class MainForm : Form
 
         public int generation;
 
-        public cx dqy;
+        public LeftoverPageScope dqy;
 
-        public da()
+        public LeftoverPreviewRequest()
         {
         }
 
@@ -206,13 +206,13 @@ public sealed partial class MainForm : Form
     /// Quarantines the approved preview. No cancellation token is passed, so a move once started
     /// runs to the end.
     /// </summary>
-    private sealed class dd
+    private sealed class LeftoverQuarantineAction
     {
         public LeftoverPreview approved;
 
-        public cx drc;
+        public LeftoverPageScope drc;
 
-        public dd()
+        public LeftoverQuarantineAction()
         {
         }
 
@@ -247,15 +247,15 @@ public sealed partial class MainForm : Form
     /// Restores a quarantined batch; Finish is passed false. The action is cached in drf so the
     /// same delegate is reused if drg runs again.
     /// </summary>
-    private sealed class de
+    private sealed class QuarantineRestoreAction
     {
         public CleanupBatch batch;
 
-        public cx dre;
+        public LeftoverPageScope dre;
 
         public Action drf;
 
-        public de()
+        public QuarantineRestoreAction()
         {
         }
 
@@ -286,15 +286,15 @@ public sealed partial class MainForm : Form
     /// Permanently purges a quarantined batch; this is the same Finish call with true instead of
     /// false.
     /// </summary>
-    private sealed class df
+    private sealed class QuarantinePurgeAction
     {
         public CleanupBatch batch;
 
-        public cx dri;
+        public LeftoverPageScope dri;
 
         public Action drj;
 
-        public df()
+        public QuarantinePurgeAction()
         {
         }
 
@@ -359,7 +359,7 @@ public sealed partial class MainForm : Form
     /// Crosshair editor state: the input controls, the sight list, saved profiles and the profile
     /// file path.
     /// </summary>
-    private sealed class dk
+    private sealed class CrosshairOverlayEditor
     {
         public ComboBox sightCombo;
 
@@ -427,7 +427,7 @@ public sealed partial class MainForm : Form
 
         public EventHandler drv;
 
-        public dk()
+        public CrosshairOverlayEditor()
         {
         }
 

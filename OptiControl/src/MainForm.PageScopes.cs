@@ -166,7 +166,7 @@ public sealed partial class MainForm : Form
         }
     }
 
-    private sealed partial class eg
+    private sealed partial class PowerPageScope
     {
         public FlowLayoutPanel gpuCard;
 
@@ -221,7 +221,7 @@ public sealed partial class MainForm : Form
         internal async void RemoveDuplicatePlans()
         {
             // The preview lists duplicates grouped by a key compared without regard to case.
-            string message = "Zostaną usunięte kopie planów zasilania:\n\n" + string.Join("\n", duplicates.GroupBy(cm.cpk.ddx, StringComparer.OrdinalIgnoreCase).Select(cm.cpk.ddy)) + "\n\nPrzed usunięciem każdy plan jest eksportowany do folderu Data\\power-plans. Cofniesz to w Historii zmian.";
+            string message = "Zostaną usunięte kopie planów zasilania:\n\n" + string.Join("\n", duplicates.GroupBy(DuplicatePlanGrouping.cpk.ddx, StringComparer.OrdinalIgnoreCase).Select(DuplicatePlanGrouping.cpk.ddy)) + "\n\nPrzed usunięciem każdy plan jest eksportowany do folderu Data\\power-plans. Cofniesz to w Historii zmian.";
             Func<string, bool> graphicsConfirmation = form.GraphicsConfirmation;
             bool confirmed;
             // When a confirmation hook is set it decides alone; otherwise SilentChecks skips the

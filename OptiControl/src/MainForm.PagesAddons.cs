@@ -1,7 +1,7 @@
 namespace OptiControl;
 
 /// <summary>
-/// The "Nakładka" page (addons): the crosshair overlay with its settings and profiles (dk), the
+/// The "Nakładka" page (addons): the crosshair overlay with its settings and profiles (CrosshairOverlayEditor), the
 /// pixel editor of a sight (CrosshairEditorScope), the programs where the crosshair shows or
 /// hides (BlockListScope), the aim trainer and the desktop colour with the eDPI calculator
 /// (ColorPage). addonSection picks the section; each section builds its scope anew.
@@ -84,11 +84,11 @@ public sealed partial class MainForm
         return profiles;
     }
 
-    // ---- Crosshair overlay: settings, preview, profiles (dk in MainForm.PageClosures)
+    // ---- Crosshair overlay: settings, preview, profiles (CrosshairOverlayEditor in MainForm.PageClosures)
     private void AddonOverlaySection(FlowLayoutPanel flow)
     {
         var s = crosshairSettings;
-        var view = new dk
+        var view = new CrosshairOverlayEditor
         {
             dru = this, sights = EnsureCrosshairSights(), color = Color.FromArgb(s.Argb),
             file = Path.Combine(changes.Store.DirectoryPath, CrosshairPresetsFile)

@@ -164,7 +164,7 @@ public sealed partial class MainForm
         internal Task fcd() => LoadRegistrationAsync();
 
         /// <summary>One confirmed switch of the selected entry.</summary>
-        private sealed class lv
+        private sealed class StartupToggleRequest
         {
             public StartupPage fco = null!;
             public StartupDisplayRow row = null!;
@@ -182,7 +182,7 @@ public sealed partial class MainForm
     }
 
     // ---- Power plans (body in MainForm.PageScopes)
-    private sealed partial class eg
+    private sealed partial class PowerPageScope
     {
         /// <summary>
         /// Creates the Ultimate Performance plan from its Windows template and makes it active,
@@ -196,9 +196,9 @@ public sealed partial class MainForm
     }
 
     /// <summary>Grouping of duplicate plans by name for the removal preview.</summary>
-    private sealed class cm
+    private sealed class DuplicatePlanGrouping
     {
-        public static readonly cm cpk = new();
+        public static readonly DuplicatePlanGrouping cpk = new();
         internal string ddx(PowerPlan plan) => plan.Name.Trim();
         internal string ddy(IGrouping<string, PowerPlan> group) => $"• {group.Key}: {group.Count()} do usunięcia";
     }

@@ -6,7 +6,7 @@ namespace OptiControl;
 /// <summary>
 /// Parts of the window's shell and of its main pages: operation reporting (Show, Confirm,
 /// SetBusy, RunSafe, StartOperation), the FiveM process lists, the FPS overlay state, the cockpit
-/// cards (PC check, quick cleanup), debloat restore, the installed-programs view (jm) and the
+/// cards (PC check, quick cleanup), debloat restore, the installed-programs view (InstalledAppsView) and the
 /// process reload of the startup view (jq).
 /// </summary>
 public sealed partial class MainForm
@@ -399,13 +399,13 @@ public sealed partial class MainForm
     }
 
     // ---- Installed programs (Narzędzia → Programy)
-    private void InstalledAppsPage(FlowLayoutPanel flow) => flow.Controls.Add(new jm(this).card);
+    private void InstalledAppsPage(FlowLayoutPanel flow) => flow.Controls.Add(new InstalledAppsView(this).card);
 
     /// <summary>
     /// The installed-programs view: the uninstall catalog read on request, a local filter, the
     /// details of one chosen program and its own uninstaller started after a confirmation.
     /// </summary>
-    private sealed partial class jm
+    private sealed partial class InstalledAppsView
     {
         private readonly MainForm erm;
         internal readonly FlowLayoutPanel card;
@@ -420,7 +420,7 @@ public sealed partial class MainForm
         private CancellationTokenSource? cancellation;
         private bool loading, binding;
 
-        internal jm(MainForm form)
+        internal InstalledAppsView(MainForm form)
         {
             erm = form;
             read = form.Button("Odczytaj programy", Reload);

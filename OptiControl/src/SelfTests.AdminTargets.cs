@@ -366,7 +366,7 @@ internal static partial class SelfTests
 
         internal void RunRescueRestoreTest()
         {
-            var rescue = new zq();
+            var rescue = new RescueManagerFactory();
             rescue.targets = new Dictionary<string, FakeTarget>();
             var storeDirectory = Path.Combine(directory, "rescue-" + Guid.NewGuid().ToString("N"));
             var empty = RescueRestore.Execute(rescue.jhn(storeDirectory, true), true);

@@ -8,7 +8,7 @@ namespace OptiControl;
 
 internal static partial class SelfTests
 {
-    private sealed partial class yd
+    private sealed partial class BcdAndDebloatFixture
     {
         internal void jeb()
 {
@@ -49,22 +49,22 @@ internal static partial class SelfTests
     }, () => folder);
     // WriteEntry itself must also refuse an unlisted element, not only the target constructor.
     MustFail(() => api.WriteEntry(id, "testsigning", new BcdSettingState { EntryId = id, Present = true, Value = "yes" }));
-    Require(!calls.Any(xi.her.ikg), "Unlisted element reached bcdedit");
+    Require(!calls.Any(BcdCommandPredicates.her.ikg), "Unlisted element reached bcdedit");
     api.WriteEntry(id, "disabledynamictick", new BcdSettingState { EntryId = id, Present = true, Value = "yes" });
-    var exportAt = calls.FindIndex(xi.her.ikh);
-    var writeAt = calls.FindIndex(xi.her.iki);
+    var exportAt = calls.FindIndex(BcdCommandPredicates.her.ikh);
+    var writeAt = calls.FindIndex(BcdCommandPredicates.her.iki);
     // The fake's /export writes the file, so LastBackup existing proves a real backup was made
     // before any /set reached bcdedit.
     Require(present && exportAt >= 0 && exportAt < writeAt && api.LastBackup is not null && File.Exists(api.LastBackup), "Backup must precede the change");
-    var before = calls.Count(xi.her.ikj);
+    var before = calls.Count(BcdCommandPredicates.her.ikj);
     api.WriteEntry(id, "disabledynamictick", new BcdSettingState { EntryId = id, Present = true, Value = "yes" });
     // The second identical write must add no export and leave exactly one /set in the log.
-    Require(calls.Count(xi.her.ikk) == before && calls.Count(xi.her.ikl) == 1, "Unchanged value must not export or write again");
+    Require(calls.Count(BcdCommandPredicates.her.ikk) == before && calls.Count(BcdCommandPredicates.her.ikl) == 1, "Unchanged value must not export or write again");
     failExport = true;
     // Present = false would issue /deletevalue; with the export failing, no delete may reach
     // bcdedit and the value stays set.
     MustFail(() => api.WriteEntry(id, "disabledynamictick", new BcdSettingState { EntryId = id, Present = false }));
-    Require(present && !calls.Any(xi.her.ikm), "Failed backup must block the change");
+    Require(present && !calls.Any(BcdCommandPredicates.her.ikm), "Failed backup must block the change");
     failExport = false;
     // Each pass clears the fake value so every write differs and exports again; the 2 ms sleep
     // keeps backup names distinct. Seven backups with a cap of five must leave exactly five.
@@ -229,7 +229,7 @@ internal static partial class SelfTests
         internal IChangeTarget jeu(ChangeRecord record) => target;
     }
 
-    private sealed class zq
+    private sealed class RescueManagerFactory
     {
         public Dictionary<string, FakeTarget> targets = null!;
 
@@ -252,7 +252,7 @@ internal IChangeTarget jif(ChangeRecord r)
     internal string jij() => folder;
     }
 
-    private sealed partial class aaf
+    private sealed partial class DisplayModeFixture
     {
         public string directory = null!;
 
@@ -320,7 +320,7 @@ internal IChangeTarget jif(ChangeRecord r)
 
     internal void jiy()
 {
-    var checks = new aan { jju = this };
+    var checks = new DisplayPayloadChecks { jju = this };
     var api = new FakeDisplayModeApi();
     checks.target = new DisplayModeTarget(Json.Encode(api.Identity), api);
     checks.baseState = DisplayModeTarget.WithRefresh(api.State, 144);
@@ -342,7 +342,7 @@ internal IChangeTarget jif(ChangeRecord r)
         checks.baseState.Current with { Fields = 0 },
     };
     foreach (var mode in invalidModes)
-        MustFail(new aao { jjz = checks, mode = mode }.jka);
+        MustFail(new InvalidDisplayModeCase { jjz = checks, mode = mode }.jka);
     MustFail(checks.jjw);
     Require(api.Writes == 0 && api.Tests == 0, "Invalid display payload reached driver test/write");
     // A mode the driver refuses in its test must never be written.

@@ -1,14 +1,14 @@
 namespace OptiControl;
 
 // The display and staged-change cases of DisplayTests (SelfTests.Run.cs). The first five run the
-// checks written in SelfTests.DebloatAndDisplay (class aaf); the staged cases use ChangeManager.CommitStage.
+// checks written in SelfTests.DebloatAndDisplay (class DisplayModeFixture); the staged cases use ChangeManager.CommitStage.
 internal static partial class SelfTests
 {
-    static void DisplayChangePreservesActiveAndStoredModes(string directory) => new aaf { directory = directory }.jiv();
-    static void DisplayPartialSavedModeFailureRollsBack(string directory) => new aaf { directory = directory }.jiw();
-    static void DisplayFailedRollbackRetainsPartialState(string directory) => new aaf { directory = directory }.jix();
-    static void DisplayValidationRejectsUnsupportedChanges(string directory) => new aaf { directory = directory }.jiy();
-    static void DisplayUndoRefusesForeignChange(string directory) => new aaf { directory = directory }.jiz();
+    static void DisplayChangePreservesActiveAndStoredModes(string directory) => new DisplayModeFixture { directory = directory }.jiv();
+    static void DisplayPartialSavedModeFailureRollsBack(string directory) => new DisplayModeFixture { directory = directory }.jiw();
+    static void DisplayFailedRollbackRetainsPartialState(string directory) => new DisplayModeFixture { directory = directory }.jix();
+    static void DisplayValidationRejectsUnsupportedChanges(string directory) => new DisplayModeFixture { directory = directory }.jiy();
+    static void DisplayUndoRefusesForeignChange(string directory) => new DisplayModeFixture { directory = directory }.jiz();
 
     static void DisplayTrialPersistsOnlyWhenConfirmed(string directory)
     {

@@ -40,10 +40,10 @@ internal static partial class SelfTests
     /// <summary>A journal in its own folder under the system temp directory.</summary>
     private static ChangeStore NewStore() => new(Path.Combine(Path.GetTempPath(), "optictl-staged-" + Guid.NewGuid().ToString("N")));
 
-    /// <summary>Predicates over the logged bcdedit command lines (yd.jeb).</summary>
-    private sealed class xi
+    /// <summary>Predicates over the logged bcdedit command lines (BcdAndDebloatFixture.jeb).</summary>
+    private sealed class BcdCommandPredicates
     {
-        public static readonly xi her = new();
+        public static readonly BcdCommandPredicates her = new();
         public bool ikg(string command) => SetOrExportCommand(command);
         public bool ikh(string command) => ExportCommand(command);
         public bool iki(string command) => SetCommand(command);
@@ -69,19 +69,19 @@ internal static partial class SelfTests
     }
 
     private sealed partial class RegressionSuite { public string directory = null!; }
-    private sealed partial class yd { public string directory = null!; }
+    private sealed partial class BcdAndDebloatFixture { public string directory = null!; }
     private sealed partial class Fixture { public string directory = null!; }
 
-    private sealed partial class aey
+    private sealed partial class StartupFixture
     {
         public string directory = null!;
         internal ChangeStore jwm() => new(Path.Combine(directory, "startup-" + Guid.NewGuid().ToString("N")));
     }
 
-    /// <summary>Display payload checks of aaf.jiy: every Apply goes through a non-admin manager.</summary>
-    private sealed class aan
+    /// <summary>Display payload checks of DisplayModeFixture.jiy: every Apply goes through a non-admin manager.</summary>
+    private sealed class DisplayPayloadChecks
     {
-        public aaf jju = null!;
+        public DisplayModeFixture jju = null!;
         public DisplayModeTarget target = null!;
         public DisplaySnapshot baseState = null!;
         internal void Apply(DisplaySnapshot state) => new ChangeManager(jju.jiu(), () => false, _ => target).Apply(target, Json.Encode(state));
@@ -91,9 +91,9 @@ internal static partial class SelfTests
         internal void jjx() => Apply(baseState);
     }
 
-    private sealed class aao
+    private sealed class InvalidDisplayModeCase
     {
-        public aan jjz = null!;
+        public DisplayPayloadChecks jjz = null!;
         public DisplayTiming mode = null!;
         internal void jka() => jjz.Apply(jjz.baseState with { Current = mode });
     }

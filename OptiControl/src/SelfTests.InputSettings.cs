@@ -2,7 +2,7 @@ namespace OptiControl;
 
 internal static partial class SelfTests
 {
-    private sealed partial class acr
+    private sealed partial class InputSettingsFixture
     {
         internal void jpb()
         {

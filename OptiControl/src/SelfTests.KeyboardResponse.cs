@@ -5,11 +5,11 @@ internal static partial class SelfTests
     /// <summary>
     /// The input-settings cases of InputSettingsTests. The preset, typed-original and key-presence
     /// checks are the three blocks of TestKeyboardResponse, so each of those names runs it in its
-    /// own folder; the other cases come from the acr fixture (SelfTests.InputSettings.cs).
+    /// own folder; the other cases come from the InputSettingsFixture (SelfTests.InputSettings.cs).
     /// </summary>
     private static class KeyboardResponseTests
     {
-        static acr Fixture(string directory) => new() { directory = directory };
+        static InputSettingsFixture Fixture(string directory) => new() { directory = directory };
         internal static void PresetValuesParseAndJournal(string directory) => TestKeyboardResponse(Path.Combine(directory, "keyboard-response-preset"));
         internal static void UndoTypedOriginalsAndMissingValues(string directory) => TestKeyboardResponse(Path.Combine(directory, "keyboard-response-originals"));
         internal static void UndoAbsentAndEmptyKeys(string directory) => TestKeyboardResponse(Path.Combine(directory, "keyboard-response-keys"));
@@ -26,7 +26,7 @@ internal static partial class SelfTests
         internal static void GamerProfileOverlapDoesNotWrite(string directory) => Fixture(directory).jpj();
     }
 
-    private sealed partial class acr
+    private sealed partial class InputSettingsFixture
     {
         public string directory = null!;
 

@@ -3,12 +3,12 @@ namespace OptiControl;
 internal static partial class SelfTests
 {
     /// <summary>
-    /// The leftover cases of LeftoverTests: the overview and preview checks come from the adg
+    /// The leftover cases of LeftoverTests: the overview and preview checks come from LeftoverScanFixture
     /// fixture (SelfTestsOptimization.cs), the quarantine and restore checks from SelfTests.QuarantineAndFirmware.cs.
     /// </summary>
     private static class LeftoverSelfTests
     {
-        static adg Fixture(string directory) => new() { directory = directory };
+        static LeftoverScanFixture Fixture(string directory) => new() { directory = directory };
         static string Scratch() => Path.Combine(Path.GetTempPath(), "optictl-leftovers-" + Guid.NewGuid().ToString("N"));
         internal static void OverviewReadOnlyIndependent(string directory) => Fixture(directory).jqe();
         internal static void ProtectedPathsAreIneligible(string directory) => Fixture(directory).jqf();
@@ -36,7 +36,7 @@ internal static partial class SelfTests
     /// <summary>The default preview: recent files are not included.</summary>
     private static LeftoverPreview Analyze(LeftoverFixture f, string path) => Preview(f, path);
 
-    private sealed partial class adg
+    private sealed partial class LeftoverScanFixture
     {
         internal LeftoverPreview cck(LeftoverFixture f, string path) => Preview(f, path);
     }

@@ -292,7 +292,7 @@ internal static partial class SelfTests
         Test("last_moment_change_is_not_overwritten",history.LastMomentChangeIsNotOverwritten);
         Test("profile_preview_is_exact",history.ProfilePreviewIsExact);
         Test("failed_profile_leaves_no_partial_setting",history.FailedProfileLeavesNoPartialSetting);
-        Test("failed_batch_keeps_recovery_tied_to_its_batch",new aey{directory=directory}.jwx);
+        Test("failed_batch_keeps_recovery_tied_to_its_batch",new StartupFixture{directory=directory}.jwx);
         Test("wizard_profiles",wizard.Profiles);
         Test("wizard_all_options",wizard.AllOptions);
         Test("wizard_mouse_modes",wizard.MouseModes);

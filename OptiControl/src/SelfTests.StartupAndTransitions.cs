@@ -10,7 +10,7 @@ namespace OptiControl;
 
 internal static partial class SelfTests
 {
-    private sealed partial class aey
+    private sealed partial class StartupFixture
     {
         /// <summary>
         /// A batch whose only write fails must leave a NeedsRecovery record tied to its BatchId.
@@ -84,7 +84,7 @@ internal static partial class SelfTests
             SelfTests.Require(registration.ConflictsWith.Count() == 2, "Legacy/new startup conflict bridge missing");
         }
     }
-    private sealed class afy
+    private sealed class SettingTransitionFixture
     {
         public string directory;
         /// <summary>
@@ -243,7 +243,7 @@ internal static partial class SelfTests
                 throw new IOException("process ended");
             }; int writes = 0; target.OnWrite = delegate { ++writes; }; manager.RestoreTarget(target); SelfTests.Require(record.Status == "Restored" && writes == 0, "Ended session required a live process or wrote stale state"); }
     }
-    private sealed class agp
+    private sealed class MaintenanceLaunchRecorder
     {
         public string identity;
         public int starts;
@@ -265,7 +265,7 @@ internal static partial class SelfTests
     private sealed class agq
     {
         public CancellationTokenSource stopped;
-        public SelfTests.agp kbw;
+        public SelfTests.MaintenanceLaunchRecorder kbw;
         /// <summary>
         /// A limit of 20 and an external token let the caller stop this run. The shared starter
         /// keeps a count of how many children were actually started.

@@ -1,12 +1,12 @@
 namespace OptiControl;
 
 /// <summary>
-/// The setting-transition cases of SettingTransitionTests; each one runs its check from the afy
+/// The setting-transition cases of SettingTransitionTests; each one runs its check from SettingTransitionFixture
 /// fixture (SelfTests.StartupAndTransitions.cs) against a fresh journal under directory.
 /// </summary>
 internal static partial class SelfTests
 {
-    private static afy Transitions(string directory) => new() { directory = directory };
+    private static SettingTransitionFixture Transitions(string directory) => new() { directory = directory };
     private static void TransitionCallbackAndValidationFailures(string directory) => Transitions(directory).jzo();
     private static void TransitionNoop(string directory) => Transitions(directory).jzp();
     private static void TransitionReplacementReloadAndFullRestore(string directory) => Transitions(directory).jzq();

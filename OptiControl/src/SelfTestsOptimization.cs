@@ -2,10 +2,10 @@ namespace OptiControl;
 
 internal static partial class SelfTests
 {
-    private sealed partial class adg
+    private sealed partial class LeftoverScanFixture
     {
         public string directory;
-        public adg()
+        public LeftoverScanFixture()
         {
         }
         internal void jqe()
