@@ -258,17 +258,17 @@ public sealed partial class MainForm : System.Windows.Forms.Form
 
 		public void ApplyVisibility()
 		{
-			bool num = simpleView();
-			Header.Visible = !num;
-			// Whole group stays shown in simple view or when the header is expanded; the Collapsed
-			// flag is also treated as showing the items here, so only a header that is neither
-			// hides them.
-			bool num2 = num || Header.Expanded || Header.Collapsed;
+			bool simple = simpleView();
+			Header.Visible = !simple;
+			// Whole group stays shown in simple view or when the header is expanded; Collapsed (the
+			// narrow sidebar, where the header is only a divider and cannot be opened) shows them
+			// too, so only an unexpanded header in the full sidebar hides them.
+			bool shown = simple || Header.Expanded || Header.Collapsed;
 			foreach (NavigationButton item in Items)
 			{
 				// In simple view only buttons whose Tag is listed in SimpleViewPages remain; the
 				// Tag must be a string or the cast throws.
-				item.Visible = num2 && (!num || SimpleViewPages.Contains((string)item.Tag));
+				item.Visible = shown && (!simple || SimpleViewPages.Contains((string)item.Tag));
 			}
 		}
 	}

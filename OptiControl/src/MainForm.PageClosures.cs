@@ -439,10 +439,10 @@ public sealed partial class MainForm : Form
         {
             this.sightCombo.Items.Clear();
             foreach (CrosshairSight sight in this.sights)
-                this.sightCombo.Items.Add((object) sight.Name);
+                this.sightCombo.Items.Add(sight.Name);
             string wanted = selectName ?? this.dru.crosshairSettings.SelectedSight;
-            int num = this.sights.FindIndex((Predicate<CrosshairSight>) (s => string.Equals(s.Name, wanted, StringComparison.OrdinalIgnoreCase)));
-            this.sightCombo.SelectedIndex = num >= 0 ? num : (this.sightCombo.Items.Count > 0 ? 0 : -1);
+            int index = this.sights.FindIndex(s => string.Equals(s.Name, wanted, StringComparison.OrdinalIgnoreCase));
+            this.sightCombo.SelectedIndex = index >= 0 ? index : (this.sightCombo.Items.Count > 0 ? 0 : -1);
         }
 
         internal bool drx(string h)
@@ -517,15 +517,15 @@ public sealed partial class MainForm : Form
             this.dsc();
             CrosshairSettings val = this.dsb();
             val.Validate();
-            bool flag = !string.Equals(this.dru.crosshairSettings.ToggleHotkey, val.ToggleHotkey,
+            bool hotkeyChanged = !string.Equals(this.dru.crosshairSettings.ToggleHotkey, val.ToggleHotkey,
                 StringComparison.OrdinalIgnoreCase);
             this.dru.crosshairSettings = val;
-            if (flag)
+            if (hotkeyChanged)
                 this.dru.RegisterOverlayHotkey();
             if (this.dru.crosshair?.Visible ?? false)
             {
                 this.dru.crosshair.Configure(this.dru.crosshairSettings,
-                    Screen.FromControl((Control) this.dru), this.dru.GetSelectedSight(null));
+                    Screen.FromControl(this.dru), this.dru.GetSelectedSight(null));
                 this.dru.RefreshOverlay();
             }
         }
@@ -547,8 +547,8 @@ public sealed partial class MainForm : Form
                         // The sight is built with 64 passed to FromBitmap. An existing sight with
                         // the same name, ignoring case, is replaced, not duplicated.
                         CrosshairSight imported = CrosshairSight.FromBitmap(fileNameWithoutExtension, image, 64);
-                        this.sights.RemoveAll((Predicate<CrosshairSight>) (s =>
-                            string.Equals(s.Name, imported.Name, StringComparison.OrdinalIgnoreCase)));
+                        this.sights.RemoveAll(s =>
+                            string.Equals(s.Name, imported.Name, StringComparison.OrdinalIgnoreCase));
                         this.sights.Add(imported);
                         CrosshairSightCatalog.SaveSights(this.dru.changes.Store.DirectoryPath, this.sights);
                         this.drw(imported.Name);
@@ -575,8 +575,8 @@ public sealed partial class MainForm : Form
                 return;
             if (this.sights.Count <= 1)
                 return;
-            this.sights.RemoveAll((Predicate<CrosshairSight>) (s =>
-                string.Equals(s.Name, selectedName, StringComparison.OrdinalIgnoreCase)));
+            this.sights.RemoveAll(s =>
+                string.Equals(s.Name, selectedName, StringComparison.OrdinalIgnoreCase));
             CrosshairSightCatalog.SaveSights(this.dru.changes.Store.DirectoryPath, this.sights);
             this.drw();
             this.dsc();

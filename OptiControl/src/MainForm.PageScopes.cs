@@ -552,8 +552,7 @@ public sealed partial class MainForm : Form
             {
                 // A failing check adds to the failure count and records the full exception text,
                 // while the console line shows only the message.
-                int num = failed;
-                failed = num + 1;
+                failed++;
                 results.Add(new { Check = name, OK = false, Detail = exception.ToString() });
                 Console.WriteLine("FAIL " + name + ": " + exception.Message);
             }
