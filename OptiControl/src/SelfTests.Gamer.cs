@@ -1258,7 +1258,7 @@ internal static partial class SelfTests
             // Every jump target is a page the sidebar actually has.
             var pages = new[] { "keyboard", "mouse", "timer", "processes", "startup", "power", "network", "storage", "debloat",
                 "tweaks", "addons", "fps", "gamer", "hardware", "memory", "tools", "safety", "settings" };
-            Require(MainForm.PaletteShortcuts.All(s => pages.Contains(s.Page)), "Palette shortcut points to an unknown page");
+            Require(MainForm.PaletteShortcuts.All(s => pages.Contains(s.Page.Split(':')[0])), "Palette shortcut points to an unknown page");
         });
         test("english_ui_translates_menu_search_and_pc_check", () =>
         {

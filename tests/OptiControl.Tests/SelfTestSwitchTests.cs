@@ -36,6 +36,8 @@ public class SelfTestSwitchTests
         // A profile batch that meets a value of another registry type rolls back to the exact bytes.
         Assert.True(results["hkcu_profile_late_registry_failure_restores_exact_custom_value_and_absence"].GetProperty("passed").GetBoolean());
         Assert.True(results["IdentityMergeAndDeterministicOrder"].GetProperty("passed").GetBoolean());
+        // Palette shortcuts such as "gamer:4" (page and cockpit tab) point to a page of the sidebar.
+        Assert.True(results["command_palette_finds_features_by_player_words_without_diacritics"].GetProperty("passed").GetBoolean());
         Assert.Contains("SystemParametersInfoW", results["read-only native mouse and power probes"].GetProperty("reason").GetString());
     }
 
