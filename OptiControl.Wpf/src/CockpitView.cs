@@ -23,7 +23,7 @@ public partial class CockpitView : UserControl
     private readonly ShellWindow shell;
     private readonly ChangeManager changes;
     private IReadOnlyList<Item> items = Array.Empty<Item>();
-    private readonly List<(CheckBox Box, string[] Extensions)> cleanBoxes = new();
+    private readonly List<(CheckBox Box, string[] Kinds)> cleanBoxes = new();
 
     internal Func<ISource> Source { get; set; } = () => new WindowsSource();
 
@@ -245,9 +245,9 @@ public partial class CockpitView : UserControl
     [SuppressMessage("Reliability", "CA1031", Justification = "WPF event boundary")]
     private async Task CleanAsync()
     {
-        // These are the extensions of every checked group, flattened into one list. Each one is
-        // passed to Preview as a root.
-        string[] roots = this.cleanBoxes.Where(b => b.Box.IsChecked == true).SelectMany(b => b.Extensions).ToArray();
+        // These are the cleanup folder names (CleanupService.DefaultRoots keys) of every checked
+        // group, flattened into one list. Each one is passed to Preview as a root.
+        string[] roots = this.cleanBoxes.Where(b => b.Box.IsChecked == true).SelectMany(b => b.Kinds).ToArray();
         if (roots.Length == 0) { CleanResult.Text = UiText.Translate("Zaznacz co najmniej jedną pozycję."); return; }
         var service = new CleanupService(changes.Store.DirectoryPath);
         CleanRun.IsEnabled = false;

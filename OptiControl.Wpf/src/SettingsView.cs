@@ -86,7 +86,7 @@ public partial class SettingsView : System.Windows.Controls.UserControl
             AppAutostart.IsChecked = startup.Autostart;
             StartMinimized.IsChecked = startup.StartMinimized;
         }
-        catch (Exception ex) when (ex is IOException or JsonException or ArgumentException)
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException or ArgumentException)
         {
             AppAutostart.IsEnabled = false;
             shell.SetStatus(ex.Message);
@@ -101,8 +101,9 @@ public partial class SettingsView : System.Windows.Controls.UserControl
             finally
             {
                 // Re-reads the real state even when the call throws, so the box shows what
-                // actually took effect rather than what was clicked.
-                AppAutostart.IsChecked = classic.AppAutostartState().Autostart;
+                // actually took effect rather than what was clicked; a failed read is reported.
+                try { AppAutostart.IsChecked = classic.AppAutostartState().Autostart; }
+                catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException or ArgumentException) { shell.SetStatus(ex.Message); }
                 AppAutostart.IsEnabled = true;
             }
         };

@@ -184,12 +184,17 @@ public sealed partial class MainForm
         var games = gameDetector?.GetActiveGames() ?? [];
         if (games.Count == 0) list.Controls.Add(Label(gameDetector is null ? "Odczyt gier uruchomisz przyciskiem. Detekcja nie zmienia priorytetów." : "Nie znaleziono procesu rozgrywki. Uruchom grę i odśwież listę."));
         {
+            // The process is looked up by PID only at click time. If the game has exited or denies
+            // access, the status says so.
+            void SetPriority(int id, ProcessPriorityClass priority)
+            {
+                try { using var process = Process.GetProcessById(id); process.PriorityClass = priority; }
+                catch (Exception ex) when (ex is ArgumentException or InvalidOperationException or System.ComponentModel.Win32Exception) { status.Text = "Nie zmieniono priorytetu gry: " + ex.Message; }
+            }
             foreach (var item in games)
             {
-                // The process is looked up by PID only at click time. If the game has exited,
-                // GetProcessById throws ArgumentException.
-                list.Controls.Add(new LiquidGameStatusRow(item.DisplayName + " (PID " + item.ProcessId + ")", "Odczytany priorytet: " + item.CurrentPriority, true, item.IsBoosted, () => Process.GetProcessById(item.ProcessId).PriorityClass = ProcessPriorityClass.High));
-                list.Controls.Add(Button("Cofnij ręczny priorytet tej gry", () => Process.GetProcessById(item.ProcessId).PriorityClass = ProcessPriorityClass.Normal, false));
+                list.Controls.Add(new LiquidGameStatusRow(item.DisplayName + " (PID " + item.ProcessId + ")", "Odczytany priorytet: " + item.CurrentPriority, true, item.IsBoosted, () => SetPriority(item.ProcessId, ProcessPriorityClass.High)));
+                list.Controls.Add(Button("Cofnij ręczny priorytet tej gry", () => SetPriority(item.ProcessId, ProcessPriorityClass.Normal), false));
             }
             list.ResumeLayout(true);
             if (relayoutPage && body.Controls.Count > 0 && body.Controls[0] is FlowLayoutPanel page) ResizePage(page);

@@ -783,6 +783,12 @@ public sealed partial class MainForm : Form
                 this.invertedMode.Checked = crosshairSettings.InvertedHoldMode;
                 this.enableLean.Checked = crosshairSettings.EnableLean;
                 this.leanAngle.Value = Math.Clamp(crosshairSettings.LeanAngle, 1, 90);
+                // The keys are selected too; one missing from its list is added, as AddonKeys does.
+                foreach (var (combo, key) in new[] { (this.hotkeyCombo, crosshairSettings.ToggleHotkey), (this.holdKeyCombo, crosshairSettings.HoldKey), (this.leanLeftCombo, crosshairSettings.LeanLeftKey), (this.leanRightCombo, crosshairSettings.LeanRightKey) })
+                {
+                    int index = combo.Items.Cast<string>().ToList().FindIndex(k => string.Equals(k, key, StringComparison.OrdinalIgnoreCase));
+                    combo.SelectedIndex = index >= 0 ? index : combo.Items.Add(key);
+                }
                 this.name.Text = item;
                 this.dsd();
                 this.dru.status.Text = "Wczytano profil celownika.";

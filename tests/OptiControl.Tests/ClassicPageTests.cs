@@ -171,6 +171,25 @@ public class ClassicPageTests
     }
 
     [Fact]
+    public void CockpitGameThatHasExitedIsReportedWhenItsPriorityIsReverted()
+    {
+        using var game = Process.Start(new ProcessStartInfo("sleep", "30") { UseShellExecute = false })!;
+        lock (UniversalGameDetector.CustomGames) UniversalGameDetector.CustomGames.Add("sleep");
+        try
+        {
+            using var w = new ClassicWindow();
+            w.Open("gamer:2");
+            ClassicWindow.Click(w.Button("Odczytaj gry"));
+            w.Pump(() => w.Controls.Any(c => c.Text == "Cofnij ręczny priorytet tej gry"));
+            game.Kill();
+            game.WaitForExit();
+            ClassicWindow.Click(w.Button("Cofnij ręczny priorytet tej gry"));
+            Assert.StartsWith("Nie zmieniono priorytetu gry: ", w.Status);
+        }
+        finally { lock (UniversalGameDetector.CustomGames) UniversalGameDetector.CustomGames.Remove("sleep"); }
+    }
+
+    [Fact]
     public void AppTweakSwitchWritesThePolicyAndSwitchingBackRemovesIt()
     {
         var before = Value(Chrome, ChromeBackground);

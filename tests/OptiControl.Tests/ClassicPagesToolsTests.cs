@@ -145,7 +145,7 @@ public class ClassicPagesToolsTests
     }
 
     [Fact]
-    public void AddonsCommitsTheCrosshairSavesItAsProfileAndReportsTheOverlayError()
+    public void AddonsCommitsTheCrosshairSavesAndLoadsItAsProfileAndReportsTheOverlayError()
     {
         using var w = new ClassicWindow();
         w.Open("addons");
@@ -155,6 +155,10 @@ public class ClassicPagesToolsTests
         w.Press("Zapisz jako profil");
         var saved = Json.Decode<Dictionary<string, CrosshairSettings>>(File.ReadAllText(Path.Combine(w.Dir, "crosshair-presets.json")));
         Assert.Equal(20, saved["Mój celownik"].Size);
+        // Loading the profile brings back its keys, not the ones picked since.
+        w.Find<ComboBox>("Klawisz przytrzymania").SelectedItem = "LButton";
+        w.Press("Wczytaj");
+        Assert.Equal("RButton", w.Form.CrosshairSettingsForShell.HoldKey);
         w.Press("Pokaż / ukryj celownik");
         Assert.StartsWith("Nakładka niedostępna: ", w.Status);
     }
